@@ -9,7 +9,8 @@ namespace NetNetServiceExe
     {
         Information = 0,
         Warning = 1,
-        Error = 2
+        Error = 2,
+        Success = 3
     }
 
     internal struct tagMessageHeader

@@ -1,5 +1,3 @@
-using FT.Constants;
-using FT.RENBEMEXEncryption;
 using FT.GenericBL;
 using PaymentGateway.Logs;
 using PaymentGateway.QueueReaderWriter;
@@ -14,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Linq;
+using NetNetServiceExe.Business;
 namespace NetNetServiceExe
 {
     public partial class NetNetService : Form

@@ -6,7 +6,7 @@ using System.Text;
 namespace NetNetServiceExe
 {
     /// <summary>
-    /// Fields of one payment gateway request. Each is written as ASCII into a fixed 120-byte frame.
+    /// Fields of one payment gateway request. Each is written as ASCII into a fixed 130-byte frame.
     /// </summary>
     public struct tagAXISPGStruct
     {
@@ -17,6 +17,7 @@ namespace NetNetServiceExe
         public string TransactionId { get; set; }
         public string AccountNo { get; set; }
         public string HoldReleaseFlag { get; set; }
+        public string ProductCode { get; set; }
     }
     public class AXISPGRequest
     {
@@ -42,7 +43,7 @@ namespace NetNetServiceExe
         }
         /// <summary>
         /// Slots are the code at 0, user at 10, group at 30, amount at 50, transaction at 70,
-        /// account at 90 and flag at 110, and unused bytes stay zero. Any null field throws. Any
+        /// account at 90, flag at 110 and product at 120, and unused bytes stay zero. Any null field throws. Any
         /// field longer than 20 characters, or 10 for the flag, runs into the next slot or throws.
         /// </summary>
         private byte[] GenerateBytes(tagAXISPGStruct pAXISPGStruct)
@@ -56,7 +57,8 @@ namespace NetNetServiceExe
             byte[] bytHoldReleaseFlag = Encoding.ASCII.GetBytes(pAXISPGStruct.HoldReleaseFlag);
 
             byte[] bytAllInputData = null;
-            bytAllInputData = new byte[120];
+            byte[] bytProductCode = Encoding.ASCII.GetBytes(pAXISPGStruct.ProductCode ?? "");
+            bytAllInputData = new byte[130];
             Buffer.BlockCopy(bytMessageCode, 0, bytAllInputData, 0, bytMessageCode.Length);
             Buffer.BlockCopy(bytUserId, 0, bytAllInputData, 10, bytUserId.Length);
             Buffer.BlockCopy(bytGroupId, 0, bytAllInputData, 30, bytGroupId.Length);
@@ -64,6 +66,7 @@ namespace NetNetServiceExe
             Buffer.BlockCopy(bytTransactionId, 0, bytAllInputData, 70, bytTransactionId.Length);
             Buffer.BlockCopy(bytAccountNo, 0, bytAllInputData, 90, bytAccountNo.Length);
             Buffer.BlockCopy(bytHoldReleaseFlag, 0, bytAllInputData, 110, bytHoldReleaseFlag.Length);
+            Buffer.BlockCopy(bytProductCode, 0, bytAllInputData, 120, bytProductCode.Length);
             return bytAllInputData;
         }   
         public void SendDataToAXIS(int intRequestType)
@@ -89,6 +92,13 @@ namespace NetNetServiceExe
             }
         }
         public void SendDataToAXISAndUpdatedinDB(string strBankId, string strTxnRefNo, string strUserId, string strGroupId, int intRequestType, string strAccountNo, double dblBlockedAmt, double dblAvailBalance, bool bRespReceived, string strHoldReleaseFlag, string strEnteredBy, string strBatchId)
+        {
+            SendDataToAXISAndUpdatedinDBreturn(strBankId, strTxnRefNo, strUserId, strGroupId, intRequestType, strAccountNo, dblBlockedAmt, dblAvailBalance, bRespReceived, strHoldReleaseFlag, strEnteredBy, strBatchId, "");
+        }
+        /// <summary>
+        /// The same request with the product code, written at bytes 120-129 of the 130-byte frame.
+        /// </summary>
+        public void SendDataToAXISAndUpdatedinDBreturn(string strBankId, string strTxnRefNo, string strUserId, string strGroupId, int intRequestType, string strAccountNo, double dblBlockedAmt, double dblAvailBalance, bool bRespReceived, string strHoldReleaseFlag, string strEnteredBy, string strBatchId, string strProductCode)
         {
             try
             {
@@ -119,6 +129,7 @@ namespace NetNetServiceExe
                 pAXISPGStruct.TransactionId = strTxnRefNo;
                 pAXISPGStruct.AccountNo = strAccountNo;
                 pAXISPGStruct.HoldReleaseFlag = strHoldReleaseFlag;
+                pAXISPGStruct.ProductCode = strProductCode;
                 qwSendData.WriteMessage(GenerateBytes(pAXISPGStruct));
             }
             catch (Exception ex)

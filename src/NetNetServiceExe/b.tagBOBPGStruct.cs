@@ -61,7 +61,7 @@ namespace NetNetServiceExe
             Buffer.BlockCopy(bytHoldReleaseFlag, 0, bytAllInputData, 110, bytHoldReleaseFlag.Length);
             return bytAllInputData;
         }
-        public void SendDataToBOB(int intRequestType)
+        public void SendDataToMELVAZO(int intRequestType)
         {
             try
             {

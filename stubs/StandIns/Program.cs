@@ -11,6 +11,9 @@ public static class Program
         switch (mode)
         {
             case "sqlserver": return SqlServerStandIn.Run(rest);
+            case "odin": return OdinManager.Run(rest);
+            case "axis": return AxisSwitch.Run(rest);
+            case "bob": return BobSwitch.Run(rest);
             default:
                 Console.Error.WriteLine("usage: StandIns <sqlserver|odin|axis|bob|http|smtp|queue> [options]");
                 return 2;

@@ -6,9 +6,6 @@ using System.Timers;
 using System.Data;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
-using RENBEMEX.DataAccess;
-using RENBEMEX.Enum;
-using RENBEMEX.Interface;
 
 using System.Net;
 using System.IO;
@@ -17,12 +14,11 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using FT.Constant;
 
-using RENBEMEX.XMLParser;
 using static FT.PGBL.PledgeProcess.Constants;
-using RENBEMEXEncryption;
 
 namespace NetNetServiceExe.Business
 {
+    using Constants = FT.PGBL.PledgeProcess.Constants;
     /// <summary>
     /// Polls in-progress pledge requests on a timer and sends each CDSL one a status inquiry at its
     /// depository's reconciliation URL.

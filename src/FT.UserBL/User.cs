@@ -1,0 +1,51 @@
+using System;
+using System.Data;
+using FT.GenericBL;
+using Microsoft.Practices.EnterpriseLibrary.Data;
+
+namespace FT.UserBL
+{
+    /// <summary>
+    /// The WebAdmin user who asks for a user list; the export window passes none.
+    /// </summary>
+    public class AdminUser
+    {
+    }
+
+    /// <summary>
+    /// Users of the WebAdmin database.
+    /// </summary>
+    public static class User
+    {
+        /// <summary>
+        /// Reads the users of one user type for export, through the WebAdmin procedure
+        /// stp_WAGetUserDetailsForExport, which is given every filter in the order received.
+        /// ResponseObject is the DataSet (one table per list, named UserList, UserList1, ...);
+        /// ResponseStatus is false when the database call fails.
+        /// </summary>
+        public static GenericResponse GetUserDetailsForExport(int iMaxRecords, AdminUser objAdminUser, string strUserType, string strUserId,
+            string strUserName, string strGroupId, string strBranchId, string strEmailId, string strStatus, string strLocked, string strMode,
+            int iPageIndex, string strSortColumn, int iSortOrder, string strManagerIP)
+        {
+            GenericResponse objResponse = new GenericResponse();
+            try
+            {
+                Database objDatabase = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true);
+                DataSet dsUsers = objDatabase.ExecuteDataSet("stp_WAGetUserDetailsForExport", iMaxRecords, strUserType, strUserId, strUserName,
+                    strGroupId, strBranchId, strEmailId, strStatus, strLocked, strMode, iPageIndex, strSortColumn, iSortOrder, strManagerIP);
+                for (int i = 0; i < dsUsers.Tables.Count; i++)
+                {
+                    dsUsers.Tables[i].TableName = "UserList" + (i == 0 ? "" : i.ToString());
+                }
+                objResponse.ResponseObject = dsUsers;
+                objResponse.ResponseStatus = true;
+            }
+            catch (Exception ex)
+            {
+                ErrorLog.WriteLog("User.cs", "GetUserDetailsForExport", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
+                objResponse.ResponseStatus = false;
+            }
+            return objResponse;
+        }
+    }
+}

@@ -5,7 +5,7 @@ namespace MSMQHandler
 {
     /// <summary>
     /// Writes byte arrays to one MSMQ queue, one message each. Under mono this is Mono's
-    /// System.Messaging over RabbitMQ (MONO_MESSAGING_PROVIDER must name the RabbitMQ provider).
+    /// System.Messaging over RabbitMQ (its default provider; MONO_MESSAGING_PROVIDER may name it).
     /// </summary>
     public class OrdrEQueuewriter
     {

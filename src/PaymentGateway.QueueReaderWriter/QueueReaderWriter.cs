@@ -6,7 +6,7 @@ namespace PaymentGateway.QueueReaderWriter
 {
     /// <summary>
     /// Reads and writes byte arrays on one MSMQ queue. Under mono this is Mono's System.Messaging
-    /// over RabbitMQ (MONO_MESSAGING_PROVIDER must name the RabbitMQ provider).
+    /// over RabbitMQ (its default provider; MONO_MESSAGING_PROVIDER may name it).
     /// Every message this class writes uses the binary formatter, as MSMQHandler's writer does,
     /// so a queue holds one body form. ReadToByte gives back the byte array a message was
     /// written from, whatever MessageFormat the reader was opened with: a binary-formatted body

@@ -169,10 +169,24 @@ internal sealed partial class SqlServerSession
         return strKind;
     }
 
-    /// <summary>SQL that is not an Exec, run as it is; each result set is returned.</summary>
-    private void PassThrough(string strSql, TdsWriter oWriter, byte bFinalToken)
+    /// <summary>SQL that is not an Exec, run as it is (its @names, when values come with it, as $1, $2 …); each result set is returned.</summary>
+    private void PassThrough(string strSql, TdsWriter oWriter, byte bFinalToken, Dictionary<string, string> dictParams = null)
     {
-        using NpgsqlCommand oCommand = Command(strSql, null);
+        List<string> lstValues = null;
+        if (dictParams != null && dictParams.Count > 0)
+        {
+            var lstNames = new List<string>();
+            lstValues = new List<string>();
+            strSql = System.Text.RegularExpressions.Regex.Replace(strSql, @"@(\w+)", oMatch =>
+            {
+                string strName = "@" + oMatch.Groups[1].Value;
+                if (!dictParams.TryGetValue(strName, out string strValue)) return oMatch.Value;
+                int iIndex = lstNames.FindIndex(n => string.Equals(n, strName, StringComparison.OrdinalIgnoreCase));
+                if (iIndex < 0) { lstNames.Add(strName); lstValues.Add(strValue); iIndex = lstNames.Count - 1; }
+                return "$" + (iIndex + 1);
+            });
+        }
+        using NpgsqlCommand oCommand = Command(strSql, lstValues);
         using NpgsqlDataReader oReader = oCommand.ExecuteReader();
         WriteResults(oReader, oWriter, bFinalToken == TdsWriter.DONE ? TdsWriter.DONE : TdsWriter.DONEINPROC);
         int iAffected = oReader.RecordsAffected;

@@ -218,7 +218,7 @@ internal sealed partial class SqlServerSession
             Log($"sp_executesql {Brief(strStatement)} ({dictParams.Count} values)");
             if (ParseExec(strStatement, dictParams, out string strExecProc, out List<string> lstExecValues))
                 CallProcedure(strExecProc, lstExecValues, oWriter, false);
-            else PassThrough(strStatement, oWriter, TdsWriter.DONEPROC);
+            else PassThrough(strStatement, oWriter, TdsWriter.DONEPROC, dictParams);
             return;
         }
         if (strProc == null) throw new NotSupportedException($"RPC procedure id {iProcId} is not supported by the stand-in");

@@ -1,0 +1,107 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using FT.GenericBL;
+
+namespace NetNetServiceExe.Tests
+{
+    /// <summary>
+    /// Helpers of the tests: the databases through the SQL Server stand-in, the settings the program
+    /// has read, the stand-ins' records under run/, a window's controls, and waiting.
+    /// </summary>
+    internal static class TestSupport
+    {
+        /// <summary>The folder of this run's state (scripts/env.sh: run/ at the repository root).</summary>
+        public static string RunDir
+        {
+            get
+            {
+                string strDir = AppDomain.CurrentDomain.BaseDirectory;
+                while (strDir != null && !Directory.Exists(Path.Combine(strDir, "scripts")))
+                {
+                    strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
+                }
+                return Path.Combine(strDir ?? ".", "run");
+            }
+        }
+
+        /// <summary>
+        /// Runs SQL against one database (WebAdmin, PaymentGateway, DPGateway, ODIN) through the SQL
+        /// Server stand-in; values are given as name/value pairs ("@a", 1, "@b", "x").
+        /// </summary>
+        public static DataTable Query(string strCatalog, string strSql, params object[] aoNameValues)
+        {
+            SqlConnectionStringBuilder objBuilder = new SqlConnectionStringBuilder(GenericConfigManager.WEBADMIN_CONN_STRING);
+            objBuilder.InitialCatalog = strCatalog;
+            using (SqlConnection conn = new SqlConnection(objBuilder.ConnectionString))
+            using (SqlCommand cmd = new SqlCommand(strSql, conn))
+            {
+                for (int i = 0; i + 1 < aoNameValues.Length; i += 2)
+                {
+                    cmd.Parameters.AddWithValue((string)aoNameValues[i], aoNameValues[i + 1] ?? DBNull.Value);
+                }
+                DataTable dt = new DataTable();
+                new SqlDataAdapter(cmd).Fill(dt);
+                return dt;
+            }
+        }
+
+        /// <summary>Changes a tbl_Applicationconfig value that this test process has already read.</summary>
+        public static void SetSetting(string strKey, string strValue)
+        {
+            Type typReader = typeof(GenericConfigManager).Assembly.GetType("FT.GenericBL.ApplicationConfigReader");
+            object objLazy = typReader.GetField("dictSettings", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var dictSettings = (System.Collections.Generic.Dictionary<string, string>)objLazy.GetType().GetProperty("Value").GetValue(objLazy);
+            dictSettings[strKey] = strValue;
+        }
+
+        /// <summary>Waits until the condition holds or the time is up; true when it holds.</summary>
+        public static bool WaitUntil(Func<bool> fnCondition, int iTimeoutMs = 20000)
+        {
+            DateTime dtEnd = DateTime.Now.AddMilliseconds(iTimeoutMs);
+            while (DateTime.Now < dtEnd)
+            {
+                Application.DoEvents();
+                if (fnCondition())
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return fnCondition();
+        }
+
+        /// <summary>The control of a window by its name (a button to click, a grid to read).</summary>
+        public static T Control<T>(Form frm, string strName) where T : Control
+        {
+            return (T)frm.Controls.Find(strName, true).First();
+        }
+
+        /// <summary>The text of every line of a window's list (lstMessage is the log, lstManagers the managers).</summary>
+        public static string ListText(Form frm, string strListName = "lstMessage")
+        {
+            ListView lv = Control<ListView>(frm, strListName);
+            return string.Join("\n", lv.Items.Cast<ListViewItem>().Select(i => string.Join(" | ", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))));
+        }
+
+        /// <summary>The lines a stand-in has recorded in run/&lt;file&gt; ("" when there are none yet).</summary>
+        public static string Records(string strFile)
+        {
+            string strPath = Path.Combine(RunDir, strFile);
+            if (!File.Exists(strPath))
+            {
+                return "";
+            }
+            using (FileStream fs = new FileStream(strPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (StreamReader sr = new StreamReader(fs))
+            {
+                return sr.ReadToEnd();
+            }
+        }
+    }
+}

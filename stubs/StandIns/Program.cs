@@ -11,6 +11,7 @@ public static class Program
         switch (mode)
         {
             case "sqlserver": return SqlServerStandIn.Run(rest);
+            case "http": return HttpStandIn.Run(rest);
             case "odin": return OdinManager.Run(rest);
             case "axis": return AxisSwitch.Run(rest);
             case "bob": return BobSwitch.Run(rest);

@@ -64,8 +64,9 @@ start_standins() {
   start_standin odin --port 19001 --password odin123 --records "$RUN"
   start_standin axis --port 19002 --accounts "$RUN/axis-accounts.txt" --inquiry-code 310000 --hold-code 170000 --release-code 170001
   start_standin bob --port 19003 --accounts "$RUN/bob-accounts.txt" --templates "$ROOT/src/NetNetServiceExe/BOBFormatFiles"
-  start_standin http --port 18080 --records "$RUN"
-  for p in 14330 19001 19002 19003 18080; do
+  start_standin http --port 18080 --records "$RUN" --pgdp-users "$ROOT/stubs/StandIns/data/pgdp-users.txt" --cdsl-key CDSLPLEDGESHAREDKEY --cdsl-pledges "$ROOT/stubs/StandIns/data/cdsl-pledges.json" --bobdp-holdings "$RUN/bobdp-holdings.txt"
+  start_standin smtp --port 2525 --folder "$RUN/mail"
+  for p in 14330 19001 19002 19003 18080 2525; do
     for i in $(seq 1 100); do (echo > /dev/tcp/127.0.0.1/$p) 2>/dev/null && break; sleep 0.2; done
   done
 }

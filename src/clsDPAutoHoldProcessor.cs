@@ -97,6 +97,7 @@ public static class clsDPAutoHoldProcessor
                     if (inputMessage != null)
                     {
                         Byte[] infoByte = new Byte[inputMessage.BodyStream.Length];
+                        inputMessage.BodyStream.Position = 0; // Mono's queue provider hands the body over with the stream at its end
                         inputMessage.BodyStream.Read(infoByte, 0, infoByte.Length);
                         // The body is ASCII text split on '|':
                         // UserId|GroupId|TraceId|ProductCode|TenantId|Source. A message with fewer

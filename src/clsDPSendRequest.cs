@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
+using System.Xml.Linq;
+using FT.GenericBL;
+using Microsoft.Practices.EnterpriseLibrary.Data;
 
 /// <summary>
 /// A hold request to a depository bank: its header, the ISIN lines and the calls that number,
@@ -58,27 +62,112 @@ public class clsDPSendRequest
     /// <summary>ISIN lines: SRNO, ISIN, Quantity, ScripName, AllowPart, DuplicateFlag.</summary>
     public DataTable HoldReleaseDetails { get; set; }
 
+    #region GetDPTransactionRefNo
     /// <summary>
-    /// A new numeric transaction reference number from the DPGateway database (finished by the GTD issue).
+    /// A new numeric transaction reference number from the DPGateway database (stp_GetDPTransactionRefNo,
+    /// a sequence kept below 2^31: the reference comes back as the bank reply's CREFNO and goes to the
+    /// ODIN manager as a 4-byte number in the 30007 allocation packet). "" when the database cannot give one.
     /// </summary>
     public string GetDPTransactionRefNo(string strAppId)
     {
-        throw new NotImplementedException("GTD issue");
+        string strTxnRefNo = string.Empty;
+        try
+        {
+            Database dbDPGateway = DatabaseFactory.CreateDatabase(GenericConfigManager.DPGATEWAY_CONN_STRING, true);
+            strTxnRefNo = Convert.ToString(dbDPGateway.ExecuteScalar("stp_GetDPTransactionRefNo", strAppId ?? ""));
+        }
+        catch (Exception ex)
+        {
+            ErrorLog.WriteLog("clsDPSendRequest.cs", "GetDPTransactionRefNo", ex.ToString());
+        }
+        return strTxnRefNo;
     }
+    #endregion
 
+    #region InsertDPBankRequest
     /// <summary>
-    /// Stores one request row per ISIN line in the DPGateway database (finished by the GTD issue).
+    /// Stores the request in the DPGateway database (stp_InsertDPBankRequest), one row per ISIN line
+    /// of HoldReleaseDetails, under the request's transaction reference: stp_GetDPOMSDetails finds the
+    /// manager and dealer code again from the reference and ISIN of the bank's reply, and NetNetService
+    /// checks and flags the row (user, group, ISIN, reference) when the allocation packet goes out.
     /// </summary>
     public void InsertDPBankRequest(string strAppId, string strUserId, string strGroupId, string strDealerCode, clsDPSendRequest objRequest, string strSource)
     {
-        throw new NotImplementedException("GTD issue");
+        try
+        {
+            Database dbDPGateway = DatabaseFactory.CreateDatabase(GenericConfigManager.DPGATEWAY_CONN_STRING, true);
+            foreach (DataRow drLine in objRequest.HoldReleaseDetails.Rows)
+            {
+                dbDPGateway.ExecuteNonQuery("stp_InsertDPBankRequest"
+                                            , strAppId ?? "", objRequest.MessageType ?? "", objRequest.TransactionReferenceNo ?? ""
+                                            , strUserId ?? "", strGroupId ?? "", strDealerCode ?? ""
+                                            , objRequest.ManagerId ?? "", objRequest.Exchange ?? "", objRequest.DPBankId ?? ""
+                                            , objRequest.ClientId ?? "", objRequest.DPBenificiaryId ?? ""
+                                            , Convert.ToString(drLine["ScripName"]), Convert.ToString(drLine["ISIN"]).Trim()
+                                            , Convert.ToInt32(drLine["Quantity"])
+                                            , Convert.ToString(drLine["AllowPart"]), Convert.ToString(drLine["DuplicateFlag"])
+                                            , strSource ?? "", objRequest.BatchId ?? ""
+                                            );
+            }
+        }
+        catch (Exception ex)
+        {
+            ErrorLog.WriteLog("clsDPSendRequest.cs", "InsertDPBankRequest", ex.ToString());
+        }
     }
+    #endregion
 
+    #region FormQueryString
     /// <summary>
-    /// The requests in the bank group's format, joined by '^' (finished by the GTD issue).
+    /// The request in the bank group's format, one request per ISIN line, joined by '^'; each one
+    /// URL-encoded, ready to follow "?XMLDATA=" (the caller puts strURL and "?XMLDATA=" before it).
+    /// Group "12" (BOB) is the DPIF XML that clsDPResponse reads back from the reply:
+    /// &lt;DPIFTXN&gt;&lt;TXNHDR&gt;MSGVER, MSGTP, RELID, SYSID, EXGCD, SENDTM, CREFNO (the transaction
+    /// reference), BATCHID, RECCNT, DESC&lt;/TXNHDR&gt;&lt;TXNDTL&gt;SRNO, CLIKEY, ISIN, IREQQTY, SCRIPNM,
+    /// ALLOWPART, DUPFLAG&lt;/TXNDTL&gt;&lt;/DPIFTXN&gt;. Other groups give "".
     /// </summary>
     public string FormQueryString(string strGroupCode, string strURL)
     {
-        throw new NotImplementedException("GTD issue");
+        List<string> lstRequests = new List<string>();
+        try
+        {
+            if (strGroupCode == "12")
+            {
+                foreach (DataRow drLine in HoldReleaseDetails.Rows)
+                {
+                    XElement xeRequest = new XElement("DPIFTXN",
+                        new XElement("TXNHDR",
+                            new XElement("MSGVER", MessageVersion ?? ""),
+                            new XElement("MSGTP", MessageType ?? ""),
+                            new XElement("RELID", RelationID ?? ""),
+                            new XElement("SYSID", SystemID ?? ""),
+                            new XElement("EXGCD", Exchange ?? ""),
+                            new XElement("SENDTM", DateTime ?? ""),
+                            new XElement("CREFNO", TransactionReferenceNo ?? ""),
+                            new XElement("BATCHID", BatchId ?? ""),
+                            new XElement("RECCNT", 1),
+                            new XElement("DESC", Description ?? "")),
+                        new XElement("TXNDTL",
+                            new XElement("SRNO", Convert.ToString(drLine["SRNO"])),
+                            new XElement("CLIKEY", ClientKey ?? ""),
+                            new XElement("ISIN", Convert.ToString(drLine["ISIN"]).Trim()),
+                            new XElement("IREQQTY", Convert.ToString(drLine["Quantity"])),
+                            new XElement("SCRIPNM", Convert.ToString(drLine["ScripName"])),
+                            new XElement("ALLOWPART", Convert.ToString(drLine["AllowPart"])),
+                            new XElement("DUPFLAG", Convert.ToString(drLine["DuplicateFlag"]))));
+                    lstRequests.Add(Uri.EscapeDataString(xeRequest.ToString(SaveOptions.DisableFormatting)));
+                }
+            }
+            else
+            {
+                ErrorLog.WriteLog("clsDPSendRequest.cs", "FormQueryString", "No request format for group code " + strGroupCode);
+            }
+        }
+        catch (Exception ex)
+        {
+            ErrorLog.WriteLog("clsDPSendRequest.cs", "FormQueryString", ex.ToString());
+        }
+        return string.Join("^", lstRequests);
     }
+    #endregion
 }

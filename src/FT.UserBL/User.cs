@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using FT.GenericBL;
 using Microsoft.Practices.EnterpriseLibrary.Data;
 
@@ -21,7 +22,9 @@ namespace FT.UserBL
         /// Reads the users of one user type for export, through the WebAdmin procedure
         /// stp_WAGetUserDetailsForExport, which is given every filter in the order received.
         /// ResponseObject is the DataSet (one table per list, named UserList, UserList1, ...);
-        /// ResponseStatus is false when the database call fails.
+        /// ResponseStatus is false when the database call fails. When the database cannot be reached
+        /// (a connection failure, severity 20 and up, or the database cannot be opened, 4060) the
+        /// SqlException is logged and thrown on, so that the caller reports the fetch error.
         /// </summary>
         public static GenericResponse GetUserDetailsForExport(int iMaxRecords, AdminUser objAdminUser, string strUserType, string strUserId,
             string strUserName, string strGroupId, string strBranchId, string strEmailId, string strStatus, string strLocked, string strMode,
@@ -39,6 +42,11 @@ namespace FT.UserBL
                 }
                 objResponse.ResponseObject = dsUsers;
                 objResponse.ResponseStatus = true;
+            }
+            catch (SqlException ex) when (ex.Class >= 20 || ex.Number == 4060)
+            {
+                ErrorLog.WriteLog("User.cs", "GetUserDetailsForExport", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
+                throw;
             }
             catch (Exception ex)
             {

@@ -1003,8 +1003,9 @@ namespace NetNetServiceExe
         }
 
         /// <summary>
-        /// Runs for the life of the form. Once a second it checks whether the socket's local/remote
-        /// pair still appears in the OS active TCP table. If it is missing, it ends the worker
+        /// Runs for the life of the form. Once a second it checks whether the socket's local
+        /// endpoint still appears in the OS active TCP table (the remote endpoint of a socket the
+        /// peer has reset cannot be read under mono). If it is missing, it ends the worker
         /// loops, tidies up through the disconnect path, reconnects, then waits the reconnect
         /// interval before checking again. If the reconnect fails, the old tcpClient is checked
         /// again next time, so retries continue.
@@ -1018,7 +1019,7 @@ namespace NetNetServiceExe
                     IPGlobalProperties ipGlobalProp = IPGlobalProperties.GetIPGlobalProperties();
                     if (tcpClient != null)
                     {
-                        TcpConnectionInformation[] tConnInfoArr = ipGlobalProp.GetActiveTcpConnections().Where(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint) && x.RemoteEndPoint.Equals(tcpClient.Client.RemoteEndPoint)).ToArray();
+                        TcpConnectionInformation[] tConnInfoArr = ipGlobalProp.GetActiveTcpConnections().Where(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint)).ToArray();
 
                         if (tConnInfoArr != null)
                         {
@@ -1379,6 +1380,7 @@ namespace NetNetServiceExe
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "AXIS Service 1.0.0.0";
             this.Load += new EventHandler(this.AXISTCPService_Load);
+            this.FormClosing += new FormClosingEventHandler(this.AXISTCPService_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

@@ -1888,8 +1888,7 @@ namespace NetNetServiceExe
                 sc.Timeout = 500000;
                 // A 1 ms idle time and a single connection mean the SMTP connection is not kept
                 // for reuse.
-                sc.ServicePoint.MaxIdleTime = 1;
-                sc.ServicePoint.ConnectionLimit = 1;
+                // (Mono: SmtpClient.ServicePoint throws NotImplementedException, so ServicePoint.MaxIdleTime = 1 and ConnectionLimit = 1 are left out.)
                 sc.Send(mailMSG4SenderReqDate);
 
                 Thread.Sleep(1);                

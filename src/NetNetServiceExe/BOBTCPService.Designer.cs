@@ -183,6 +183,7 @@ namespace NetNetServiceExe
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "MELVAZO Service 1.0.0.0";
             this.Load += new System.EventHandler(this.BOBTCPService_Load);
+            this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.BOBTCPService_FormClosing);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

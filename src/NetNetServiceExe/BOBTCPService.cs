@@ -654,10 +654,10 @@ namespace NetNetServiceExe
                 while (true)
                 {
                     // The link is taken as alive only while the OS connection table still lists
-                    // this client's exact local and remote endpoint pair. Once that entry is gone,
-                    // the link is treated as dropped.
+                    // this client's local endpoint (under mono the remote endpoint of a socket the
+                    // peer has reset cannot be read). Once that entry is gone, the link is dropped.
                     TcpConnectionInformation[] tcpConnections = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections().Where(
-                    x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint) && x.RemoteEndPoint.Equals(tcpClient.Client.RemoteEndPoint)).ToArray();
+                    x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint)).ToArray();
 
                     if ((tcpConnections != null) && (tcpConnections.Length == 0))
                     {

@@ -130,7 +130,7 @@ namespace NetNetServiceExe
             this.chkLogEnabled.TabIndex = 26;
             this.chkLogEnabled.Text = "Log Enabled";
             this.chkLogEnabled.UseVisualStyleBackColor = true;
-            this.chkLogEnabled.CheckedChanged += new System.EventHandler(this.checkBox1_CheckedChanged);
+            this.chkLogEnabled.CheckedChanged += new System.EventHandler(this.chkLogEnabled_CheckedChanged);
             // 
             // NetNetService
             // 

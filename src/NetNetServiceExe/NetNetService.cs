@@ -580,11 +580,11 @@ namespace NetNetServiceExe
                                         iUlPort, iUlKeepAlive, strUlDealerID, strUlPassword, strUlNewPassword, sUlUserLoginCode, strUlClientVersion, sUlUserType,
                                         sUlEncryptionKey1,  sUlEncryptionKey3, strGroupId, strULDBIP, strULDBName, strULDBLoginId, strULDBPassword);
 
-                                    // This connection object is not stored in htManagerDetails.
-                                    // SendData keeps using the object registered in the first
-                                    // pass.
+                                    // This connection object replaces the one registered in the
+                                    // first pass, so SendData sends through it.
                                     OMSConnect OCConnect = new OMSConnect();
                                     OCConnect.SetConfigDetails(OCConfig);
+                                    htManagerDetails[strUlManagerIP] = OCConnect;
                                     OCConnect.Initialize();
 
                                 }

@@ -29,6 +29,8 @@
  *                   (the queue packet without its 50-byte IP header; its own message code is an Int16 at body
  *                   offset 7). The manager sends nothing back for it.
  * The manager has 10 seconds to answer the login; a send that blocks for 10 seconds counts as a dropped link.
+ * A dropped link is logged in to again like a failed connect: OMSConfig.iReconnectAttemp attempts,
+ * OMSConfig.iReConnectDelay seconds apart, until DeInitialize.
  *
  * Each login, refusal, failed connect, dropped link and logout is written to WebAdmin with
  * stp_UpdateManagerConnectionStatus(@ManagerIP = sManagerIP, @Status = "0" logged in / "1" not,
@@ -93,6 +95,12 @@ namespace NetNetServiceExe
         private ManualResetEvent mreStop;
         private readonly object objStateLock = new object();
         private readonly object objSendLock = new object();
+        /// <summary>Held by the login attempts of Initialize and of a reconnect, one run at a time.</summary>
+        private readonly object objLoginLock = new object();
+        /// <summary>Set by DeInitialize: no login and no reconnect after it.</summary>
+        private volatile bool bDeInitialized = false;
+        /// <summary>Wakes a login run that waits between attempts when DeInitialize is called.</summary>
+        private readonly ManualResetEvent mreDeInitialize = new ManualResetEvent(false);
 
         private MessageLogWriter objMessageLog;
         private MessageLogWriter objErrorLog;
@@ -119,7 +127,8 @@ namespace NetNetServiceExe
         /// <summary>
         /// Connects and logs in to the manager. A connect failure is retried iReconnectAttemp times,
         /// iReConnectDelay seconds apart; a refused login is not retried. Once logged in, a keep-alive
-        /// thread and a reader thread run until DeInitialize or until the link drops.
+        /// thread and a reader thread run until DeInitialize or until the link drops; a dropped link
+        /// is logged in to again the same way (Reconnect).
         /// The outcome goes to the status event and to WebAdmin (stp_UpdateManagerConnectionStatus).
         /// </summary>
         public void Initialize()
@@ -132,54 +141,110 @@ namespace NetNetServiceExe
                     return;
                 }
 
-                CloseLink();
-                OpenLogWriters();
-
-                string strTargetIP = (objConfig.strMappedServerIp ?? "").Trim();
-                if (strTargetIP == "")
+                // A reconnect still waiting between its attempts gives way to this login.
+                mreDeInitialize.Set();
+                lock (objLoginLock)
                 {
-                    strTargetIP = (objConfig.strServerIP ?? "").Trim();
+                    lock (objStateLock)
+                    {
+                        bDeInitialized = false;
+                        mreDeInitialize.Reset();
+                    }
+                    CloseLink();
+                    OpenLogWriters();
+                    Login("Initialize", 1 + Math.Max(0, objConfig.iReconnectAttemp), false);
                 }
-                int iMaxAttempts = 1 + Math.Max(0, objConfig.iReconnectAttemp);
-                string strError = "";
-
-                for (int iAttempt = 1; iAttempt <= iMaxAttempts; iAttempt++)
-                {
-                    if (iAttempt > 1)
-                    {
-                        Thread.Sleep(Math.Max(0, objConfig.iReConnectDelay) * 1000);
-                    }
-                    PublishLog("Initialize", "Connecting to ODIN Manager " + strTargetIP + ":" + objConfig.iPortNo + " (attempt " + iAttempt + " of " + iMaxAttempts + ")", EventType.Information, false);
-
-                    string strReply;
-                    int iResult = ConnectAndLogin(strTargetIP, out strReply);
-                    if (iResult == 0)
-                    {
-                        StartSession();
-                        PublishLog("Initialize", "Logged in to ODIN Manager as " + objConfig.strDealerId + " : " + strReply, EventType.Information, true);
-                        WriteMessageLog("Initialize", "Logged in to " + strTargetIP + ":" + objConfig.iPortNo + " as " + objConfig.strDealerId);
-                        RaiseManagerStatus(Color.Green);
-                        UpdateConnectionStatus(C_S_STATUS_CONNECTED, "");
-                        return;
-                    }
-                    if (iResult == 1)
-                    {
-                        PublishLog("Initialize", "Login refused by ODIN Manager for " + objConfig.strDealerId + " : " + strReply, EventType.Error, true);
-                        RaiseManagerStatus(Color.Red);
-                        UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, strReply);
-                        return;
-                    }
-                    strError = strReply;
-                    PublishLog("Initialize", "Connection to ODIN Manager failed (attempt " + iAttempt + " of " + iMaxAttempts + ") : " + strReply, EventType.Error, false);
-                }
-
-                PublishLog("Initialize", "Unable to connect to ODIN Manager " + strTargetIP + ":" + objConfig.iPortNo + " : " + strError, EventType.Error, true);
-                RaiseManagerStatus(Color.Red);
-                UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, "CONNECTION FAILED : " + strError);
             }
             catch (Exception exp)
             {
                 PublishLog("Initialize", exp.ToString(), EventType.Error, false);
+            }
+        }
+
+        /// <summary>
+        /// Logs in again after the link dropped: iReconnectAttemp attempts, iReConnectDelay seconds
+        /// apart, the first one after the delay too. Runs on its own thread; nothing is done while
+        /// another login runs, and DeInitialize ends it.
+        /// </summary>
+        private void Reconnect()
+        {
+            try
+            {
+                if (!Monitor.TryEnter(objLoginLock))
+                {
+                    return;
+                }
+                try
+                {
+                    Login("Reconnect", objConfig.iReconnectAttemp, true);
+                }
+                finally
+                {
+                    Monitor.Exit(objLoginLock);
+                }
+            }
+            catch (Exception exp)
+            {
+                PublishLog("Reconnect", exp.ToString(), EventType.Error, false);
+            }
+        }
+
+        /// <summary>
+        /// Up to iMaxAttempts connect-and-login attempts, iReConnectDelay seconds apart (and before the
+        /// first when bWaitFirst). Ends at a login, at a refusal, after the last attempt (the manager
+        /// is then recorded as not connected) or when DeInitialize is called.
+        /// </summary>
+        private void Login(string strFunctionName, int iMaxAttempts, bool bWaitFirst)
+        {
+            string strTargetIP = (objConfig.strMappedServerIp ?? "").Trim();
+            if (strTargetIP == "")
+            {
+                strTargetIP = (objConfig.strServerIP ?? "").Trim();
+            }
+            string strError = "";
+
+            for (int iAttempt = 1; iAttempt <= iMaxAttempts; iAttempt++)
+            {
+                if ((iAttempt > 1 || bWaitFirst) && mreDeInitialize.WaitOne(Math.Max(0, objConfig.iReConnectDelay) * 1000))
+                {
+                    return;
+                }
+                if (bDeInitialized)
+                {
+                    return;
+                }
+                PublishLog(strFunctionName, "Connecting to ODIN Manager " + strTargetIP + ":" + objConfig.iPortNo + " (attempt " + iAttempt + " of " + iMaxAttempts + ")", EventType.Information, false);
+
+                string strReply;
+                int iResult = ConnectAndLogin(strTargetIP, out strReply);
+                if (iResult == 0)
+                {
+                    if (!StartSession())
+                    {
+                        return;
+                    }
+                    PublishLog(strFunctionName, "Logged in to ODIN Manager as " + objConfig.strDealerId + " : " + strReply, EventType.Information, true);
+                    WriteMessageLog(strFunctionName, "Logged in to " + strTargetIP + ":" + objConfig.iPortNo + " as " + objConfig.strDealerId);
+                    RaiseManagerStatus(Color.Green);
+                    UpdateConnectionStatus(C_S_STATUS_CONNECTED, "");
+                    return;
+                }
+                if (iResult == 1)
+                {
+                    PublishLog(strFunctionName, "Login refused by ODIN Manager for " + objConfig.strDealerId + " : " + strReply, EventType.Error, true);
+                    RaiseManagerStatus(Color.Red);
+                    UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, strReply);
+                    return;
+                }
+                strError = strReply;
+                PublishLog(strFunctionName, "Connection to ODIN Manager failed (attempt " + iAttempt + " of " + iMaxAttempts + ") : " + strReply, EventType.Error, false);
+            }
+
+            if (!bDeInitialized)
+            {
+                PublishLog(strFunctionName, "Unable to connect to ODIN Manager " + strTargetIP + ":" + objConfig.iPortNo + " : " + strError, EventType.Error, true);
+                RaiseManagerStatus(Color.Red);
+                UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, "CONNECTION FAILED : " + strError);
             }
         }
 
@@ -247,12 +312,18 @@ namespace NetNetServiceExe
         /// <summary>
         /// Marks the session logged in and starts its reader and keep-alive threads.
         /// </summary>
-        private void StartSession()
+        /// <returns>false (the new link closed) when DeInitialize came first</returns>
+        private bool StartSession()
         {
             TcpClient tcpSession;
             ManualResetEvent mreSession = new ManualResetEvent(false);
             lock (objStateLock)
             {
+                if (bDeInitialized)
+                {
+                    CloseLink();
+                    return false;
+                }
                 mreStop = mreSession;
                 tcpSession = tcpOMSClient;
                 bConnected = true;
@@ -274,15 +345,21 @@ namespace NetNetServiceExe
             {
                 PublishLog("StartSession", "Keep alive delay is " + objConfig.iKeepAliveDelay + ", no keep-alive sent", EventType.Warning, false);
             }
+            return true;
         }
         #endregion
 
         #region DeInitialize
-        /// <summary>Logs out and closes the link.</summary>
+        /// <summary>Logs out and closes the link; no reconnect follows.</summary>
         public void DeInitialize()
         {
             try
             {
+                lock (objStateLock)
+                {
+                    bDeInitialized = true;
+                }
+                mreDeInitialize.Set();
                 bool bWasConnected = bConnected;
                 if (bWasConnected)
                 {
@@ -344,8 +421,9 @@ namespace NetNetServiceExe
         }
 
         /// <summary>
-        /// Called by the threads when the link fails: closes it, turns the status red and records it.
-        /// Nothing is done if the session has already ended.
+        /// Called by the threads when the link fails: closes it, turns the status red, records it and
+        /// starts the reconnect (when iReconnectAttemp is above 0). Nothing is done if the session has
+        /// already ended.
         /// </summary>
         private void LinkDropped(TcpClient tcpSession, ManualResetEvent mreSession, string strReason)
         {
@@ -360,6 +438,13 @@ namespace NetNetServiceExe
             PublishLog("LinkDropped", "Connection to ODIN Manager lost : " + strReason, EventType.Error, true);
             RaiseManagerStatus(Color.Red);
             UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, "CONNECTION LOST : " + strReason);
+            if (objConfig.iReconnectAttemp > 0 && !bDeInitialized)
+            {
+                Thread thReconnect = new Thread(Reconnect);
+                thReconnect.IsBackground = true;
+                thReconnect.Name = "OMSReconnect " + objConfig.strServerIP;
+                thReconnect.Start();
+            }
         }
         #endregion
 

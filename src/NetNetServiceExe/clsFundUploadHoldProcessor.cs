@@ -69,6 +69,7 @@ namespace NetNetServiceExe
                         if (inputMessage != null)
                         {
                             byte[] inputBuffer = new byte[inputMessage.BodyStream.Length];
+                            inputMessage.BodyStream.Position = 0; // Mono's queue provider hands the body over with the stream at its end
                             inputMessage.BodyStream.Read(inputBuffer, 0, inputBuffer.Length);
                             // The bytes are decoded as ASCII straight from the body stream, so the
                             // sender's body must be plain ASCII text. The formatter set in

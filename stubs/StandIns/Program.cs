@@ -15,6 +15,8 @@ public static class Program
             case "odin": return OdinManager.Run(rest);
             case "axis": return AxisSwitch.Run(rest);
             case "bob": return BobSwitch.Run(rest);
+            case "queue": return QueueSender.Run(rest);
+            case "smtp": return SmtpSink.Run(rest);
             default:
                 Console.Error.WriteLine("usage: StandIns <sqlserver|odin|axis|bob|http|smtp|queue> [options]");
                 return 2;

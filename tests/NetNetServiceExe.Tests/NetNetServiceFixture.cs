@@ -13,12 +13,22 @@ namespace NetNetServiceExe.Tests
         /// <summary>The started window.</summary>
         public NetNetService Form { get; private set; }
 
+        /// <summary>
+        /// The window the process's first fixture started; a later fixture (one used by a class of
+        /// another collection, e.g. the AXIS window's) shares it.
+        /// </summary>
+        private static NetNetService frmStarted;
+
         public NetNetServiceFixture()
         {
-            Form = new NetNetService();
-            Form.Show();
-            TestSupport.Control<Button>(Form, "btnStart").PerformClick();
-            TestSupport.WaitUntil(() => TestSupport.ListText(Form).Contains("Settings loaded successfully"));
+            if (frmStarted == null)
+            {
+                frmStarted = new NetNetService();
+                frmStarted.Show();
+                TestSupport.Control<Button>(frmStarted, "btnStart").PerformClick();
+                TestSupport.WaitUntil(() => TestSupport.ListText(frmStarted).Contains("Settings loaded successfully"));
+            }
+            Form = frmStarted;
         }
 
         public void Dispose()

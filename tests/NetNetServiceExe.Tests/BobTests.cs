@@ -20,23 +20,14 @@ namespace NetNetServiceExe.Tests
 
         public BobServiceFixture()
         {
-            // The window reads its templates from Application.StartupPath\BOBFormatFiles. Under the
-            // xunit console runner that is the runner's folder, not this build's output, which
-            // holds the program's BOBFormatFiles: put them there too.
-            string strTemplates = Path.Combine(Application.StartupPath, "BOBFormatFiles");
-            string strBuilt = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BOBFormatFiles");
-            if (!string.Equals(Path.GetFullPath(strTemplates).TrimEnd('/'), Path.GetFullPath(strBuilt).TrimEnd('/')))
-            {
-                Directory.CreateDirectory(strTemplates);
-                foreach (string strFile in Directory.GetFiles(strBuilt))
-                {
-                    File.Copy(strFile, Path.Combine(strTemplates, Path.GetFileName(strFile)), true);
-                }
-            }
+            // The window parses one reply per socket read, so a heartbeat reply read together with
+            // a bank reply hides the bank reply: only the heartbeat sent at Connect while tests run.
+            TestSupport.SetSetting("PG_MELVAZO_HEARTBEAT_REQUEST_INTERVAL", "3600000");
             Form = new BOBTCPService();
             Form.Show();
             TestSupport.Control<Button>(Form, "btnConnect").PerformClick();
-            TestSupport.WaitUntil(() => TestSupport.Control<TextBox>(Form, "txtStatus").BackColor == Color.Green);
+            TestSupport.WaitUntil(() => TestSupport.Control<TextBox>(Form, "txtStatus").BackColor == Color.Green
+                && TestSupport.ListText(Form).Contains("Heart Beat response received from server"));
         }
 
         public void Dispose()

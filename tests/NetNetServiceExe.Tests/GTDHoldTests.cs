@@ -38,18 +38,6 @@ namespace NetNetServiceExe.Tests
         {
             objBob = objpBob;
             objNetNet = new NetNetServiceFixture();
-            // The window reads its mail template from Application.StartupPath\EmailTemplate: under the
-            // xunit console runner that is the runner's folder, so the built template is put there too.
-            string strTemplates = Path.Combine(Application.StartupPath, "EmailTemplate");
-            string strBuilt = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "EmailTemplate");
-            if (!string.Equals(Path.GetFullPath(strTemplates).TrimEnd('/'), Path.GetFullPath(strBuilt).TrimEnd('/')))
-            {
-                Directory.CreateDirectory(strTemplates);
-                foreach (string strFile in Directory.GetFiles(strBuilt))
-                {
-                    File.Copy(strFile, Path.Combine(strTemplates, Path.GetFileName(strFile)), true);
-                }
-            }
             // A fresh day: no orders, no run logged, both holds on, the initiation time passed.
             TestSupport.Query("ODIN", "DELETE FROM tbl_GTDOrder");
             TestSupport.Query("WebAdmin", "DELETE FROM tbl_WAGTDHoldStatusLog");
@@ -129,10 +117,14 @@ namespace NetNetServiceExe.Tests
                 string[] astrLines = File.ReadAllLines(fiCsv.FullName);
                 Assert.Equal("User Id,Group Id,ISIN,Qty,Transaction Date,Reason for Failure", astrLines[0]);
                 Assert.StartsWith(USER2 + "," + GROUP + "," + ISIN_HELD + ",500,", astrLines[1]);
-                Assert.EndsWith("Insufficient free balance: " + iFree + " free, 500 requested", astrLines[1]);
+                // The reason holds a comma, so the cell is quoted.
+                Assert.EndsWith(",\"Insufficient free balance: " + iFree + " free, 500 requested\"", astrLines[1]);
                 string strMail = File.ReadAllText(fiCsv.FullName.Substring(0, fiCsv.FullName.IndexOf("-GTDStockHold_")) + ".eml");
                 Assert.Contains("Subject: GTD Stock Hold Failure Report generated on", strMail);
-                Assert.Contains("gtd.reports@localhost", strMail);
+                Assert.Contains("To: gtd.reports@localhost", strMail);
+                // The template's body with the counts table in place of its mark.
+                Assert.Contains("The GTD hold for today has been processed.", strMail);
+                Assert.Contains("Failure Records</td><td class='tddata' align='center'>1</td>", strMail);
             }
             finally
             {

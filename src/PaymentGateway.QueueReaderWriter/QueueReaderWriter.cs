@@ -24,34 +24,21 @@ namespace PaymentGateway.QueueReaderWriter
         // Message.BodyType that BinaryMessageFormatter writes.
         private const int BINARY_BODY_TYPE = 0x300;
 
-        private readonly object objSendLock = new object();
+        private readonly MSMQHandler.OrdrEQueuewriter objWriter;
         private readonly MessageQueue mqQueue;
         private readonly BinaryMessageFormatter bmfFormatter = new BinaryMessageFormatter();
         #endregion
 
         #region Constructor
         /// <summary>
-        /// Opens the queue, creating it when it does not exist.
+        /// Opens the queue, creating it when it does not exist (through MSMQHandler's writer, which
+        /// also writes for it).
         /// </summary>
         /// <param name="strQueuePath">Queue path, e.g. .\private$\pgqueue</param>
         /// <param name="enFormat">Format named by the caller; reading and writing do not depend on it</param>
         public QueueReaderWriter(string strQueuePath, MessageFormat enFormat)
         {
-            if (!MessageQueue.Exists(strQueuePath))
-            {
-                try
-                {
-                    MessageQueue.Create(strQueuePath);
-                }
-                catch (MessageQueueException ex)
-                {
-                    // Another process may have created it in between.
-                    if (ex.MessageQueueErrorCode != MessageQueueErrorCode.QueueExists)
-                    {
-                        throw;
-                    }
-                }
-            }
+            objWriter = new MSMQHandler.OrdrEQueuewriter(strQueuePath, MSMQHandler.MessageFormat.Binary);
             mqQueue = new MessageQueue(strQueuePath);
             mqQueue.MessageReadPropertyFilter.Body = true;
         }
@@ -118,14 +105,7 @@ namespace PaymentGateway.QueueReaderWriter
         /// <param name="baData">Message body</param>
         public void WriteMessage(byte[] baData)
         {
-            if (baData == null)
-            {
-                throw new ArgumentNullException("baData");
-            }
-            lock (objSendLock)
-            {
-                mqQueue.Send(new Message(baData, bmfFormatter));
-            }
+            objWriter.WriteMessage(baData);
         }
         #endregion
     }

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
+using static NetNetServiceExe.Tests.TestSupport;
 
 namespace NetNetServiceExe.Tests
 {
@@ -233,20 +234,6 @@ namespace NetNetServiceExe.Tests
             return dtRows.Rows.Cast<DataRow>().Single(dr => Convert.ToString(dr[0]) == strRef).ItemArray.Select(Plain).ToArray();
         }
 
-        /// <summary>A value as the tests compare it: whole numbers as int, other numbers as double, text as string.</summary>
-        private static object Plain(object objValue)
-        {
-            if (objValue is int || objValue is short || objValue is long)
-            {
-                return Convert.ToInt32(objValue);
-            }
-            if (objValue is double || objValue is decimal || objValue is float)
-            {
-                return Convert.ToDouble(objValue);
-            }
-            return Convert.ToString(objValue);
-        }
-
         /// <summary>Waits until the shipped manager is logged in (WebAdmin sStatus "0", as the window checks).</summary>
         private static void WaitForManagerConnected()
         {
@@ -281,20 +268,6 @@ namespace NetNetServiceExe.Tests
             return BitConverter.ToString(baExpected).Replace("-", "");
         }
 
-        private static string AsciiHex(string strText)
-        {
-            return BitConverter.ToString(Encoding.ASCII.GetBytes(strText)).Replace("-", "");
-        }
-
-        private static int Occurrences(string strText, string strPart)
-        {
-            int iCount = 0;
-            for (int i = strText.IndexOf(strPart); i >= 0; i = strText.IndexOf(strPart, i + 1))
-            {
-                iCount++;
-            }
-            return iCount;
-        }
         #endregion
     }
 }

@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using FT.GenericBL;
 using Xunit;
+using static NetNetServiceExe.Tests.TestSupport;
 
 namespace NetNetServiceExe.Tests
 {
@@ -304,20 +305,6 @@ namespace NetNetServiceExe.Tests
             return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
         }
 
-        /// <summary>A value as the tests compare it: whole numbers as int, other numbers as double, text as string.</summary>
-        private static object Plain(object objValue)
-        {
-            if (objValue is int || objValue is short || objValue is long)
-            {
-                return Convert.ToInt32(objValue);
-            }
-            if (objValue is double || objValue is decimal || objValue is float)
-            {
-                return Convert.ToDouble(objValue);
-            }
-            return Convert.ToString(objValue);
-        }
-
         /// <summary>Waits until the shipped manager is logged in (WebAdmin sStatus "0", as the processor checks).</summary>
         private static void WaitForManagerConnected()
         {
@@ -346,10 +333,6 @@ namespace NetNetServiceExe.Tests
             return BitConverter.ToString(baExpected).Replace("-", "");
         }
 
-        private static string AsciiHex(string strText)
-        {
-            return BitConverter.ToString(Encoding.ASCII.GetBytes(strText)).Replace("-", "");
-        }
         #endregion
     }
 }

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Windows.Forms;
 using FT.GenericBL;
 using Xunit;
+using static NetNetServiceExe.Tests.TestSupport;
 
 namespace NetNetServiceExe.Tests
 {
@@ -249,16 +250,6 @@ namespace NetNetServiceExe.Tests
         private static DataTable Allocations(string strRef)
         {
             return TestSupport.Query("ODIN", "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r", "@r", strRef);
-        }
-
-        private static int Occurrences(string strText, string strPart)
-        {
-            int iCount = 0;
-            for (int i = strText.IndexOf(strPart); i >= 0; i = strText.IndexOf(strPart, i + 1))
-            {
-                iCount++;
-            }
-            return iCount;
         }
 
         /// <summary>The manager's row in the window's manager list.</summary>

@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using FT.GenericBL;
@@ -102,6 +103,37 @@ namespace NetNetServiceExe.Tests
             {
                 return sr.ReadToEnd();
             }
+        }
+
+        /// <summary>A value as the tests compare it: whole numbers as int, other numbers as double, text as string.</summary>
+        public static object Plain(object objValue)
+        {
+            if (objValue is int || objValue is short || objValue is long)
+            {
+                return Convert.ToInt32(objValue);
+            }
+            if (objValue is double || objValue is decimal || objValue is float)
+            {
+                return Convert.ToDouble(objValue);
+            }
+            return Convert.ToString(objValue);
+        }
+
+        /// <summary>The text's ASCII bytes as hex, as the ODIN stand-in records packets.</summary>
+        public static string AsciiHex(string strText)
+        {
+            return BitConverter.ToString(Encoding.ASCII.GetBytes(strText)).Replace("-", "");
+        }
+
+        /// <summary>How many times the part stands in the text.</summary>
+        public static int Occurrences(string strText, string strPart)
+        {
+            int iCount = 0;
+            for (int i = strText.IndexOf(strPart); i >= 0; i = strText.IndexOf(strPart, i + 1))
+            {
+                iCount++;
+            }
+            return iCount;
         }
     }
 }

@@ -48,11 +48,8 @@ namespace NetNetServiceExe.Tests
     {
         /// <summary>The shipped manager (WebAdmin row, the ODIN stand-in on 19001), version 10.0.0.5.</summary>
         private const string MANAGER_IP = "127.0.0.1";
-        /// <summary>10.0.0.5 is in MANAGER_VERSION_INTEGRATED_10X_LIST: the fields move by 2 bytes.</summary>
-        private const int IN = 2;
         /// <summary>Product 1 at 10.0.0.5 is mapped to periodicities 3 and 5 (PaymentGateway tbl_PGProductPeriodicity).</summary>
         private static readonly int[] PRODUCT1_PERIODICITIES = { 3, 5 };
-        private const short FUND_ALLOCATION_CODE = 13000;
 
         private readonly BulkUploadPGLimitsWindow objWindow;
 
@@ -234,12 +231,6 @@ namespace NetNetServiceExe.Tests
             return dtRows.Rows.Cast<DataRow>().Single(dr => Convert.ToString(dr[0]) == strRef).ItemArray.Select(Plain).ToArray();
         }
 
-        /// <summary>Waits until the shipped manager is logged in (WebAdmin sStatus "0", as the window checks).</summary>
-        private static void WaitForManagerConnected()
-        {
-            Assert.True(TestSupport.WaitUntil(() => Convert.ToString(TestSupport.Query("WebAdmin", "Exec stp_GetManagerStatus @ip", "@ip", MANAGER_IP).Rows[0]["sStatus"]) == "0"), "manager not connected");
-        }
-
         /// <summary>The reference's flag for the periodicity, "" when none is set.</summary>
         private static string PeriodicityFlag(string strRef, int iPeriodicity)
         {
@@ -251,21 +242,6 @@ namespace NetNetServiceExe.Tests
         private static DataTable OdinAllocations(string strRef)
         {
             return TestSupport.Query("ODIN", "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r ORDER BY nId", "@r", strRef);
-        }
-
-        /// <summary>
-        /// The bytes the manager gets for a limit packet (packet bytes 50..len-30, in hex): the code at
-        /// 7, member at 24+IN, client at 40+IN, amount at 56+IN, periodicity at 60+IN.
-        /// </summary>
-        private static string ForwardedHex(string strUser, string strGroup, int iAmount, int iPeriodicity)
-        {
-            byte[] baExpected = new byte[64 + IN];
-            BitConverter.GetBytes(FUND_ALLOCATION_CODE).CopyTo(baExpected, 7);
-            Encoding.ASCII.GetBytes(strUser).CopyTo(baExpected, 24 + IN);
-            Encoding.ASCII.GetBytes(strGroup).CopyTo(baExpected, 40 + IN);
-            BitConverter.GetBytes(iAmount).CopyTo(baExpected, 56 + IN);
-            BitConverter.GetBytes(iPeriodicity).CopyTo(baExpected, 60 + IN);
-            return BitConverter.ToString(baExpected).Replace("-", "");
         }
 
         #endregion

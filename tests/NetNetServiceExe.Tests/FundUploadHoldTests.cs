@@ -27,11 +27,8 @@ namespace NetNetServiceExe.Tests
     {
         /// <summary>The shipped manager (WebAdmin row, the ODIN stand-in on 19001), version 10.0.0.5.</summary>
         private const string MANAGER_IP = "127.0.0.1";
-        /// <summary>10.0.0.5 is in MANAGER_VERSION_INTEGRATED_10X_LIST: the packet fields move by 2 bytes.</summary>
-        private const int IN = 2;
         /// <summary>Product 1 at 10.0.0.5 is mapped to periodicities 3 and 5 (PaymentGateway tbl_PGProductPeriodicity).</summary>
         private static readonly int[] PRODUCT1_PERIODICITIES = { 3, 5 };
-        private const short FUND_ALLOCATION_CODE = 13000;
         /// <summary>Accounts of the switch's book (stubs/StandIns/data/axis-accounts.txt): 50000 and 100 rupees.</summary>
         private const string KNOWN_ACCOUNT = "912010012345678";
         private const string SMALL_ACCOUNT = "912010087654321";
@@ -305,32 +302,11 @@ namespace NetNetServiceExe.Tests
             return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
         }
 
-        /// <summary>Waits until the shipped manager is logged in (WebAdmin sStatus "0", as the processor checks).</summary>
-        private static void WaitForManagerConnected()
-        {
-            Assert.True(TestSupport.WaitUntil(() => Convert.ToString(TestSupport.Query("WebAdmin", "Exec stp_GetManagerStatus @ip", "@ip", MANAGER_IP).Rows[0]["sStatus"]) == "0"), "manager not connected");
-        }
-
         /// <summary>The switch's book line of an account: { ledger, available } in rupees.</summary>
         private static decimal[] Book(string strAccount)
         {
             string strLine = TestSupport.Records("axis-accounts.txt").Split('\n').First(l => l.StartsWith(strAccount + ","));
             return strLine.Trim().Split(',').Skip(1).Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-        }
-
-        /// <summary>
-        /// The bytes the manager gets for a limit packet (packet bytes 50..len-30, in hex): the code at
-        /// 7, member at 24+IN, client at 40+IN, amount at 56+IN, periodicity at 60+IN.
-        /// </summary>
-        private static string ForwardedHex(string strUser, string strGroup, int iAmount, int iPeriodicity)
-        {
-            byte[] baExpected = new byte[64 + IN];
-            BitConverter.GetBytes(FUND_ALLOCATION_CODE).CopyTo(baExpected, 7);
-            Encoding.ASCII.GetBytes(strUser).CopyTo(baExpected, 24 + IN);
-            Encoding.ASCII.GetBytes(strGroup).CopyTo(baExpected, 40 + IN);
-            BitConverter.GetBytes(iAmount).CopyTo(baExpected, 56 + IN);
-            BitConverter.GetBytes(iPeriodicity).CopyTo(baExpected, 60 + IN);
-            return BitConverter.ToString(baExpected).Replace("-", "");
         }
 
         #endregion

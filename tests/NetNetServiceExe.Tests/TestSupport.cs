@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using FT.GenericBL;
+using Xunit;
 
 namespace NetNetServiceExe.Tests
 {
@@ -134,6 +135,31 @@ namespace NetNetServiceExe.Tests
                 iCount++;
             }
             return iCount;
+        }
+
+        // The shipped manager (db/WebAdmin.sql): its IP, and IN = 2 for its version 10.0.0.5.
+        private const string SHIPPED_MANAGER_IP = "127.0.0.1";
+        private const int SHIPPED_MANAGER_IN = 2;
+
+        /// <summary>
+        /// The bytes the manager gets for a limit packet (13000 packet bytes 50..len-30, in hex): the code at
+        /// 7, member at 24+IN, client at 40+IN, amount at 56+IN, periodicity at 60+IN.
+        /// </summary>
+        public static string ForwardedHex(string strUser, string strGroup, int iAmount, int iPeriodicity)
+        {
+            byte[] baExpected = new byte[64 + SHIPPED_MANAGER_IN];
+            BitConverter.GetBytes((short)13000).CopyTo(baExpected, 7);
+            Encoding.ASCII.GetBytes(strUser).CopyTo(baExpected, 24 + SHIPPED_MANAGER_IN);
+            Encoding.ASCII.GetBytes(strGroup).CopyTo(baExpected, 40 + SHIPPED_MANAGER_IN);
+            BitConverter.GetBytes(iAmount).CopyTo(baExpected, 56 + SHIPPED_MANAGER_IN);
+            BitConverter.GetBytes(iPeriodicity).CopyTo(baExpected, 60 + SHIPPED_MANAGER_IN);
+            return BitConverter.ToString(baExpected).Replace("-", "");
+        }
+
+        /// <summary>Waits until the shipped manager is logged in (WebAdmin sStatus "0", as the window checks).</summary>
+        public static void WaitForManagerConnected()
+        {
+            Assert.True(TestSupport.WaitUntil(() => Convert.ToString(TestSupport.Query("WebAdmin", "Exec stp_GetManagerStatus @ip", "@ip", SHIPPED_MANAGER_IP).Rows[0]["sStatus"]) == "0"), "manager not connected");
         }
     }
 }

@@ -1886,9 +1886,7 @@ namespace NetNetServiceExe
 
                 // Timeout in milliseconds: 500 000 ms is 500 seconds.
                 sc.Timeout = 500000;
-                // A 1 ms idle time and a single connection mean the SMTP connection is not kept
-                // for reuse.
-                // (Mono: SmtpClient.ServicePoint throws NotImplementedException, so ServicePoint.MaxIdleTime = 1 and ConnectionLimit = 1 are left out.)
+                // The ServicePoint idle time and connection limit are not set: mono's SmtpClient.ServicePoint throws.
                 sc.Send(mailMSG4SenderReqDate);
 
                 Thread.Sleep(1);                

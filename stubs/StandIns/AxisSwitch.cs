@@ -175,15 +175,7 @@ public static class AxisSwitch
     private static byte[] ReadBytes(NetworkStream nsStream, int iCount)
     {
         byte[] baData = new byte[iCount];
-        int iRead = 0;
-        while (iRead < iCount)
-        {
-            int n = nsStream.Read(baData, iRead, iCount - iRead);
-            if (n <= 0)
-                return null;
-            iRead += n;
-        }
-        return baData;
+        return nsStream.ReadAtLeast(baData, iCount, false) == iCount ? baData : null;
     }
     #endregion
 
@@ -378,16 +370,7 @@ public static class AxisSwitch
         byte[] baMti = Encoding.ASCII.GetBytes(strMti);
         byte[] baBody = Encoding.ASCII.GetBytes(sbBody.ToString());
         byte[] baLength = Encoding.ASCII.GetBytes((baMti.Length + baBitmap.Length + baBody.Length).ToString(CultureInfo.InvariantCulture).PadLeft(4, '0'));
-        byte[] baFrame = new byte[baLength.Length + baMti.Length + baBitmap.Length + baBody.Length];
-        int i = 0;
-        Buffer.BlockCopy(baLength, 0, baFrame, i, baLength.Length);
-        i += baLength.Length;
-        Buffer.BlockCopy(baMti, 0, baFrame, i, baMti.Length);
-        i += baMti.Length;
-        Buffer.BlockCopy(baBitmap, 0, baFrame, i, baBitmap.Length);
-        i += baBitmap.Length;
-        Buffer.BlockCopy(baBody, 0, baFrame, i, baBody.Length);
-        return baFrame;
+        return [.. baLength, .. baMti, .. baBitmap, .. baBody];
     }
 
     private static string GetField(IDictionary<int, string> dFields, int iField)

@@ -158,26 +158,14 @@ public static class OdinManager
         code = 0;
         body = null;
         byte[] lengthBytes = new byte[4];
-        if (!ReadExactly(stream, lengthBytes)) return false;
+        if (stream.ReadAtLeast(lengthBytes, 4, false) < 4) return false;
         int length = BitConverter.ToInt32(lengthBytes, 0);
         if (length < HeaderLength - 4 || length > MaxMessageLength)
             throw new InvalidDataException($"invalid message length {length}");
         byte[] message = new byte[length];
-        if (!ReadExactly(stream, message)) return false;
+        if (stream.ReadAtLeast(message, length, false) < length) return false;
         code = BitConverter.ToInt16(message, 0);
         body = message.AsSpan(HeaderLength - 4).ToArray();
-        return true;
-    }
-
-    static bool ReadExactly(NetworkStream stream, byte[] buffer)
-    {
-        int read = 0;
-        while (read < buffer.Length)
-        {
-            int n = stream.Read(buffer, read, buffer.Length - read);
-            if (n <= 0) return false;
-            read += n;
-        }
         return true;
     }
 

@@ -135,9 +135,7 @@ internal sealed partial class SqlServerSession
 
         string strInsert = $"INSERT INTO {Quote(strTable)} ({string.Join(", ", lstNames.Select(Quote))}) " +
             $"VALUES ({string.Join(", ", lstNames.Select((n, i) => "$" + (i + 1)))})";
-        bool bOwnTransaction = m_lTransaction == 0;
-        if (bOwnTransaction) Execute("BEGIN");
-        try
+        InOwnTransaction(() =>
         {
             using NpgsqlCommand oCommand = Command(strInsert, new string[iCount]);
             foreach (string[] astrValues in lstRows)
@@ -145,13 +143,7 @@ internal sealed partial class SqlServerSession
                 for (int i = 0; i < iCount; i++) oCommand.Parameters[i].Value = (object)astrValues[i] ?? DBNull.Value;
                 oCommand.ExecuteNonQuery();
             }
-            if (bOwnTransaction) Execute("COMMIT");
-        }
-        catch
-        {
-            if (bOwnTransaction) Execute("ROLLBACK");
-            throw;
-        }
+        });
         Log($"bulk insert {strTable} {lstRows.Count} rows");
         oWriter.Done(TdsWriter.DONE, TdsWriter.DONE_COUNT, lstRows.Count);
     }

@@ -122,9 +122,7 @@ internal sealed partial class SqlServerSession
                 using (NpgsqlCommand oCommand = Command("SELECT " + strCall, lstValues)) oCommand.ExecuteNonQuery();
                 break;
             case "refcursor":
-                bool bOwnTransaction = m_lTransaction == 0;
-                if (bOwnTransaction) Execute("BEGIN");
-                try
+                InOwnTransaction(() =>
                 {
                     var lstCursors = new List<string>();
                     using (NpgsqlCommand oCommand = Command("SELECT * FROM " + strCall, lstValues))
@@ -137,13 +135,7 @@ internal sealed partial class SqlServerSession
                             WriteResults(oReader, oWriter, TdsWriter.DONEINPROC);
                         Execute("CLOSE " + Quote(strCursor));
                     }
-                    if (bOwnTransaction) Execute("COMMIT");
-                }
-                catch
-                {
-                    if (bOwnTransaction) Execute("ROLLBACK");
-                    throw;
-                }
+                });
                 break;
             default:
                 using (NpgsqlCommand oCommand = Command("SELECT * FROM " + strCall, lstValues))
@@ -255,6 +247,23 @@ internal sealed partial class SqlServerSession
     {
         using NpgsqlCommand oCommand = Command(strSql, null);
         oCommand.ExecuteNonQuery();
+    }
+
+    /// <summary>Runs the work in a transaction of its own, unless the client has one open already.</summary>
+    private void InOwnTransaction(Action oWork)
+    {
+        bool bOwnTransaction = m_lTransaction == 0;
+        if (bOwnTransaction) Execute("BEGIN");
+        try
+        {
+            oWork();
+            if (bOwnTransaction) Execute("COMMIT");
+        }
+        catch
+        {
+            if (bOwnTransaction) Execute("ROLLBACK");
+            throw;
+        }
     }
 
     /// <summary>dbo.stp_X, [dbo].[stp_X] → stp_x (the name as PostgreSQL folds it unquoted).</summary>

@@ -66,14 +66,7 @@ internal sealed class TdsPackets
 
     private bool ReadExact(byte[] abBuffer)
     {
-        int iRead = 0;
-        while (iRead < abBuffer.Length)
-        {
-            int n = m_oStream.Read(abBuffer, iRead, abBuffer.Length - iRead);
-            if (n <= 0) return false;
-            iRead += n;
-        }
-        return true;
+        return m_oStream.ReadAtLeast(abBuffer, abBuffer.Length, false) == abBuffer.Length;
     }
 }
 
@@ -349,11 +342,11 @@ internal sealed class TdsWriter
     }
 
     /// <summary>ERROR token: number 50000, class 16, so that SqlClient raises a SqlException with the text.</summary>
-    public void Error(string strMessage, int iNumber = 50000, string strProc = "")
+    public void Error(string strMessage, int iNumber = 50000)
     {
         Byte(0xAA); int iMark = StartLength();
         Int(iNumber); Byte(1); Byte(16);
-        UsVarchar(strMessage); BVarchar("PGSTANDIN"); BVarchar(strProc ?? ""); Int(1);
+        UsVarchar(strMessage); BVarchar("PGSTANDIN"); BVarchar(""); Int(1);
         PatchLength(iMark);
     }
 

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using FT.Crypto;
+using Microsoft.Practices.EnterpriseLibrary.Data;
 
 namespace FT.GenericBL
 {
@@ -155,21 +155,15 @@ namespace FT.GenericBL
         /// </summary>
         public static DataSet GetPledgeDetails()
         {
-            DataSet dsPledge = new DataSet();
             try
             {
-                using (SqlConnection conn = new SqlConnection(GenericConfigManager.WEBADMIN_CONN_STRING))
-                using (SqlCommand cmd = new SqlCommand("stp_WAGetPledgeDetails", conn))
-                {
-                    cmd.CommandType = CommandType.StoredProcedure;
-                    new SqlDataAdapter(cmd).Fill(dsPledge);
-                }
+                return DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true).ExecuteDataSet("stp_WAGetPledgeDetails");
             }
             catch (Exception ex)
             {
                 ErrorLog.WriteLog("GenericMethods", "GetPledgeDetails", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
+                return new DataSet();
             }
-            return dsPledge;
         }
 
         /// <summary>
@@ -180,15 +174,8 @@ namespace FT.GenericBL
         {
             try
             {
-                using (SqlConnection conn = new SqlConnection(GenericConfigManager.WEBADMIN_CONN_STRING))
-                using (SqlCommand cmd = new SqlCommand("stp_GetHolidayStatus", conn))
-                {
-                    cmd.CommandType = CommandType.StoredProcedure;
-                    cmd.Parameters.AddWithValue("@dtDate", dtDate.Date);
-                    conn.Open();
-                    object objResult = cmd.ExecuteScalar();
-                    return objResult != null && objResult != DBNull.Value && Convert.ToInt32(objResult) > 0;
-                }
+                object objResult = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true).ExecuteScalar("stp_GetHolidayStatus", dtDate.Date);
+                return objResult != null && objResult != DBNull.Value && Convert.ToInt32(objResult) > 0;
             }
             catch (Exception ex)
             {

@@ -91,7 +91,6 @@ namespace NetNetServiceExe
 
         private volatile bool bConnected = false;
         private TcpClient tcpOMSClient;
-        private NetworkStream nsOMSStream;
         private ManualResetEvent mreStop;
         private readonly object objStateLock = new object();
         private readonly object objSendLock = new object();
@@ -297,7 +296,6 @@ namespace NetNetServiceExe
                 lock (objStateLock)
                 {
                     tcpOMSClient = tcpClient;
-                    nsOMSStream = nsStream;
                 }
                 return 0;
             }
@@ -365,12 +363,7 @@ namespace NetNetServiceExe
                 {
                     try
                     {
-                        lock (objSendLock)
-                        {
-                            byte[] baLogout = BuildMessage(C_S_LOGOUT_CODE, new byte[0]);
-                            nsOMSStream.Write(baLogout, 0, baLogout.Length);
-                            nsOMSStream.Flush();
-                        }
+                        WriteToOMS(tcpOMSClient, C_S_LOGOUT_CODE, new byte[0]);
                     }
                     catch (Exception exp)
                     {
@@ -416,7 +409,6 @@ namespace NetNetServiceExe
                     }
                 }
                 tcpOMSClient = null;
-                nsOMSStream = null;
             }
         }
 
@@ -487,13 +479,7 @@ namespace NetNetServiceExe
             {
                 try
                 {
-                    lock (objSendLock)
-                    {
-                        byte[] baKeepAlive = BuildMessage(C_S_KEEPALIVE_CODE, new byte[0]);
-                        NetworkStream nsStream = tcpSession.GetStream();
-                        nsStream.Write(baKeepAlive, 0, baKeepAlive.Length);
-                        nsStream.Flush();
-                    }
+                    WriteToOMS(tcpSession, C_S_KEEPALIVE_CODE, new byte[0]);
                     PublishLog("SendKeepAlive", "Keep-alive sent to ODIN Manager", EventType.Information, false);
                 }
                 catch (Exception exp)
@@ -520,16 +506,7 @@ namespace NetNetServiceExe
                     PublishLog("SendDataToOMS", "No packet data to send", EventType.Error, false);
                     return false;
                 }
-                if (!bConnected)
-                {
-                    PublishLog("SendDataToOMS", "Not logged in to ODIN Manager, packet not sent", EventType.Warning, false);
-                    return false;
-                }
-
-                tagMessageHeader objPacketHeader;
-                objPacketHeader.shortMsgCode = baData.Length >= 9 ? BitConverter.ToInt16(baData, 7) : (short)0;
-                byte[] baMessage = BuildMessage((short)PGMessageCode.PAYMENT_UPDATE, baData);
-
+                short shortPacketCode = baData.Length >= 9 ? BitConverter.ToInt16(baData, 7) : (short)0;
                 lock (objSendLock)
                 {
                     lock (objStateLock)
@@ -542,13 +519,11 @@ namespace NetNetServiceExe
                         PublishLog("SendDataToOMS", "Not logged in to ODIN Manager, packet not sent", EventType.Warning, false);
                         return false;
                     }
-                    NetworkStream nsStream = tcpSession.GetStream();
-                    nsStream.Write(baMessage, 0, baMessage.Length);
-                    nsStream.Flush();
+                    WriteToOMS(tcpSession, (short)PGMessageCode.PAYMENT_UPDATE, baData);
                 }
 
-                PublishLog("SendDataToOMS", "Packet sent to ODIN Manager : message code " + objPacketHeader.shortMsgCode + " : " + baData.Length + " bytes", EventType.Information, false);
-                WriteMessageLog("SendDataToOMS", "Packet sent : message code " + objPacketHeader.shortMsgCode + " : " + baData.Length + " bytes : " + BitConverter.ToString(baData).Replace("-", ""));
+                PublishLog("SendDataToOMS", "Packet sent to ODIN Manager : message code " + shortPacketCode + " : " + baData.Length + " bytes", EventType.Information, false);
+                WriteMessageLog("SendDataToOMS", "Packet sent : message code " + shortPacketCode + " : " + baData.Length + " bytes : " + BitConverter.ToString(baData).Replace("-", ""));
                 return true;
             }
             catch (Exception exp)
@@ -572,6 +547,18 @@ namespace NetNetServiceExe
         #endregion
 
         #region Packets
+        /// <summary>Writes one message to the manager's socket; the sends of the threads do not interleave.</summary>
+        private void WriteToOMS(TcpClient tcpSession, short shortCode, byte[] baBody)
+        {
+            lock (objSendLock)
+            {
+                byte[] baMessage = BuildMessage(shortCode, baBody);
+                NetworkStream nsStream = tcpSession.GetStream();
+                nsStream.Write(baMessage, 0, baMessage.Length);
+                nsStream.Flush();
+            }
+        }
+
         /// <summary>
         /// Builds one message: the header (length, code, error code 0, time stamp) followed by the body.
         /// </summary>

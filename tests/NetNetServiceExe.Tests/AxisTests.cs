@@ -1,13 +1,13 @@
 using System;
 using System.Data;
 using System.Drawing;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using FT.GenericBL;
 using MSMQHandler;
 using Xunit;
+using static NetNetServiceExe.Tests.TestSupport;
 
 namespace NetNetServiceExe.Tests
 {
@@ -63,16 +63,16 @@ namespace NetNetServiceExe.Tests
             Assert.Equal(Color.Green, TestSupport.Control<TextBox>(objFixture.Form, "txtStatus").BackColor);
             Assert.True(Convert.ToBoolean(TestSupport.Query("PaymentGateway", "SELECT * FROM stp_PGBOBCheckTCPConnection(@b)", "@b", "AXISHOLD").Rows[0]["bStatus"]));
 
-            string strRef = NewRef("BI");
+            string strRef = NewBankRef("BI");
             new AXISPGRequest().SendDataToAXISAndUpdatedinDB("AXISHOLD", strRef, "AXUSER1", "AXGRP1", 1, KNOWN_ACCOUNT, 0, 0, false, "", "AXUSER1", "");
 
-            DataRow drReply = WaitForReply(strRef);
+            DataRow drReply = WaitForBankReply("AXISHOLD", strRef);
             Assert.NotNull(drReply);
             Assert.Equal("000", Convert.ToString(drReply["sResponseCode"]));
             Assert.Equal("AXUSER1", Convert.ToString(drReply["sUserId"]));
             Assert.Equal(1, Convert.ToInt32(drReply["nRequestType"]));
             // The switch's own book, in rupees; the row keeps the reply's paise.
-            decimal[] decBook = Book(KNOWN_ACCOUNT);
+            decimal[] decBook = SwitchBook("axis-accounts.txt", KNOWN_ACCOUNT);
             Assert.Equal(decBook[0] * 100, Convert.ToDecimal(drReply["nLedgerBalance"]));
             Assert.Equal(decBook[1] * 100, Convert.ToDecimal(drReply["nAvailBalance"]));
             Assert.Equal((decBook[0] - decBook[1]) * 100, Convert.ToDecimal(drReply["nBlockedAmt"]));
@@ -82,23 +82,23 @@ namespace NetNetServiceExe.Tests
         [Fact]
         public void HoldOverTheBalanceIsRecordedWithTheFailureCode()
         {
-            decimal decAvailableBefore = Book(SMALL_ACCOUNT)[1];
-            string strRef = NewRef("HD");
+            decimal decAvailableBefore = SwitchBook("axis-accounts.txt", SMALL_ACCOUNT)[1];
+            string strRef = NewBankRef("HD");
             // 10000 rupees, sent in paise as fund-upload does.
             new AXISPGRequest().SendDataToAXISAndUpdatedinDBreturn("AXISHOLD", strRef, "AXUSER2", "AXGRP1", 2, SMALL_ACCOUNT, 1000000, 0, false, "P", "AXUSER2", "AXBATCH1", "1");
 
-            DataRow drReply = WaitForReply(strRef);
+            DataRow drReply = WaitForBankReply("AXISHOLD", strRef);
             Assert.NotNull(drReply);
             Assert.Equal("116", Convert.ToString(drReply["sResponseCode"]));
             Assert.Equal("AXBATCH1", Convert.ToString(drReply["sBatchId"]));
-            Assert.Equal(decAvailableBefore, Book(SMALL_ACCOUNT)[1]);
+            Assert.Equal(decAvailableBefore, SwitchBook("axis-accounts.txt", SMALL_ACCOUNT)[1]);
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains("Failure Transaction for Transaction Reference No - " + strRef + " : Response Code - 116")));
         }
 
         [Fact]
         public void FrameWithAnUnknownCodeIsDiscarded()
         {
-            string strRef = NewRef("UK");
+            string strRef = NewBankRef("UK");
             byte[] baFrame = new byte[130];
             Encoding.ASCII.GetBytes("555555").CopyTo(baFrame, 0);
             Encoding.ASCII.GetBytes(strRef).CopyTo(baFrame, 70);
@@ -108,33 +108,6 @@ namespace NetNetServiceExe.Tests
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains(
                 "Invalid message packet sent, so the packet has been discarded :: Message Code - 555555 :: Transaction Id - " + strRef)));
             Assert.DoesNotContain(strRef, TestSupport.Records("axis.log"));
-        }
-
-        /// <summary>A 12-character reference (AXISTCPService reads 12 from the reply).</summary>
-        private static string NewRef(string strPrefix)
-        {
-            return strPrefix + (DateTime.Now.Ticks / 10000 % 10000000000L).ToString("D10");
-        }
-
-        /// <summary>The request row once the switch's reply is in it, or null.</summary>
-        private static DataRow WaitForReply(string strRef)
-        {
-            DataRow drRow = null;
-            TestSupport.WaitUntil(() =>
-            {
-                DataTable dt = TestSupport.Query("PaymentGateway", "SELECT * FROM tbl_PGBOBRequest WHERE sBankId = @b AND sTxnRefNo = @r AND bResponseRecd", "@b", "AXISHOLD", "@r", strRef);
-                drRow = dt.Rows.Count > 0 ? dt.Rows[0] : null;
-                return drRow != null;
-            });
-            return drRow;
-        }
-
-        /// <summary>The switch's book line of an account: { ledger, available } in rupees.</summary>
-        private static decimal[] Book(string strAccount)
-        {
-            string strLine = TestSupport.Records("axis-accounts.txt").Split('\n').First(l => l.StartsWith(strAccount + ","));
-            string[] strParts = strLine.Trim().Split(',');
-            return new[] { decimal.Parse(strParts[1], System.Globalization.CultureInfo.InvariantCulture), decimal.Parse(strParts[2], System.Globalization.CultureInfo.InvariantCulture) };
         }
     }
 }

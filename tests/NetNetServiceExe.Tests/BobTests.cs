@@ -1,11 +1,10 @@
 using System;
 using System.Data;
 using System.Drawing;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
+using static NetNetServiceExe.Tests.TestSupport;
 
 namespace NetNetServiceExe.Tests
 {
@@ -66,16 +65,16 @@ namespace NetNetServiceExe.Tests
             // The window records its link as MELVAZO; the GTD window checks BOB.
             Assert.True(Convert.ToBoolean(TestSupport.Query("PaymentGateway", "SELECT * FROM stp_PGBOBCheckTCPConnection(@b)", "@b", "BOB").Rows[0]["bStatus"]));
 
-            string strRef = NewRef("BQ");
+            string strRef = NewBankRef("BQ");
             new BOBPGRequest().SendDataToBOBAndUpdatedinDB("BOB", strRef, "BOBUSER1", "BOBGRP1", 1, KNOWN_ACCOUNT, 0, 0, false, "", "PGService", "GTC_TEST1");
 
-            DataRow drReply = WaitForReply(strRef);
+            DataRow drReply = WaitForBankReply("BOB", strRef);
             Assert.NotNull(drReply);
             Assert.Equal("000", Convert.ToString(drReply["sResponseCode"]));
             Assert.Equal("BOBUSER1", Convert.ToString(drReply["sUserId"]));
             Assert.Equal("GTC_TEST1", Convert.ToString(drReply["sBatchId"]));
             // The switch's own book, in rupees, as F48 carries it.
-            decimal[] decBook = Book(KNOWN_ACCOUNT);
+            decimal[] decBook = SwitchBook("bob-accounts.txt", KNOWN_ACCOUNT);
             Assert.Equal(decBook[0], Convert.ToDecimal(drReply["nAvailBalance"]));
             Assert.Equal(decBook[1], Convert.ToDecimal(drReply["nBlockedAmt"]));
             Assert.Contains("Data sent to server for Message Code  - 310000", TestSupport.ListText(objFixture.Form));
@@ -84,43 +83,17 @@ namespace NetNetServiceExe.Tests
         [Fact]
         public void HoldOverTheBalanceComesBackFailed()
         {
-            decimal decAvailableBefore = Book(SMALL_ACCOUNT)[0];
-            string strRef = NewRef("BH");
+            decimal decAvailableBefore = SwitchBook("bob-accounts.txt", SMALL_ACCOUNT)[0];
+            string strRef = NewBankRef("BH");
             // 10000 rupees, sent in paise as the GTD window does.
             new BOBPGRequest().SendDataToBOBAndUpdatedinDB("BOB", strRef, "BOBUSER2", "BOBGRP1", 2, SMALL_ACCOUNT, 1000000, 0, false, "P", "PGService", "GTC_TEST2");
 
-            DataRow drReply = WaitForReply(strRef);
+            DataRow drReply = WaitForBankReply("BOB", strRef);
             Assert.NotNull(drReply);
             Assert.Equal("116", Convert.ToString(drReply["sResponseCode"]));
             Assert.Equal(2, Convert.ToInt32(drReply["nRequestType"]));
-            Assert.Equal(decAvailableBefore, Book(SMALL_ACCOUNT)[0]);
+            Assert.Equal(decAvailableBefore, SwitchBook("bob-accounts.txt", SMALL_ACCOUNT)[0]);
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains("Failure Transaction for Transaction Reference No - " + strRef + " : Response Code - 116")));
-        }
-
-        /// <summary>A 12-character reference (ISO field 11 is ALPHA 12).</summary>
-        private static string NewRef(string strPrefix)
-        {
-            return strPrefix + (DateTime.Now.Ticks / 10000 % 10000000000L).ToString("D10");
-        }
-
-        /// <summary>The request row once the switch's reply is in it, or null.</summary>
-        private static DataRow WaitForReply(string strRef)
-        {
-            DataRow drRow = null;
-            TestSupport.WaitUntil(() =>
-            {
-                DataTable dt = TestSupport.Query("PaymentGateway", "SELECT * FROM tbl_PGBOBRequest WHERE sBankId = @b AND sTxnRefNo = @r AND bResponseRecd", "@b", "BOB", "@r", strRef);
-                drRow = dt.Rows.Count > 0 ? dt.Rows[0] : null;
-                return drRow != null;
-            });
-            return drRow;
-        }
-
-        /// <summary>The switch's book line of an account: { available, blocked } in rupees.</summary>
-        private static decimal[] Book(string strAccount)
-        {
-            string[] strParts = TestSupport.Records("bob-accounts.txt").Split('\n').First(l => l.StartsWith(strAccount + ",")).Trim().Split(',');
-            return new[] { decimal.Parse(strParts[1], CultureInfo.InvariantCulture), strParts.Length > 2 ? decimal.Parse(strParts[2], CultureInfo.InvariantCulture) : 0m };
         }
     }
 }

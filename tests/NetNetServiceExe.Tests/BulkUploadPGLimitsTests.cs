@@ -46,8 +46,6 @@ namespace NetNetServiceExe.Tests
     [Collection("NetNetService")]
     public class BulkUploadPGLimitsTests : IClassFixture<BulkUploadPGLimitsWindow>
     {
-        /// <summary>The shipped manager (WebAdmin row, the ODIN stand-in on 19001), version 10.0.0.5.</summary>
-        private const string MANAGER_IP = "127.0.0.1";
         /// <summary>Product 1 at 10.0.0.5 is mapped to periodicities 3 and 5 (PaymentGateway tbl_PGProductPeriodicity).</summary>
         private static readonly int[] PRODUCT1_PERIODICITIES = { 3, 5 };
 
@@ -68,8 +66,8 @@ namespace NetNetServiceExe.Tests
             string strRef1 = NewId("R1");
             string strRef7 = NewId("R7");
             AddBatch(strBatch,
-                new object[] { strUser1, "BPGRP1", 1500.50m, 1, MANAGER_IP, strRef1 },
-                new object[] { strUser7, "BPGRP7", 2000m, 7, MANAGER_IP, strRef7 });
+                new object[] { strUser1, "BPGRP1", 1500.50m, 1, SHIPPED_MANAGER_IP, strRef1 },
+                new object[] { strUser7, "BPGRP7", 2000m, 7, SHIPPED_MANAGER_IP, strRef7 });
 
             Assert.True(WaitForBatchDone(strBatch), "batch not processed");
             DataTable dtRows = WebAdminRows(strBatch);
@@ -92,18 +90,12 @@ namespace NetNetServiceExe.Tests
                 Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRef1, iPeriodicityCopy) == "Y"), "periodicity " + iPeriodicity + " not flagged");
                 Assert.Contains("code=13000 length=66 hex=" + ForwardedHex(strUser1, "BPGRP1", 150050, iPeriodicity), TestSupport.Records("odin-packets.txt"));
             }
-            DataTable dtOdin1 = OdinAllocations(strRef1);
-            Assert.Equal(PRODUCT1_PERIODICITIES.Length, dtOdin1.Rows.Count);
-            Assert.All(dtOdin1.Rows.Cast<DataRow>(), dr => Assert.Equal(new object[] { 1, strUser1, 150050d, "PG", strUser1, "BPGRP1" }, dr.ItemArray.Select(Plain).ToArray()));
+            Assert.Equal(PRODUCT1_PERIODICITIES.Select(p => new object[] { 1, strUser1, 150050d, "PG", strUser1, "BPGRP1" }).ToArray(), Allocations("ODIN", strRef1));
 
             // Product 7: allocated directly in PaymentGateway and in the manager's database (paise), no packet.
             object[] aoAllocation7 = { 7, strUser7, 200000d, "PG", strUser7, "BPGRP7" };
-            DataTable dtPG7 = TestSupport.Query("PaymentGateway", "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r", "@r", strRef7);
-            Assert.Equal(1, dtPG7.Rows.Count);
-            Assert.Equal(aoAllocation7, dtPG7.Rows[0].ItemArray.Select(Plain).ToArray());
-            DataTable dtOdin7 = OdinAllocations(strRef7);
-            Assert.Equal(1, dtOdin7.Rows.Count);
-            Assert.Equal(aoAllocation7, dtOdin7.Rows[0].ItemArray.Select(Plain).ToArray());
+            Assert.Equal(new[] { aoAllocation7 }, Allocations("PaymentGateway", strRef7));
+            Assert.Equal(new[] { aoAllocation7 }, Allocations("ODIN", strRef7));
             Assert.DoesNotContain(AsciiHex(strUser7), TestSupport.Records("odin-packets.txt"));
 
             string strList = TestSupport.ListText(objWindow.Form);
@@ -122,7 +114,7 @@ namespace NetNetServiceExe.Tests
             // The reference of an earlier bank request (a fund hold that already went to the manager).
             TestSupport.Query("PaymentGateway", "INSERT INTO tbl_PGBankRequest (sTxnRefNo, sUserId, sAuthStatus, sBankId, sSource, sEnteredBy) VALUES (@r, @u, 'Y', 'AXISHOLD', 'BulkUploadPGLimitsTests', 'BulkUploadPGLimitsTests')",
                 "@r", strRef, "@u", "EARLIER");
-            AddBatch(strBatch, new object[] { strUser, "BPGRPE", 100m, 1, MANAGER_IP, strRef });
+            AddBatch(strBatch, new object[] { strUser, "BPGRPE", 100m, 1, SHIPPED_MANAGER_IP, strRef });
 
             Assert.True(WaitForBatchDone(strBatch), "batch not processed");
             Assert.Equal(new object[] { strRef, 1, 0, "Transaction No already exist in the system" }, RowResult(WebAdminRows(strBatch), strRef));
@@ -140,7 +132,7 @@ namespace NetNetServiceExe.Tests
             string strBatch = NewId("BU");
             string strUser = NewId("UU");
             string strRef = NewId("RU");
-            AddBatch(strBatch, new object[] { strUser, "BPGRPU", 250m, 4, MANAGER_IP, strRef });
+            AddBatch(strBatch, new object[] { strUser, "BPGRPU", 250m, 4, SHIPPED_MANAGER_IP, strRef });
 
             Assert.True(WaitForBatchDone(strBatch), "batch not processed");
             Assert.Equal(new object[] { strRef, 1, 0, "Periodicities not mapped" }, RowResult(WebAdminRows(strBatch), strRef));
@@ -166,7 +158,7 @@ namespace NetNetServiceExe.Tests
                     "SELECT @key, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, sKeepAliveDelay, sKeepAlive, sDealerId, " +
                     "sGroupId, sPassword, sNewpassword, sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, 'N', sDBIP, sDBName, sDBLoginId, sDBPassword, " +
                     "'1', 'LOGGED OUT', '1' FROM tbl_OdinManagerSettings WHERE sManagerIP = @shipped",
-                    "@key", strManager, "@shipped", MANAGER_IP);
+                    "@key", strManager, "@shipped", SHIPPED_MANAGER_IP);
                 AddBatch(strBatch, new object[] { NewId("UD"), "BPGRPD", 300m, 1, strManager, strRef });
 
                 string strLine = "Batch Id - " + strBatch + ": NetNetService connection not available";
@@ -229,19 +221,6 @@ namespace NetNetServiceExe.Tests
         private static object[] RowResult(DataTable dtRows, string strRef)
         {
             return dtRows.Rows.Cast<DataRow>().Single(dr => Convert.ToString(dr[0]) == strRef).ItemArray.Select(Plain).ToArray();
-        }
-
-        /// <summary>The reference's flag for the periodicity, "" when none is set.</summary>
-        private static string PeriodicityFlag(string strRef, int iPeriodicity)
-        {
-            DataTable dt = TestSupport.Query("PaymentGateway", "SELECT sStatusFlag FROM tbl_PGBankRequestPeriodicity WHERE sTxnRefNo = @r AND nPeriodicity = @p", "@r", strRef, "@p", (long)iPeriodicity);
-            return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
-        }
-
-        /// <summary>The manager database's allocation rows of a reference.</summary>
-        private static DataTable OdinAllocations(string strRef)
-        {
-            return TestSupport.Query("ODIN", "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r ORDER BY nId", "@r", strRef);
         }
 
         #endregion

@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Messaging;
-using System.Text;
 using System.Threading;
 using FT.GenericBL;
 using Xunit;
@@ -42,7 +40,7 @@ namespace NetNetServiceExe.Tests
             string strTrace = NewTrace();
 
             StartLoginMode();
-            SendLoginMessage("DPUSER1|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
+            TestSupport.SendText(PGConfigManager.DP_AUTO_HOLD_QUEUEPATH, "DPUSER1|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
 
             Assert.True(TestSupport.WaitUntil(() => RequestLine(strTrace) != null), "no request at the node stand-in");
             Assert.Contains("dpAutoHold UserId=DPUSER1 GroupId=DPGROUP1 ProductCode=999 RequestTraceId=" + strTrace + " TenantId=TENANT1 -> isSuccess=true",
@@ -77,8 +75,8 @@ namespace NetNetServiceExe.Tests
             long lLogStart = ErrorLogLength();
 
             StartLoginMode();
-            SendLoginMessage("DPUSER2|DPGROUP1|" + strShortTrace + "|999|TENANT1");
-            SendLoginMessage("DPUSER2|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
+            TestSupport.SendText(PGConfigManager.DP_AUTO_HOLD_QUEUEPATH, "DPUSER2|DPGROUP1|" + strShortTrace + "|999|TENANT1");
+            TestSupport.SendText(PGConfigManager.DP_AUTO_HOLD_QUEUEPATH, "DPUSER2|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
 
             // The message after it is still handled; the short one never reaches the node service.
             Assert.True(TestSupport.WaitUntil(() => RequestLine(strTrace) != null), "the message after the short one was not handled");
@@ -93,7 +91,7 @@ namespace NetNetServiceExe.Tests
             long lLogStart = ErrorLogLength();
 
             StartLoginMode();
-            SendLoginMessage("DPNOSUCHUSER|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
+            TestSupport.SendText(PGConfigManager.DP_AUTO_HOLD_QUEUEPATH, "DPNOSUCHUSER|DPGROUP1|" + strTrace + "|999|TENANT1|LOGIN");
 
             string strExpected = "Request & response Details for ReqTraceNo:" + strTrace + " UserId:DPNOSUCHUSER GroupId:DPGROUP1 ProductCode: 999 Source:LOGIN" +
                 " Status : Failure Reason:UserId DPNOSUCHUSER is not a user of the PGDP node service";
@@ -167,17 +165,6 @@ namespace NetNetServiceExe.Tests
             if (dtFirstCall == null)
             {
                 dtFirstCall = DateTime.Now;
-            }
-        }
-
-        /// <summary>Writes a login message to the DP auto-hold queue as the login flow does: a raw ASCII body.</summary>
-        private static void SendLoginMessage(string strBody)
-        {
-            using (MessageQueue mq = new MessageQueue(PGConfigManager.DP_AUTO_HOLD_QUEUEPATH))
-            using (Message msg = new Message())
-            {
-                msg.BodyStream = new MemoryStream(Encoding.ASCII.GetBytes(strBody));
-                mq.Send(msg);
             }
         }
 

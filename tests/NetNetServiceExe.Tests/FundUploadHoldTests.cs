@@ -1,10 +1,7 @@
 using System;
 using System.Data;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Messaging;
-using System.Text;
 using System.Threading;
 using FT.GenericBL;
 using Xunit;
@@ -25,8 +22,6 @@ namespace NetNetServiceExe.Tests
     [Collection("AxisService")]
     public class FundUploadHoldTests : IClassFixture<NetNetServiceFixture>
     {
-        /// <summary>The shipped manager (WebAdmin row, the ODIN stand-in on 19001), version 10.0.0.5.</summary>
-        private const string MANAGER_IP = "127.0.0.1";
         /// <summary>Product 1 at 10.0.0.5 is mapped to periodicities 3 and 5 (PaymentGateway tbl_PGProductPeriodicity).</summary>
         private static readonly int[] PRODUCT1_PERIODICITIES = { 3, 5 };
         /// <summary>Accounts of the switch's book (stubs/StandIns/data/axis-accounts.txt): 50000 and 100 rupees.</summary>
@@ -47,13 +42,13 @@ namespace NetNetServiceExe.Tests
             string strBatch = NewId("FB");
             string strUser = NewId("FU");
             string strPoorUser = NewId("FP");
-            decimal decAvailableBefore = Book(KNOWN_ACCOUNT)[1];
-            decimal decSmallBefore = Book(SMALL_ACCOUNT)[1];
+            decimal decAvailableBefore = SwitchBook("axis-accounts.txt", KNOWN_ACCOUNT)[1];
+            decimal decSmallBefore = SwitchBook("axis-accounts.txt", SMALL_ACCOUNT)[1];
             AddBatch(strBatch, "AXISHOLD",
                 new object[] { strUser, "FUGRP1", 1250.50m, KNOWN_ACCOUNT },
                 new object[] { strPoorUser, "FUGRP1", 5000m, SMALL_ACCOUNT });
 
-            SendBatchMessage(strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
+            SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
 
             Assert.True(WaitForStatus(strBatch, COMPLETED), "batch not completed");
             // Two holds reached the switch under 12-character references: the first held, the
@@ -67,8 +62,8 @@ namespace NetNetServiceExe.Tests
             Assert.Equal(new object[] { "000", 1250.50d }, new[] { drHeld["sResponseCode"], drHeld["nAmount"] }.Select(Plain).ToArray());
             // A refused request is done: nothing is to go to the manager for it.
             Assert.Equal(new object[] { "116", 5000d, "Y" }, new[] { drRefused["sResponseCode"], drRefused["nAmount"], drRefused["sAuthStatus"] }.Select(Plain).ToArray());
-            Assert.Equal(decAvailableBefore - 1250.50m, Book(KNOWN_ACCOUNT)[1]);
-            Assert.Equal(decSmallBefore, Book(SMALL_ACCOUNT)[1]);
+            Assert.Equal(decAvailableBefore - 1250.50m, SwitchBook("axis-accounts.txt", KNOWN_ACCOUNT)[1]);
+            Assert.Equal(decSmallBefore, SwitchBook("axis-accounts.txt", SMALL_ACCOUNT)[1]);
 
             // The bank responses, then the limits: one packet per periodicity, forwarded by
             // NetNetService, which flags each periodicity and records the allocation in the
@@ -101,7 +96,7 @@ namespace NetNetServiceExe.Tests
                 new object[] { strUser1, "FUGRP2", 100m, KNOWN_ACCOUNT },
                 new object[] { strUser2, "FUGRP2", 200m, KNOWN_ACCOUNT });
 
-            SendBatchMessage(strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|BOB|1");
+            SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|BOB|1");
 
             Assert.True(WaitForStatus(strBatch, COMPLETED, 40000), "batch not completed");
             const string C_REFUSED = "Fund Hold Request not supported for banks other than AXISHOLD";
@@ -125,7 +120,7 @@ namespace NetNetServiceExe.Tests
                 // be undone in this process).
                 TestSupport.Query("PaymentGateway", "SELECT stp_PGUpdateBOBConnectionDetails(@b, false)", "@b", "AXISHOLD");
 
-                SendBatchMessage(strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
+                SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
 
                 Assert.True(WaitForStatus(strBatch, COMPLETED), "batch not completed");
             }
@@ -152,7 +147,7 @@ namespace NetNetServiceExe.Tests
                 TestSupport.Query("PaymentGateway", "INSERT INTO tbl_PGProductPeriodicity (sProductId, sVersionNumber, nPGPeriodicityId) VALUES ('7', '10.0.0.5', 7) ON CONFLICT DO NOTHING");
                 AddBatch(strBatch, "AXISHOLD", new object[] { strUser, "FUGRP7", 300m, KNOWN_ACCOUNT });
 
-                SendBatchMessage(strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|7");
+                SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|7");
 
                 Assert.True(WaitForStatus(strBatch, COMPLETED), "batch not completed");
             }
@@ -194,7 +189,7 @@ namespace NetNetServiceExe.Tests
                 TestSupport.SetSetting("PG_MSMQ_PATH", strUnreadPath);
                 AddBatch(strBatch, "AXISHOLD", new object[] { strUser, "FUGRPN", 400m, KNOWN_ACCOUNT });
 
-                SendBatchMessage(strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
+                SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
 
                 Assert.True(WaitForStatus(strBatch, COMPLETED, 40000), "batch not completed");
             }
@@ -244,17 +239,6 @@ namespace NetNetServiceExe.Tests
             }
         }
 
-        /// <summary>Writes the batch's message to the fund-upload queue as the site does: a raw ASCII body.</summary>
-        private static void SendBatchMessage(string strBody)
-        {
-            using (MessageQueue mq = new MessageQueue(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH))
-            using (Message msg = new Message())
-            {
-                msg.BodyStream = new MemoryStream(Encoding.ASCII.GetBytes(strBody));
-                mq.Send(msg);
-            }
-        }
-
         private static bool WaitForStatus(string strBatch, string strStatus, int iTimeoutMs = 30000)
         {
             return TestSupport.WaitUntil(() => Convert.ToString(TestSupport.Query("WebAdmin", "SELECT sStatus FROM tbl_WAAXISHoldUpload WHERE sBatchId = @b", "@b", strBatch).Rows[0][0]) == strStatus, iTimeoutMs);
@@ -286,27 +270,6 @@ namespace NetNetServiceExe.Tests
         {
             return TestSupport.Query("PaymentGateway", "SELECT nAuthCode, sAuthMessage FROM tbl_PGBankResponse WHERE sTxnRefNo = @r", "@r", strRef)
                 .Rows[0].ItemArray.Select(Plain).ToArray();
-        }
-
-        /// <summary>A database's allocation rows of a reference.</summary>
-        private static object[][] Allocations(string strCatalog, string strRef)
-        {
-            return TestSupport.Query(strCatalog, "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r ORDER BY nId", "@r", strRef)
-                .Rows.Cast<DataRow>().Select(dr => dr.ItemArray.Select(Plain).ToArray()).ToArray();
-        }
-
-        /// <summary>The reference's flag for the periodicity, "" when none is set.</summary>
-        private static string PeriodicityFlag(string strRef, int iPeriodicity)
-        {
-            DataTable dt = TestSupport.Query("PaymentGateway", "SELECT sStatusFlag FROM tbl_PGBankRequestPeriodicity WHERE sTxnRefNo = @r AND nPeriodicity = @p", "@r", strRef, "@p", (long)iPeriodicity);
-            return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
-        }
-
-        /// <summary>The switch's book line of an account: { ledger, available } in rupees.</summary>
-        private static decimal[] Book(string strAccount)
-        {
-            string strLine = TestSupport.Records("axis-accounts.txt").Split('\n').First(l => l.StartsWith(strAccount + ","));
-            return strLine.Trim().Split(',').Skip(1).Select(s => decimal.Parse(s, CultureInfo.InvariantCulture)).ToArray();
         }
 
         #endregion

@@ -31,13 +31,9 @@ namespace NetNetServiceExe.Tests
         private const string ISIN_NOT_HELD = "INE467B01029";
         private const string DAY_DONE = "Fund & Stock Hold data for GTD has already been processed for Today";
 
-        private readonly BobServiceFixture objBob;
-        private readonly NetNetServiceFixture objNetNet;
-
         public GTDHoldTests(BobServiceFixture objpBob)
         {
-            objBob = objpBob;
-            objNetNet = new NetNetServiceFixture();
+            new NetNetServiceFixture();
             // A fresh day: no orders, no run logged, both holds on, the initiation time passed.
             TestSupport.Query("ODIN", "DELETE FROM tbl_GTDOrder");
             TestSupport.Query("WebAdmin", "DELETE FROM tbl_WAGTDHoldStatusLog");
@@ -53,7 +49,7 @@ namespace NetNetServiceExe.Tests
             AddOrder(USER1, "S", ISIN_HELD, 10, 0m);
             int iHeldBefore = HoldingViewQty(CLIENT_KEY1, ISIN_HELD);
             int[] aiBookBefore = DepositoryBook(CLIENT_KEY1, ISIN_HELD);
-            decimal decBlockedBefore = BankBlocked(ACCOUNT1);
+            decimal decBlockedBefore = TestSupport.SwitchBook("bob-accounts.txt", ACCOUNT1)[1];
 
             AutoFundnStockHoldForGTD frm = RunOnePass();
             try
@@ -70,7 +66,7 @@ namespace NetNetServiceExe.Tests
                 Assert.Equal(1505.00m, Convert.ToDecimal(drFund["nAmount"]));
                 DataRow drBob = TestSupport.Query("PaymentGateway", "SELECT * FROM tbl_PGBOBRequest WHERE sBankId = @b AND sTxnRefNo = @r", "@b", "BOB", "@r", strFundRef).Rows[0];
                 Assert.Equal("000", Convert.ToString(drBob["sResponseCode"]));
-                Assert.Equal(decBlockedBefore + 1505.00m, BankBlocked(ACCOUNT1));
+                Assert.Equal(decBlockedBefore + 1505.00m, TestSupport.SwitchBook("bob-accounts.txt", ACCOUNT1)[1]);
                 Assert.True(TestSupport.WaitUntil(() => TestSupport.Query("PaymentGateway",
                     "SELECT 1 FROM tbl_PGBankRequestPeriodicity WHERE sTxnRefNo = @r AND sStatusFlag = 'Y'", "@r", strFundRef).Rows.Count == 2), "limits not sent to the ODIN manager");
                 Assert.Equal(1, TestSupport.Query("PaymentGateway", "SELECT 1 FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r", "@r", strFundRef).Rows.Count);
@@ -223,13 +219,6 @@ namespace NetNetServiceExe.Tests
         {
             string[] astrParts = TestSupport.Records("bobdp-holdings.txt").Split('\n').First(l => l.StartsWith(strClientKey + "," + strIsin + ",")).Trim().Split(',');
             return new[] { int.Parse(astrParts[2]), astrParts.Length > 3 ? int.Parse(astrParts[3]) : 0 };
-        }
-
-        /// <summary>The amount blocked on an account in the BOB switch stand-in's book (rupees).</summary>
-        private static decimal BankBlocked(string strAccount)
-        {
-            string[] astrParts = TestSupport.Records("bob-accounts.txt").Split('\n').First(l => l.StartsWith(strAccount + ",")).Trim().Split(',');
-            return astrParts.Length > 2 ? decimal.Parse(astrParts[2], System.Globalization.CultureInfo.InvariantCulture) : 0m;
         }
 
         /// <summary>The quantity on hold in DPGateway's holding view (0 without a row).</summary>

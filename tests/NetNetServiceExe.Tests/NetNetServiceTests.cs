@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using FT.GenericBL;
@@ -23,12 +22,8 @@ namespace NetNetServiceExe.Tests
     [Collection("NetNetService")]
     public class NetNetServiceTests
     {
-        /// <summary>The shipped manager (WebAdmin row, the ODIN stand-in on 19001).</summary>
-        private const string MANAGER_IP = "127.0.0.1";
         /// <summary>The shipped manager's version (ODIN stp_GetUserManagerVersion).</summary>
         private const string MANAGER_VERSION = "10.0.0.5";
-        /// <summary>10.0.0.5 is in MANAGER_VERSION_INTEGRATED_10X_LIST: the fields move by 2 bytes.</summary>
-        private const int IN = 2;
         private const int PERIODICITY = 3;
         private const short FUND_ALLOCATION_CODE = 13000;
 
@@ -42,28 +37,20 @@ namespace NetNetServiceExe.Tests
         [Fact]
         public void QueuedFundAllocationReachesTheOdinManagerAndIsFlagged()
         {
-            ListViewItem lviManager = ManagerRow(MANAGER_IP);
+            ListViewItem lviManager = ManagerRow(SHIPPED_MANAGER_IP);
             Assert.True(TestSupport.WaitUntil(() => lviManager.SubItems[0].BackColor == Color.Green));
 
             string strRef = NewRef("A");
             SeedRequest(strRef, "N");
-            QueuePacket(MANAGER_IP, strRef, "PGUSER1", "PGGRP1", 150000);
+            QueuePacket(SHIPPED_MANAGER_IP, strRef, "PGUSER1", "PGGRP1", 150000);
 
             // The manager gets bytes 50..len-30: the queue header and the trailing reference and
             // flag are cut.
-            string strHex = ForwardedHex("PGUSER1", "PGGRP1", 150000);
-            Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRef) == "Y"), "flag not set to Y");
+            string strHex = ForwardedHex("PGUSER1", "PGGRP1", 150000, PERIODICITY);
+            Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRef, PERIODICITY) == "Y"), "flag not set to Y");
             Assert.Contains("code=13000 length=66 hex=" + strHex, TestSupport.Records("odin-packets.txt"));
 
-            DataTable dtAllocation = Allocations(strRef);
-            Assert.Equal(1, dtAllocation.Rows.Count);
-            DataRow dr = dtAllocation.Rows[0];
-            Assert.Equal(1, Convert.ToInt32(dr[0]));
-            Assert.Equal("PGUSER1", Convert.ToString(dr[1]));
-            Assert.Equal(150000d, Convert.ToDouble(dr[2]));
-            Assert.Equal("PG", Convert.ToString(dr[3]));
-            Assert.Equal("PGUSER1", Convert.ToString(dr[4]));
-            Assert.Equal("PGGRP1", Convert.ToString(dr[5]));
+            Assert.Equal(new[] { new object[] { 1, "PGUSER1", 150000d, "PG", "PGUSER1", "PGGRP1" } }, Allocations("ODIN", strRef));
         }
 
         [Fact]
@@ -79,23 +66,23 @@ namespace NetNetServiceExe.Tests
             SeedRequest(strRefLast, "N");
 
             // The first packet goes through and sets its flag, so the same packet again is skipped.
-            QueuePacket(MANAGER_IP, strRefSent, "PGUSER2", "PGGRP2", 1000);
-            QueuePacket(MANAGER_IP, strRefSent, "PGUSER2", "PGGRP2", 1000);
-            QueuePacket(MANAGER_IP, strRefDone, "PGUSER3", "PGGRP3", 2000);
-            QueuePacket(MANAGER_IP, strRefDown, "PGUSER4", "PGGRP4", 3000);
+            QueuePacket(SHIPPED_MANAGER_IP, strRefSent, "PGUSER2", "PGGRP2", 1000);
+            QueuePacket(SHIPPED_MANAGER_IP, strRefSent, "PGUSER2", "PGGRP2", 1000);
+            QueuePacket(SHIPPED_MANAGER_IP, strRefDone, "PGUSER3", "PGGRP3", 2000);
+            QueuePacket(SHIPPED_MANAGER_IP, strRefDown, "PGUSER4", "PGGRP4", 3000);
             // One queue, one reader: when the last packet has arrived the others were handled.
-            QueuePacket(MANAGER_IP, strRefLast, "PGUSER5", "PGGRP5", 4000);
-            Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRefLast) == "Y"), "last packet not forwarded");
+            QueuePacket(SHIPPED_MANAGER_IP, strRefLast, "PGUSER5", "PGGRP5", 4000);
+            Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRefLast, PERIODICITY) == "Y"), "last packet not forwarded");
 
             string strRecords = TestSupport.Records("odin-packets.txt");
-            Assert.Equal(1, Occurrences(strRecords, ForwardedHex("PGUSER2", "PGGRP2", 1000)));
-            Assert.DoesNotContain(ForwardedHex("PGUSER3", "PGGRP3", 2000), strRecords);
-            Assert.DoesNotContain(ForwardedHex("PGUSER4", "PGGRP4", 3000), strRecords);
-            Assert.Equal(1, Allocations(strRefSent).Rows.Count);
-            Assert.Equal(0, Allocations(strRefDone).Rows.Count);
-            Assert.Equal(0, Allocations(strRefDown).Rows.Count);
-            Assert.Equal("", PeriodicityFlag(strRefDone));
-            Assert.Equal("", PeriodicityFlag(strRefDown));
+            Assert.Equal(1, Occurrences(strRecords, ForwardedHex("PGUSER2", "PGGRP2", 1000, PERIODICITY)));
+            Assert.DoesNotContain(ForwardedHex("PGUSER3", "PGGRP3", 2000, PERIODICITY), strRecords);
+            Assert.DoesNotContain(ForwardedHex("PGUSER4", "PGGRP4", 3000, PERIODICITY), strRecords);
+            Assert.Equal(1, Allocations("ODIN", strRefSent).Length);
+            Assert.Equal(0, Allocations("ODIN", strRefDone).Length);
+            Assert.Equal(0, Allocations("ODIN", strRefDown).Length);
+            Assert.Equal("", PeriodicityFlag(strRefDone, PERIODICITY));
+            Assert.Equal("", PeriodicityFlag(strRefDown, PERIODICITY));
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains("PG Transaction for the Reference No: " + strRefDown + " ignored, as it was done when service was not up")));
         }
 
@@ -110,9 +97,9 @@ namespace NetNetServiceExe.Tests
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains(strLine)));
             ListViewItem lviLine = TestSupport.Control<ListView>(objFixture.Form, "lstMessage").Items.Cast<ListViewItem>().First(i => i.Text.Contains(strLine));
             Assert.Equal(Color.Red, lviLine.ForeColor);
-            Assert.DoesNotContain(ForwardedHex("PGUSER6", "PGGRP6", 5000), TestSupport.Records("odin-packets.txt"));
-            Assert.Equal(0, Allocations(strRef).Rows.Count);
-            Assert.Equal("", PeriodicityFlag(strRef));
+            Assert.DoesNotContain(ForwardedHex("PGUSER6", "PGGRP6", 5000, PERIODICITY), TestSupport.Records("odin-packets.txt"));
+            Assert.Equal(0, Allocations("ODIN", strRef).Length);
+            Assert.Equal("", PeriodicityFlag(strRef, PERIODICITY));
         }
 
         [Fact]
@@ -145,14 +132,14 @@ namespace NetNetServiceExe.Tests
                 SeedRequest(strRef, "N");
                 QueuePacket(strKey, strRef, "PGUSER7", "PGGRP7", 6000);
                 Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains(strKey + " : Packet re-written to MessageQueue as connection to ODIN Manager is not available")));
-                Assert.Equal("", PeriodicityFlag(strRef));
+                Assert.Equal("", PeriodicityFlag(strRef, PERIODICITY));
 
                 prcOdin = StartOdin(iPort, strRecordsDir);
-                string strHex = ForwardedHex("PGUSER7", "PGGRP7", 6000);
-                Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRef) == "Y", 40000), "pending packet not forwarded");
+                string strHex = ForwardedHex("PGUSER7", "PGGRP7", 6000, PERIODICITY);
+                Assert.True(TestSupport.WaitUntil(() => PeriodicityFlag(strRef, PERIODICITY) == "Y", 40000), "pending packet not forwarded");
                 Assert.Contains("hex=" + strHex, File.ReadAllText(Path.Combine(strRecordsDir, "odin-packets.txt")));
                 Assert.Equal("0", ConnectionStatus(strKey));
-                Assert.Equal(1, Allocations(strRef).Rows.Count);
+                Assert.Equal(1, Allocations("ODIN", strRef).Length);
             }
             finally
             {
@@ -224,34 +211,6 @@ namespace NetNetServiceExe.Tests
             Assert.True(objDeposit.SendDataToOMS());
         }
 
-        /// <summary>
-        /// The bytes the manager must get for such a packet (packet bytes 50..len-30, in hex): the
-        /// code at 7, member at 24+IN, client at 40+IN, amount at 56+IN, periodicity at 60+IN.
-        /// </summary>
-        private static string ForwardedHex(string strUser, string strGroup, int iAmount)
-        {
-            byte[] baExpected = new byte[64 + IN];
-            BitConverter.GetBytes(FUND_ALLOCATION_CODE).CopyTo(baExpected, 7);
-            Encoding.ASCII.GetBytes(strUser).CopyTo(baExpected, 24 + IN);
-            Encoding.ASCII.GetBytes(strGroup).CopyTo(baExpected, 40 + IN);
-            BitConverter.GetBytes(iAmount).CopyTo(baExpected, 56 + IN);
-            BitConverter.GetBytes(PERIODICITY).CopyTo(baExpected, 60 + IN);
-            return BitConverter.ToString(baExpected).Replace("-", "");
-        }
-
-        /// <summary>The request's flag for the periodicity, "" when none is set.</summary>
-        private static string PeriodicityFlag(string strRef)
-        {
-            DataTable dt = TestSupport.Query("PaymentGateway", "SELECT sStatusFlag FROM tbl_PGBankRequestPeriodicity WHERE sTxnRefNo = @r AND nPeriodicity = @p", "@r", strRef, "@p", (long)PERIODICITY);
-            return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
-        }
-
-        /// <summary>The manager database's allocation rows of a reference.</summary>
-        private static DataTable Allocations(string strRef)
-        {
-            return TestSupport.Query("ODIN", "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r", "@r", strRef);
-        }
-
         /// <summary>The manager's row in the window's manager list.</summary>
         private ListViewItem ManagerRow(string strManagerIP)
         {
@@ -270,7 +229,7 @@ namespace NetNetServiceExe.Tests
         /// </summary>
         private static void AddManagerRow(string strKey, int iPort, string strDealer, bool bWrongPassword, int iReconnectAttempts, int iReconnectDelay)
         {
-            DataRow drShipped = TestSupport.Query("WebAdmin", "SELECT sPassword, sDBPassword FROM tbl_OdinManagerSettings WHERE sManagerIP = @ip", "@ip", MANAGER_IP).Rows[0];
+            DataRow drShipped = TestSupport.Query("WebAdmin", "SELECT sPassword, sDBPassword FROM tbl_OdinManagerSettings WHERE sManagerIP = @ip", "@ip", SHIPPED_MANAGER_IP).Rows[0];
             string strEncrypted = Convert.ToString(drShipped[bWrongPassword ? 1 : 0]);
             TestSupport.Query("WebAdmin",
                 "INSERT INTO tbl_OdinManagerSettings (sManagerIP, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, " +
@@ -279,8 +238,8 @@ namespace NetNetServiceExe.Tests
                 "SELECT @key, @mapped, @port, sReadQueuePath, sErrorLogPath, @attempts, @delay, sKeepAliveDelay, sKeepAlive, @dealer, sGroupId, @pwd, @pwd, " +
                 "sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, 'Y', sDBIP, sDBName, sDBLoginId, sDBPassword " +
                 "FROM tbl_OdinManagerSettings WHERE sManagerIP = @shipped",
-                "@key", strKey, "@mapped", MANAGER_IP, "@port", iPort, "@attempts", iReconnectAttempts, "@delay", iReconnectDelay,
-                "@dealer", strDealer, "@pwd", strEncrypted, "@shipped", MANAGER_IP);
+                "@key", strKey, "@mapped", SHIPPED_MANAGER_IP, "@port", iPort, "@attempts", iReconnectAttempts, "@delay", iReconnectDelay,
+                "@dealer", strDealer, "@pwd", strEncrypted, "@shipped", SHIPPED_MANAGER_IP);
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -19,17 +20,16 @@ namespace NetNetServiceExe.Tests
     internal static class TestSupport
     {
         /// <summary>The folder of this run's state (scripts/env.sh: run/ at the repository root).</summary>
-        public static string RunDir
+        public static readonly string RunDir = FindRunDir();
+
+        private static string FindRunDir()
         {
-            get
+            string strDir = AppDomain.CurrentDomain.BaseDirectory;
+            while (strDir != null && !Directory.Exists(Path.Combine(strDir, "scripts")))
             {
-                string strDir = AppDomain.CurrentDomain.BaseDirectory;
-                while (strDir != null && !Directory.Exists(Path.Combine(strDir, "scripts")))
-                {
-                    strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
-                }
-                return Path.Combine(strDir ?? ".", "run");
+                strDir = Path.GetDirectoryName(strDir.TrimEnd(Path.DirectorySeparatorChar));
             }
+            return Path.Combine(strDir ?? ".", "run");
         }
 
         /// <summary>
@@ -137,8 +137,9 @@ namespace NetNetServiceExe.Tests
             return iCount;
         }
 
-        // The shipped manager (db/WebAdmin.sql): its IP, and IN = 2 for its version 10.0.0.5.
-        private const string SHIPPED_MANAGER_IP = "127.0.0.1";
+        /// <summary>The shipped manager (db/WebAdmin.sql, the ODIN stand-in on 19001), version 10.0.0.5.</summary>
+        public const string SHIPPED_MANAGER_IP = "127.0.0.1";
+        /// <summary>IN = 2 for the shipped manager's version (MANAGER_VERSION_INTEGRATED_10X_LIST).</summary>
         private const int SHIPPED_MANAGER_IN = 2;
 
         /// <summary>
@@ -160,6 +161,60 @@ namespace NetNetServiceExe.Tests
         public static void WaitForManagerConnected()
         {
             Assert.True(TestSupport.WaitUntil(() => Convert.ToString(TestSupport.Query("WebAdmin", "Exec stp_GetManagerStatus @ip", "@ip", SHIPPED_MANAGER_IP).Rows[0]["sStatus"]) == "0"), "manager not connected");
+        }
+
+        /// <summary>The reference's flag for the periodicity in PaymentGateway, "" when none is set.</summary>
+        public static string PeriodicityFlag(string strRef, int iPeriodicity)
+        {
+            DataTable dt = Query("PaymentGateway", "SELECT sStatusFlag FROM tbl_PGBankRequestPeriodicity WHERE sTxnRefNo = @r AND nPeriodicity = @p", "@r", strRef, "@p", (long)iPeriodicity);
+            return dt.Rows.Count == 0 ? "" : Convert.ToString(dt.Rows[0][0]);
+        }
+
+        /// <summary>A database's allocation rows of a reference (PaymentGateway, or ODIN: the manager's).</summary>
+        public static object[][] Allocations(string strCatalog, string strRef)
+        {
+            return Query(strCatalog, "SELECT nProductId, sUserId, nAmount, sMode, sEnteredBy, sGroupId FROM tbl_PGFundAllocationRequest WHERE sTxnRefNo = @r ORDER BY nId", "@r", strRef)
+                .Rows.Cast<DataRow>().Select(dr => dr.ItemArray.Select(Plain).ToArray()).ToArray();
+        }
+
+        /// <summary>A 12-character reference (the switches' replies carry 12), new for every call.</summary>
+        public static string NewBankRef(string strPrefix)
+        {
+            return strPrefix + (DateTime.Now.Ticks / 10000 % 10000000000L).ToString("D10");
+        }
+
+        /// <summary>The bank's request row once the switch's reply is in it, or null.</summary>
+        public static DataRow WaitForBankReply(string strBankId, string strRef)
+        {
+            DataRow drRow = null;
+            WaitUntil(() =>
+            {
+                DataTable dt = Query("PaymentGateway", "SELECT * FROM tbl_PGBOBRequest WHERE sBankId = @b AND sTxnRefNo = @r AND bResponseRecd", "@b", strBankId, "@r", strRef);
+                drRow = dt.Rows.Count > 0 ? dt.Rows[0] : null;
+                return drRow != null;
+            });
+            return drRow;
+        }
+
+        /// <summary>
+        /// A switch stand-in's book line of an account (run/axis-accounts.txt: { ledger, available };
+        /// run/bob-accounts.txt: { available, blocked }, blocked 0 when absent), in rupees.
+        /// </summary>
+        public static decimal[] SwitchBook(string strFile, string strAccount)
+        {
+            string[] astrParts = Records(strFile).Split('\n').First(l => l.StartsWith(strAccount + ",")).Trim().Split(',');
+            return new[] { decimal.Parse(astrParts[1], CultureInfo.InvariantCulture), astrParts.Length > 2 ? decimal.Parse(astrParts[2], CultureInfo.InvariantCulture) : 0m };
+        }
+
+        /// <summary>Writes a message to a queue as the site and the login flow do: a raw ASCII body.</summary>
+        public static void SendText(string strQueuePath, string strBody)
+        {
+            using (System.Messaging.MessageQueue mq = new System.Messaging.MessageQueue(strQueuePath))
+            using (System.Messaging.Message msg = new System.Messaging.Message())
+            {
+                msg.BodyStream = new MemoryStream(Encoding.ASCII.GetBytes(strBody));
+                mq.Send(msg);
+            }
         }
     }
 }

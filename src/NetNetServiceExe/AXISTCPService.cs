@@ -54,7 +54,8 @@ namespace NetNetServiceExe
         private Thread thHeartBeat;
         /// <summary>
         /// Loop condition for the send, receive and heartbeat threads. KeepAlive clears it on a
-        /// drop so those loops end before new threads are started.
+        /// drop; a loop whose thread is no longer the one in thSend, thReceive or thHeartBeat ends
+        /// too, so a loop still asleep when the reconnect sets it again does not run on.
         /// </summary>
         private bool bContinue;
         /// <summary>
@@ -63,6 +64,12 @@ namespace NetNetServiceExe
         /// ConnectToAXIS clears it before opening a new socket.
         /// </summary>
         private bool bIsReconnectAttempt;
+
+        /// <summary>
+        /// Held while a packet is written, so the send thread and a heartbeat never interleave
+        /// their bytes on the stream.
+        /// </summary>
+        private readonly object objWriteLock = new object();
 
         private DataSet dsAXISTCPServiceConfig = new DataSet();
         private Database dbPG;
@@ -312,12 +319,10 @@ namespace NetNetServiceExe
                 // Turns on the per-request on-screen logging in SendData and ReceiveData once a
                 // connection is attempted.
                 strAXISLogEnabled = "Y";
-                if (bReconnect)
-                {
-                    // Clears the old thread references so StartThreads creates new Thread objects.
-                    // The old loops have already ended because KeepAlive cleared bContinue.
-                    StopThreads();
-                }
+                // Clears the old thread references so StartThreads creates new Thread objects, on a
+                // reconnect and on a Connect after Disconnect alike. An old loop that is still
+                // asleep ends when it wakes, as its thread is no longer the current one.
+                StopThreads();
 
                 if (!bReconnect)
                 {
@@ -332,9 +337,14 @@ namespace NetNetServiceExe
                 // the stream again.
                 bIsReconnectAttempt = false;
                 // Blocks until the host accepts the connection or refuses it. On failure nothing
-                // below runs, and bContinue stays false.
+                // below runs, bContinue stays false and tcpClient keeps the dropped client, which
+                // KeepAlive checks again.
+                TcpClient tcpDropped = tcpClient;
                 tcpClient = new TcpClient(txtIPAddress.Text, Convert.ToInt32(txtPort.Text));
                 nsClient = tcpClient.GetStream();
+                // The dropped link's client, left open by StopService, is closed with its stream.
+                if (tcpDropped != null)
+                    tcpDropped.Close();
                 txtStatus.BackColor = Color.Green;
                 this.PublishLog("AXISTCPService.cs", "btnConnect_Click", "AXIS TCP/IP socket connected on " + txtIPAddress.Text + " : " + txtPort.Text, EvtType.Information, "", true);
 
@@ -352,7 +362,9 @@ namespace NetNetServiceExe
 
         /// <summary>
         /// Creates and starts each worker thread if needed. On a reconnect, KeepAlive is not
-        /// restarted, because it is the thread doing the reconnect and is still running.
+        /// restarted, because it is the thread doing the reconnect and is still running; on a
+        /// Connect it is started only when no KeepAlive thread is alive. KeepAlive and HeartBeat
+        /// are background threads, so neither keeps the process alive once the form has closed.
         /// </summary>
         private void StartThreads(bool bReconnect)
         {
@@ -365,10 +377,12 @@ namespace NetNetServiceExe
 
                 if (!bReconnect)
                 {
-                    if (thKeepAlive == null)
+                    if (thKeepAlive == null || !thKeepAlive.IsAlive)
+                    {
                         thKeepAlive = new Thread(new ThreadStart(KeepAlive));
-                    if (thKeepAlive.ThreadState != System.Threading.ThreadState.Running)
+                        thKeepAlive.IsBackground = true;
                         thKeepAlive.Start();
+                    }
                 }
 
                 if (thReceive == null)
@@ -377,7 +391,7 @@ namespace NetNetServiceExe
                     thReceive.Start();
 
                 if (thHeartBeat == null)
-                    thHeartBeat = new Thread(new ThreadStart(HeartBeat));
+                    thHeartBeat = new Thread(new ThreadStart(HeartBeat)) { IsBackground = true };
                 if (thHeartBeat.ThreadState != System.Threading.ThreadState.Running)
                     thHeartBeat.Start();
             }
@@ -414,6 +428,7 @@ namespace NetNetServiceExe
                 txtStatus.BackColor = Color.Red;
 
                 this.UpdateAXISTCPConnectionDetails(false);
+                btnConnect.Enabled = true;
                 this.PublishLog("AXISTCPService.cs", "btnConnect_Click", ex.Message.ToString(), EvtType.Error, "", true);
             }
         }
@@ -503,20 +518,31 @@ namespace NetNetServiceExe
 
         /// <summary>
         /// Queue consumer. Each message is read before it is parsed, so a message that fails to
-        /// parse or send is logged and not retried. An empty queue waits intThreadSleepInterval
+        /// parse is logged and not retried; one whose write fails because the link is down is
+        /// kept and sent first once the link is back. An empty queue waits intThreadSleepInterval
         /// milliseconds before polling again.
         /// </summary>
         private void SendData()
         {
             try
             {
-                while (bContinue)
+                while (bContinue && thSend == Thread.CurrentThread)
                 {
+                    byte[] btData = null;
                     try
                     {
-                        if (qrSendData.IsDataAvailable)
+                        // A request whose write failed on a lost link is sent before the queue's.
+                        // While the link is known to be down (checked after the queue's wait)
+                        // nothing is taken, as after an empty queue.
+                        if ((lstPendingQueues.Count > 0 || qrSendData.IsDataAvailable) && tcpClient != null && tcpClient.Connected)
                         {
-                            byte[] btData = qrSendData.ReadToByte();
+                            if (lstPendingQueues.Count > 0)
+                            {
+                                btData = lstPendingQueues[0];
+                                lstPendingQueues.RemoveAt(0);
+                            }
+                            else
+                                btData = qrSendData.ReadToByte();
                             if (strAXISLogEnabled == "Y")
                                 PublishLog("AXISTCPService.cs", "SendData", " Start ", EvtType.BalanceInquiry, "", true);
                             // The queue record is fixed-width ASCII with NUL padding: message code
@@ -577,8 +603,9 @@ namespace NetNetServiceExe
                                 mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "Balance Inquiry Final Data",
                                     Encoding.ASCII.GetString(baBalInqRequest), MessageType.Information);
                                 // If the link has dropped, this throws. The inner catch logs the
-                                // error and the loop goes on with the next message.
-                                nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);
+                                // error and keeps the request for the next send.
+                                lock (objWriteLock)
+                                    nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);
 
                                 if (strAXISLogEnabled == "Y")
                                     PublishLog("AXISTCPService.cs", "SendData", "Request sent for Balance Inquiry :: Message Code - " + strMsgCode + " :: Transaction Id - " + strTxnRefNo, EvtType.BalanceInquiry, "", true);
@@ -625,7 +652,8 @@ namespace NetNetServiceExe
 
                                 mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "Block UnBlock Final Data",
                                    Encoding.ASCII.GetString(baBlockUnBlockRequest), MessageType.Information);
-                                nsClient.Write(baBlockUnBlockRequest, 0, baBlockUnBlockRequest.Length);
+                                lock (objWriteLock)
+                                    nsClient.Write(baBlockUnBlockRequest, 0, baBlockUnBlockRequest.Length);
 
                                 if (strAXISLogEnabled == "Y")
                                 {
@@ -653,6 +681,10 @@ namespace NetNetServiceExe
                     catch (Exception ex)
                     {
                         PublishLog("AXISTCPService.cs", "SendData", ex.ToString(), EvtType.Error, "", true);
+                        // A request not written because the link is closed or dropped is kept for
+                        // the next send, after the reconnect if the link is down.
+                        if (btData != null && (tcpClient == null || !tcpClient.Connected))
+                            lstPendingQueues.Add(btData);
                     }
                 }
             }
@@ -734,7 +766,7 @@ namespace NetNetServiceExe
 
         /// <summary>
         /// Sends a balance-inquiry packet on a dummy all-zero account as a heartbeat. The
-        /// transaction id is "HB" plus MMyyHHmmss, 12 characters in all. That matches the
+        /// transaction id is "HB" plus ddMMHHmmss, 12 characters in all. That matches the
         /// 12-character reference slice in ReceiveData, which spots "HB" there to tell heartbeat
         /// replies apart from real inquiries. Two heartbeats in the same second share an id.
         /// </summary>
@@ -744,7 +776,7 @@ namespace NetNetServiceExe
             {
                 string strDateTime = System.DateTime.Now.ToString("yyyyMMddHHmmss");
                 string strDate = System.DateTime.Now.ToString("yyyyMMdd");
-                string strTransID = "HB" + System.DateTime.Now.ToString("MMyyHHmmss");
+                string strTransID = "HB" + System.DateTime.Now.ToString("ddMMHHmmss");
                 string strPPINumber = "000000000000000";
 
                 string strSendType100Data = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID;
@@ -773,7 +805,8 @@ namespace NetNetServiceExe
                 i += baBalInquiryHeader.Length;
                 System.Buffer.BlockCopy(baSendType200ForPack, 0, baBalInqRequest, i, baSendType200ForPack.Length);
 
-                nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);
+                lock (objWriteLock)
+                    nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);
 
                 PublishLog("AXISTCPService.cs", "SendData", "Request sent for Heart Beat :: Message Code - " + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + " :: Transaction Id - " + strTransID, EvtType.HeartBeat, "", true);
             }
@@ -784,28 +817,43 @@ namespace NetNetServiceExe
         }
 
         /// <summary>
-        /// Polls every 100 ms for incoming data. Each read is treated as holding one or more whole
-        /// replies; a reply split across two reads is parsed as separate fragments. An exception in
-        /// parsing drops the rest of that read but keeps the loop going.
+        /// Polls every 100 ms for incoming data. Only whole replies, each its 4-digit length and
+        /// that many bytes, are parsed; the bytes of a reply that a read cuts short are kept and
+        /// parsed with the next read's. An exception in parsing drops the rest of those replies
+        /// but keeps the loop going.
         /// </summary>
         private void ReceiveData()
         {
             try
             {
                 byte[] btReadBuf;
+                // The bytes of a reply that the last read cut short; the next read's bytes follow.
+                byte[] baPendingReply = new byte[0];
 
-                while (bContinue)
+                while (bContinue && thReceive == Thread.CurrentThread)
                 {
                     try
                     {
                         if (nsClient != null && nsClient.DataAvailable)
                         {
                             // A new buffer sized to the socket receive buffer is used for each
-                            // read. Trailing unused bytes stay zero and are trimmed on the next
-                            // line.
+                            // read. Only the bytes read count, after those kept from the last read.
                             btReadBuf = new byte[tcpClient.ReceiveBufferSize];
                             int nBytes = nsClient.Read(btReadBuf, 0, btReadBuf.Length);
-                            string strReceiveData = Encoding.ASCII.GetString(btReadBuf).TrimEnd(new Char[] { '\0' });
+                            btReadBuf = baPendingReply.Concat(btReadBuf.Take(nBytes)).ToArray();
+                            // nBytes becomes the length of the whole replies at the front. A length
+                            // that is no number cannot be waited for, so then every byte goes on.
+                            int intLength = 0;
+                            nBytes = 0;
+                            while (nBytes + 4 <= btReadBuf.Length && int.TryParse(Encoding.ASCII.GetString(btReadBuf, nBytes, 4), System.Globalization.NumberStyles.None, null, out intLength)
+                                && nBytes + 4 + intLength <= btReadBuf.Length)
+                                nBytes += 4 + intLength;
+                            if (nBytes + 4 <= btReadBuf.Length && !int.TryParse(Encoding.ASCII.GetString(btReadBuf, nBytes, 4), System.Globalization.NumberStyles.None, null, out intLength))
+                                nBytes = btReadBuf.Length;
+                            baPendingReply = btReadBuf.Skip(nBytes).ToArray();
+                            if (nBytes == 0)
+                                continue;
+                            string strReceiveData = Encoding.ASCII.GetString(btReadBuf, 0, nBytes).TrimEnd(new Char[] { '\0' });
                             // Embedded NULs are turned into "?0" so that the split marker below
                             // and the fixed offsets still see a single string.
                             strReceiveData = strReceiveData.Replace("\0", "?0"); //to replace the end of string with special character
@@ -1003,12 +1051,14 @@ namespace NetNetServiceExe
         }
 
         /// <summary>
-        /// Runs for the life of the form. Once a second it checks whether the socket's local
-        /// endpoint still appears in the OS active TCP table (the remote endpoint of a socket the
-        /// peer has reset cannot be read under mono). If it is missing, it ends the worker
+        /// Runs for the life of the form, as a background thread. Once a second it checks whether
+        /// the socket's local endpoint still appears in the OS active TCP table (the remote
+        /// endpoint of a socket the peer has reset cannot be read under mono). If it is missing,
+        /// it ends the worker
         /// loops, tidies up through the disconnect path, reconnects, then waits the reconnect
         /// interval before checking again. If the reconnect fails, the old tcpClient is checked
-        /// again next time, so retries continue.
+        /// again next time, so retries continue. An error in one pass is logged to the file and
+        /// the next pass goes on.
         /// </summary>
         private void KeepAlive()
         {
@@ -1016,27 +1066,36 @@ namespace NetNetServiceExe
             {
                 while (true)
                 {
-                    IPGlobalProperties ipGlobalProp = IPGlobalProperties.GetIPGlobalProperties();
-                    if (tcpClient != null)
+                    try
                     {
-                        TcpConnectionInformation[] tConnInfoArr = ipGlobalProp.GetActiveTcpConnections().Where(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint)).ToArray();
-
-                        if (tConnInfoArr != null)
+                        IPGlobalProperties ipGlobalProp = IPGlobalProperties.GetIPGlobalProperties();
+                        if (tcpClient != null)
                         {
-                            if (tConnInfoArr.Length == 0)
+                            TcpConnectionInformation[] tConnInfoArr = ipGlobalProp.GetActiveTcpConnections().Where(x => x.LocalEndPoint.Equals(tcpClient.Client.LocalEndPoint)).ToArray();
+
+                            if (tConnInfoArr != null)
                             {
-                                // Both flags are set before the disconnect call, so StopService
-                                // leaves the dead stream alone and the manual-stop log line is
-                                // skipped.
-                                bContinue = false;
-                                bIsReconnectAttempt = true;
-                                this.PublishLog("AXISTCPService.cs", "KeepAlive", "AXIS TCP/IP socket abruptly disconnected on " + txtIPAddress.Text + " : " + txtPort.Text, EvtType.Error, "", true);
-                                btnDisconnect_Click(null, null);
-                                this.PublishLog("AXISTCPService.cs", "KeepAlive", "AXIS TCP/IP socket attempting to reconnect", EvtType.Information, "", true);
-                                this.Reconnect();
-                                Thread.Sleep(PGConfigManager.PG_AXIS_SERVICE_RECONNECT_INTERVAL);
+                                if (tConnInfoArr.Length == 0)
+                                {
+                                    // Both flags are set before the disconnect call, so StopService
+                                    // leaves the dead stream alone and the manual-stop log line is
+                                    // skipped.
+                                    bContinue = false;
+                                    bIsReconnectAttempt = true;
+                                    this.PublishLog("AXISTCPService.cs", "KeepAlive", "AXIS TCP/IP socket abruptly disconnected on " + txtIPAddress.Text + " : " + txtPort.Text, EvtType.Error, "", true);
+                                    btnDisconnect_Click(null, null);
+                                    this.PublishLog("AXISTCPService.cs", "KeepAlive", "AXIS TCP/IP socket attempting to reconnect", EvtType.Information, "", true);
+                                    this.Reconnect();
+                                    Thread.Sleep(PGConfigManager.PG_AXIS_SERVICE_RECONNECT_INTERVAL);
+                                }
                             }
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A manual disconnect may close or null tcpClient while its endpoint is
+                        // read. The loop goes on, so later drops are still found.
+                        mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "KeepAlive", ex.ToString(), MessageType.Error);
                     }
                     Thread.Sleep(1000);
                 }
@@ -1061,7 +1120,7 @@ namespace NetNetServiceExe
         {
             try
             {
-                while (bContinue)
+                while (bContinue && thHeartBeat == Thread.CurrentThread)
                 {
                     try
                     {
@@ -1095,8 +1154,8 @@ namespace NetNetServiceExe
 
         /// <summary>
         /// Closes the link and records it as down. On a reconnect attempt the stream objects are
-        /// left as they are. KeepAlive's next connect replaces them. Does nothing if there is no
-        /// open stream.
+        /// left as they are. KeepAlive's next connect replaces them and closes the old ones. Does
+        /// nothing if there is no open stream.
         /// </summary>
         private void StopService()
         {
@@ -1136,7 +1195,12 @@ namespace NetNetServiceExe
                 btnDisconnect.Enabled = false;
                 btnHeartBeat.Enabled = false;
                 if (!bIsReconnectAttempt)
+                {
                     this.PublishLog("AXISTCPService.cs", "btnDisconnect_Click", "AXISTCPService stopped", EvtType.Information, "", true);
+                    // A manual disconnect lets the operator connect again; KeepAlive's own
+                    // disconnect leaves Connect off while it reconnects.
+                    btnConnect.Enabled = true;
+                }
                 this.StopService();
             }
             catch (Exception ex)

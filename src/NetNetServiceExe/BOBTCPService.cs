@@ -242,18 +242,25 @@ namespace NetNetServiceExe
                 mfactHeartBeat = ConfigParser.CreateFromFile(Application.StartupPath + @"\BOBFormatFiles\1804.xml");
 
                 // The host and port come from the text boxes, which are filled from configuration
-                // on load.
+                // on load. If the connect fails, tcpClient keeps the dropped client, which the
+                // running KeepAlive checks again.
+                TcpClient tcpDropped = tcpClient;
                 tcpClient = new TcpClient(txtIPAddress.Text, Convert.ToInt32(txtPort.Text));
                 nsClient = tcpClient.GetStream();
+                // The dropped link's client, left open by StopService, is closed with its stream.
+                if (tcpDropped != null)
+                {
+                    tcpDropped.Close();
+                }
 
                 txtStatus.BackColor = Color.Green;
                 PublishLog("BOBTCPService.cs", "btnConnect_Click", "MELVAZO TCP/IP socket connected on " + txtIPAddress.Text + " : " + txtPort.Text, EventType.Information, "", true);
 
                 bContinue = true;
 
-                // All four worker threads are foreground threads. They keep the process alive
-                // until their loops see bContinue cleared, except KeepAlive, whose loop never ends
-                // by itself.
+                // Each loop ends once its thread is no longer the one held here, so the threads of
+                // an earlier connect stop when they wake. The heartbeat thread, asleep for most
+                // of its interval, is a background thread and does not keep the process alive.
                 thSend = new Thread(SendData);
                 thSend.Start();
 
@@ -263,7 +270,7 @@ namespace NetNetServiceExe
                 thReceive = new Thread(ReceiveData);
                 thReceive.Start();
 
-                thHeartBeat = new Thread(HeartBeat);
+                thHeartBeat = new Thread(HeartBeat) { IsBackground = true };
                 thHeartBeat.Start();
 
                 UpdateBOBTCPConnectionDetails(true);
@@ -291,6 +298,7 @@ namespace NetNetServiceExe
             {
                 txtStatus.BackColor = Color.Red;
                 UpdateBOBTCPConnectionDetails(false);
+                btnConnect.Enabled = true;
                 PublishLog("BOBTCPService.cs", "btnConnect_Click", ex.Message, EventType.Error, "", true);
             }
         }
@@ -361,13 +369,25 @@ namespace NetNetServiceExe
         {
             try
             {
-                while (bContinue)
+                while (bContinue && thSend == Thread.CurrentThread)
                 {
+                    byte[] bSendData = null;
                     try
                     {
-                        if (qrSendData.IsDataAvailable)
+                        // A request whose write failed on a lost link is sent before the queue's.
+                        // While the link is known to be down (checked after the queue's wait)
+                        // nothing is taken, as after an empty queue.
+                        if ((lstPendingQueues.Count > 0 || qrSendData.IsDataAvailable) && tcpClient != null && tcpClient.Connected)
                         {
-                            byte[] bSendData = qrSendData.ReadToByte();
+                            if (lstPendingQueues.Count > 0)
+                            {
+                                bSendData = lstPendingQueues[0];
+                                lstPendingQueues.RemoveAt(0);
+                            }
+                            else
+                            {
+                                bSendData = qrSendData.ReadToByte();
+                            }
                             // Queued requests are fixed-width ASCII records padded with NUL bytes:
                             // request id at 0–9, user id at 10–29, group id at 30–49, request
                             // reference at 50–69, transaction reference at 70–89, account number
@@ -477,6 +497,12 @@ namespace NetNetServiceExe
                         {
                             PublishLog("BOBTCPService.cs", "SendData", ex.ToString(), EventType.Error, "", true);
                         }
+                        // A request not written because the link is closed or dropped is kept for
+                        // the next send, after the reconnect if the link is down.
+                        if (bSendData != null && (tcpClient == null || !tcpClient.Connected))
+                        {
+                            lstPendingQueues.Add(bSendData);
+                        }
                     }
                 }
             }
@@ -491,7 +517,9 @@ namespace NetNetServiceExe
             try
             {
                 IsoMessage msgResp = null;
-                while (bContinue)
+                // The bytes of a reply that the last read cut short; the next read's bytes follow.
+                byte[] bPendingReply = new byte[0];
+                while (bContinue && thReceive == Thread.CurrentThread)
                 {
                     try
                     {
@@ -499,7 +527,7 @@ namespace NetNetServiceExe
                         {
                             // The buffer is sized to the socket's whole receive buffer, not to the
                             // bytes waiting. One Read may return part of a reply or several
-                            // replies together, and the parser always starts at offset 0.
+                            // replies together.
                             int intBufferSize = tcpClient.ReceiveBufferSize;
 
                             if (strMELVAZOLogEnabled == "Y")
@@ -507,87 +535,121 @@ namespace NetNetServiceExe
                                 PublishLog("BOBTCPService.cs", "ReceiveData", "Data received - " + Convert.ToString(intBufferSize), EventType.Information, "", true);
                             }
                             byte[] bRecvBytes = new byte[intBufferSize];
-                            tcpClient.GetStream().Read(bRecvBytes, 0, bRecvBytes.Length);
-                            // The string is used only for logging and for matching markers.
-                            // Trailing NULs are cut and inner NULs become "?0", so the log line
-                            // stays readable, while parsing still uses the raw bytes.
-                            string strPacket = Encoding.ASCII.GetString(bRecvBytes).TrimEnd('\0').Replace("\0", "?0");
-
-                            if (strMELVAZOLogEnabled == "Y")
+                            int intBytesRead = tcpClient.GetStream().Read(bRecvBytes, 0, bRecvBytes.Length);
+                            // Only the bytes read count, after those of a reply that the last read
+                            // cut short. Each pass below takes the reply at the front and cuts it
+                            // off; a reply that does not parse yet waits for the next read's bytes.
+                            bool bWithPending = bPendingReply.Length > 0;
+                            bRecvBytes = bPendingReply.Concat(bRecvBytes.Take(intBytesRead)).ToArray();
+                            bPendingReply = new byte[0];
+                            while (bRecvBytes.Length > 0)
                             {
-                                PublishLog("BOBTCPService.cs", "ReceiveData", "Data size - " + Convert.ToString(intBufferSize) + " : Data packet - " + strPacket, EventType.Information, "", true);
-                            }
+                                // The string is used only for logging and for matching markers.
+                                // Trailing NULs are cut and inner NULs become "?0", so the log line
+                                // stays readable, while parsing still uses the raw bytes.
+                                string strPacket = Encoding.ASCII.GetString(bRecvBytes).TrimEnd('\0').Replace("\0", "?0");
 
-                            msgResp = null;
-                            int iMsgType = 0;
-
-                            // Any reply that carries neither marker below is treated as a
-                            // heartbeat response and nothing is parsed or recorded for it.
-                            iMsgType = 3;
-                            if (strPacket.Contains("1111111111310000"))
-                            {
-                                iMsgType = 1;
-                                msgResp = mfactBalInq.ParseMessage(bRecvBytes, 0);
-                            }
-                            else if (strPacket.Contains("1111111111170000"))
-                            {
-                                iMsgType = 2;
-                                msgResp = mfactFundHoldRelease.ParseMessage(bRecvBytes, 0);
-                            }
-                            else
-                            {
-                                //1804000/0002000-Network Management Request [Heart Beat Request]
-                                iMsgType = 4;
-                                PublishLog("BOBTCPService.cs", "ReceiveData", "Heart Beat response received from server", EventType.Information, "", true);
-                                msgResp = null;
-                            }
-
-                            if (msgResp != null)
-                            {
-                                string strReqID = Convert.ToString(msgResp.GetObjectValue(3));
-                                string strTransRefNo = Convert.ToString(msgResp.GetObjectValue(11));
-                                string strResponseCode = Convert.ToString(msgResp.GetObjectValue(39));
-                                double dblBlockedAmt = 0;
-                                double dblAvailBal = 0;
-
-                                if (strResponseCode == "000")
+                                if (strMELVAZOLogEnabled == "Y")
                                 {
-                                    if (msgResp.HasField(48))
+                                    PublishLog("BOBTCPService.cs", "ReceiveData", "Data size - " + Convert.ToString(bRecvBytes.Length) + " : Data packet - " + strPacket, EventType.Information, "", true);
+                                }
+
+                                msgResp = null;
+                                int iMsgType = 0;
+
+                                // Any reply that carries neither marker below is treated as a
+                                // heartbeat response and nothing is recorded for it. A heartbeat
+                                // reply (1814) at the front is parsed only to find where it ends;
+                                // any other such reply takes the rest of the bytes.
+                                iMsgType = 3;
+                                int intReplyLength = bRecvBytes.Length;
+                                try
+                                {
+                                    if (!strPacket.StartsWith("1814") && strPacket.Contains("1111111111310000"))
                                     {
-                                        // Field 48 holds signed amounts. Putting '$' before each
-                                        // sign and splitting on it gives an empty first part and
-                                        // then the amounts in order. For "+1500.00+1200.00" the
-                                        // parts are "", "+1500.00" and "+1200.00", so the blocked
-                                        // amount is 1500 - 1200 = 300 and the available balance is
-                                        // 1200. If fewer than two signed amounts arrive, the index
-                                        // throws.
-                                        string[] strRespAmt = Convert.ToString(msgResp.GetObjectValue(48)).Replace("+", "$+").Replace("-", "$-").Split('$');
-                                        dblBlockedAmt = Convert.ToDouble(strRespAmt[1]) - Convert.ToDouble(strRespAmt[2]);
-                                        dblAvailBal = Convert.ToDouble(strRespAmt[2]);
+                                        iMsgType = 1;
+                                        msgResp = mfactBalInq.ParseMessage(bRecvBytes, 0);
+                                        intReplyLength = ReplyLength(msgResp);
+                                    }
+                                    else if (!strPacket.StartsWith("1814") && strPacket.Contains("1111111111170000"))
+                                    {
+                                        iMsgType = 2;
+                                        msgResp = mfactFundHoldRelease.ParseMessage(bRecvBytes, 0);
+                                        intReplyLength = ReplyLength(msgResp);
+                                    }
+                                    else
+                                    {
+                                        //1804000/0002000-Network Management Request [Heart Beat Request]
+                                        iMsgType = 4;
+                                        if (strPacket.StartsWith("1814"))
+                                        {
+                                            intReplyLength = ReplyLength(mfactHeartBeat.ParseMessage(bRecvBytes, 0));
+                                        }
+                                        PublishLog("BOBTCPService.cs", "ReceiveData", "Heart Beat response received from server", EventType.Information, "", true);
+                                        msgResp = null;
                                     }
                                 }
-                                else
+                                catch (Exception)
                                 {
-                                    PublishLog("BOBTCPService.cs", "ReceiveData", "Failure Transaction for Transaction Reference No - " + strTransRefNo + " : Response Code - " + strResponseCode, EventType.Error, "", true);
+                                    // Bytes kept from the last read that still do not parse are
+                                    // dropped through the catch below, as a failed read was.
+                                    if (bWithPending)
+                                    {
+                                        throw;
+                                    }
+                                    bPendingReply = bRecvBytes;
+                                    break;
                                 }
-                                // Type 3 marks a fund release only when field 3 matches the
-                                // release id. A parsed reply whose field 3 matches none of the ids
-                                // keeps the type set by the marker check, 1 or 2.
-                                if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID)
+
+                                if (msgResp != null)
                                 {
-                                    iMsgType = 1;
+                                    string strReqID = Convert.ToString(msgResp.GetObjectValue(3));
+                                    string strTransRefNo = Convert.ToString(msgResp.GetObjectValue(11));
+                                    string strResponseCode = Convert.ToString(msgResp.GetObjectValue(39));
+                                    double dblBlockedAmt = 0;
+                                    double dblAvailBal = 0;
+
+                                    if (strResponseCode == "000")
+                                    {
+                                        if (msgResp.HasField(48))
+                                        {
+                                            // Field 48 holds signed amounts. Putting '$' before each
+                                            // sign and splitting on it gives an empty first part and
+                                            // then the amounts in order. For "+1500.00+1200.00" the
+                                            // parts are "", "+1500.00" and "+1200.00", so the blocked
+                                            // amount is 1500 - 1200 = 300 and the available balance is
+                                            // 1200. If fewer than two signed amounts arrive, the index
+                                            // throws.
+                                            string[] strRespAmt = Convert.ToString(msgResp.GetObjectValue(48)).Replace("+", "$+").Replace("-", "$-").Split('$');
+                                            dblBlockedAmt = Convert.ToDouble(strRespAmt[1]) - Convert.ToDouble(strRespAmt[2]);
+                                            dblAvailBal = Convert.ToDouble(strRespAmt[2]);
+                                        }
+                                    }
+                                    else
+                                    {
+                                        PublishLog("BOBTCPService.cs", "ReceiveData", "Failure Transaction for Transaction Reference No - " + strTransRefNo + " : Response Code - " + strResponseCode, EventType.Error, "", true);
+                                    }
+                                    // Type 3 marks a fund release only when field 3 matches the
+                                    // release id. A parsed reply whose field 3 matches none of the ids
+                                    // keeps the type set by the marker check, 1 or 2.
+                                    if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID)
+                                    {
+                                        iMsgType = 1;
+                                    }
+                                    else if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_FUND_HOLD_REQUEST_ID)
+                                    {
+                                        iMsgType = 2;
+                                    }
+                                    else if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_FUND_RELEASE_REQUEST_ID)
+                                    {
+                                        iMsgType = 3;
+                                    }
+                                    // The result is written for failed response codes too, with both
+                                    // amounts left at zero.
+                                    UpdateMELVAZOResponse(strTransRefNo, "", "", iMsgType, dblBlockedAmt, dblAvailBal, true, strResponseCode);
                                 }
-                                else if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_FUND_HOLD_REQUEST_ID)
-                                {
-                                    iMsgType = 2;
-                                }
-                                else if (strReqID == FT.GenericBL.PGConfigManager.PG_MELVAZO_FUND_RELEASE_REQUEST_ID)
-                                {
-                                    iMsgType = 3;
-                                }
-                                // The result is written for failed response codes too, with both
-                                // amounts left at zero.
-                                UpdateMELVAZOResponse(strTransRefNo, "", "", iMsgType, dblBlockedAmt, dblAvailBal, true, strResponseCode);
+                                bRecvBytes = bRecvBytes.Skip(intReplyLength).ToArray();
+                                bWithPending = false;
                             }
                         }
                         // Both branches fall through to this 100 ms pause, which sets how often
@@ -603,6 +665,19 @@ namespace NetNetServiceExe
             catch (Exception ex)
             {
                 PublishLog("BOBTCPService.cs", "ReceiveData", ex.ToString(), EventType.Error, "", true);
+            }
+        }
+
+        /// <summary>
+        /// The length of a parsed reply as it came: the message packed again, with no length
+        /// header, as the switch sends none.
+        /// </summary>
+        private static int ReplyLength(IsoMessage msgReply)
+        {
+            using (System.IO.MemoryStream msReply = new System.IO.MemoryStream())
+            {
+                msgReply.Write(msReply, 0, false, "N");
+                return (int)msReply.Length;
             }
         }
 
@@ -651,7 +726,8 @@ namespace NetNetServiceExe
         {
             try
             {
-                while (true)
+                // A reconnect starts a new KeepAlive thread, and this one then ends.
+                while (thKeepAlive == Thread.CurrentThread)
                 {
                     // The link is taken as alive only while the OS connection table still lists
                     // this client's local endpoint (under mono the remote endpoint of a socket the
@@ -673,9 +749,10 @@ namespace NetNetServiceExe
                         Thread.Sleep(PGConfigManager.PG_MELVAZO_SERVICE_RECONNECT_INTERVAL);
 
                         PublishLog("BOBTCPService.cs", "KeepAlive", "MELVAZO TCP/IP socket attempting to reconnect", EventType.Information, "", true);
-                        // Reconnect starts a new KeepAlive thread while this one keeps looping
-                        // over the client it reads from the field. A NullReferenceException in the
-                        // lookup is written only to the log file and not shown in the grid.
+                        // A successful Reconnect starts a new KeepAlive thread, and this loop ends;
+                        // after a failed one this thread goes on checking the dropped client. A
+                        // NullReferenceException in the lookup is written only to the log file and
+                        // not shown in the grid.
                         Reconnect();
                     }
                     // With a 1 ms sleep, the connection table is read about a thousand times a
@@ -700,7 +777,7 @@ namespace NetNetServiceExe
                 // Each pass queues a heartbeat request through BOBPGRequest, and SendData then
                 // picks it up from the queue and sends it. A failure here is logged under the
                 // "ReceiveData" name.
-                while (bContinue)
+                while (bContinue && thHeartBeat == Thread.CurrentThread)
                 {
                     try
                     {
@@ -744,7 +821,7 @@ namespace NetNetServiceExe
                     bContinue = false;
 
                     // During a reconnect the client and stream are left open and still assigned.
-                    // ConnectToMELVAZO then replaces them without closing the old ones.
+                    // ConnectToMELVAZO then replaces them and closes the old ones.
                     if (!bIsReconnectAttempt)
                     {
                         nsClient.Close();
@@ -774,6 +851,9 @@ namespace NetNetServiceExe
                 if (!bIsReconnectAttempt)
                 {
                     PublishLog("BOBTCPService.cs", "btnDisconnect_Click", "BOBTCPService stopped", EventType.Information, "", true);
+                    // A manual disconnect lets the operator connect again; KeepAlive's own
+                    // disconnect leaves Connect off while it reconnects.
+                    btnConnect.Enabled = true;
                 }
 
                 StopService();

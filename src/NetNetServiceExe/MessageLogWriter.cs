@@ -148,7 +148,7 @@ namespace NetNetServiceExe
                 string strMessage = "";
                 for (int i = 0; i < bapMessage.Length; i++)
                 {
-                    strMessage += bapMessage[i].ToString();
+                    strMessage += (i > 0 ? " " : "") + bapMessage[i].ToString();
                 }
 
                 strFilePath = strActualFileName + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt";
@@ -193,7 +193,7 @@ namespace NetNetServiceExe
                 string strMessage = "";
                 for (int i = 0; i < bapMessage.Length; i++)
                 {
-                    strMessage += bapMessage[i].ToString();
+                    strMessage += (i > 0 ? " " : "") + bapMessage[i].ToString();
                 }
 
                 strFilePath = strActualFileName + DateTime.Now.Year.ToString() + DateTime.Now.Month.ToString("00") + DateTime.Now.Day.ToString("00") + ".txt";

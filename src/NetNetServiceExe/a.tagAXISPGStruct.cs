@@ -81,9 +81,9 @@ namespace NetNetServiceExe
                 {
                     pAXISPGStruct.MessageCode = PGConfigManager.PG_AXIS_HEARTBEAT_REQUEST_ID;
                 }
-                // The "HB" prefix plus MMyyHHmmss gives 12 characters. IDs repeat when two are
-                // sent within the same second.
-                pAXISPGStruct.TransactionId = "HB" + DateTime.Now.ToString("MMyyHHmmss");
+                // The "HB" prefix plus ddMMyyHHmmss gives 14 characters, within the 20-byte slot.
+                // IDs repeat when two are sent within the same second.
+                pAXISPGStruct.TransactionId = "HB" + DateTime.Now.ToString("ddMMyyHHmmss");
                 qwSendData.WriteMessage(GenerateBytesForHeartBeat(pAXISPGStruct));
             }
             catch (Exception ex)

@@ -76,8 +76,9 @@ namespace NetNetServiceExe
                 pBOBPGStruct.TransactionId = DateTime.Now.ToString("ddMMyyHHmmss");
                 qwSendData.WriteMessage(GenerateBytesForHeartBeat(pBOBPGStruct));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorLog.WriteLog("BOBPGRequest.cs", "SendDataToMELVAZO", ex.ToString());
             }
         }
         public void SendDataToBOBAndUpdatedinDB(string strBankId, string strTxnRefNo, string strUserId, string strGroupId, int intRequestType, string strAccountNo, double dblBlockedAmt, double dblAvailBalance, bool bRespReceived, string strHoldReleaseFlag, string strEnteredBy, string strBatchId)

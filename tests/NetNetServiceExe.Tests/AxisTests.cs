@@ -2,7 +2,10 @@ using System;
 using System.Data;
 using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
 using FT.GenericBL;
 using MSMQHandler;
@@ -108,6 +111,127 @@ namespace NetNetServiceExe.Tests
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains(
                 "Invalid message packet sent, so the packet has been discarded :: Message Code - 555555 :: Transaction Id - " + strRef)));
             Assert.DoesNotContain(strRef, TestSupport.Records("axis.log"));
+        }
+
+        [Fact]
+        public void ReplySplitAcrossTwoReadsIsRecorded()
+        {
+            TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
+            tlSwitch.Start();
+            TcpClient tcSwitch;
+            AXISTCPService frmAxis = ConnectToTestSwitch(tlSwitch, out tcSwitch);
+            try
+            {
+                string strRef = NewBankRef("SP");
+                byte[] baReply = InquiryReply(strRef);
+                tcSwitch.GetStream().Write(baReply, 0, 60);
+                Thread.Sleep(500);
+                tcSwitch.GetStream().Write(baReply, 60, baReply.Length - 60);
+
+                DataRow drReply = WaitForBankReply("AXISHOLD", strRef);
+                Assert.NotNull(drReply);
+                Assert.Equal("000", Convert.ToString(drReply["sResponseCode"]));
+                Assert.Equal(120000m, Convert.ToDecimal(drReply["nAvailBalance"]));
+            }
+            finally
+            {
+                Disconnect(frmAxis, tlSwitch, tcSwitch);
+            }
+        }
+
+        [Fact]
+        public void ConnectIsOfferedAgainAfterDisconnectAndConnectsAgain()
+        {
+            TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
+            tlSwitch.Start();
+            TcpClient tcSwitch;
+            AXISTCPService frmAxis = ConnectToTestSwitch(tlSwitch, out tcSwitch);
+            TestSupport.Control<Button>(frmAxis, "btnDisconnect").PerformClick();
+            tcSwitch.Close();
+            try
+            {
+                Assert.True(TestSupport.Control<Button>(frmAxis, "btnConnect").Enabled);
+                TestSupport.Control<Button>(frmAxis, "btnConnect").PerformClick();
+                tcSwitch = tlSwitch.AcceptTcpClient();
+                string strRef = NewBankRef("RC");
+                byte[] baReply = InquiryReply(strRef);
+                tcSwitch.GetStream().Write(baReply, 0, baReply.Length);
+                Assert.NotNull(WaitForBankReply("AXISHOLD", strRef));
+            }
+            finally
+            {
+                Disconnect(frmAxis, tlSwitch, tcSwitch);
+            }
+        }
+
+        [Fact]
+        public void AfterAReconnectOnlyTheNewHeartBeatThreadSends()
+        {
+            int iInterval = PGConfigManager.PG_AXIS_HEARTBEAT_REQUEST_INTERVAL;
+            TestSupport.SetSetting("PG_AXIS_HEARTBEAT_REQUEST_INTERVAL", "1000");
+            TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
+            tlSwitch.Start();
+            TcpClient tcSwitch;
+            AXISTCPService frmAxis = ConnectToTestSwitch(tlSwitch, out tcSwitch);
+            try
+            {
+                // The link drops (reset) and KeepAlive connects again.
+                Thread.Sleep(1500);
+                tcSwitch.LingerState = new LingerOption(true, 0);
+                tcSwitch.Close();
+                tcSwitch = tlSwitch.AcceptTcpClient();
+                Thread.Sleep(3500);
+
+                // One heartbeat a second on the new link, one frame each.
+                byte[] baRead = new byte[65536];
+                int iBytes = tcSwitch.GetStream().Read(baRead, 0, baRead.Length);
+                int iFrames = 0;
+                for (int i = 0; i + 4 <= iBytes; i += 4 + Convert.ToInt32(Encoding.ASCII.GetString(baRead, i, 4)))
+                {
+                    iFrames++;
+                }
+                Assert.InRange(iFrames, 3, 5);
+            }
+            finally
+            {
+                TestSupport.SetSetting("PG_AXIS_HEARTBEAT_REQUEST_INTERVAL", Convert.ToString(iInterval));
+                Disconnect(frmAxis, tlSwitch, tcSwitch);
+            }
+        }
+
+        /// <summary>
+        /// A second window, connected to a switch that the test plays (the listener), and the
+        /// connection it opened there.
+        /// </summary>
+        private static AXISTCPService ConnectToTestSwitch(TcpListener tlSwitch, out TcpClient tcSwitch)
+        {
+            AXISTCPService frmAxis = new AXISTCPService();
+            frmAxis.Show();
+            TestSupport.Control<TextBox>(frmAxis, "txtPort").Text = Convert.ToString(((IPEndPoint)tlSwitch.LocalEndpoint).Port);
+            TestSupport.Control<Button>(frmAxis, "btnConnect").PerformClick();
+            tcSwitch = tlSwitch.AcceptTcpClient();
+            return frmAxis;
+        }
+
+        private static void Disconnect(AXISTCPService frmAxis, TcpListener tlSwitch, TcpClient tcSwitch)
+        {
+            TestSupport.Control<Button>(frmAxis, "btnDisconnect").PerformClick();
+            frmAxis.Hide();
+            tcSwitch.Close();
+            tlSwitch.Stop();
+        }
+
+        /// <summary>
+        /// A balance-inquiry reply as the AXIS switch sends it: 4-digit length, MTI, a bitmap ending
+        /// in '(', then the reference at 6, the response code "000" at 56 and the balances at 93.
+        /// </summary>
+        private static byte[] InquiryReply(string strRef)
+        {
+            string strBody = (("390000" + strRef).PadRight(56) + "000").PadRight(93) + "+0000000000150000+0000000000120000+0000000000030000".PadRight(85);
+            byte[] baBitmap = new byte[16];
+            baBitmap[0] = 0xA0;
+            baBitmap[15] = 0x28;
+            return Encoding.ASCII.GetBytes((20 + strBody.Length).ToString("D4") + "1210").Concat(baBitmap).Concat(Encoding.ASCII.GetBytes(strBody)).ToArray();
         }
     }
 }

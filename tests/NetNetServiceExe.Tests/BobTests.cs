@@ -1,8 +1,14 @@
 using System;
 using System.Data;
 using System.Drawing;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Windows.Forms;
+using Solab.Iso8583;
+using Solab.Iso8583.Parsing;
 using Xunit;
 using static NetNetServiceExe.Tests.TestSupport;
 
@@ -19,8 +25,7 @@ namespace NetNetServiceExe.Tests
 
         public BobServiceFixture()
         {
-            // The window parses one reply per socket read, so a heartbeat reply read together with
-            // a bank reply hides the bank reply: only the heartbeat sent at Connect while tests run.
+            // Only the heartbeat sent at Connect while tests run.
             TestSupport.SetSetting("PG_MELVAZO_HEARTBEAT_REQUEST_INTERVAL", "3600000");
             Form = new BOBTCPService();
             Form.Show();
@@ -94,6 +99,101 @@ namespace NetNetServiceExe.Tests
             Assert.Equal(2, Convert.ToInt32(drReply["nRequestType"]));
             Assert.Equal(decAvailableBefore, SwitchBook("bob-accounts.txt", SMALL_ACCOUNT)[0]);
             Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objFixture.Form).Contains("Failure Transaction for Transaction Reference No - " + strRef + " : Response Code - 116")));
+        }
+
+        [Fact]
+        public void RepliesSplitAcrossReadsOrReadTogetherAreAllRecorded()
+        {
+            TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
+            tlSwitch.Start();
+            BOBTCPService frmBob = ConnectToTestSwitch(tlSwitch);
+            TcpClient tcSwitch = tlSwitch.AcceptTcpClient();
+            try
+            {
+                string strFirstRef = NewBankRef("S1");
+                string strSecondRef = NewBankRef("S2");
+                // The first reply split across two writes, the second write ending with a heartbeat
+                // reply and a second bank reply.
+                byte[] baFirst = Reply("310000.xml", 0x1210, strFirstRef, "000");
+                byte[] baRest = baFirst.Skip(30).Concat(Reply("1804.xml", 0x1814, "HB0000000001", "800")).Concat(Reply("310000.xml", 0x1210, strSecondRef, "000")).ToArray();
+                tcSwitch.GetStream().Write(baFirst, 0, 30);
+                Thread.Sleep(500);
+                tcSwitch.GetStream().Write(baRest, 0, baRest.Length);
+
+                DataRow drFirst = WaitForBankReply("BOB", strFirstRef);
+                Assert.NotNull(drFirst);
+                Assert.Equal(1200m, Convert.ToDecimal(drFirst["nAvailBalance"]));
+                Assert.NotNull(WaitForBankReply("BOB", strSecondRef));
+            }
+            finally
+            {
+                TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
+                frmBob.Hide();
+                tcSwitch.Close();
+                tlSwitch.Stop();
+            }
+        }
+
+        [Fact]
+        public void AfterAReconnectOneKeepAliveReconnectsTheNextDrop()
+        {
+            TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
+            tlSwitch.Start();
+            BOBTCPService frmBob = ConnectToTestSwitch(tlSwitch);
+            TcpClient tcSwitch = tlSwitch.AcceptTcpClient();
+            try
+            {
+                // Two drops (resets): each is followed by one reconnect, and no more.
+                for (int i = 0; i < 2; i++)
+                {
+                    tcSwitch.LingerState = new LingerOption(true, 0);
+                    tcSwitch.Close();
+                    tcSwitch = tlSwitch.AcceptTcpClient();
+                    Thread.Sleep(2000);
+                }
+                Assert.False(tlSwitch.Pending());
+            }
+            finally
+            {
+                TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
+                frmBob.Hide();
+                tcSwitch.Close();
+                tlSwitch.Stop();
+            }
+        }
+
+        /// <summary>A second window, connected to a switch that the test plays (the listener).</summary>
+        private static BOBTCPService ConnectToTestSwitch(TcpListener tlSwitch)
+        {
+            BOBTCPService frmBob = new BOBTCPService();
+            frmBob.Show();
+            TestSupport.Control<TextBox>(frmBob, "txtPort").Text = Convert.ToString(((IPEndPoint)tlSwitch.LocalEndpoint).Port);
+            TestSupport.Control<Button>(frmBob, "btnConnect").PerformClick();
+            return frmBob;
+        }
+
+        /// <summary>
+        /// A reply as the BOB switch sends it (no length header), built with the window's format
+        /// file: for 1210 the markers' F2 and F3 and F48 "+1500.00+1200.00", for 1814 a heartbeat's.
+        /// </summary>
+        private static byte[] Reply(string strFormatFile, int iType, string strRef, string strCode)
+        {
+            IsoMessage msgReply = ConfigParser.CreateFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BOBFormatFiles", strFormatFile)).NewMessage(iType);
+            msgReply.SetValue(3, iType == 0x1210 ? "310000" : "990000", IsoType.NUMERIC, 6);
+            msgReply.SetValue(11, strRef, IsoType.ALPHA, 12);
+            msgReply.SetValue(39, strCode, IsoType.NUMERIC, 3);
+            if (iType == 0x1210)
+            {
+                msgReply.SetValue(2, "1111111111", IsoType.LLVAR, 0);
+                msgReply.SetValue(48, "+1500.00+1200.00", IsoType.LLLVAR, 0);
+            }
+            else
+            {
+                msgReply.SetValue(123, "001", IsoType.LLLVAR, 0);
+            }
+            MemoryStream msReply = new MemoryStream();
+            msgReply.Write(msReply, 0, false, "N");
+            return msReply.ToArray();
         }
     }
 }

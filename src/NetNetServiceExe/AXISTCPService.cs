@@ -1054,9 +1054,8 @@ namespace NetNetServiceExe
         /// Runs for the life of the form, as a background thread. Once a second it checks whether
         /// the socket's local endpoint still appears in the OS active TCP table (the remote
         /// endpoint of a socket the peer has reset cannot be read under mono). If it is missing,
-        /// it ends the worker
-        /// loops, tidies up through the disconnect path, reconnects, then waits the reconnect
-        /// interval before checking again. If the reconnect fails, the old tcpClient is checked
+        /// it ends the worker loops, tidies up through the disconnect path, reconnects, then
+        /// waits the reconnect interval before checking again. If the reconnect fails, the old tcpClient is checked
         /// again next time, so retries continue. An error in one pass is logged to the file and
         /// the next pass goes on.
         /// </summary>

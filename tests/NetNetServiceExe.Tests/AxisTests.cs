@@ -152,7 +152,7 @@ namespace NetNetServiceExe.Tests
             {
                 Assert.True(TestSupport.Control<Button>(frmAxis, "btnConnect").Enabled);
                 TestSupport.Control<Button>(frmAxis, "btnConnect").PerformClick();
-                tcSwitch = tlSwitch.AcceptTcpClient();
+                tcSwitch = AcceptWindow(tlSwitch);
                 string strRef = NewBankRef("RC");
                 byte[] baReply = InquiryReply(strRef);
                 tcSwitch.GetStream().Write(baReply, 0, baReply.Length);
@@ -179,7 +179,7 @@ namespace NetNetServiceExe.Tests
                 Thread.Sleep(1500);
                 tcSwitch.LingerState = new LingerOption(true, 0);
                 tcSwitch.Close();
-                tcSwitch = tlSwitch.AcceptTcpClient();
+                tcSwitch = AcceptWindow(tlSwitch);
                 Thread.Sleep(3500);
 
                 // One heartbeat a second on the new link, one frame each.
@@ -209,16 +209,20 @@ namespace NetNetServiceExe.Tests
             frmAxis.Show();
             TestSupport.Control<TextBox>(frmAxis, "txtPort").Text = Convert.ToString(((IPEndPoint)tlSwitch.LocalEndpoint).Port);
             TestSupport.Control<Button>(frmAxis, "btnConnect").PerformClick();
-            tcSwitch = tlSwitch.AcceptTcpClient();
+            tcSwitch = AcceptWindow(tlSwitch);
             return frmAxis;
         }
 
+        /// <summary>
+        /// Disconnects the second window and records the link as the shared window left it (up).
+        /// </summary>
         private static void Disconnect(AXISTCPService frmAxis, TcpListener tlSwitch, TcpClient tcSwitch)
         {
             TestSupport.Control<Button>(frmAxis, "btnDisconnect").PerformClick();
             frmAxis.Hide();
             tcSwitch.Close();
             tlSwitch.Stop();
+            TestSupport.Query("PaymentGateway", "Exec stp_PGUpdateBOBConnectionDetails @b, @s", "@b", "AXISHOLD", "@s", true);
         }
 
         /// <summary>

@@ -107,7 +107,7 @@ namespace NetNetServiceExe.Tests
             TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
             tlSwitch.Start();
             BOBTCPService frmBob = ConnectToTestSwitch(tlSwitch);
-            TcpClient tcSwitch = tlSwitch.AcceptTcpClient();
+            TcpClient tcSwitch = AcceptWindow(tlSwitch);
             try
             {
                 string strFirstRef = NewBankRef("S1");
@@ -127,10 +127,7 @@ namespace NetNetServiceExe.Tests
             }
             finally
             {
-                TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
-                frmBob.Hide();
-                tcSwitch.Close();
-                tlSwitch.Stop();
+                Disconnect(frmBob, tlSwitch, tcSwitch);
             }
         }
 
@@ -140,7 +137,7 @@ namespace NetNetServiceExe.Tests
             TcpListener tlSwitch = new TcpListener(IPAddress.Loopback, 0);
             tlSwitch.Start();
             BOBTCPService frmBob = ConnectToTestSwitch(tlSwitch);
-            TcpClient tcSwitch = tlSwitch.AcceptTcpClient();
+            TcpClient tcSwitch = AcceptWindow(tlSwitch);
             try
             {
                 // Two drops (resets): each is followed by one reconnect, and no more.
@@ -148,17 +145,14 @@ namespace NetNetServiceExe.Tests
                 {
                     tcSwitch.LingerState = new LingerOption(true, 0);
                     tcSwitch.Close();
-                    tcSwitch = tlSwitch.AcceptTcpClient();
+                    tcSwitch = AcceptWindow(tlSwitch);
                     Thread.Sleep(2000);
                 }
                 Assert.False(tlSwitch.Pending());
             }
             finally
             {
-                TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
-                frmBob.Hide();
-                tcSwitch.Close();
-                tlSwitch.Stop();
+                Disconnect(frmBob, tlSwitch, tcSwitch);
             }
         }
 
@@ -170,6 +164,18 @@ namespace NetNetServiceExe.Tests
             TestSupport.Control<TextBox>(frmBob, "txtPort").Text = Convert.ToString(((IPEndPoint)tlSwitch.LocalEndpoint).Port);
             TestSupport.Control<Button>(frmBob, "btnConnect").PerformClick();
             return frmBob;
+        }
+
+        /// <summary>
+        /// Disconnects the second window and records the link as the shared window left it (up).
+        /// </summary>
+        private static void Disconnect(BOBTCPService frmBob, TcpListener tlSwitch, TcpClient tcSwitch)
+        {
+            TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
+            frmBob.Hide();
+            tcSwitch.Close();
+            tlSwitch.Stop();
+            TestSupport.Query("PaymentGateway", "Exec stp_PGUpdateBOBConnectionDetails @b, @s", "@b", "BOB", "@s", true);
         }
 
         /// <summary>

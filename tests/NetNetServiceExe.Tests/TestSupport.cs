@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
@@ -194,6 +195,14 @@ namespace NetNetServiceExe.Tests
                 return drRow != null;
             });
             return drRow;
+        }
+
+        /// <summary>The next connection a window opens to a switch the test plays (at most 15 s).</summary>
+        public static TcpClient AcceptWindow(TcpListener tlSwitch)
+        {
+            System.Threading.Tasks.Task<TcpClient> tAccept = tlSwitch.AcceptTcpClientAsync();
+            Assert.True(tAccept.Wait(15000), "the window did not connect");
+            return tAccept.Result;
         }
 
         /// <summary>

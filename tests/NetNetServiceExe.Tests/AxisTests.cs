@@ -176,11 +176,11 @@ namespace NetNetServiceExe.Tests
             try
             {
                 // The link drops (reset) and KeepAlive connects again.
-                Thread.Sleep(1500);
+                TestSupport.WaitUntil(() => false, 1500);
                 tcSwitch.LingerState = new LingerOption(true, 0);
                 tcSwitch.Close();
                 tcSwitch = AcceptWindow(tlSwitch);
-                Thread.Sleep(3500);
+                TestSupport.WaitUntil(() => false, 3500);
 
                 // One heartbeat a second on the new link, one frame each.
                 byte[] baRead = new byte[65536];

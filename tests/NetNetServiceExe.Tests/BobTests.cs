@@ -146,7 +146,7 @@ namespace NetNetServiceExe.Tests
                     tcSwitch.LingerState = new LingerOption(true, 0);
                     tcSwitch.Close();
                     tcSwitch = AcceptWindow(tlSwitch);
-                    Thread.Sleep(2000);
+                    TestSupport.WaitUntil(() => false, 2000);
                 }
                 Assert.False(tlSwitch.Pending());
             }

@@ -197,12 +197,14 @@ namespace NetNetServiceExe.Tests
             return drRow;
         }
 
-        /// <summary>The next connection a window opens to a switch the test plays (at most 15 s).</summary>
+        /// <summary>
+        /// The next connection a window opens to a switch the test plays (at most 15 s), waiting
+        /// as WaitUntil does, so the window's log lines are taken meanwhile.
+        /// </summary>
         public static TcpClient AcceptWindow(TcpListener tlSwitch)
         {
-            System.Threading.Tasks.Task<TcpClient> tAccept = tlSwitch.AcceptTcpClientAsync();
-            Assert.True(tAccept.Wait(15000), "the window did not connect");
-            return tAccept.Result;
+            Assert.True(WaitUntil(() => tlSwitch.Pending(), 15000), "the window did not connect");
+            return tlSwitch.AcceptTcpClient();
         }
 
         /// <summary>

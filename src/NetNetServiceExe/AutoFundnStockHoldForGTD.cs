@@ -56,10 +56,12 @@ namespace NetNetServiceExe
         private Dictionary<string, Boolean> ServiceToManagerConnectionList = new Dictionary<string, Boolean>();
 
         /// <summary>
-        /// Fund holds sent to the bank and waiting for responses. Written by ProcessData and read
-        /// and cleared by FundHoldScheduler.
+        /// Fund holds sent to the bank and waiting for responses. Written by ProcessData; read by
+        /// FundHoldScheduler, which removes each hold once its response is processed. Both take
+        /// objFundHoldLock.
         /// </summary>
         private List<GTDFundHold> lstGTDFundHold = new List<GTDFundHold>();
+        private readonly object objFundHoldLock = new object();
 
         string strFundHoldLogFolderPath = Application.StartupPath + "\\GTDFundStockHoldLogs";
         string strEmailTemplate = string.Empty;
@@ -489,10 +491,9 @@ namespace NetNetServiceExe
             {
                 while (bContinue)
                 {
-                    // A new list is made each cycle. The scheduler thread reads this field on
-                    // every pass, so it picks up the new instance.
-                    lstGTDFundHold = new List<GTDFundHold>();
-
+                    // A failing cycle is logged and the loop polls again after the pause below.
+                    try
+                    {
                     PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Checking for Fund & Stock Hold Initiation Time", EventType.Information, true);
                     string strIsAllGTDHoldDone = Convert.ToString(dbWebAdmin.ExecuteScalar("stp_WAGetGTDHoldInitiationDetails"));
 
@@ -581,6 +582,13 @@ namespace NetNetServiceExe
                                             // ProcessFundHoldResponses looks up responses by this
                                             // id.
                                             string strBatchId = "GTC_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+                                            // A new list for each batch, as the scheduler looks the
+                                            // list up by one batch id. The scheduler thread reads
+                                            // this field on every pass, so it picks up the new instance.
+                                            lock (objFundHoldLock)
+                                            {
+                                                lstGTDFundHold = new List<GTDFundHold>();
+                                            }
                                             foreach (DataRow dr in dtProcessedUserData.Rows)
                                             {
                                                 //Get the Bank Product Mapping details based on the Manager IP
@@ -653,7 +661,10 @@ namespace NetNetServiceExe
                                                                     objGTDFundHold.BatchId = strBatchId;
                                                                     // Only holds that reached the bank call without an
                                                                     // exception are queued for response processing.
-                                                                    lstGTDFundHold.Add(objGTDFundHold);
+                                                                    lock (objFundHoldLock)
+                                                                    {
+                                                                        lstGTDFundHold.Add(objGTDFundHold);
+                                                                    }
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
@@ -1089,6 +1100,14 @@ namespace NetNetServiceExe
                     {
                         PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Fund & Stock Hold processing will not be started as the Initiation Time is greater than the current time", EventType.Information, true);
                     }
+                    }
+                    catch (ThreadAbortException)
+                    {
+                    }
+                    catch (Exception ex)
+                    {
+                        LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", ex.ToString(), MessageType.Error);
+                    }
                     
                     // iTimeIntChkDB is in seconds. For example, 30 gives a 30 000 ms pause between
                     // checks.
@@ -1117,16 +1136,17 @@ namespace NetNetServiceExe
             {
                 while (bFundHoldContinue)
                 {
-                    if (lstGTDFundHold.Count > 0)
+                    lock (objFundHoldLock)
                     {
-                        if (ProcessFundHoldResponses(lstGTDFundHold))
+                        if (lstGTDFundHold.Count > 0)
                         {
-                            lstGTDFundHold.Clear();
+                            // ProcessFundHoldResponses removes the holds whose responses it
+                            // processed. Holds still waiting for the bank stay for the next pass.
+                            ProcessFundHoldResponses(lstGTDFundHold);
+                            PublishLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD_Load", "Fund Hold for GTD process completed", EventType.Information, true);
                         }
-                        PublishLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD_Load", "Fund Hold for GTD process completed", EventType.Information, true);
                     }
-                    // Polls the shared list at the same interval as ProcessData. The list is
-                    // cleared only when processing reports true.
+                    // Polls the shared list at the same interval as ProcessData.
                     Thread.Sleep(iTimeIntChkDB * 1000);
                 }
             }
@@ -1153,7 +1173,7 @@ namespace NetNetServiceExe
             bool bStatus = false;
             try
             {
-                // Returns false for an empty list, so the scheduler leaves the list as it is.
+                // Returns false for an empty list, which is left as it is.
                 if (lstGTDFundHoldData.Count > 0)
                 {
                     PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Total GTD Fund Hold Requests to be processed for response - " + lstGTDFundHoldData.Count, EventType.Information, true);
@@ -1303,10 +1323,11 @@ namespace NetNetServiceExe
                                                 tagDepositStruct depositInfo = new tagDepositStruct();
                                                 depositInfo.DealerId = lstScrip.ClientId;
                                                 depositInfo.Periodicity = long.Parse(vVectorPeriodicitySplitted[i]);
-                                                // Converts rupees to paisa and truncates toward
-                                                // zero. For example, 1250.50 becomes 125050, and a
-                                                // value whose product is 10099.9 becomes 10099.
-                                                depositInfo.CashCollateral = (long)(lstScrip.Amount * 100);
+                                                // Converts rupees to paisa, rounded to the nearest
+                                                // paisa. For example, 1250.50 becomes 125050, and
+                                                // 1024.10, whose product is 102409.99999999999,
+                                                // becomes 102410.
+                                                depositInfo.CashCollateral = (long)Math.Round(lstScrip.Amount * 100);
                                                 depositInfo.GroupId = lstScrip.GroupId;
                                                 depositInfo.ManagerId = lstScrip.ManagerIP;
                                                 depositInfo.TransactionId = lstScrip.PGTransactionRefNo;
@@ -1465,9 +1486,9 @@ namespace NetNetServiceExe
                             }
                         }//end of foreach
 
-                        // Empties the shared field list, not only the list passed in. A true
-                        // result makes the scheduler clear the list again.
-                        lstGTDFundHold.Clear();
+                        // Removes only the holds that got a result row. Holds whose response has
+                        // not come yet stay in the list for the next pass.
+                        lstGTDFundHoldData.RemoveAll(x => dtResults.AsEnumerable().Any(r => r.Field<string>("Transaction Ref. No.") == x.PGTransactionRefNo));
                         bStatus = true;
 
                         if (dtResults.Rows.Count > 0)
@@ -1609,25 +1630,21 @@ namespace NetNetServiceExe
                     LogWriter.WriteLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessBOBDPBankRequest", "RequestType : " + objDPRequest.MessageType + "\\nRequest to Bank : \\n" + xmlupload, MessageType.Information);
                     HttpWebRequest req = WebRequest.Create(new Uri(xmlupload)) as HttpWebRequest;
                     req.Method = strRequestMethod;
-                    HttpWebResponse rep = (HttpWebResponse)req.GetResponse();
-                    BinaryReader sr = new BinaryReader(rep.GetResponseStream());
                     string response = string.Empty;
-                    while (true)
+                    // The whole response is read, and the reader and response are closed even
+                    // when reading throws.
+                    using (HttpWebResponse rep = (HttpWebResponse)req.GetResponse())
+                    using (StreamReader sr = new StreamReader(rep.GetResponseStream(), System.Text.Encoding.ASCII))
                     {
-                        byte[] temp = sr.ReadBytes(4096);
-                        if (temp.Length == 0) break;
-
-                        response += System.Text.Encoding.ASCII.GetString(temp);
-
-                        // The text accumulated so far is parsed after each 4096-byte read, so the
-                        // response must form complete XML at every chunk boundary.
-                        System.Xml.Linq.XElement rxml = System.Xml.Linq.XElement.Parse(response);
-                        System.Xml.Linq.XElement xelem = new System.Xml.Linq.XElement("Error_Description", "");
-                        foreach (var e in rxml.Element("TXNDTL").Elements())
-                            if (e.Name == "RESPDESC") xelem = e;
+                        response = sr.ReadToEnd();
                     }
-                    sr.Close();
-                    rep.Close();
+
+                    // The whole response is parsed. A response without a direct TXNDTL element
+                    // leaves the description empty.
+                    System.Xml.Linq.XElement rxml = System.Xml.Linq.XElement.Parse(response);
+                    System.Xml.Linq.XElement xelem = new System.Xml.Linq.XElement("Error_Description", "");
+                    foreach (var e in rxml.Elements("TXNDTL").Elements())
+                        if (e.Name == "RESPDESC") xelem = e;
                     // Unescapes angle brackets and drops everything before <DPIFTXN>, so the
                     // parser receives just the transaction XML.
                     string strContent = response.Replace("&lt;", "<").Replace("&gt;", ">");
@@ -1792,6 +1809,7 @@ namespace NetNetServiceExe
         private bool SendFailedRecordsReport(DataTable dtRecordsCount, DataTable dtFailedRecordLog, string strFileName, string strSubject)
         {
             SmtpClient sc = null;
+            MailMessage mailMSG4SenderReqDate = null;
             Boolean isSend = false;
             try
             {
@@ -1842,7 +1860,7 @@ namespace NetNetServiceExe
                 //Send Email
                 string strSenderEmailId = GenericConfigManager.SMTP_RESETPASSMAIL_FROM;
                 string mailBodyReqDate = MailBody(dtRecordsCount, strEmailTemplate);
-                MailMessage mailMSG4SenderReqDate = new MailMessage();
+                mailMSG4SenderReqDate = new MailMessage();
                 mailMSG4SenderReqDate.Body = mailBodyReqDate;
                 mailMSG4SenderReqDate.Subject = strSubject;
                 mailMSG4SenderReqDate.From = new MailAddress(strSenderEmailId);
@@ -1902,6 +1920,11 @@ namespace NetNetServiceExe
                 if (sc != null)
                 {
                     sc.Dispose();
+                }
+                // Disposing the message closes the attached CSV file.
+                if (mailMSG4SenderReqDate != null)
+                {
+                    mailMSG4SenderReqDate.Dispose();
                 }
             }
 

@@ -3,7 +3,10 @@ using System.Data;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Messaging;
 using System.Windows.Forms;
+using FT.GenericBL;
+using MSMQHandler;
 using Xunit;
 
 namespace NetNetServiceExe.Tests
@@ -21,6 +24,7 @@ namespace NetNetServiceExe.Tests
     {
         private const string USER1 = "GTDUSER1";
         private const string USER2 = "GTDUSER2";
+        private const string USER3 = "GTDUSER3";
         private const string GROUP = "GTDGRP";
         /// <summary>GTDUSER1's client key at the depository (DP id + client id), as shipped.</summary>
         private const string CLIENT_KEY1 = "1203320000012345";
@@ -186,6 +190,58 @@ namespace NetNetServiceExe.Tests
             finally
             {
                 Stop(frm);
+            }
+        }
+
+        [Fact]
+        public void AHoldWhoseBankReplyComesAfterTheSchedulersFirstLookIsProcessedLater()
+        {
+            // The hold waits in a queue of its own until the scheduler has looked once, then goes on
+            // to the BOB window as if the bank had been slow.
+            string strBobQueue = PGConfigManager.PG_BOB_WRITE_QUEUEPATH;
+            string strHeldQueue = ".\\private$\\gtdheld" + DateTime.Now.Ticks;
+            TestSupport.SetSetting("PG_BOB_WRITE_QUEUEPATH", strHeldQueue);
+            AddOrder(USER1, "B", "", 1, 100m);
+            AutoFundnStockHoldForGTD frm = null;
+            try
+            {
+                frm = RunOnePass();
+                Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(frm).Contains("Fund Hold for GTD process completed")));
+                string strRef = Convert.ToString(TestSupport.Query("PaymentGateway", "SELECT sTxnRefNo FROM tbl_PGBOBRequest WHERE sBankId = @b AND sUserId = @u ORDER BY nId DESC LIMIT 1", "@b", "BOB", "@u", USER1).Rows[0][0]);
+                using (MessageQueue mq = new MessageQueue(strHeldQueue))
+                {
+                    mq.Formatter = new BinaryMessageFormatter();
+                    new OrdrEQueuewriter(strBobQueue, MSMQHandler.MessageFormat.Binary).WriteMessage((byte[])mq.Receive(TimeSpan.FromSeconds(10)).Body);
+                }
+                Assert.NotNull(TestSupport.WaitForBankReply("BOB", strRef));
+                Assert.True(TestSupport.WaitUntil(() => TestSupport.Query("PaymentGateway", "SELECT 1 FROM tbl_PGGTDFundHoldRequests WHERE sTxnRefNo = @r AND nStatus = 1", "@r", strRef).Rows.Count == 1), "hold not processed after its reply");
+            }
+            finally
+            {
+                TestSupport.SetSetting("PG_BOB_WRITE_QUEUEPATH", strBobQueue);
+                if (frm != null)
+                {
+                    Stop(frm);
+                }
+            }
+        }
+
+        [Fact]
+        public void APassThatFailsOnAShortBeneficiaryIdIsFollowedByTheNextPass()
+        {
+            TestSupport.Query("ODIN", "INSERT INTO tbl_ClientDPAccount (sClientId, sGroupId, sDPBankId, sDPId, sDPClientId) VALUES (@u, @g, 'BOB', '1203', '')", "@u", USER3, "@g", GROUP);
+            AddOrder(USER3, "S", ISIN_HELD, 1, 0m);
+            AutoFundnStockHoldForGTD frm = new AutoFundnStockHoldForGTD();
+            frm.Show();
+            try
+            {
+                TestSupport.Control<Button>(frm, "btnStart").PerformClick();
+                Assert.True(TestSupport.WaitUntil(() => TestSupport.Occurrences(TestSupport.ListText(frm), "Sell Orders count for GTD from Manager IP") >= 2), "no pass after the failed one: " + TestSupport.ListText(frm));
+            }
+            finally
+            {
+                Stop(frm);
+                TestSupport.Query("ODIN", "DELETE FROM tbl_ClientDPAccount WHERE sClientId = @u", "@u", USER3);
             }
         }
 

@@ -202,6 +202,7 @@ public class AllDPResponse
                             intFreeQty = 0;
                             intBlockedQty = 0;
                             intAvailableQty = 0;
+                            intUPQty = 0;
 
                             if (IsNumeric(strFreeQty) == true)
                             {

@@ -131,9 +131,9 @@ public static class clsDPAutoHoldProcessor
         }
     }
     /// <summary>
-    /// Posts one hold request to the node service at strServiceURL + "dpAutoHold". Only failures
-    /// get a detailed message. On success strMessage is not reset, so the log line below repeats
-    /// whatever the last message was. sSource is only written to the log, never sent.
+    /// Posts one hold request to the node service at strServiceURL + "dpAutoHold". The log line
+    /// below names the request and its status, with the reason for a failure. sSource is only
+    /// written to the log, never sent.
     /// </summary>
     private static void ProcessAutoHoldRequest(string sUserId, string sGroupId, string sProductCode, string sTraceId,string sTenantId,string sSource="")
     {
@@ -167,6 +167,10 @@ public static class clsDPAutoHoldProcessor
                         strMsg = " Reason:" + objResult.message;
                     }
                     strMessage = "Request & response Details for ReqTraceNo:" + sTraceId + " UserId:" + sUserId + " GroupId:" + sGroupId + " ProductCode: " + sProductCode + strSourceMsg + " Status : Failure" + strMsg;
+                }
+                else
+                {
+                    strMessage = "Request & response Details for ReqTraceNo:" + sTraceId + " UserId:" + sUserId + " GroupId:" + sGroupId + " ProductCode: " + sProductCode + (sSource != "" ? " Source:" + sSource : "") + " Status : Success";
                 }
             }
             else

@@ -39,8 +39,8 @@ using FT.GenericBL;
     #region "Private Methods"
 
         /// <summary>
-        /// Returns false only when building or writing the message throws. If GenerateDPBytes
-        /// returns null, WriteMessage is given null.
+        /// Returns false when building or writing the message fails. If GenerateDPBytes returns
+        /// null, WriteMessage throws on it, so that also returns false.
         /// </summary>
         private bool SendDataToOMS()
         {
@@ -65,9 +65,9 @@ using FT.GenericBL;
     /// <summary>
     /// Fills the properties from the arguments, sends to the order system, then inserts the request
     /// row inside a transaction. The queue write is not part of that transaction, so a rolled-back
-    /// insert leaves a message that has already been sent. The method returns "Y" even when the
-    /// insert fails; "N" comes back only if opening the connection or starting the transaction
-    /// throws.
+    /// insert leaves a message that has already been sent. The method returns "Y" when both the
+    /// send and the insert succeed; "N" when the send fails (no row is inserted), the insert fails,
+    /// or opening the connection or starting the transaction throws.
     /// </summary>
     public string DPAllocDeallocRequest(string strpManagerIp, string strOdinConnection, string strDPConnection,
         string strpUserId, string strpGroupId, string strpExchange,
@@ -106,8 +106,11 @@ using FT.GenericBL;
                 TxnRefNo = strTxnRefNo;
                 RequestStatusFlag = "Y";
 
-                // The result is ignored, so a failed send is still recorded as a request.
-                SendDataToOMS();
+                // A failed send is not recorded as a request.
+                if (!SendDataToOMS())
+                {
+                    return "N";
+                }
 
                 strStoredProcedure = "Exec stp_InsertDPOMSRequest @TxnRefNo, @DealerId, @GroupId, @DealerCode, @MGRDealerId, ";
                 strStoredProcedure = strStoredProcedure + "@ManagerId, @Exchange, @DPBankId, @DPBenificiaryId, @ISIN, @IncrementalQuantity, ";
@@ -140,6 +143,7 @@ using FT.GenericBL;
             {
                 myTrans.Rollback();
                 ErrorLog.WriteLog("clsDPOMSRequest.cs", "DPAllocDeallocRequest", Convert.ToString(ex));
+                return "N";
             }
             finally
             {
@@ -162,8 +166,9 @@ using FT.GenericBL;
     }
 
     /// <summary>
-    /// Encodes the request into the order system's binary layout. Only the allocation message code
-    /// produces bytes; any other code returns null. Integers and doubles use BitConverter, so byte
+    /// Encodes the request into the order system's binary layout. Allocation and deallocation
+    /// share the layout, told apart by the message code in it; null comes back only when the
+    /// encoding throws. Integers and doubles use BitConverter, so byte
     /// order follows the machine, little-endian on x86/x64. Strings are ASCII and copied at their
     /// full length, so a value longer than its slot overwrites the next field, or throws at the end
     /// of the buffer.
@@ -216,7 +221,7 @@ using FT.GenericBL;
             // The two layouts differ only at the tail. The "N" structure ends with the status flag
             // at 119; the new one puts PledgedQuantity at 119 and the flag at 123. The allocation
             // block is therefore 129 or 133 bytes, and the whole message is 208 or 212.
-            if (DPMessageCode == ConfigManager.DP_ALLOCATION_MSGCODE)
+            // Every message code (allocation or deallocation) is built in this one layout.
             {
                 if (PGConfigManager.DP_ALLOCATION_NEW_STRUCTURE == "N")
                 {

@@ -89,8 +89,10 @@ namespace NetNetServiceExe
                             strProductType = arrMsg[5];
                             // The call returns at once and nothing awaits the task. Exceptions
                             // inside the batch are caught and logged in
-                            // ProcessFundUploadHoldRequest, not here.
-                            Task.Run(() => ProcessFundUploadHoldRequest(HoldBatchId, EnteredBy, sDatetime, strUploadType, strddlBank, strProductType));
+                            // ProcessFundUploadHoldRequest, not here. The task takes this
+                            // message's own fields (arrMsg is new for every message), so the next
+                            // message cannot change them before the task starts.
+                            Task.Run(() => ProcessFundUploadHoldRequest(arrMsg[0], arrMsg[1], arrMsg[2], arrMsg[3], arrMsg[4], arrMsg[5]));
                         }
                         else
                         {
@@ -311,9 +313,10 @@ namespace NetNetServiceExe
                                                     drDetail["strManagerVersion"] = strManagerVersion;
                                                     string txnDateTime = DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss");
                                                     // Users are only sent to the bank while the selected
-                                                    // manager is ON. Otherwise they are logged as
+                                                    // manager is ON. Otherwise, or when no manager matched
+                                                    // the active settings (empty id), they are logged as
                                                     // failures and the loop goes on.
-                                                    if (objFA.dcMgrList[strManagerId] == "ON")
+                                                    if (objFA.dcMgrList.ContainsKey(strManagerId) && objFA.dcMgrList[strManagerId] == "ON")
                                                     {
                                                         //Get all the periodisties based on the ODIN version
                                                         List<DataRow> drMapPeriodacities = dtPeridocityMapping.AsEnumerable()

@@ -134,6 +134,31 @@ namespace NetNetServiceExe.Tests
         }
 
         [Fact]
+        public void EveryUserFailsWhenNoActiveManagerMatches()
+        {
+            WaitForManagerConnected();
+            string strBatch = NewId("FM");
+            string strUser = NewId("FM");
+            AddBatch(strBatch, "AXISHOLD", new object[] { strUser, "FUGRP4", 100m, KNOWN_ACCOUNT });
+            try
+            {
+                // The manager's settings row set inactive, so no active settings row matches its IP.
+                TestSupport.Query("WebAdmin", "UPDATE tbl_OdinManagerSettings SET sActive = 'N' WHERE sManagerIP = '127.0.0.1'");
+
+                SendText(PGConfigManager.FUND_UPLOAD_HOLD_QUEUEPATH, strBatch + "|admin|" + DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + "|1|AXISHOLD|1");
+
+                Assert.True(WaitForStatus(strBatch, COMPLETED, 40000), "batch not completed");
+            }
+            finally
+            {
+                TestSupport.Query("WebAdmin", "UPDATE tbl_OdinManagerSettings SET sActive = 'Y' WHERE sManagerIP = '127.0.0.1'");
+            }
+            Assert.Equal(new[] { new object[] { "1", strUser, "100", "Request not sent to Bank as the Odin Manager Status is OFF i.e Inactive" } }, Errors(strBatch));
+            Assert.Equal(1, FailedCount(strBatch));
+            Assert.Equal(0, Requests(strBatch).Rows.Count);
+        }
+
+        [Fact]
         public void ProductSevenIsAllocatedDirectly()
         {
             WaitForManagerConnected();

@@ -166,9 +166,8 @@ using FT.GenericBL;
     }
 
     /// <summary>
-    /// Encodes the request into the order system's binary layout. Allocation and deallocation
-    /// share the layout, told apart by the message code in it; null comes back only when the
-    /// encoding throws. Integers and doubles use BitConverter, so byte
+    /// Encodes the request into the order system's binary layout. Only the allocation message code
+    /// produces bytes; any other code returns null. Integers and doubles use BitConverter, so byte
     /// order follows the machine, little-endian on x86/x64. Strings are ASCII and copied at their
     /// full length, so a value longer than its slot overwrites the next field, or throws at the end
     /// of the buffer.
@@ -221,7 +220,9 @@ using FT.GenericBL;
             // The two layouts differ only at the tail. The "N" structure ends with the status flag
             // at 119; the new one puts PledgedQuantity at 119 and the flag at 123. The allocation
             // block is therefore 129 or 133 bytes, and the whole message is 208 or 212.
-            // Every message code (allocation or deallocation) is built in this one layout.
+            // Only the allocation message code is built; for any other code Result stays null,
+            // WriteMessage throws on it and the request is answered "N".
+            if (DPMessageCode == ConfigManager.DP_ALLOCATION_MSGCODE)
             {
                 if (PGConfigManager.DP_ALLOCATION_NEW_STRUCTURE == "N")
                 {

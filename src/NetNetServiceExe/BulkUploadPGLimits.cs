@@ -38,7 +38,8 @@ namespace NetNetServiceExe
         Database dbPaymentGateway = DatabaseFactory.CreateDatabase(GenericConfigManager.PG_CONN_STRING, true);
 
         /// <summary>
-        /// The polling loop in ProcessData runs while this is true. btnClose_Click clears it.
+        /// The polling loop in ProcessData runs while this is true and the window is not disposed.
+        /// btnClose_Click clears it.
         /// </summary>
         bool bContinue = true;
 
@@ -106,8 +107,8 @@ namespace NetNetServiceExe
 
                 cancelTokensrc = new CancellationTokenSource();
                 // Polling runs off the UI thread so the form stays responsive during database and
-                // queue work. The thread is never cancelled through cancelTokensrc; it stops only
-                // through bContinue or Abort.
+                // queue work. The thread is never cancelled through cancelTokensrc; it stops
+                // through bContinue, Abort, or the window's close box (the window is disposed).
                 thUpload = new Thread(new ThreadStart(ProcessData));
                 thUpload.Start();
             }
@@ -160,9 +161,21 @@ namespace NetNetServiceExe
                         // Each manager's version comes from that manager's own database.
                         // ProcessPGRequest later matches it against sVersionNumber in the
                         // periodicity mapping.
-                        string strManagerVersion = Convert.ToString(DatabaseFactory.CreateDatabase(strODINDBConn, true).ExecuteScalar("stp_GetUserManagerVersion"));
-                        // ManagerVersionList is not cleared between batches, so a version cached
-                        // by an earlier batch is kept even if this batch reads a different one.
+                        string strManagerVersion;
+                        try
+                        {
+                            strManagerVersion = Convert.ToString(DatabaseFactory.CreateDatabase(strODINDBConn, true).ExecuteScalar("stp_GetUserManagerVersion"));
+                        }
+                        catch (Exception ex)
+                        {
+                            // A manager whose database cannot be read counts as not connected, so
+                            // the batch waits for it; the other managers are still read.
+                            ErrorLog.WriteLog("BulkUploadPGLimits.cs", "LoadODINManagerVersions", ex.ToString());
+                            ServiceToManagerConnectionList[strManagerIP] = false;
+                            continue;
+                        }
+                        // ProcessData clears ManagerVersionList for each batch, so the version
+                        // read here is the manager's current one.
                         if (!ManagerVersionList.ContainsKey(strManagerIP))
                         {
                             ManagerVersionList.Add(strManagerIP, strManagerVersion);
@@ -218,9 +231,10 @@ namespace NetNetServiceExe
         private bool WriteBulkPGLimitData(DataTable dtBulkRecords)
         {
             bool bDataImported = false;
+            SqlBulkCopy sqlBulk = null;
             try
             {
-                SqlBulkCopy sqlBulk = new SqlBulkCopy(GenericConfigManager.PG_CONN_STRING);
+                sqlBulk = new SqlBulkCopy(GenericConfigManager.PG_CONN_STRING);
                 sqlBulk.DestinationTableName = "dbo.tbl_PGBulkUploadPGLimits";
                 sqlBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));
                 sqlBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
@@ -243,12 +257,19 @@ namespace NetNetServiceExe
                 sqlBulk.BulkCopyTimeout = 0;
                 sqlBulk.BatchSize = 5000;
                 sqlBulk.WriteToServer(dtBulkRecords);
-                sqlBulk.Close();
             }
             catch (Exception ex)
             {
                 ErrorLog.WriteLog("BulkUploadPGLimits.cs", "WriteBulkPGLimitData", ex.ToString());
                 bDataImported = true;
+            }
+            finally
+            {
+                // Closes the copy's connection after a failed write too.
+                if (sqlBulk != null)
+                {
+                    sqlBulk.Close();
+                }
             }
             return bDataImported;
         }
@@ -274,74 +295,83 @@ namespace NetNetServiceExe
         /// <summary>
         /// Poll loop. Each pass takes one batch (the first row's sPGBatchId), checks every manager
         /// involved, bulk-copies the rows into the payment database, pushes each limit, and then
-        /// sleeps. An exception anywhere ends the loop for good.
+        /// sleeps. An exception in a pass is logged, and the loop goes on after the sleep.
         /// </summary>
         public void ProcessData()
         {
             try
             {
-                while (bContinue)
+                while (bContinue && !IsDisposed)
                 {
-                    PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Checking for new Bulk Upload PG Limit entries", EventType.Information, true);
-                    DataSet dsDepositWithdraw = dbWebAdmin.ExecuteDataSet("stp_WACheckForBulkPGLimitsEntries");
-                    if (dsDepositWithdraw != null && dsDepositWithdraw.Tables.Count > 0 && dsDepositWithdraw.Tables[0].Rows.Count > 0)
+                    try
                     {
-                        // Cleared per batch so a failed reload cannot replay the previous batch's
-                        // records.
-                        BulkPGLimitSuccessRecordList = new DataTable();
-
-                        string strPGBatchId = Convert.ToString(dsDepositWithdraw.Tables[0].Rows[0]["sPGBatchId"]);
-                        PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Upload PG Limit process started", EventType.Information, true);
-
-                        // Returns the batch rows in table 0 and, when present, the managers they
-                        // target in table 1.
-                        DataSet dsBulkPGLimitsData = dbWebAdmin.ExecuteDataSet("stp_WAUploadDetailsForBulkPGLimits", strPGBatchId, 1);
-                        PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Group Id & Manager Id related details updated successfully", EventType.Information, true);
-
-                        if (dsBulkPGLimitsData != null && dsBulkPGLimitsData.Tables.Count > 0)
+                        PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Checking for new Bulk Upload PG Limit entries", EventType.Information, true);
+                        DataSet dsDepositWithdraw = dbWebAdmin.ExecuteDataSet("stp_WACheckForBulkPGLimitsEntries");
+                        if (dsDepositWithdraw != null && dsDepositWithdraw.Tables.Count > 0 && dsDepositWithdraw.Tables[0].Rows.Count > 0)
                         {
-                            LoadProductPeriodicitiesList();
-                            PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Product-Periodicity mapping loaded successfully", EventType.Information, true);
+                            // Cleared per batch so a failed reload cannot replay the previous batch's
+                            // records.
+                            BulkPGLimitSuccessRecordList = new DataTable();
 
-                            // The connection and database caches are rebuilt for each batch so
-                            // that state is current. Version entries persist, as noted in
-                            // LoadODINManagerVersions.
-                            ServiceToManagerConnectionList = new Dictionary<string, bool>();
-                            ManagerDBConnectionList = new Dictionary<string, string>();
+                            string strPGBatchId = Convert.ToString(dsDepositWithdraw.Tables[0].Rows[0]["sPGBatchId"]);
+                            PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Upload PG Limit process started", EventType.Information, true);
 
-                            DataTable dtBulkPGLimitData = new DataTable();
-                            dtBulkPGLimitData = dsBulkPGLimitsData.Tables[0];
+                            // Returns the batch rows in table 0 and, when present, the managers they
+                            // target in table 1.
+                            DataSet dsBulkPGLimitsData = dbWebAdmin.ExecuteDataSet("stp_WAUploadDetailsForBulkPGLimits", strPGBatchId, 1);
+                            PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Group Id & Manager Id related details updated successfully", EventType.Information, true);
 
-                            if(dsBulkPGLimitsData.Tables.Count > 1)
+                            if (dsBulkPGLimitsData != null && dsBulkPGLimitsData.Tables.Count > 0)
                             {
-                                LoadODINManagerVersions(dsBulkPGLimitsData.Tables[1]);
-                                PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": ODIN Manager versions loaded successfully", EventType.Information, true);
-                            }
-                            
-                            // If even one manager is disconnected, the whole batch is skipped:
-                            // nothing is copied and no limits are sent.
-                            if (ServiceToManagerConnectionList.ContainsValue(false))
-                            {
-                                PublishBulkPGLog("BulkUploadPGLimits.cs", "BulkUploadPGLimits_Load", "Batch Id - " + strPGBatchId + ": NetNetService connection not available", EventType.Error, true);
-                            }
-                            else
-                            {
-                                PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": NetNetService connection available", EventType.Information, true);
+                                LoadProductPeriodicitiesList();
+                                PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Product-Periodicity mapping loaded successfully", EventType.Information, true);
 
-                                bool bImportSuccess = WriteBulkPGLimitData(dtBulkPGLimitData);
-                                if (bImportSuccess == false)
+                                // The version, connection and database caches are rebuilt for each
+                                // batch so that state is current.
+                                ManagerVersionList = new Dictionary<string, string>();
+                                ServiceToManagerConnectionList = new Dictionary<string, bool>();
+                                ManagerDBConnectionList = new Dictionary<string, string>();
+
+                                DataTable dtBulkPGLimitData = new DataTable();
+                                dtBulkPGLimitData = dsBulkPGLimitsData.Tables[0];
+
+                                if(dsBulkPGLimitsData.Tables.Count > 1)
                                 {
-                                    PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Data imported successfully to PG database", EventType.Information, true);
-                                    LoadBulkPGLimitSuccessRecords(strPGBatchId);
-                                    ProcessPGRequest(BulkPGLimitSuccessRecordList, strPGBatchId);
+                                    LoadODINManagerVersions(dsBulkPGLimitsData.Tables[1]);
+                                    PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": ODIN Manager versions loaded successfully", EventType.Information, true);
                                 }
+                            
+                                // If even one manager is disconnected, the whole batch is skipped:
+                                // nothing is copied and no limits are sent.
+                                if (ServiceToManagerConnectionList.ContainsValue(false))
+                                {
+                                    PublishBulkPGLog("BulkUploadPGLimits.cs", "BulkUploadPGLimits_Load", "Batch Id - " + strPGBatchId + ": NetNetService connection not available", EventType.Error, true);
+                                }
+                                else
+                                {
+                                    PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": NetNetService connection available", EventType.Information, true);
+
+                                    bool bImportSuccess = WriteBulkPGLimitData(dtBulkPGLimitData);
+                                    if (bImportSuccess == false)
+                                    {
+                                        PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Data imported successfully to PG database", EventType.Information, true);
+                                        LoadBulkPGLimitSuccessRecords(strPGBatchId);
+                                        ProcessPGRequest(BulkPGLimitSuccessRecordList, strPGBatchId);
+                                    }
+                                }
+                                PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Upload PG Limit process completed", EventType.Information, true);
                             }
-                            PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Upload PG Limit process completed", EventType.Information, true);
+                        }
+                        else
+                        {
+                            PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "No records found for Bulk Upload PG Limit", EventType.Information, true);
                         }
                     }
-                    else
+                    catch (Exception ex)
                     {
-                        PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "No records found for Bulk Upload PG Limit", EventType.Information, true);
+                        // A failed pass (e.g. a database error) is logged; the next pass runs
+                        // after the sleep.
+                        ErrorLog.WriteLog("BulkUploadPGLimits.cs", "ProcessData", ex.ToString());
                     }
                     // The configured interval is in milliseconds because Thread.Sleep takes
                     // milliseconds. It is applied after every pass, whether or not a batch was

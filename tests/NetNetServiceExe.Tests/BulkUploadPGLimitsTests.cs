@@ -144,21 +144,13 @@ namespace NetNetServiceExe.Tests
         [Fact]
         public void BatchWaitsWhileItsManagerIsNotConnected()
         {
-            // A manager of its own, like the shipped one (same database) but not logged in and not
-            // active, so NetNetService leaves it alone.
+            // A manager of its own, like the shipped one but not logged in.
             string strManager = "bulkpg-offline";
             string strBatch = NewId("BD");
             string strRef = NewId("RD");
             try
             {
-                TestSupport.Query("WebAdmin",
-                    "INSERT INTO tbl_OdinManagerSettings (sManagerIP, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, " +
-                    "sKeepAliveDelay, sKeepAlive, sDealerId, sGroupId, sPassword, sNewpassword, sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, sActive, " +
-                    "sDBIP, sDBName, sDBLoginId, sDBPassword, sConnectionStatus, sErrorMessage, sStatus) " +
-                    "SELECT @key, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, sKeepAliveDelay, sKeepAlive, sDealerId, " +
-                    "sGroupId, sPassword, sNewpassword, sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, 'N', sDBIP, sDBName, sDBLoginId, sDBPassword, " +
-                    "'1', 'LOGGED OUT', '1' FROM tbl_OdinManagerSettings WHERE sManagerIP = @shipped",
-                    "@key", strManager, "@shipped", SHIPPED_MANAGER_IP);
+                AddManager(strManager, null, "1");
                 AddBatch(strBatch, new object[] { NewId("UD"), "BPGRPD", 300m, 1, strManager, strRef });
 
                 string strLine = "Batch Id - " + strBatch + ": NetNetService connection not available";
@@ -181,7 +173,80 @@ namespace NetNetServiceExe.Tests
             }
         }
 
+        [Fact]
+        public void BatchWaitsWhileItsManagerDatabaseCannotBeRead()
+        {
+            // Logged in as far as WebAdmin knows, but its database is where nothing listens.
+            string strManager = "bulkpg-nodb";
+            string strBatch = NewId("BN");
+            try
+            {
+                AddManager(strManager, "127.0.0.1,1", "0");
+                AddBatch(strBatch, new object[] { NewId("UN"), "BPGRPN", 300m, 1, strManager, NewId("RN") });
+
+                Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objWindow.Form).Contains("Batch Id - " + strBatch + ": NetNetService connection not available")), "no connection line");
+                Assert.Equal(0, TestSupport.Query("PaymentGateway", "SELECT 1 FROM tbl_PGBulkUploadPGLimits WHERE \"sPGBatchId\" = @b", "@b", strBatch).Rows.Count);
+            }
+            finally
+            {
+                TestSupport.Query("WebAdmin", "DELETE FROM tbl_WABulkPGLimits WHERE sPGBatchId = @b", "@b", strBatch);
+                TestSupport.Query("WebAdmin", "DELETE FROM tbl_OdinManagerSettings WHERE sManagerIP = @ip", "@ip", strManager);
+            }
+        }
+
+        [Fact]
+        public void BatchAfterAManagerUpgradeUsesTheNewVersion()
+        {
+            WaitForManagerConnected();
+            string strFirst = NewId("BW");
+            string strBatch = NewId("BV");
+            string strRef = NewId("RV");
+            // A first batch reads the shipped manager's version, 10.0.0.5.
+            AddBatch(strFirst, new object[] { NewId("UW"), "BPGRPW", 100m, 4, SHIPPED_MANAGER_IP, NewId("RW") });
+            Assert.True(WaitForBatchDone(strFirst), "first batch not processed");
+            try
+            {
+                // The manager is upgraded to a version that has no periodicities mapped yet.
+                TestSupport.Query("ODIN", "UPDATE tbl_UserManagerVersion SET sVersion = '10.0.0.6'");
+                AddBatch(strBatch, new object[] { NewId("UV"), "BPGRPV", 100m, 1, SHIPPED_MANAGER_IP, strRef });
+
+                Assert.True(WaitForBatchDone(strBatch), "batch not processed");
+                Assert.Equal(new object[] { strRef, 1, 0, "Periodicities not mapped" }, RowResult(WebAdminRows(strBatch), strRef));
+            }
+            finally
+            {
+                TestSupport.Query("ODIN", "UPDATE tbl_UserManagerVersion SET sVersion = '10.0.0.5'");
+            }
+        }
+
+        [Fact]
+        public void ClosingASecondWindowWithItsCloseBoxEndsItsPollThread()
+        {
+            BulkUploadPGLimits frm = new BulkUploadPGLimits();
+            frm.Show();
+            Thread thUpload = (Thread)typeof(BulkUploadPGLimits).GetField("thUpload", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(frm);
+            // What the close box does (the Close button asks first and aborts the thread itself).
+            frm.Close();
+            Assert.True(TestSupport.WaitUntil(() => !thUpload.IsAlive), "poll thread still running");
+        }
+
         #region Helpers
+        /// <summary>
+        /// A manager like the shipped one (same database unless strDBIP is given) under another key,
+        /// not active, so NetNetService leaves it alone; sStatus as given ("0" logged in).
+        /// </summary>
+        private static void AddManager(string strManager, string strDBIP, string strStatus)
+        {
+            TestSupport.Query("WebAdmin",
+                "INSERT INTO tbl_OdinManagerSettings (sManagerIP, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, " +
+                "sKeepAliveDelay, sKeepAlive, sDealerId, sGroupId, sPassword, sNewpassword, sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, sActive, " +
+                "sDBIP, sDBName, sDBLoginId, sDBPassword, sConnectionStatus, sErrorMessage, sStatus) " +
+                "SELECT @key, sMappedManagerIP, sPort, sReadQueuePath, sErrorLogPath, sReconnectAttempt, sReconnectDelay, sKeepAliveDelay, sKeepAlive, sDealerId, " +
+                "sGroupId, sPassword, sNewpassword, sLoginCode, sVersion, sUserType, sEncryptionKey1, sEncryptionKey3, 'N', coalesce(@dbip, sDBIP), sDBName, sDBLoginId, sDBPassword, " +
+                "@status, 'LOGGED OUT', @status FROM tbl_OdinManagerSettings WHERE sManagerIP = @shipped",
+                "@key", strManager, "@dbip", strDBIP, "@status", strStatus, "@shipped", SHIPPED_MANAGER_IP);
+        }
+
         /// <summary>An id of at most 20 characters (references go in a 20-byte field), new for every call.</summary>
         private static string NewId(string strPrefix)
         {

@@ -46,9 +46,8 @@ namespace NetNetServiceExe
                 //Initializing the instance variables
                 bProcessRequest = true;
                 prgBarExport.Value = 0;
-                // Turns off the cross-thread check for the whole process, which is what lets
-                // ExportData set the progress bar, buttons and text box directly from its worker
-                // task.
+                // Turns off the cross-thread check for the whole process. ExportData's worker task
+                // still sets the progress bar, buttons and text box through Invoke.
                 Control.CheckForIllegalCrossThreadCalls = false;
                 txtMessage.Text = "";
 
@@ -96,14 +95,17 @@ namespace NetNetServiceExe
             try
             {
                 //Disabling the buttons
-                btnExportAll.Enabled = false;
-                btnClose.Enabled = false;
+                this.Invoke(new Action(() =>
+                {
+                    btnExportAll.Enabled = false;
+                    btnClose.Enabled = false;
+                }));
 
                 GenericResponse objUserResponse = null;
                 FT.UserBL.AdminUser objAdminUser=null;
 
                 // Set Progress bar to 10%
-                prgBarExport.Value = 10;
+                this.Invoke(new Action(() => prgBarExport.Value = 10));
 
                 // Fetching the user data
                 PublishLog("UserListExport.cs", "ExportData", "Fetching data from database...", PaymentGateway.Logs.EventType.Information, true, false);
@@ -113,7 +115,7 @@ namespace NetNetServiceExe
                 PublishLog("UserListExport.cs", "ExportData", "Fetched data from database successfully...", PaymentGateway.Logs.EventType.Information, true, false);
 
                 // Set Progress bar to 20%
-                prgBarExport.Value = 20;
+                this.Invoke(new Action(() => prgBarExport.Value = 20));
 
                 // If ResponseStatus is false, nothing is written and no message is shown. The
                 // buttons are still re-enabled by the finally block.
@@ -124,10 +126,9 @@ namespace NetNetServiceExe
 
                     // export to CSV & zip file for chief
                     ErrorLog.WriteLog("UserList", "btnExport_ServerClick()", "Step - 5");
-                    // The folder name is stamped with hh, which is the 12-hour clock, so runs
-                    // exactly twelve hours apart on the same day get the same name. For example,
-                    // 03:15:00 and 15:15:00 both become UserList_05Mar2024_031500.
-                    ExporToZIP(dSet, "UserList_" + System.DateTime.Now.ToString("ddMMMyyyy_hhmmss"), true);
+                    // The folder name is stamped with the 24-hour clock (HH), so 03:15:00 and
+                    // 15:15:00 become UserList_05Mar2024_031500 and UserList_05Mar2024_151500.
+                    ExporToZIP(dSet, "UserList_" + System.DateTime.Now.ToString("ddMMMyyyy_HHmmss"), true);
                 }
             }
             catch (System.Threading.ThreadAbortException)
@@ -136,7 +137,7 @@ namespace NetNetServiceExe
             catch (Exception ex)
             {
                 // Set Progress bar to 100%
-                prgBarExport.Value = 100;
+                this.Invoke(new Action(() => prgBarExport.Value = 100));
 
                 ErrorLog.WriteLog("UserList", "btnExport_ServerClick()", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
                 PublishLog("UserListExport.cs", "ExportData", "Error occurred while fetching user data...", PaymentGateway.Logs.EventType.Error, true, false);
@@ -144,8 +145,11 @@ namespace NetNetServiceExe
             finally
             {
                 //Enabling the buttons
-                btnExportAll.Enabled = true;
-                btnClose.Enabled = true;
+                this.Invoke(new Action(() =>
+                {
+                    btnExportAll.Enabled = true;
+                    btnClose.Enabled = true;
+                }));
             }
         }
 
@@ -255,21 +259,23 @@ namespace NetNetServiceExe
             {
                 ErrorLog.WriteLog("UserList", "CreateCSV", GenericConfigManager.EXCEPTION_STACKTRACE_STATUS, ex);
                 PublishLog("UserListExport.cs", "CreateCSV", "Error occurred while creating csv file...", PaymentGateway.Logs.EventType.Error, true, false);
+                // ExporToZIP reports the export as failed and zips nothing.
+                throw;
             }
         }
 
         /// <summary>
-        /// Values that contain a comma are wrapped in double quotes. Quotes already inside a value
-        /// are not escaped, and null or DBNull becomes an empty field.
+        /// Values that contain a comma, a double quote or a line break are wrapped in double quotes,
+        /// with quotes inside doubled. Null or DBNull becomes an empty field.
         /// </summary>
         public static String GetWriteableValue(object o)
         {
             if ((o == null) || (o == Convert.DBNull))
                 return "";
-            else if (o.ToString().IndexOf(",") == -1)
+            else if (o.ToString().IndexOfAny(new char[] { ',', '"', '\r', '\n' }) == -1)
                 return o.ToString();
             else
-                return "\"" + o.ToString() + "\"";
+                return "\"" + o.ToString().Replace("\"", "\"\"") + "\"";
         }
 
         //Create the ZIP file
@@ -287,7 +293,7 @@ namespace NetNetServiceExe
                 }
 
                 // Set Progress bar to 30%
-                prgBarExport.Value = 30;
+                this.Invoke(new Action(() => prgBarExport.Value = 30));
 
                 // Generate CSV file for each table
                 PublishLog("UserListExport.cs", "ExporToZIP", "Writing user data to csv files...", PaymentGateway.Logs.EventType.Information, true, false);
@@ -301,14 +307,14 @@ namespace NetNetServiceExe
                         string strFilepath = ConfigManager.CSV_FOLDER_PATH + @"\" + strFolderName + @"\" + dt.TableName + ".csv";
                         CreateCSV(dt, strFilepath, true);
                         PublishLog("UserListExport.cs", "ExporToZIP", "CSV file created - " + strFilepath, PaymentGateway.Logs.EventType.Information, true, false);
-                        prgBarExport.Value += 5;
+                        this.Invoke(new Action(() => prgBarExport.Value += 5));
                         ErrorLog.WriteLog("UserList", "btnExport_ServerClick()", "Step - 6");
                     }
                 }
                 PublishLog("UserListExport.cs", "ExporToZIP", "CSV files creation completed successfully for all categories...", PaymentGateway.Logs.EventType.Information, true, false);
 
                 // Set Progress bar to 60%
-                prgBarExport.Value = 60;
+                this.Invoke(new Action(() => prgBarExport.Value = 60));
 
                 string strOutFile = ConfigManager.CSV_FOLDER_PATH + @"\" + strFolderName + @"\" + zipFileName + ".zip";
                 // The file list is taken before the zip is created. This keeps the zip from trying
@@ -345,8 +351,11 @@ namespace NetNetServiceExe
                 }
 
                 PublishLog("UserListExport.cs", "ExporToZIP", "Zip file created successfully...", PaymentGateway.Logs.EventType.Information, true, false);
-                txtMessage.Text = "File exported successfully - " + strOutFile;
-                prgBarExport.Value = 100;
+                this.Invoke(new Action(() =>
+                {
+                    txtMessage.Text = "File exported successfully - " + strOutFile;
+                    prgBarExport.Value = 100;
+                }));
 
                 OutputStream.Finish();
                 OutputStream.Close();

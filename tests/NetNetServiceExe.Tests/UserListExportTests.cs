@@ -105,13 +105,23 @@ namespace NetNetServiceExe.Tests
             using (UserListExport frm = new UserListExport())
             {
                 frm.Show();
-                Button btnExportAll = TestSupport.Control<Button>(frm, "btnExportAll");
-                btnExportAll.PerformClick();
-                Assert.True(TestSupport.WaitUntil(() => btnExportAll.Enabled && TestSupport.ListText(frm).Contains("Fetched data from database successfully...")
-                    && (TestSupport.ListText(frm).Contains("User List Export completed successfully...") || TestSupport.ListText(frm).Contains("Error occurred"))));
-                TestSupport.WaitUntil(() => false, 300);
-                strMessage = TestSupport.Control<TextBox>(frm, "txtMessage").Text;
-                return TestSupport.ListText(frm);
+                // Load turns the check off for the process; on, as by default, the worker task's
+                // changes to the window must go through Invoke.
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    Button btnExportAll = TestSupport.Control<Button>(frm, "btnExportAll");
+                    btnExportAll.PerformClick();
+                    Assert.True(TestSupport.WaitUntil(() => btnExportAll.Enabled && TestSupport.ListText(frm).Contains("Fetched data from database successfully...")
+                        && (TestSupport.ListText(frm).Contains("User List Export completed successfully...") || TestSupport.ListText(frm).Contains("Error occurred"))));
+                    TestSupport.WaitUntil(() => false, 300);
+                    strMessage = TestSupport.Control<TextBox>(frm, "txtMessage").Text;
+                    return TestSupport.ListText(frm);
+                }
+                finally
+                {
+                    Control.CheckForIllegalCrossThreadCalls = false;
+                }
             }
         }
         #endregion

@@ -441,6 +441,14 @@ namespace NetNetServiceExe
                 PublishLog("NetNetService.cs", "ConnectToDataBaseForAppConfigDetails", exp.StackTrace, EventType.Error, "", false);
                 result = false;
             }
+            finally
+            {
+                // A failed call must not leave the shared connection open for the next Open.
+                if (connWA.State == ConnectionState.Open)
+                {
+                    connWA.Close();
+                }
+            }
             return result;
         }
 
@@ -1140,6 +1148,13 @@ namespace NetNetServiceExe
                 PublishLog("NetNetService.cs", "GetManagerStatusForReconnectAttempt()", exp.ToString(), EventType.Error, "", false);
                 bResult = false;
             }
+            finally
+            {
+                if (connWA.State == ConnectionState.Open)
+                {
+                    connWA.Close();
+                }
+            }
             return bResult;
         }
 
@@ -1473,10 +1488,10 @@ namespace NetNetServiceExe
                     strQuery = "Exec stp_PGServiceStopped";
 
                     connWA.Open();
-                    cmdPgserivce.Connection = connWA;
-                    cmdPgserivce.CommandText = strQuery;
+                    // A command of its own: the send thread may be using cmdPgserivce right now.
+                    SqlCommand cmdStop = new SqlCommand(strQuery, connWA);
 
-                    cmdPgserivce.ExecuteNonQuery();
+                    cmdStop.ExecuteNonQuery();
                     connWA.Close();
 
                     if (htManagerDetails != null)
@@ -1496,6 +1511,13 @@ namespace NetNetServiceExe
             catch (Exception exp)
             {
                 PublishLog("NetNetService.cs", "StopService", exp.StackTrace, EventType.Error, "", false);
+            }
+            finally
+            {
+                if (connWA.State == ConnectionState.Open)
+                {
+                    connWA.Close();
+                }
             }
         }
         /// <summary>

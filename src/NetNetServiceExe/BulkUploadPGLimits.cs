@@ -340,6 +340,17 @@ namespace NetNetServiceExe
                                     LoadODINManagerVersions(dsBulkPGLimitsData.Tables[1]);
                                     PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": ODIN Manager versions loaded successfully", EventType.Information, true);
                                 }
+
+                                // A row whose manager has no settings row, so nothing was read for
+                                // it, counts as a manager not connected.
+                                foreach (DataRow drBulkPGLimit in dtBulkPGLimitData.Rows)
+                                {
+                                    string strManagerIP = Convert.ToString(drBulkPGLimit["sManagerIP"]);
+                                    if (!ManagerVersionList.ContainsKey(strManagerIP))
+                                    {
+                                        ServiceToManagerConnectionList[strManagerIP] = false;
+                                    }
+                                }
                             
                                 // If even one manager is disconnected, the whole batch is skipped:
                                 // nothing is copied and no limits are sent.
@@ -421,9 +432,9 @@ namespace NetNetServiceExe
                         //Manager IP for the product
                         string strManagerIP = Convert.ToString(drChild["sManagerIP"]);
 
-                        // An IP missing from the version cache throws. The catch at the end stops
-                        // the rest of the batch, including status writes that were not yet
-                        // flushed.
+                        // ProcessData copies a batch only when every row's manager is in the
+                        // version cache. A missing IP would throw, and the catch at the end would
+                        // stop the rest of the batch, including status writes not yet flushed.
                         string strManagerVersion = ManagerVersionList[strManagerIP];
 
                         //Cash Collateral

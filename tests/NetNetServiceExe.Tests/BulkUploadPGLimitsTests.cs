@@ -173,15 +173,21 @@ namespace NetNetServiceExe.Tests
             }
         }
 
-        [Fact]
-        public void BatchWaitsWhileItsManagerDatabaseCannotBeRead()
+        [Theory]
+        [InlineData("127.0.0.1,1")]
+        [InlineData(null)]
+        public void BatchWaitsWhileItsManagerDatabaseCannotBeRead(string strDBIP)
         {
-            // Logged in as far as WebAdmin knows, but its database is where nothing listens.
+            // Logged in as far as WebAdmin knows, but its database is where nothing listens; or
+            // (no database given) a manager without a settings row.
             string strManager = "bulkpg-nodb";
             string strBatch = NewId("BN");
             try
             {
-                AddManager(strManager, "127.0.0.1,1", "0");
+                if (strDBIP != null)
+                {
+                    AddManager(strManager, strDBIP, "0");
+                }
                 AddBatch(strBatch, new object[] { NewId("UN"), "BPGRPN", 300m, 1, strManager, NewId("RN") });
 
                 Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(objWindow.Form).Contains("Batch Id - " + strBatch + ": NetNetService connection not available")), "no connection line");

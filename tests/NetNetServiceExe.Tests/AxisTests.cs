@@ -135,7 +135,7 @@ namespace NetNetServiceExe.Tests
             }
             finally
             {
-                Disconnect(frmAxis, tlSwitch, tcSwitch);
+                TestSupport.DisconnectFromTestSwitch(frmAxis, tlSwitch, tcSwitch, "AXISHOLD");
             }
         }
 
@@ -160,7 +160,7 @@ namespace NetNetServiceExe.Tests
             }
             finally
             {
-                Disconnect(frmAxis, tlSwitch, tcSwitch);
+                TestSupport.DisconnectFromTestSwitch(frmAxis, tlSwitch, tcSwitch, "AXISHOLD");
             }
         }
 
@@ -195,7 +195,7 @@ namespace NetNetServiceExe.Tests
             finally
             {
                 TestSupport.SetSetting("PG_AXIS_HEARTBEAT_REQUEST_INTERVAL", Convert.ToString(iInterval));
-                Disconnect(frmAxis, tlSwitch, tcSwitch);
+                TestSupport.DisconnectFromTestSwitch(frmAxis, tlSwitch, tcSwitch, "AXISHOLD");
             }
         }
 
@@ -211,18 +211,6 @@ namespace NetNetServiceExe.Tests
             TestSupport.Control<Button>(frmAxis, "btnConnect").PerformClick();
             tcSwitch = AcceptWindow(tlSwitch);
             return frmAxis;
-        }
-
-        /// <summary>
-        /// Disconnects the second window and records the link as the shared window left it (up).
-        /// </summary>
-        private static void Disconnect(AXISTCPService frmAxis, TcpListener tlSwitch, TcpClient tcSwitch)
-        {
-            TestSupport.Control<Button>(frmAxis, "btnDisconnect").PerformClick();
-            frmAxis.Hide();
-            tcSwitch.Close();
-            tlSwitch.Stop();
-            TestSupport.Query("PaymentGateway", "Exec stp_PGUpdateBOBConnectionDetails @b, @s", "@b", "AXISHOLD", "@s", true);
         }
 
         /// <summary>

@@ -127,7 +127,7 @@ namespace NetNetServiceExe.Tests
             }
             finally
             {
-                Disconnect(frmBob, tlSwitch, tcSwitch);
+                TestSupport.DisconnectFromTestSwitch(frmBob, tlSwitch, tcSwitch, "BOB");
             }
         }
 
@@ -152,7 +152,7 @@ namespace NetNetServiceExe.Tests
             }
             finally
             {
-                Disconnect(frmBob, tlSwitch, tcSwitch);
+                TestSupport.DisconnectFromTestSwitch(frmBob, tlSwitch, tcSwitch, "BOB");
             }
         }
 
@@ -164,18 +164,6 @@ namespace NetNetServiceExe.Tests
             TestSupport.Control<TextBox>(frmBob, "txtPort").Text = Convert.ToString(((IPEndPoint)tlSwitch.LocalEndpoint).Port);
             TestSupport.Control<Button>(frmBob, "btnConnect").PerformClick();
             return frmBob;
-        }
-
-        /// <summary>
-        /// Disconnects the second window and records the link as the shared window left it (up).
-        /// </summary>
-        private static void Disconnect(BOBTCPService frmBob, TcpListener tlSwitch, TcpClient tcSwitch)
-        {
-            TestSupport.Control<Button>(frmBob, "btnDisconnect").PerformClick();
-            frmBob.Hide();
-            tcSwitch.Close();
-            tlSwitch.Stop();
-            TestSupport.Query("PaymentGateway", "Exec stp_PGUpdateBOBConnectionDetails @b, @s", "@b", "BOB", "@s", true);
         }
 
         /// <summary>

@@ -208,6 +208,19 @@ namespace NetNetServiceExe.Tests
         }
 
         /// <summary>
+        /// Disconnects a second bank window from the switch the test plays and records the bank's
+        /// link as the shared window left it (up).
+        /// </summary>
+        public static void DisconnectFromTestSwitch(Form frmBank, TcpListener tlSwitch, TcpClient tcSwitch, string strBankId)
+        {
+            Control<Button>(frmBank, "btnDisconnect").PerformClick();
+            frmBank.Hide();
+            tcSwitch.Close();
+            tlSwitch.Stop();
+            Query("PaymentGateway", "Exec stp_PGUpdateBOBConnectionDetails @b, @s", "@b", strBankId, "@s", true);
+        }
+
+        /// <summary>
         /// A switch stand-in's book line of an account (run/axis-accounts.txt: { ledger, available };
         /// run/bob-accounts.txt: { available, blocked }, blocked 0 when absent), in rupees.
         /// </summary>

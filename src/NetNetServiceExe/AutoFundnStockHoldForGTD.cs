@@ -1107,6 +1107,17 @@ namespace NetNetServiceExe
                     catch (Exception ex)
                     {
                         LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", ex.ToString(), MessageType.Error);
+                        // The day is logged as handled, as after a pass whose bank link was down,
+                        // so the next pass does not send the day's earlier holds again. A day that
+                        // cannot be logged (database down) is tried again.
+                        try
+                        {
+                            dbWebAdmin.ExecuteNonQuery("stp_WASaveGTDHoldStatusLogs", 0, 0, "PGService");
+                        }
+                        catch (Exception exStatus)
+                        {
+                            LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", exStatus.ToString(), MessageType.Error);
+                        }
                     }
                     
                     // iTimeIntChkDB is in seconds. For example, 30 gives a 30 000 ms pause between

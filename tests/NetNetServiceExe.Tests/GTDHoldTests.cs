@@ -236,7 +236,9 @@ namespace NetNetServiceExe.Tests
             try
             {
                 TestSupport.Control<Button>(frm, "btnStart").PerformClick();
-                Assert.True(TestSupport.WaitUntil(() => TestSupport.Occurrences(TestSupport.ListText(frm), "Sell Orders count for GTD from Manager IP") >= 2), "no pass after the failed one: " + TestSupport.ListText(frm));
+                // The next pass runs, and finds the day logged, so the failed pass is not repeated.
+                Assert.True(TestSupport.WaitUntil(() => TestSupport.ListText(frm).Contains(DAY_DONE), 40000), "no pass after the failed one: " + TestSupport.ListText(frm));
+                Assert.Equal(1, TestSupport.Occurrences(TestSupport.ListText(frm), "Sell Orders count for GTD from Manager IP"));
             }
             finally
             {

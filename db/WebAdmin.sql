@@ -593,7 +593,7 @@ $$;
 
 -- -------------------------------------------------------------------------------------
 -- J8 User list export (UserListExport, FT.UserBL)
--- The WebAdmin users. Phone, Mobile and Email are stored compressed, as FT.Crypto.IxviVio
+-- The WebAdmin users. Phone, Mobile and Email are stored compressed, as FT.Crypto.GZipCompressor
 -- compresses them: GZip of the UTF-8 text (the export uncompresses them into the CSV).
 -- -------------------------------------------------------------------------------------
 CREATE TABLE tbl_WAUserDetails (

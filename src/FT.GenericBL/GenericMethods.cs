@@ -51,7 +51,7 @@ namespace FT.GenericBL
 
         #region Compression and encryption
         /// <summary>
-        /// Uncompresses a column stored compressed (FT.Crypto.IxviVio) and returns it as UTF-8 text;
+        /// Uncompresses a column stored compressed (FT.Crypto.GZipCompressor) and returns it as UTF-8 text;
         /// "" when the data is empty or cannot be uncompressed.
         /// </summary>
         public static string UnCompress(byte[] baData)
@@ -62,7 +62,7 @@ namespace FT.GenericBL
                 {
                     return "";
                 }
-                return Encoding.UTF8.GetString(new IxviVio(IxviVio.CryptoMode.FULL).UnCompress(baData, true));
+                return Encoding.UTF8.GetString(new GZipCompressor(GZipCompressor.CompressMode.FULL).UnCompress(baData, true));
             }
             catch (Exception ex)
             {

@@ -59,8 +59,8 @@ namespace NetNetServiceExe
         {
             try
             {
-                IxviVio ftc = new IxviVio(IxviVio.CryptoMode.FULL);
-                return ftc.Compress(baData);
+                GZipCompressor objCompressor = new GZipCompressor(GZipCompressor.CompressMode.FULL);
+                return objCompressor.Compress(baData);
             }
             catch {
                 return null ;
@@ -72,8 +72,8 @@ namespace NetNetServiceExe
         {
             try
             {
-                IxviVio ftc = new IxviVio(IxviVio.CryptoMode.FULL);
-                return ftc.UnCompress(data, true);
+                GZipCompressor objCompressor = new GZipCompressor(GZipCompressor.CompressMode.FULL);
+                return objCompressor.UnCompress(data, true);
             }
             catch {
                 return null;

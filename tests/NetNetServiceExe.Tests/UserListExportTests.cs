@@ -90,7 +90,7 @@ namespace NetNetServiceExe.Tests
         /// <summary>Adds a WebAdmin user whose phone, mobile and e-mail are compressed as FT.Crypto compresses them.</summary>
         private static void AddUser(string strUserId, string strUserType, string strPhone, string strMobile, string strEmail)
         {
-            IxviVio objCompressor = new IxviVio(IxviVio.CryptoMode.FULL);
+            GZipCompressor objCompressor = new GZipCompressor(GZipCompressor.CompressMode.FULL);
             TestSupport.Query("WebAdmin", "INSERT INTO tbl_WAUserDetails (sUserId, sUserName, sUserType, sGroupId, bPhone, bMobile, bEmail) " +
                 "VALUES (@id, 'Test User', @type, 'TGRP', @phone, @mobile, @email)",
                 "@id", strUserId, "@type", strUserType,

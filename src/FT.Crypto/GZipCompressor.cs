@@ -4,17 +4,17 @@ using System.IO.Compression;
 namespace FT.Crypto
 {
     /// <summary>Compresses and uncompresses byte arrays (GZip).</summary>
-    public class IxviVio
+    public class GZipCompressor
     {
         /// <summary>Compression mode; FULL is the only one.</summary>
-        public enum CryptoMode
+        public enum CompressMode
         {
             /// <summary>The whole array is compressed.</summary>
             FULL
         }
 
         /// <summary>A compressor in the given mode.</summary>
-        public IxviVio(CryptoMode enMode)
+        public GZipCompressor(CompressMode enMode)
         {
         }
 

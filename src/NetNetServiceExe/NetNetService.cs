@@ -464,13 +464,13 @@ namespace NetNetServiceExe
            
                     string strUlReadBasePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReadQueuePath"]);
                     string strUlErrorBasePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sErrorLogPath"]);
-                    string strUlReadBackPath = "NetNetServiceMessage";
+                    string strUlSendMessageLogInitials = "NetNetServiceMessage";
                     string strUlErrorBackPath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sErrorLogPath"]);
-                    string strUlErrorErrorBackPath = "NetNetServiceError";
+                    string strUlErrorLogInitials = "NetNetServiceError";
                     // The numeric columns must parse. A bad value in any row throws and aborts the
                     // remaining rows through the outer catch.
                     int iUlReconnectAttempts = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectAttempt"]));
-                    int iUlReonnectDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectDelay"]));
+                    int iUlReconnectDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectDelay"]));
                     int iUlKeepAliveDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sKeepAliveDelay"]));
                     string strUlManagerIP = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sManagerIP"]).Trim();
                     string strUlMappedManagerIP = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sMappedManagerIP"]).Trim();
@@ -497,8 +497,8 @@ namespace NetNetServiceExe
                     {
                         strPGQueuePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReadQueuePath"]);
 
-                        OMSConfig OCConfig = new OMSConfig(strUlReadBasePath, strUlErrorBasePath, strUlReadBackPath, strUlErrorBackPath, strUlErrorErrorBackPath,
-                            iUlReconnectAttempts, iUlReonnectDelay, iUlKeepAliveDelay, strUlManagerIP, strUlMappedManagerIP,
+                        OMSConfig OCConfig = new OMSConfig(strUlReadBasePath, strUlErrorBasePath, strUlSendMessageLogInitials, strUlErrorBackPath, strUlErrorLogInitials,
+                            iUlReconnectAttempts, iUlReconnectDelay, iUlKeepAliveDelay, strUlManagerIP, strUlMappedManagerIP,
                             iUlPort, iUlKeepAlive, strUlDealerID, strUlPassword,  strUlNewPassword,  sUlUserLoginCode, strUlClientVersion, sUlUserType,
                             sUlEncryptionKey1,sUlEncryptionKey3,  strGroupId, strULDBIP, strULDBName, strULDBLoginId, strULDBPassword);
                 
@@ -555,11 +555,11 @@ namespace NetNetServiceExe
                                     string strUlReadBasePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReadQueuePath"]);
                                     strPGQueuePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReadQueuePath"]);
                                     string strUlErrorBasePath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sErrorLogPath"]);
-                                    string strUlReadBackPath = "NetNetServiceMessage";
+                                    string strUlSendMessageLogInitials = "NetNetServiceMessage";
                                     string strUlErrorBackPath = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sErrorLogPath"]);
-                                    string strUlErrorErrorBackPath = "NetNetServiceError";
+                                    string strUlErrorLogInitials = "NetNetServiceError";
                                     int iUlReconnectAttempts = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectAttempt"]));
-                                    int iUlReonnectDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectDelay"]));
+                                    int iUlReconnectDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sReconnectDelay"]));
                                     int iUlKeepAliveDelay = int.Parse(Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sKeepAliveDelay"]));
                                     string strUlManagerIP = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sManagerIP"]).Trim();
                                     string strUlMappedManagerIP = Convert.ToString(dsNetNetServiceConfig.Tables[0].Rows[i]["sMappedManagerIP"]).Trim();
@@ -583,8 +583,8 @@ namespace NetNetServiceExe
                                     {
                                         PublishLog("NetNetService.cs", "LoadSettings - LoginReConnectAttempt", "ManagerIP - " + strUlManagerIP + " : DealerId - " + strUlDealerID + " : ReconnectAttempt - " + Convert.ToString(iAttempts + 1) + " : Reason - " + strErrorMessage, EventType.Warning, "", true);
                                     }
-                                    OMSConfig OCConfig = new OMSConfig(strUlReadBasePath, strUlErrorBasePath, strUlReadBackPath, strUlErrorBackPath, strUlErrorErrorBackPath,
-                                        iUlReconnectAttempts, iUlReonnectDelay, iUlKeepAliveDelay, strUlManagerIP, strUlMappedManagerIP,
+                                    OMSConfig OCConfig = new OMSConfig(strUlReadBasePath, strUlErrorBasePath, strUlSendMessageLogInitials, strUlErrorBackPath, strUlErrorLogInitials,
+                                        iUlReconnectAttempts, iUlReconnectDelay, iUlKeepAliveDelay, strUlManagerIP, strUlMappedManagerIP,
                                         iUlPort, iUlKeepAlive, strUlDealerID, strUlPassword, strUlNewPassword, sUlUserLoginCode, strUlClientVersion, sUlUserType,
                                         sUlEncryptionKey1,  sUlEncryptionKey3, strGroupId, strULDBIP, strULDBName, strULDBLoginId, strULDBPassword);
 
@@ -652,7 +652,7 @@ namespace NetNetServiceExe
                                 OMSConnect OCBaseConn = (OMSConnect)htManagerDetails[strManagerIP];
                                 // The message code is a 16-bit integer at byte 57. It decides
                                 // which branch below handles the packet.
-                                string strIID = Convert.ToString(((short)BitConverter.ToInt16(baData, 57)));
+                                string strIID = Convert.ToString(BitConverter.ToInt16(baData, 57));
                                 string strVersion = Convert.ToString(htManagerVersion[strManagerIP]);
                                 if (strLogEnabled == "Y")
                                 {
@@ -875,7 +875,7 @@ namespace NetNetServiceExe
                                     // least 120 + IN bytes.
                                     strPeriodicity = Convert.ToString(BitConverter.ToInt64(baData, 112 + IN));         //Changed from int to long
 
-                                    if (strVersion == "9.1.0.5+" || GenericConfigManager.MANAGER_VERSION_INTEGRATED_10X_LIST.ContainsKey(strVersion))
+                                    if (strVersion == Constants.C_S_MANAGER_VER_9105_PLUS || GenericConfigManager.MANAGER_VERSION_INTEGRATED_10X_LIST.ContainsKey(strVersion))
                                     {
                                         strTransactionNo = System.Text.Encoding.ASCII.GetString(baData, 116+IN, 20).TrimStart('\0').TrimEnd('\0');
                                     }
@@ -929,7 +929,7 @@ namespace NetNetServiceExe
                                     // IN, and the transaction code is a 2-byte integer at 83 + IN.
                                     string strTransactionNo = Convert.ToString(BitConverter.ToInt32(baData, 76+IN));
                                     string strDPTransCode = Convert.ToString(BitConverter.ToInt16(baData, 83+IN));
-                                    string strstrStatusFlag = string.Empty;
+                                    string strStatusFlag = string.Empty;
                                     // Only these three codes go through the DP flag check and
                                     // update, and they lose the header plus 10 trailing bytes. All
                                     // other DP codes are forwarded unchecked with only the header
@@ -938,9 +938,9 @@ namespace NetNetServiceExe
                                     {
                                         baDataSend = new byte[baData.Length - 60];
                                         Buffer.BlockCopy(baData, 50, baDataSend, 0, baData.Length - 60);
-                                        if ((string.IsNullOrEmpty(strstrStatusFlag)) || strstrStatusFlag.Trim() == "" || strstrStatusFlag.Trim() == "N")
+                                        if ((string.IsNullOrEmpty(strStatusFlag)) || strStatusFlag.Trim() == "" || strStatusFlag.Trim() == "N")
                                         {
-                                            strstrStatusFlag = "Y";
+                                            strStatusFlag = "Y";
                                         }
 
                                         if (!CheckBankRequestFlag(strTransactionNo, baData, "DP", "0", IN))
@@ -962,7 +962,7 @@ namespace NetNetServiceExe
                                                     {
                                                         PublishLog("NetNetService.cs", "SendData", "Packet data sent to ODIN Manager", EventType.Information, strManagerIP, true);
                                                     }
-                                                    UpdateBankRequestFlag(strTransactionNo, baData, OCBaseConn.GetODINDBConnection(), strstrStatusFlag, "DP", "0", IN);
+                                                    UpdateBankRequestFlag(strTransactionNo, baData, OCBaseConn.GetODINDBConnection(), strStatusFlag, "DP", "0", IN);
                                                 }
                                             }
                                             else

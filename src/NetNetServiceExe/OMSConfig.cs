@@ -52,7 +52,7 @@ namespace NetNetServiceExe
         /// <summary>
         /// Variable that holds the number of attemps in reconnecting if disconnected
         /// </summary>
-        public int iReconnectAttemp;
+        public int iReconnectAttempts;
 
         /// <summary>
         /// Variable that holds the time interval between keep alive checks that service has to do
@@ -145,7 +145,7 @@ namespace NetNetServiceExe
         /// <param name="strpErrorLog">Value of the file path of Error log</param>
         /// <param name="strpErrorLogInitials">Value of the file path of the Error log initials</param>
         public OMSConfig(string strpReadQueuePath, string strpSendMessageLog, string strpSendMessageLogInitials, string strpErrorLog, string strpErrorLogInitials,
-                            int ipReconnectAttemp, int ipReConnectDelay,
+                            int ipReconnectAttempts, int ipReConnectDelay,
                             int ipKeepAliveDelay, string strpServerIP, string strpMappedServerIP, int ipPortNo,
                             short ipKeepAlive, string strpDealerId, string strpPassword, string strpNewPassword, short ipMessageCode,
                             string strpVersion, short ipUserType, long lEncryptionKey1, long lEncryptionKey3, string strpGroupId,
@@ -156,7 +156,7 @@ namespace NetNetServiceExe
             strSendMessageLogInitials = strpSendMessageLogInitials;
             strErrorLog = strpErrorLog;
             strErrorLogInitials = strpErrorLogInitials;
-            iReconnectAttemp = ipReconnectAttemp;
+            iReconnectAttempts = ipReconnectAttempts;
             iReConnectDelay = ipReConnectDelay;
             iKeepAliveDelay = ipKeepAliveDelay;
             strServerIP = strpServerIP;

@@ -29,7 +29,7 @@
  *                   (the queue packet without its 50-byte IP header; its own message code is an Int16 at body
  *                   offset 7). The manager sends nothing back for it.
  * The manager has 10 seconds to answer the login; a send that blocks for 10 seconds counts as a dropped link.
- * A dropped link is logged in to again like a failed connect: OMSConfig.iReconnectAttemp attempts,
+ * A dropped link is logged in to again like a failed connect: OMSConfig.iReconnectAttempts attempts,
  * OMSConfig.iReConnectDelay seconds apart, until DeInitialize.
  *
  * Each login, refusal, failed connect, dropped link and logout is written to WebAdmin with
@@ -124,7 +124,7 @@ namespace NetNetServiceExe
 
         #region Initialize
         /// <summary>
-        /// Connects and logs in to the manager. A connect failure is retried iReconnectAttemp times,
+        /// Connects and logs in to the manager. A connect failure is retried iReconnectAttempts times,
         /// iReConnectDelay seconds apart; a refused login is not retried. Once logged in, a keep-alive
         /// thread and a reader thread run until DeInitialize or until the link drops; a dropped link
         /// is logged in to again the same way (Reconnect).
@@ -151,7 +151,7 @@ namespace NetNetServiceExe
                     }
                     CloseLink();
                     OpenLogWriters();
-                    Login("Initialize", 1 + Math.Max(0, objConfig.iReconnectAttemp), false);
+                    Login("Initialize", 1 + Math.Max(0, objConfig.iReconnectAttempts), false);
                 }
             }
             catch (Exception exp)
@@ -161,7 +161,7 @@ namespace NetNetServiceExe
         }
 
         /// <summary>
-        /// Logs in again after the link dropped: iReconnectAttemp attempts, iReConnectDelay seconds
+        /// Logs in again after the link dropped: iReconnectAttempts attempts, iReConnectDelay seconds
         /// apart, the first one after the delay too. Runs on its own thread; nothing is done while
         /// another login runs, and DeInitialize ends it.
         /// </summary>
@@ -175,7 +175,7 @@ namespace NetNetServiceExe
                 }
                 try
                 {
-                    Login("Reconnect", objConfig.iReconnectAttemp, true);
+                    Login("Reconnect", objConfig.iReconnectAttempts, true);
                 }
                 finally
                 {
@@ -414,7 +414,7 @@ namespace NetNetServiceExe
 
         /// <summary>
         /// Called by the threads when the link fails: closes it, turns the status red, records it and
-        /// starts the reconnect (when iReconnectAttemp is above 0). Nothing is done if the session has
+        /// starts the reconnect (when iReconnectAttempts is above 0). Nothing is done if the session has
         /// already ended.
         /// </summary>
         private void LinkDropped(TcpClient tcpSession, ManualResetEvent mreSession, string strReason)
@@ -430,7 +430,7 @@ namespace NetNetServiceExe
             PublishLog("LinkDropped", "Connection to ODIN Manager lost : " + strReason, EventType.Error, true);
             RaiseManagerStatus(Color.Red);
             UpdateConnectionStatus(C_S_STATUS_DISCONNECTED, "CONNECTION LOST : " + strReason);
-            if (objConfig.iReconnectAttemp > 0 && !bDeInitialized)
+            if (objConfig.iReconnectAttempts > 0 && !bDeInitialized)
             {
                 Thread thReconnect = new Thread(Reconnect);
                 thReconnect.IsBackground = true;

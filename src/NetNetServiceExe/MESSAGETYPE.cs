@@ -2,7 +2,7 @@ namespace NetNetServiceExe
 {
   
     /// <summary>
-    /// The values 0, 1 and 2 are explicit, so casting to or from int stays stable if the members
+    /// The values 0 to 3 are explicit, so casting to or from int stays stable if the members
     /// are reordered.
     /// </summary>
     public enum MessageType

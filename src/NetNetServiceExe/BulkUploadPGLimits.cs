@@ -230,7 +230,7 @@ namespace NetNetServiceExe
         /// </summary>
         private bool WriteBulkPGLimitData(DataTable dtBulkRecords)
         {
-            bool bDataImported = false;
+            bool bImportFailed = false;
             SqlBulkCopy sqlBulk = null;
             try
             {
@@ -261,7 +261,7 @@ namespace NetNetServiceExe
             catch (Exception ex)
             {
                 ErrorLog.WriteLog("BulkUploadPGLimits.cs", "WriteBulkPGLimitData", ex.ToString());
-                bDataImported = true;
+                bImportFailed = true;
             }
             finally
             {
@@ -271,7 +271,7 @@ namespace NetNetServiceExe
                     sqlBulk.Close();
                 }
             }
-            return bDataImported;
+            return bImportFailed;
         }
 
         private void LoadBulkPGLimitSuccessRecords(string strPGBatchId)
@@ -362,8 +362,8 @@ namespace NetNetServiceExe
                                 {
                                     PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": NetNetService connection available", EventType.Information, true);
 
-                                    bool bImportSuccess = WriteBulkPGLimitData(dtBulkPGLimitData);
-                                    if (bImportSuccess == false)
+                                    bool bImportFailed = WriteBulkPGLimitData(dtBulkPGLimitData);
+                                    if (bImportFailed == false)
                                     {
                                         PublishBulkPGLog("BulkUploadPGLimits.cs", "ProcessData", "Batch Id - " + strPGBatchId + ": Bulk Data imported successfully to PG database", EventType.Information, true);
                                         LoadBulkPGLimitSuccessRecords(strPGBatchId);

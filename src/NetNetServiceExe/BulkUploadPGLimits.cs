@@ -452,16 +452,16 @@ namespace NetNetServiceExe
                                 // One queue message is sent for each periodicity mapped to this
                                 // product and manager version. With no mapping, the record is
                                 // rejected.
-                                DataTable drFilter = ProductPeriodicityList.AsEnumerable().Where(x => x.Field<string>("sProductId") == strProductId && x.Field<string>("sVersionNumber") == strManagerVersion).AsDataView().ToTable();
+                                DataTable dtFilter = ProductPeriodicityList.AsEnumerable().Where(x => x.Field<string>("sProductId") == strProductId && x.Field<string>("sVersionNumber") == strManagerVersion).AsDataView().ToTable();
 
-                                if (drFilter != null && drFilter.Rows.Count > 0)
+                                if (dtFilter != null && dtFilter.Rows.Count > 0)
                                 {
                                     //Send Data to MSMQ.
                                     PGDeposit objPGDeposit = new PGDeposit(this.PGQueuePath, Int16.Parse(PGConfigManager.PG_MSG_CODE));
                                     tagDepositStruct DepositStruct;
 
                                     //Limit update per mapped periodicity
-                                    foreach (DataRow drProduct in drFilter.Rows)
+                                    foreach (DataRow drProduct in dtFilter.Rows)
                                     {
                                         DepositStruct = new tagDepositStruct();
 

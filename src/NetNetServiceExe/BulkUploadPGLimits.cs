@@ -209,8 +209,7 @@ namespace NetNetServiceExe
             bool bNetNetServiceConnection = false;
             try
             {
-                DataSet dsStatus = new DataSet();
-                dsStatus = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true).ExecuteDataSet("stp_GetManagerStatus", strManagerIP);
+                DataSet dsStatus = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true).ExecuteDataSet("stp_GetManagerStatus", strManagerIP);
                 if (dsStatus != null && dsStatus.Tables.Count > 0 && !string.IsNullOrEmpty(Convert.ToString(dsStatus.Tables[0].Rows[0]["sStatus"])) && Convert.ToString(dsStatus.Tables[0].Rows[0]["sStatus"]) == "0")
                 {
                     bNetNetServiceConnection = true;
@@ -332,8 +331,7 @@ namespace NetNetServiceExe
                                 ServiceToManagerConnectionList = new Dictionary<string, bool>();
                                 ManagerDBConnectionList = new Dictionary<string, string>();
 
-                                DataTable dtBulkPGLimitData = new DataTable();
-                                dtBulkPGLimitData = dsBulkPGLimitsData.Tables[0];
+                                DataTable dtBulkPGLimitData = dsBulkPGLimitsData.Tables[0];
 
                                 if(dsBulkPGLimitsData.Tables.Count > 1)
                                 {

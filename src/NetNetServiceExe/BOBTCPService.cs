@@ -389,8 +389,8 @@ namespace NetNetServiceExe
                                 bSendData = qrSendData.ReadToByte();
                             }
                             // Queued requests are fixed-width ASCII records padded with NUL bytes:
-                            // request id at 0–9, user id at 10–29, group id at 30–49, request
-                            // reference at 50–69, transaction reference at 70–89, account number
+                            // request id at 0–9, user id at 10–29, group id at 30–49, amount
+                            // at 50–69, transaction reference at 70–89, account number
                             // at 90–109 and transaction type at 110–119. A record shorter than 120
                             // bytes throws here, and the outer catch logs it after the message has
                             // already been taken off the queue.
@@ -398,10 +398,10 @@ namespace NetNetServiceExe
                             string strUserId = Encoding.ASCII.GetString(bSendData, 10, 20).TrimEnd('\0');
                             string strGroupId = Encoding.ASCII.GetString(bSendData, 30, 20).TrimEnd('\0');
                             // The transaction reference is read from offset 70, ahead of the
-                            // request reference at 50, so the read order does not follow the
+                            // amount at 50, so the read order does not follow the
                             // layout; keep the offsets in step with whatever writes the queue.
                             string strTransRef = Encoding.ASCII.GetString(bSendData, 70, 20).TrimEnd('\0');
-                            string strReqRef = Encoding.ASCII.GetString(bSendData, 50, 20).TrimEnd('\0');
+                            string strAmount = Encoding.ASCII.GetString(bSendData, 50, 20).TrimEnd('\0');
                             string strAccNo = Encoding.ASCII.GetString(bSendData, 90, 20).TrimEnd('\0');
                             string strTransType = Encoding.ASCII.GetString(bSendData, 110, 10).TrimEnd('\0');
 
@@ -445,9 +445,8 @@ namespace NetNetServiceExe
                                 {
                                     msgHoldRel.SetValue(3, PG_MELVAZO_FUND_RELEASE_REQUEST_ID, IsoType.NUMERIC, 6);
                                 }
-                                // The request reference is sent as the amount in field 4, a
-                                // 16-digit numeric field.
-                                msgHoldRel.SetValue(4, strReqRef, IsoType.NUMERIC, 16);
+                                // The amount goes in field 4, a 16-digit numeric field.
+                                msgHoldRel.SetValue(4, strAmount, IsoType.NUMERIC, 16);
                                 msgHoldRel.SetValue(11, strTransRef, IsoType.ALPHA, 12);
                                 msgHoldRel.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
                                 msgHoldRel.SetValue(17, txtTempDate, IsoType.NUMERIC, 8);

@@ -405,8 +405,8 @@ namespace NetNetServiceExe
                             string strAccNo = Encoding.ASCII.GetString(bSendData, 90, 20).TrimEnd('\0');
                             string strTransType = Encoding.ASCII.GetString(bSendData, 110, 10).TrimEnd('\0');
 
-                            string txtTempDayTime = DateTime.Now.ToString("yyyyMMddHHmmss");
-                            string txtTempDate = DateTime.Now.ToString("yyyyMMdd");
+                            string strDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
+                            string strDate = DateTime.Now.ToString("yyyyMMdd");
 
                             if (strReqID == PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID)
                             {
@@ -417,8 +417,8 @@ namespace NetNetServiceExe
                                 msgBalInq.SetValue(2, PG_MELVAZO_PRIMARY_ACCOUNT_NO, IsoType.LLVAR, 0);
                                 msgBalInq.SetValue(3, PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID, IsoType.NUMERIC, 6);
                                 msgBalInq.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgBalInq.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
-                                msgBalInq.SetValue(17, txtTempDate, IsoType.NUMERIC, 8);
+                                msgBalInq.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
+                                msgBalInq.SetValue(17, strDate, IsoType.NUMERIC, 8);
                                 msgBalInq.SetValue(24, PG_MELVAZO_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgBalInq.SetValue(32, PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE, IsoType.LLVAR, 0);
                                 msgBalInq.SetValue(49, PG_MELVAZO_CURR_CODE, IsoType.ALPHA, 3);
@@ -448,8 +448,8 @@ namespace NetNetServiceExe
                                 // The amount goes in field 4, a 16-digit numeric field.
                                 msgHoldRel.SetValue(4, strAmount, IsoType.NUMERIC, 16);
                                 msgHoldRel.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgHoldRel.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
-                                msgHoldRel.SetValue(17, txtTempDate, IsoType.NUMERIC, 8);
+                                msgHoldRel.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
+                                msgHoldRel.SetValue(17, strDate, IsoType.NUMERIC, 8);
                                 msgHoldRel.SetValue(24, PG_MELVAZO_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgHoldRel.SetValue(32, PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE, IsoType.LLVAR, 0);
                                 msgHoldRel.SetValue(49, PG_MELVAZO_CURR_CODE, IsoType.ALPHA, 3);
@@ -465,7 +465,7 @@ namespace NetNetServiceExe
                                 IsoMessage msgHeartBeat = mfactHeartBeat.NewMessage(0x1804);
                                 msgHeartBeat.SetValue(3, PG_MELVAZO_HEARTBEAT_REQUEST_ID, IsoType.NUMERIC, 6);
                                 msgHeartBeat.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgHeartBeat.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
+                                msgHeartBeat.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
                                 msgHeartBeat.SetValue(24, PG_MELVAZO_HEARTBEAT_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgHeartBeat.SetValue(123, PG_MELVAZO_HEARTBEAT_DC_CONTROLLER_ID, IsoType.LLLVAR, 0);
                                 msgHeartBeat.Write(tcpClient.GetStream(), 2, false, strMELVAZOLogEnabled);

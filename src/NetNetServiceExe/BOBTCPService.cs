@@ -321,14 +321,11 @@ namespace NetNetServiceExe
         {
             try
             {
-                string strRet = string.Empty;
-                string strAcqInst = strAccNo.Substring(0, 4);
                 // Field 102 is the acquiring institution code, eight spaces, the first four
                 // characters of the account number, four spaces, then the full account number. An
                 // account number under four characters throws in Substring and the field is sent
                 // empty.
-                strRet = PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "        " + strAcqInst + "    " + strAccNo;
-                return strRet;
+                return PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "        " + strAccNo.Substring(0, 4) + "    " + strAccNo;
             }
             catch
             {
@@ -340,7 +337,6 @@ namespace NetNetServiceExe
         {
             try
             {
-                string strRet = string.Empty;
                 string strTempUserID = string.Empty;
 
                 // A user id longer than nine characters is only logged, and field 125 then goes
@@ -356,8 +352,7 @@ namespace NetNetServiceExe
                 // The request type leads field 125 and the user id, padded on the left to nine,
                 // ends it. The spacing in this literal fixes where each part sits, so any change
                 // in a space count moves every later part.
-                strRet = strRequestType + "                         OLT          TALRELIO E-Trade " + strTempUserID;
-                return strRet;
+                return strRequestType + "                         OLT          TALRELIO E-Trade " + strTempUserID;
             }
             catch
             {

@@ -235,7 +235,7 @@ namespace NetNetServiceExe
                 bIsReconnectAttempt = false;
 
                 qrSendData = new QueueReaderWriter(strPGBOBQueuePath, MessageFormat.Text);
-                // Each connect reloads the three message layouts from the MELVAZOFormatFiles
+                // Each connect reloads the three message layouts from the BOBFormatFiles
                 // folder beside the executable. A missing file fails the whole connect.
                 mfactBalInq = ConfigParser.CreateFromFile(Application.StartupPath + @"\BOBFormatFiles\310000.xml");
                 mfactFundHoldRelease = ConfigParser.CreateFromFile(Application.StartupPath + @"\BOBFormatFiles\170000.xml");

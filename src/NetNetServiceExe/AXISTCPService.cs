@@ -886,7 +886,7 @@ namespace NetNetServiceExe
 
                                 int intRequestType = 0;
                                 string strMsgCode = String.Empty;
-                                string strCTTQNum = String.Empty;
+                                string strTxnRefNo = String.Empty;
                                 string strRespCode = String.Empty;
                                 string strAmount = String.Empty;
 
@@ -899,11 +899,11 @@ namespace NetNetServiceExe
                                 {
                                     intRequestType = 1; //balance inquiry
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_BALANCE_INQUIRY_REQUEST_ID;
-                                    strCTTQNum = strMultiPacket.Substring(6, 12);
+                                    strTxnRefNo = strMultiPacket.Substring(6, 12);
                                     // Heartbeats are sent as inquiries, so their replies arrive
                                     // with the inquiry prefix and are recognised only by the "HB"
                                     // reference.
-                                    if (strCTTQNum.Contains("HB"))
+                                    if (strTxnRefNo.Contains("HB"))
                                     {
                                         strRespCode = "---";
                                         intRequestType = 4;
@@ -912,7 +912,7 @@ namespace NetNetServiceExe
                                     else
                                         strRespCode = strMultiPacket.Substring(56, 3);
                                     strAmount = strMultiPacket.Substring(93, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strTxnRefNo, intPacketCount);
                                 }
                                 else if (strMultiPacket.StartsWith("970000"))
                                 {
@@ -920,10 +920,10 @@ namespace NetNetServiceExe
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_FUND_HOLD_REQUEST_ID;
                                     // Both hold and release replies are filed under the fund-hold
                                     // code, so ParseAXISResponse gives them request type 2.
-                                    strCTTQNum = strAXISMultiSingleResp[i].Substring(22, 12);
+                                    strTxnRefNo = strAXISMultiSingleResp[i].Substring(22, 12);
                                     strRespCode = strAXISMultiSingleResp[i].Substring(72, 3);
                                     strAmount = strAXISMultiSingleResp[i].Substring(109, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strAXISMultiSingleResp[i], strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strAXISMultiSingleResp[i], strTxnRefNo, intPacketCount);
                                 }
                                 else if (strMultiPacket.StartsWith("1814"))
                                 {
@@ -931,7 +931,7 @@ namespace NetNetServiceExe
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_HEARTBEAT_REQUEST_ID;
                                     strRespCode = "---";
                                     strAmount = strMultiPacket.Substring(109, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strTxnRefNo, intPacketCount);
                                 }
                                 else
                                 {

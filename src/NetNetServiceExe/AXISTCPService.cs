@@ -429,7 +429,7 @@ namespace NetNetServiceExe
 
                 this.UpdateAXISTCPConnectionDetails(false);
                 btnConnect.Enabled = true;
-                this.PublishLog("AXISTCPService.cs", "btnConnect_Click", ex.Message.ToString(), EvtType.Error, "", true);
+                this.PublishLog("AXISTCPService.cs", "btnConnect_Click", ex.Message, EvtType.Error, "", true);
             }
         }
 
@@ -444,7 +444,7 @@ namespace NetNetServiceExe
                 txtStatus.BackColor = Color.Red;
 
                 this.UpdateAXISTCPConnectionDetails(false);
-                this.PublishLog("AXISTCPService.cs", "Reconnect", ex.Message.ToString(), EvtType.Error, "", true);
+                this.PublishLog("AXISTCPService.cs", "Reconnect", ex.Message, EvtType.Error, "", true);
             }
         }
 
@@ -875,8 +875,7 @@ namespace NetNetServiceExe
                             // "0(" is treated as the boundary between replies packed into one
                             // read. It becomes "#@#" so that Split can cut on it.
                             strReceiveData = strReceiveData.Replace("0(", "#@#");
-                            string[] strAXISMultiSingleResp = { string.Empty };
-                            strAXISMultiSingleResp = strReceiveData.Split(new string[] { "#@#" }, StringSplitOptions.None);
+                            string[] strAXISMultiSingleResp = strReceiveData.Split(new string[] { "#@#" }, StringSplitOptions.None);
 
                             int intPacketCount = 1;
 
@@ -935,7 +934,7 @@ namespace NetNetServiceExe
                                 }
                                 else
                                 {
-                                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", "Else Packet - " + Convert.ToString(strMultiPacket), MessageType.Information);
+                                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", "Else Packet - " + strMultiPacket, MessageType.Information);
                                 }
 
                                 intPacketCount++;
@@ -1012,7 +1011,7 @@ namespace NetNetServiceExe
                 // Heartbeat replies are not written to the database.
                 if (intRequestType != 4)
                 {
-                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", strLogInfo + Convert.ToString(strReceiveData), MessageType.Information);
+                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", strLogInfo + strReceiveData, MessageType.Information);
                     this.UpdateAXISResponse(strTxnRefNo, "", "", intRequestType, dblLedgerBal, dblAvailBal, dblBlockedAmt, true, strRespCode);
                 }
             }

@@ -35,8 +35,7 @@ namespace NetNetServiceExe
         {
             byte[] bytMessageCode = Encoding.ASCII.GetBytes(pAXISPGStruct.MessageCode);
             byte[] bytTransactionId = Encoding.ASCII.GetBytes(pAXISPGStruct.TransactionId);
-            byte[] bytAllInputData = null;
-            bytAllInputData = new byte[120];
+            byte[] bytAllInputData = new byte[120];
             Buffer.BlockCopy(bytMessageCode, 0, bytAllInputData, 0, bytMessageCode.Length);
             Buffer.BlockCopy(bytTransactionId, 0, bytAllInputData, 70, bytTransactionId.Length);
             return bytAllInputData;
@@ -56,9 +55,8 @@ namespace NetNetServiceExe
             byte[] bytAccountNo = Encoding.ASCII.GetBytes(pAXISPGStruct.AccountNo);
             byte[] bytHoldReleaseFlag = Encoding.ASCII.GetBytes(pAXISPGStruct.HoldReleaseFlag);
 
-            byte[] bytAllInputData = null;
             byte[] bytProductCode = Encoding.ASCII.GetBytes(pAXISPGStruct.ProductCode ?? "");
-            bytAllInputData = new byte[130];
+            byte[] bytAllInputData = new byte[130];
             Buffer.BlockCopy(bytMessageCode, 0, bytAllInputData, 0, bytMessageCode.Length);
             Buffer.BlockCopy(bytUserId, 0, bytAllInputData, 10, bytUserId.Length);
             Buffer.BlockCopy(bytGroupId, 0, bytAllInputData, 30, bytGroupId.Length);
@@ -73,8 +71,7 @@ namespace NetNetServiceExe
         {
             try
             {
-                tagAXISPGStruct pAXISPGStruct;
-                pAXISPGStruct = new tagAXISPGStruct();
+                tagAXISPGStruct pAXISPGStruct = new tagAXISPGStruct();
                 // For any other request type the message code stays null, and GetBytes throws
                 // inside the catch.
                 if (intRequestType == 4)
@@ -107,8 +104,7 @@ namespace NetNetServiceExe
                 // fails, a row still exists for a request that was never sent.
                 objDataBase.ExecuteNonQuery("stp_PGUpdateBOBRequestResponse", strBankId, strTxnRefNo, strUserId, strGroupId,
                      intRequestType, dblBlockedAmt, dblAvailBalance, bRespReceived, null, strEnteredBy, strBatchId);
-                tagAXISPGStruct pAXISPGStruct;
-                pAXISPGStruct = new tagAXISPGStruct();
+                tagAXISPGStruct pAXISPGStruct = new tagAXISPGStruct();
                 if (intRequestType == 1)
                 {
                     pAXISPGStruct.MessageCode = PGConfigManager.PG_AXIS_BALANCE_INQUIRY_REQUEST_ID;

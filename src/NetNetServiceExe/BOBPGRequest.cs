@@ -34,8 +34,7 @@ namespace NetNetServiceExe
         {
             byte[] bytMessageCode = Encoding.ASCII.GetBytes(pBOBPGStruct.MessageCode);
             byte[] bytTransactionId = Encoding.ASCII.GetBytes(pBOBPGStruct.TransactionId);
-            byte[] bytAllInputData = null;
-            bytAllInputData = new byte[120];
+            byte[] bytAllInputData = new byte[120];
             Buffer.BlockCopy(bytMessageCode, 0, bytAllInputData, 0, bytMessageCode.Length);
             Buffer.BlockCopy(bytTransactionId, 0, bytAllInputData, 70, bytTransactionId.Length);
             return bytAllInputData;
@@ -50,8 +49,7 @@ namespace NetNetServiceExe
             byte[] bytAccountNo = Encoding.ASCII.GetBytes(pBOBPGStruct.AccountNo);
             byte[] bytHoldReleaseFlag = Encoding.ASCII.GetBytes(pBOBPGStruct.HoldReleaseFlag);
 
-            byte[] bytAllInputData = null;
-            bytAllInputData = new byte[120];
+            byte[] bytAllInputData = new byte[120];
             Buffer.BlockCopy(bytMessageCode, 0, bytAllInputData, 0, bytMessageCode.Length);
             Buffer.BlockCopy(bytUserId, 0, bytAllInputData, 10, bytUserId.Length);
             Buffer.BlockCopy(bytGroupId, 0, bytAllInputData, 30, bytGroupId.Length);
@@ -65,8 +63,7 @@ namespace NetNetServiceExe
         {
             try
             {
-                tagBOBPGStruct pBOBPGStruct;
-                pBOBPGStruct = new tagBOBPGStruct();
+                tagBOBPGStruct pBOBPGStruct = new tagBOBPGStruct();
                 if (intRequestType == 4)
                 {
                     pBOBPGStruct.MessageCode = PGConfigManager.PG_BOB_HEARTBEAT_REQUEST_ID;
@@ -91,8 +88,7 @@ namespace NetNetServiceExe
                 objDataBase.ExecuteNonQuery("stp_PGUpdateBOBRequestResponse", strBankId, strTxnRefNo, strUserId, strGroupId,
                      intRequestType, dblBlockedAmt, dblAvailBalance, bRespReceived, null, strEnteredBy, strBatchId);
 
-                tagBOBPGStruct pBOBPGStruct;
-                pBOBPGStruct = new tagBOBPGStruct();
+                tagBOBPGStruct pBOBPGStruct = new tagBOBPGStruct();
                 // Request type 1 is a balance inquiry, 2 a hold and 3 a release. Any other value
                 // leaves the code null, and GenerateBytes throws.
                 if (intRequestType == 1)

@@ -612,7 +612,7 @@ namespace NetNetServiceExe
                             }
                             else if (strMsgCode == PG_AXIS_FUND_HOLD_REQUEST_ID || strMsgCode == PG_AXIS_FUND_RELEASE_REQUEST_ID)
                             {
-                                string strSendType100Data = "", strSendType200Data = "";
+                                string strSendBlockData = "", strBlockDataForPack = "";
 
                                 string strReqId = string.Empty;
 
@@ -627,28 +627,28 @@ namespace NetNetServiceExe
 
                                 // Measured the same way as the balance inquiry, with the amount
                                 // placed between the request id and the reference.
-                                strSendType100Data = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + strReqId + strAmt + strTxnRefNo;
-                                strSendType100Data = strSendType100Data + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                                strSendType100Data = strSendType100Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                                strSendType100Data = strSendType100Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
-                                strSendType100Data = strSendType100Data + this.FormatReservedField125(strMsgCode, strHoldReleaseFlag, strProductCode);
+                                strSendBlockData = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + strReqId + strAmt + strTxnRefNo;
+                                strSendBlockData = strSendBlockData + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                                strSendBlockData = strSendBlockData + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                                strSendBlockData = strSendBlockData + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                                strSendBlockData = strSendBlockData + this.FormatReservedField125(strMsgCode, strHoldReleaseFlag, strProductCode);
 
-                                string strPacketLengthStr = Convert.ToString(strSendType100Data.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
+                                string strPacketLengthStr = Convert.ToString(strSendBlockData.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
                                 byte[] baPacketLengthStr = Encoding.ASCII.GetBytes(strPacketLengthStr);
 
-                                strSendType200Data = strReqId + strAmt + strTxnRefNo + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                                strSendType200Data = strSendType200Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                                strSendType200Data = strSendType200Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
-                                strSendType200Data = strSendType200Data + this.FormatReservedField125(strReqId, strHoldReleaseFlag, strProductCode);
-                                byte[] baSendType200ForPack = Encoding.ASCII.GetBytes(strSendType200Data);
+                                strBlockDataForPack = strReqId + strAmt + strTxnRefNo + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                                strBlockDataForPack = strBlockDataForPack + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                                strBlockDataForPack = strBlockDataForPack + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                                strBlockDataForPack = strBlockDataForPack + this.FormatReservedField125(strReqId, strHoldReleaseFlag, strProductCode);
+                                byte[] baBlockDataForPack = Encoding.ASCII.GetBytes(strBlockDataForPack);
 
-                                byte[] baBlockUnBlockRequest = new byte[baPacketLengthStr.Length + baBlockUnBlockHeader.Length + baSendType200ForPack.Length];
+                                byte[] baBlockUnBlockRequest = new byte[baPacketLengthStr.Length + baBlockUnBlockHeader.Length + baBlockDataForPack.Length];
                                 int i = 0;
                                 System.Buffer.BlockCopy(baPacketLengthStr, 0, baBlockUnBlockRequest, 0, baPacketLengthStr.Length);
                                 i += baPacketLengthStr.Length;
                                 System.Buffer.BlockCopy(baBlockUnBlockHeader, 0, baBlockUnBlockRequest, i, baBlockUnBlockHeader.Length);
                                 i += baBlockUnBlockHeader.Length;
-                                System.Buffer.BlockCopy(baSendType200ForPack, 0, baBlockUnBlockRequest, i, baSendType200ForPack.Length);
+                                System.Buffer.BlockCopy(baBlockDataForPack, 0, baBlockUnBlockRequest, i, baBlockDataForPack.Length);
 
                                 mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "Block UnBlock Final Data",
                                    Encoding.ASCII.GetString(baBlockUnBlockRequest), MessageType.Information);
@@ -779,31 +779,31 @@ namespace NetNetServiceExe
                 string strTransID = "HB" + System.DateTime.Now.ToString("ddMMHHmmss");
                 string strPPINumber = "000000000000000";
 
-                string strSendType100Data = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID;
-                strSendType100Data = strSendType100Data + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                strSendType100Data = strSendType100Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                strSendType100Data = strSendType100Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                string strSendHeartBeatData = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID;
+                strSendHeartBeatData = strSendHeartBeatData + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                strSendHeartBeatData = strSendHeartBeatData + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                strSendHeartBeatData = strSendHeartBeatData + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
                 // Empty flag and product, so field 125 takes the inquiry branch with the default
                 // block reason.
-                strSendType100Data = strSendType100Data + this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
+                strSendHeartBeatData = strSendHeartBeatData + this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
 
-                string strPacketLengthStr = Convert.ToString(strSendType100Data.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
+                string strPacketLengthStr = Convert.ToString(strSendHeartBeatData.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
                 byte[] baPacketLengthStr = Encoding.ASCII.GetBytes(strPacketLengthStr);
 
-                string strSendType200Data = PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID + strDateTime + strDate + PG_AXIS_FUNCTION_CODE;
-                strSendType200Data = strSendType200Data + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER;
-                strSendType200Data = strSendType200Data + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION + PG_AXIS_CURR_CODE + "38";
-                strSendType200Data = strSendType200Data + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID +
+                string strHeartBeatDataForPack = PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID + strDateTime + strDate + PG_AXIS_FUNCTION_CODE;
+                strHeartBeatDataForPack = strHeartBeatDataForPack + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER;
+                strHeartBeatDataForPack = strHeartBeatDataForPack + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION + PG_AXIS_CURR_CODE + "38";
+                strHeartBeatDataForPack = strHeartBeatDataForPack + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID +
                     this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
-                byte[] baSendType200ForPack = Encoding.ASCII.GetBytes(strSendType200Data);
+                byte[] baHeartBeatDataForPack = Encoding.ASCII.GetBytes(strHeartBeatDataForPack);
 
-                byte[] baBalInqRequest = new byte[baPacketLengthStr.Length + baBalInquiryHeader.Length + baSendType200ForPack.Length];
+                byte[] baBalInqRequest = new byte[baPacketLengthStr.Length + baBalInquiryHeader.Length + baHeartBeatDataForPack.Length];
                 int i = 0;
                 System.Buffer.BlockCopy(baPacketLengthStr, 0, baBalInqRequest, 0, baPacketLengthStr.Length);
                 i += baPacketLengthStr.Length;
                 System.Buffer.BlockCopy(baBalInquiryHeader, 0, baBalInqRequest, i, baBalInquiryHeader.Length);
                 i += baBalInquiryHeader.Length;
-                System.Buffer.BlockCopy(baSendType200ForPack, 0, baBalInqRequest, i, baSendType200ForPack.Length);
+                System.Buffer.BlockCopy(baHeartBeatDataForPack, 0, baBalInqRequest, i, baHeartBeatDataForPack.Length);
 
                 lock (objWriteLock)
                     nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);

@@ -429,7 +429,7 @@ namespace NetNetServiceExe
 
                 this.UpdateAXISTCPConnectionDetails(false);
                 btnConnect.Enabled = true;
-                this.PublishLog("AXISTCPService.cs", "btnConnect_Click", ex.Message.ToString(), EvtType.Error, "", true);
+                this.PublishLog("AXISTCPService.cs", "btnConnect_Click", ex.Message, EvtType.Error, "", true);
             }
         }
 
@@ -444,7 +444,7 @@ namespace NetNetServiceExe
                 txtStatus.BackColor = Color.Red;
 
                 this.UpdateAXISTCPConnectionDetails(false);
-                this.PublishLog("AXISTCPService.cs", "Reconnect", ex.Message.ToString(), EvtType.Error, "", true);
+                this.PublishLog("AXISTCPService.cs", "Reconnect", ex.Message, EvtType.Error, "", true);
             }
         }
 
@@ -612,7 +612,7 @@ namespace NetNetServiceExe
                             }
                             else if (strMsgCode == PG_AXIS_FUND_HOLD_REQUEST_ID || strMsgCode == PG_AXIS_FUND_RELEASE_REQUEST_ID)
                             {
-                                string strSendType100Data = "", strSendType200Data = "";
+                                string strSendBlockData = "", strBlockDataForPack = "";
 
                                 string strReqId = string.Empty;
 
@@ -627,28 +627,28 @@ namespace NetNetServiceExe
 
                                 // Measured the same way as the balance inquiry, with the amount
                                 // placed between the request id and the reference.
-                                strSendType100Data = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + strReqId + strAmt + strTxnRefNo;
-                                strSendType100Data = strSendType100Data + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                                strSendType100Data = strSendType100Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                                strSendType100Data = strSendType100Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
-                                strSendType100Data = strSendType100Data + this.FormatReservedField125(strMsgCode, strHoldReleaseFlag, strProductCode);
+                                strSendBlockData = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + strReqId + strAmt + strTxnRefNo;
+                                strSendBlockData = strSendBlockData + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                                strSendBlockData = strSendBlockData + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                                strSendBlockData = strSendBlockData + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                                strSendBlockData = strSendBlockData + this.FormatReservedField125(strMsgCode, strHoldReleaseFlag, strProductCode);
 
-                                string strPacketLengthStr = Convert.ToString(strSendType100Data.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
+                                string strPacketLengthStr = Convert.ToString(strSendBlockData.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
                                 byte[] baPacketLengthStr = Encoding.ASCII.GetBytes(strPacketLengthStr);
 
-                                strSendType200Data = strReqId + strAmt + strTxnRefNo + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                                strSendType200Data = strSendType200Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                                strSendType200Data = strSendType200Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
-                                strSendType200Data = strSendType200Data + this.FormatReservedField125(strReqId, strHoldReleaseFlag, strProductCode);
-                                byte[] baSendType200ForPack = Encoding.ASCII.GetBytes(strSendType200Data);
+                                strBlockDataForPack = strReqId + strAmt + strTxnRefNo + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                                strBlockDataForPack = strBlockDataForPack + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                                strBlockDataForPack = strBlockDataForPack + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                                strBlockDataForPack = strBlockDataForPack + this.FormatReservedField125(strReqId, strHoldReleaseFlag, strProductCode);
+                                byte[] baBlockDataForPack = Encoding.ASCII.GetBytes(strBlockDataForPack);
 
-                                byte[] baBlockUnBlockRequest = new byte[baPacketLengthStr.Length + baBlockUnBlockHeader.Length + baSendType200ForPack.Length];
+                                byte[] baBlockUnBlockRequest = new byte[baPacketLengthStr.Length + baBlockUnBlockHeader.Length + baBlockDataForPack.Length];
                                 int i = 0;
                                 System.Buffer.BlockCopy(baPacketLengthStr, 0, baBlockUnBlockRequest, 0, baPacketLengthStr.Length);
                                 i += baPacketLengthStr.Length;
                                 System.Buffer.BlockCopy(baBlockUnBlockHeader, 0, baBlockUnBlockRequest, i, baBlockUnBlockHeader.Length);
                                 i += baBlockUnBlockHeader.Length;
-                                System.Buffer.BlockCopy(baSendType200ForPack, 0, baBlockUnBlockRequest, i, baSendType200ForPack.Length);
+                                System.Buffer.BlockCopy(baBlockDataForPack, 0, baBlockUnBlockRequest, i, baBlockDataForPack.Length);
 
                                 mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "Block UnBlock Final Data",
                                    Encoding.ASCII.GetString(baBlockUnBlockRequest), MessageType.Information);
@@ -779,31 +779,31 @@ namespace NetNetServiceExe
                 string strTransID = "HB" + System.DateTime.Now.ToString("ddMMHHmmss");
                 string strPPINumber = "000000000000000";
 
-                string strSendType100Data = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID;
-                strSendType100Data = strSendType100Data + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
-                strSendType100Data = strSendType100Data + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
-                strSendType100Data = strSendType100Data + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
+                string strSendHeartBeatData = PG_AXIS_REQUEST_MESSAGE_ID + "xxxxxxxxxxxxxxxx" + PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID;
+                strSendHeartBeatData = strSendHeartBeatData + strDateTime + strDate + PG_AXIS_FUNCTION_CODE + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE;
+                strSendHeartBeatData = strSendHeartBeatData + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION;
+                strSendHeartBeatData = strSendHeartBeatData + PG_AXIS_CURR_CODE + "38" + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID;
                 // Empty flag and product, so field 125 takes the inquiry branch with the default
                 // block reason.
-                strSendType100Data = strSendType100Data + this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
+                strSendHeartBeatData = strSendHeartBeatData + this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
 
-                string strPacketLengthStr = Convert.ToString(strSendType100Data.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
+                string strPacketLengthStr = Convert.ToString(strSendHeartBeatData.Length).PadLeft(4, '0') + PG_AXIS_REQUEST_MESSAGE_ID;
                 byte[] baPacketLengthStr = Encoding.ASCII.GetBytes(strPacketLengthStr);
 
-                string strSendType200Data = PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID + strDateTime + strDate + PG_AXIS_FUNCTION_CODE;
-                strSendType200Data = strSendType200Data + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER;
-                strSendType200Data = strSendType200Data + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION + PG_AXIS_CURR_CODE + "38";
-                strSendType200Data = strSendType200Data + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID +
+                string strHeartBeatDataForPack = PG_AXIS_BALANCE_INQUIRY_REQUEST_ID + strTransID + strDateTime + strDate + PG_AXIS_FUNCTION_CODE;
+                strHeartBeatDataForPack = strHeartBeatDataForPack + "03" + PG_AXIS_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "09" + PG_AXIS_EXTENDED_PRIMARY_ACCOUNT_NUMBER;
+                strHeartBeatDataForPack = strHeartBeatDataForPack + PG_AXIS_CARD_ACCEPTOR_TERMINAL_ID + PG_AXIS_CARD_ACCEPTOR_IDENTIFICATION + PG_AXIS_CURR_CODE + "38";
+                strHeartBeatDataForPack = strHeartBeatDataForPack + this.FormatAccountNo(strPPINumber) + "003" + PG_AXIS_DC_CONTROLLER_ID +
                     this.FormatReservedField125(PG_AXIS_BALANCE_INQUIRY_REQUEST_ID, "", "");
-                byte[] baSendType200ForPack = Encoding.ASCII.GetBytes(strSendType200Data);
+                byte[] baHeartBeatDataForPack = Encoding.ASCII.GetBytes(strHeartBeatDataForPack);
 
-                byte[] baBalInqRequest = new byte[baPacketLengthStr.Length + baBalInquiryHeader.Length + baSendType200ForPack.Length];
+                byte[] baBalInqRequest = new byte[baPacketLengthStr.Length + baBalInquiryHeader.Length + baHeartBeatDataForPack.Length];
                 int i = 0;
                 System.Buffer.BlockCopy(baPacketLengthStr, 0, baBalInqRequest, 0, baPacketLengthStr.Length);
                 i += baPacketLengthStr.Length;
                 System.Buffer.BlockCopy(baBalInquiryHeader, 0, baBalInqRequest, i, baBalInquiryHeader.Length);
                 i += baBalInquiryHeader.Length;
-                System.Buffer.BlockCopy(baSendType200ForPack, 0, baBalInqRequest, i, baSendType200ForPack.Length);
+                System.Buffer.BlockCopy(baHeartBeatDataForPack, 0, baBalInqRequest, i, baHeartBeatDataForPack.Length);
 
                 lock (objWriteLock)
                     nsClient.Write(baBalInqRequest, 0, baBalInqRequest.Length);
@@ -875,8 +875,7 @@ namespace NetNetServiceExe
                             // "0(" is treated as the boundary between replies packed into one
                             // read. It becomes "#@#" so that Split can cut on it.
                             strReceiveData = strReceiveData.Replace("0(", "#@#");
-                            string[] strAXISMultiSingleResp = { string.Empty };
-                            strAXISMultiSingleResp = strReceiveData.Split(new string[] { "#@#" }, StringSplitOptions.None);
+                            string[] strAXISMultiSingleResp = strReceiveData.Split(new string[] { "#@#" }, StringSplitOptions.None);
 
                             int intPacketCount = 1;
 
@@ -886,7 +885,7 @@ namespace NetNetServiceExe
 
                                 int intRequestType = 0;
                                 string strMsgCode = String.Empty;
-                                string strCTTQNum = String.Empty;
+                                string strTxnRefNo = String.Empty;
                                 string strRespCode = String.Empty;
                                 string strAmount = String.Empty;
 
@@ -899,11 +898,11 @@ namespace NetNetServiceExe
                                 {
                                     intRequestType = 1; //balance inquiry
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_BALANCE_INQUIRY_REQUEST_ID;
-                                    strCTTQNum = strMultiPacket.Substring(6, 12);
+                                    strTxnRefNo = strMultiPacket.Substring(6, 12);
                                     // Heartbeats are sent as inquiries, so their replies arrive
                                     // with the inquiry prefix and are recognised only by the "HB"
                                     // reference.
-                                    if (strCTTQNum.Contains("HB"))
+                                    if (strTxnRefNo.Contains("HB"))
                                     {
                                         strRespCode = "---";
                                         intRequestType = 4;
@@ -912,7 +911,7 @@ namespace NetNetServiceExe
                                     else
                                         strRespCode = strMultiPacket.Substring(56, 3);
                                     strAmount = strMultiPacket.Substring(93, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strTxnRefNo, intPacketCount);
                                 }
                                 else if (strMultiPacket.StartsWith("970000"))
                                 {
@@ -920,10 +919,10 @@ namespace NetNetServiceExe
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_FUND_HOLD_REQUEST_ID;
                                     // Both hold and release replies are filed under the fund-hold
                                     // code, so ParseAXISResponse gives them request type 2.
-                                    strCTTQNum = strAXISMultiSingleResp[i].Substring(22, 12);
+                                    strTxnRefNo = strAXISMultiSingleResp[i].Substring(22, 12);
                                     strRespCode = strAXISMultiSingleResp[i].Substring(72, 3);
                                     strAmount = strAXISMultiSingleResp[i].Substring(109, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strAXISMultiSingleResp[i], strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strAXISMultiSingleResp[i], strTxnRefNo, intPacketCount);
                                 }
                                 else if (strMultiPacket.StartsWith("1814"))
                                 {
@@ -931,11 +930,11 @@ namespace NetNetServiceExe
                                     strMsgCode = FT.GenericBL.PGConfigManager.PG_AXIS_HEARTBEAT_REQUEST_ID;
                                     strRespCode = "---";
                                     strAmount = strMultiPacket.Substring(109, 85);
-                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strCTTQNum, intPacketCount);
+                                    this.ParseAXISResponse(strRespCode, strAmount, strMsgCode, intRequestType, strMultiPacket, strTxnRefNo, intPacketCount);
                                 }
                                 else
                                 {
-                                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", "Else Packet - " + Convert.ToString(strMultiPacket), MessageType.Information);
+                                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", "Else Packet - " + strMultiPacket, MessageType.Information);
                                 }
 
                                 intPacketCount++;
@@ -1012,7 +1011,7 @@ namespace NetNetServiceExe
                 // Heartbeat replies are not written to the database.
                 if (intRequestType != 4)
                 {
-                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", strLogInfo + Convert.ToString(strReceiveData), MessageType.Information);
+                    mlwErrorLog.WriteLog("NetNetService", "AXISTCPService.cs", "ReceiveData", strLogInfo + strReceiveData, MessageType.Information);
                     this.UpdateAXISResponse(strTxnRefNo, "", "", intRequestType, dblLedgerBal, dblAvailBal, dblBlockedAmt, true, strRespCode);
                 }
             }

@@ -235,7 +235,7 @@ namespace NetNetServiceExe
                 bIsReconnectAttempt = false;
 
                 qrSendData = new QueueReaderWriter(strPGBOBQueuePath, MessageFormat.Text);
-                // Each connect reloads the three message layouts from the MELVAZOFormatFiles
+                // Each connect reloads the three message layouts from the BOBFormatFiles
                 // folder beside the executable. A missing file fails the whole connect.
                 mfactBalInq = ConfigParser.CreateFromFile(Application.StartupPath + @"\BOBFormatFiles\310000.xml");
                 mfactFundHoldRelease = ConfigParser.CreateFromFile(Application.StartupPath + @"\BOBFormatFiles\170000.xml");
@@ -321,14 +321,11 @@ namespace NetNetServiceExe
         {
             try
             {
-                string strRet = string.Empty;
-                string strAcqInst = strAccNo.Substring(0, 4);
                 // Field 102 is the acquiring institution code, eight spaces, the first four
                 // characters of the account number, four spaces, then the full account number. An
                 // account number under four characters throws in Substring and the field is sent
                 // empty.
-                strRet = PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "        " + strAcqInst + "    " + strAccNo;
-                return strRet;
+                return PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE + "        " + strAccNo.Substring(0, 4) + "    " + strAccNo;
             }
             catch
             {
@@ -340,7 +337,6 @@ namespace NetNetServiceExe
         {
             try
             {
-                string strRet = string.Empty;
                 string strTempUserID = string.Empty;
 
                 // A user id longer than nine characters is only logged, and field 125 then goes
@@ -356,8 +352,7 @@ namespace NetNetServiceExe
                 // The request type leads field 125 and the user id, padded on the left to nine,
                 // ends it. The spacing in this literal fixes where each part sits, so any change
                 // in a space count moves every later part.
-                strRet = strRequestType + "                         OLT          TALRELIO E-Trade " + strTempUserID;
-                return strRet;
+                return strRequestType + "                         OLT          TALRELIO E-Trade " + strTempUserID;
             }
             catch
             {
@@ -389,8 +384,8 @@ namespace NetNetServiceExe
                                 bSendData = qrSendData.ReadToByte();
                             }
                             // Queued requests are fixed-width ASCII records padded with NUL bytes:
-                            // request id at 0–9, user id at 10–29, group id at 30–49, request
-                            // reference at 50–69, transaction reference at 70–89, account number
+                            // request id at 0–9, user id at 10–29, group id at 30–49, amount
+                            // at 50–69, transaction reference at 70–89, account number
                             // at 90–109 and transaction type at 110–119. A record shorter than 120
                             // bytes throws here, and the outer catch logs it after the message has
                             // already been taken off the queue.
@@ -398,15 +393,15 @@ namespace NetNetServiceExe
                             string strUserId = Encoding.ASCII.GetString(bSendData, 10, 20).TrimEnd('\0');
                             string strGroupId = Encoding.ASCII.GetString(bSendData, 30, 20).TrimEnd('\0');
                             // The transaction reference is read from offset 70, ahead of the
-                            // request reference at 50, so the read order does not follow the
+                            // amount at 50, so the read order does not follow the
                             // layout; keep the offsets in step with whatever writes the queue.
                             string strTransRef = Encoding.ASCII.GetString(bSendData, 70, 20).TrimEnd('\0');
-                            string strReqRef = Encoding.ASCII.GetString(bSendData, 50, 20).TrimEnd('\0');
+                            string strAmount = Encoding.ASCII.GetString(bSendData, 50, 20).TrimEnd('\0');
                             string strAccNo = Encoding.ASCII.GetString(bSendData, 90, 20).TrimEnd('\0');
                             string strTransType = Encoding.ASCII.GetString(bSendData, 110, 10).TrimEnd('\0');
 
-                            string txtTempDayTime = DateTime.Now.ToString("yyyyMMddHHmmss");
-                            string txtTempDate = DateTime.Now.ToString("yyyyMMdd");
+                            string strDateTime = DateTime.Now.ToString("yyyyMMddHHmmss");
+                            string strDate = DateTime.Now.ToString("yyyyMMdd");
 
                             if (strReqID == PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID)
                             {
@@ -417,8 +412,8 @@ namespace NetNetServiceExe
                                 msgBalInq.SetValue(2, PG_MELVAZO_PRIMARY_ACCOUNT_NO, IsoType.LLVAR, 0);
                                 msgBalInq.SetValue(3, PG_MELVAZO_BALANCE_INQUIRY_REQUEST_ID, IsoType.NUMERIC, 6);
                                 msgBalInq.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgBalInq.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
-                                msgBalInq.SetValue(17, txtTempDate, IsoType.NUMERIC, 8);
+                                msgBalInq.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
+                                msgBalInq.SetValue(17, strDate, IsoType.NUMERIC, 8);
                                 msgBalInq.SetValue(24, PG_MELVAZO_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgBalInq.SetValue(32, PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE, IsoType.LLVAR, 0);
                                 msgBalInq.SetValue(49, PG_MELVAZO_CURR_CODE, IsoType.ALPHA, 3);
@@ -445,12 +440,11 @@ namespace NetNetServiceExe
                                 {
                                     msgHoldRel.SetValue(3, PG_MELVAZO_FUND_RELEASE_REQUEST_ID, IsoType.NUMERIC, 6);
                                 }
-                                // The request reference is sent as the amount in field 4, a
-                                // 16-digit numeric field.
-                                msgHoldRel.SetValue(4, strReqRef, IsoType.NUMERIC, 16);
+                                // The amount goes in field 4, a 16-digit numeric field.
+                                msgHoldRel.SetValue(4, strAmount, IsoType.NUMERIC, 16);
                                 msgHoldRel.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgHoldRel.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
-                                msgHoldRel.SetValue(17, txtTempDate, IsoType.NUMERIC, 8);
+                                msgHoldRel.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
+                                msgHoldRel.SetValue(17, strDate, IsoType.NUMERIC, 8);
                                 msgHoldRel.SetValue(24, PG_MELVAZO_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgHoldRel.SetValue(32, PG_MELVAZO_ACQUIRING_INSTITUTION_IDENTIFICATION_CODE, IsoType.LLVAR, 0);
                                 msgHoldRel.SetValue(49, PG_MELVAZO_CURR_CODE, IsoType.ALPHA, 3);
@@ -466,7 +460,7 @@ namespace NetNetServiceExe
                                 IsoMessage msgHeartBeat = mfactHeartBeat.NewMessage(0x1804);
                                 msgHeartBeat.SetValue(3, PG_MELVAZO_HEARTBEAT_REQUEST_ID, IsoType.NUMERIC, 6);
                                 msgHeartBeat.SetValue(11, strTransRef, IsoType.ALPHA, 12);
-                                msgHeartBeat.SetValue(12, txtTempDayTime, IsoType.NUMERIC, 14);
+                                msgHeartBeat.SetValue(12, strDateTime, IsoType.NUMERIC, 14);
                                 msgHeartBeat.SetValue(24, PG_MELVAZO_HEARTBEAT_FUNCTION_CODE, IsoType.NUMERIC, 3);
                                 msgHeartBeat.SetValue(123, PG_MELVAZO_HEARTBEAT_DC_CONTROLLER_ID, IsoType.LLLVAR, 0);
                                 msgHeartBeat.Write(tcpClient.GetStream(), 2, false, strMELVAZOLogEnabled);

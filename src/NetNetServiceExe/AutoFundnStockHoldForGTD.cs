@@ -288,32 +288,32 @@ namespace NetNetServiceExe
                                 lstAllManagerVersion = dtPeriodicity.AsEnumerable().Select(x => x.Field<string>("sVersionNumber")).Distinct().ToList();
                                 foreach (string strMgrVersion in lstAllManagerVersion)
                                 {
-                                    List<DataRow> lamRows = dtPeriodicity.AsEnumerable().Where(Scrp => Scrp.Field<string>("sVersionNumber") == strMgrVersion).ToList();
-                                    if (lamRows != null)
+                                    List<DataRow> lstPeriodicityRows = dtPeriodicity.AsEnumerable().Where(x => x.Field<string>("sVersionNumber") == strMgrVersion).ToList();
+                                    if (lstPeriodicityRows != null)
                                     {
                                         // Builds two forms of the same ids for one manager
                                         // version. For example, ids 3 and 5 give
                                         // "<Periodicity><PId Id='3' /><PId Id='5'
                                         // /></Periodicity>" and "3,5".
-                                        String Periodictiy = "<Periodicity>";
-                                        String Periodictiy1 = "";
+                                        String strPeriodicityXml = "<Periodicity>";
+                                        String strPeriodicityList = "";
 
-                                        for (int j = 0; j < lamRows.Count; j++)
+                                        for (int j = 0; j < lstPeriodicityRows.Count; j++)
                                         {
-                                            Periodictiy = Periodictiy + "<PId Id='" + Convert.ToString(lamRows[j]["nPGPeriodicityId"]) + "' />";
-                                            Periodictiy1 = Periodictiy1 + Convert.ToString(lamRows[j]["nPGPeriodicityId"]) + ",";
+                                            strPeriodicityXml = strPeriodicityXml + "<PId Id='" + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + "' />";
+                                            strPeriodicityList = strPeriodicityList + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + ",";
                                         }
-                                        Periodictiy = Periodictiy + "</Periodicity>";
+                                        strPeriodicityXml = strPeriodicityXml + "</Periodicity>";
 
                                         // Drops the trailing comma left by the loop, turning
                                         // "3,5," into "3,5".
-                                        if (!string.IsNullOrEmpty(Periodictiy1)) Periodictiy1 = Periodictiy1.Remove(Periodictiy1.LastIndexOf(','));
+                                        if (!string.IsNullOrEmpty(strPeriodicityList)) strPeriodicityList = strPeriodicityList.Remove(strPeriodicityList.LastIndexOf(','));
 
                                         // Only the first entry per version is kept. Settings are
                                         // loaded at Start, so a second Start does not replace
                                         // existing entries.
                                         if (!PGPeriodicityList.ContainsKey(strMgrVersion))
-                                            PGPeriodicityList.Add(strMgrVersion, new List<string> { Periodictiy, Periodictiy1 });
+                                            PGPeriodicityList.Add(strMgrVersion, new List<string> { strPeriodicityXml, strPeriodicityList });
                                     }
                                 }
                             }
@@ -607,9 +607,9 @@ namespace NetNetServiceExe
                                                     // Index 0 is the XML periodicity form, used here
                                                     // only to test for emptiness. Index 1, the comma
                                                     // list, is what the response step uses.
-                                                    string Periodictiy1 = PGPeriodicityList[strManagerVersion][0];
+                                                    string strPeriodicityXml = PGPeriodicityList[strManagerVersion][0];
 
-                                                    if (Periodictiy1 != "")
+                                                    if (strPeriodicityXml != "")
                                                     {
                                                         if(!string.IsNullOrEmpty(Convert.ToString(dr["sAccountNo"])))
                                                         {
@@ -626,7 +626,7 @@ namespace NetNetServiceExe
                                                                                                                                                 , "", "31/12/2099", "", ""
                                                                                                                                                 , null, 1
                                                                                                                                                 , strManagerVersion
-                                                                                                                                                , "", true, Periodictiy1
+                                                                                                                                                , "", true, strPeriodicityXml
                                                                                                                                                 , "", "PGService"
                                                                                                                                             ));
 

@@ -495,12 +495,12 @@ namespace NetNetServiceExe
                     try
                     {
                     PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Checking for Fund & Stock Hold Initiation Time", EventType.Information, true);
-                    string strIsAllGTDHoldDone = Convert.ToString(dbWebAdmin.ExecuteScalar("stp_WAGetGTDHoldInitiationDetails"));
+                    string strGTDHoldStatus = Convert.ToString(dbWebAdmin.ExecuteScalar("stp_WAGetGTDHoldInitiationDetails"));
 
                     // The procedure returns "1" when holds should run now, "2" when today's run is
                     // already done, and anything else while the initiation time has not been
                     // reached.
-                    if (!string.IsNullOrEmpty(strIsAllGTDHoldDone) && strIsAllGTDHoldDone == "1")
+                    if (!string.IsNullOrEmpty(strGTDHoldStatus) && strGTDHoldStatus == "1")
                     {
                         DataTable dtBuyAllOrders = new DataTable();
                         DataTable dtSellAllOrders = new DataTable();
@@ -568,7 +568,7 @@ namespace NetNetServiceExe
                                 // saved.
                                 if (CheckBOBTCPConnection(BankId))
                                 {
-                                    bool bIsBOBError = WriteBulkFundData(dtBuyAllOrders);
+                                    WriteBulkFundData(dtBuyAllOrders);
                                     //For all the orders which are Fresh or Pending to Updated status, update the Client Account No and Product based on Processing Algorithm
                                     DataSet dsProcessedUserData = dbWebAdmin.ExecuteDataSet("stp_WAUpdateBulkGTCFundRecords");
                                     if (dsProcessedUserData != null)
@@ -598,7 +598,7 @@ namespace NetNetServiceExe
                                                 // This timestamp format matches the one sent as the
                                                 // last-modified value in stp_PGInsertBankRequest.
                                                 string strLastModified = DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss");
-                                                double amount = Convert.ToDouble(Convert.ToDouble(dr["nAmount"]));
+                                                double amount = Convert.ToDouble(dr["nAmount"]);
 
                                                 // Zero and negative amounts are skipped and logged.
                                                 // Only positive amounts are sent.
@@ -730,7 +730,7 @@ namespace NetNetServiceExe
                                 //Store the Success/Failure response in a table - tbl_DPGTDStockHoldRequests
 
                                 //Check if the Bank URL is active or not
-                                bool bIsDownloadUIDOnline = true;
+                                bool bIsDPBankURLOnline = true;
                                 HttpWebResponse response = null;
                                 try
                                 {
@@ -744,7 +744,7 @@ namespace NetNetServiceExe
                                     // the bank URL as offline. Any other exception, such as an
                                     // HTTP error status, still lets the stock holds be sent.
                                     if (ex.ToString().ToUpper().Contains("UNABLE TO CONNECT"))
-                                        bIsDownloadUIDOnline = false;
+                                        bIsDPBankURLOnline = false;
                                 }
                                 finally
                                 {
@@ -753,7 +753,7 @@ namespace NetNetServiceExe
                                 }
                                 // When the URL is offline, no results are written or mailed, but
                                 // the stock status log below is still saved.
-                                if (bIsDownloadUIDOnline)
+                                if (bIsDPBankURLOnline)
                                 {
                                     DataTable dtResults = new DataTable();
                                     dtResults.Columns.Add("User Id", typeof(string));
@@ -771,7 +771,7 @@ namespace NetNetServiceExe
                                     dtResults.Columns.Add("Entered By", typeof(string));
                                     dtResults.Columns.Add("Transaction Date", typeof(string));
 
-                                    string sUniqueErrorID = string.Empty;
+                                    string strErrorMessage = string.Empty;
 
                                     string strBatchId = GenericMethods.GenerateBatchId("DP");
 
@@ -798,7 +798,7 @@ namespace NetNetServiceExe
 
                                     foreach (DataRow drScrip in dtSellAllOrders.Rows)
                                     {
-                                        sUniqueErrorID = string.Empty;
+                                        strErrorMessage = string.Empty;
 
                                         string strLastModified = DateTime.Now.ToString("dd MMM yyyy HH:mm:ss");
 
@@ -892,7 +892,6 @@ namespace NetNetServiceExe
                                                         iStatus = 0;
                                                     }
 
-                                                    DataRow drResult = dtResults.NewRow();
                                                     dtResults.Rows.Add(objDPRequest.UserId
                                                                         , objDPRequest.GroupId
                                                                         , BankId
@@ -912,10 +911,9 @@ namespace NetNetServiceExe
                                             }
                                             else
                                             {
-                                                sUniqueErrorID = "DP Client Beneficiary Id is blank for User Id - " + objDPRequest.UserId;
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", sUniqueErrorID, MessageType.Error);
+                                                strErrorMessage = "DP Client Beneficiary Id is blank for User Id - " + objDPRequest.UserId;
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", strErrorMessage, MessageType.Error);
 
-                                                DataRow drResult = dtResults.NewRow();
                                                 dtResults.Rows.Add(objDPRequest.UserId
                                                                     , objDPRequest.GroupId
                                                                     , BankId
@@ -927,7 +925,7 @@ namespace NetNetServiceExe
                                                                     , objDPRequest.ManagerId
                                                                     , objDPRequest.ManagerVersion
                                                                     , strBatchId
-                                                                    , sUniqueErrorID
+                                                                    , strErrorMessage
                                                                     , "PGService"
                                                                     , strLastModified
                                                                 );
@@ -935,10 +933,9 @@ namespace NetNetServiceExe
                                         }
                                         else
                                         {
-                                            sUniqueErrorID = "Blocked Qty should be greater than or equal to 0 for User Id - " + objDPRequest.UserId;
-                                            LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", sUniqueErrorID, MessageType.Error);
+                                            strErrorMessage = "Blocked Qty should be greater than or equal to 0 for User Id - " + objDPRequest.UserId;
+                                            LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", strErrorMessage, MessageType.Error);
 
-                                            DataRow drResult = dtResults.NewRow();
                                             dtResults.Rows.Add(objDPRequest.UserId
                                                                 , objDPRequest.GroupId
                                                                 , BankId
@@ -950,7 +947,7 @@ namespace NetNetServiceExe
                                                                 , objDPRequest.ManagerId
                                                                 , objDPRequest.ManagerVersion
                                                                 , strBatchId
-                                                                , sUniqueErrorID
+                                                                , strErrorMessage
                                                                 , "PGService"
                                                                 , strLastModified
                                                             );
@@ -1012,7 +1009,6 @@ namespace NetNetServiceExe
                                         if (FailedRecords.Any())
                                             iFailCount = FailedRecords.Count();
 
-                                        DataRow drSubResult = dtRecordsCount.NewRow();
                                         dtRecordsCount.Rows.Add(strSucRecordsText, iSucCount);
                                         dtRecordsCount.Rows.Add(strFailRecordsText, iFailCount);
 
@@ -1092,7 +1088,7 @@ namespace NetNetServiceExe
                             PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "No records found for GTD Stock Hold", EventType.Information, true);
                         }
                     }
-                    else if (!string.IsNullOrEmpty(strIsAllGTDHoldDone) && strIsAllGTDHoldDone == "2")
+                    else if (!string.IsNullOrEmpty(strGTDHoldStatus) && strGTDHoldStatus == "2")
                     {
                         PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Fund & Stock Hold data for GTD has already been processed for Today", EventType.Error, true);
                     }
@@ -1136,7 +1132,7 @@ namespace NetNetServiceExe
 
         #endregion ProcessData
 
-        #region FindSchedulerFundHold
+        #region FundHoldScheduler
         /// <summary>
         /// This is used to schedule the FundHold Response
         /// </summary>
@@ -1170,7 +1166,7 @@ namespace NetNetServiceExe
             }
         }
 
-        #endregion FindSchedulerFundHold
+        #endregion FundHoldScheduler
 
         #region ProcessFundHoldResponses
 
@@ -1475,7 +1471,6 @@ namespace NetNetServiceExe
 
                                 // A row is added only when a response was received. Entries still
                                 // waiting on the bank are logged and left out of the report.
-                                DataRow drResult = dtResults.NewRow();
                                 dtResults.Rows.Add(lstScrip.ClientId
                                                     , lstScrip.GroupId
                                                     , lstScrip.BankId
@@ -1534,7 +1529,6 @@ namespace NetNetServiceExe
                             if (FailedRecords.Any())
                                 iFailCount = FailedRecords.Count();
 
-                            DataRow drSubResult = dtRecordsCount.NewRow();
                             dtRecordsCount.Rows.Add(strSucRecordsText, iSucCount);
                             dtRecordsCount.Rows.Add(strFailRecordsText, iFailCount);
 
@@ -1849,7 +1843,7 @@ namespace NetNetServiceExe
                     temp = new string[dtFailedRecordLog.Columns.Count];
                     for (int i = 0; i < dtFailedRecordLog.Columns.Count; i++)
                     {
-                        temp[i] = dtFailedRecordLog.Columns[i].ColumnName.ToString();
+                        temp[i] = dtFailedRecordLog.Columns[i].ColumnName;
                         temp[i] = GenericMethods.GetWriteableValue(temp[i]);
                     }
                     outputFile.WriteLine(String.Join(",", temp));
@@ -1859,7 +1853,7 @@ namespace NetNetServiceExe
                         temp = new string[dtFailedRecordLog.Columns.Count];
                         for (int j = 0; j < dtFailedRecordLog.Columns.Count; j++)
                         {
-                            Object objRecordData = (Object)(dtFailedRecordLog.Rows[iLL][j]);
+                            Object objRecordData = dtFailedRecordLog.Rows[iLL][j];
 
                             temp[j] = GenericMethods.GetWriteableValue(objRecordData);
                         }
@@ -1966,7 +1960,6 @@ namespace NetNetServiceExe
                         for (int iRow = 0; iRow < dtRecordsCount.Rows.Count; iRow++)
                         {
                             sbMessage.Append("<tr>");
-                            String[] strValue = new string[dtRecordsCount.Columns.Count];
                             for (int iCol = 0; iCol < dtRecordsCount.Columns.Count; iCol++)
                             {
                                 sbMessage.Append("<td class='tddata' align='center'>").Append(dtRecordsCount.Rows[iRow][iCol]).Append("</td>");

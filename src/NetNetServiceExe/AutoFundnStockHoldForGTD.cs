@@ -1814,7 +1814,7 @@ namespace NetNetServiceExe
         private bool SendFailedRecordsReport(DataTable dtRecordsCount, DataTable dtFailedRecordLog, string strFileName, string strSubject)
         {
             SmtpClient sc = null;
-            MailMessage mailMSG4SenderReqDate = null;
+            MailMessage mailMessage = null;
             Boolean isSend = false;
             try
             {
@@ -1864,19 +1864,19 @@ namespace NetNetServiceExe
 
                 //Send Email
                 string strSenderEmailId = GenericConfigManager.SMTP_RESETPASSMAIL_FROM;
-                string mailBodyReqDate = MailBody(dtRecordsCount, strEmailTemplate);
-                mailMSG4SenderReqDate = new MailMessage();
-                mailMSG4SenderReqDate.Body = mailBodyReqDate;
-                mailMSG4SenderReqDate.Subject = strSubject;
-                mailMSG4SenderReqDate.From = new MailAddress(strSenderEmailId);
-                mailMSG4SenderReqDate.IsBodyHtml = true;
-                mailMSG4SenderReqDate.To.Add(new MailAddress(SendLogToEmailId));
-                mailMSG4SenderReqDate.Priority = System.Net.Mail.MailPriority.High;
+                string strMailBody = MailBody(dtRecordsCount, strEmailTemplate);
+                mailMessage = new MailMessage();
+                mailMessage.Body = strMailBody;
+                mailMessage.Subject = strSubject;
+                mailMessage.From = new MailAddress(strSenderEmailId);
+                mailMessage.IsBodyHtml = true;
+                mailMessage.To.Add(new MailAddress(SendLogToEmailId));
+                mailMessage.Priority = System.Net.Mail.MailPriority.High;
 
                 if (bIsFailureRecExists)
                 {
                     Attachment at = new Attachment(filePath);
-                    mailMSG4SenderReqDate.Attachments.Add(at);
+                    mailMessage.Attachments.Add(at);
                 }
 
                 sc = new SmtpClient();
@@ -1910,7 +1910,7 @@ namespace NetNetServiceExe
                 // Timeout in milliseconds: 500 000 ms is 500 seconds.
                 sc.Timeout = 500000;
                 // The ServicePoint idle time and connection limit are not set: mono's SmtpClient.ServicePoint throws.
-                sc.Send(mailMSG4SenderReqDate);
+                sc.Send(mailMessage);
 
                 Thread.Sleep(1);                
                 isSend = true;
@@ -1927,9 +1927,9 @@ namespace NetNetServiceExe
                     sc.Dispose();
                 }
                 // Disposing the message closes the attached CSV file.
-                if (mailMSG4SenderReqDate != null)
+                if (mailMessage != null)
                 {
-                    mailMSG4SenderReqDate.Dispose();
+                    mailMessage.Dispose();
                 }
             }
 

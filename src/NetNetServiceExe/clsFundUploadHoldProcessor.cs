@@ -30,7 +30,6 @@ namespace NetNetServiceExe
         static System.Messaging.Message inputMessage;
         System.Threading.Thread thFundHoldSchedule = null;
         bool bFundHoldScheduleContinue = false;
-        clsFundUploadHoldProcessor objFA;
         public static void FundUploadHoldProcess()
         {
             try
@@ -128,16 +127,15 @@ namespace NetNetServiceExe
                 // Clone copies only the schema. This local table collects per-user failures, while
                 // objFA.dtErrosResult is kept for the single batch-wide failure row written near
                 // the end.
-                DataTable dtErrosResult = objFA.dtErrosResult.Clone();
+                DataTable dtUserErrors = objFA.dtErrosResult.Clone();
                 DataRow drError;
                 string strPGConnString = GenericConfigManager.PG_CONN_STRING;
                 string strWebConnString = GenericConfigManager.WEBADMIN_CONN_STRING;
-                GenericResponse ResponseObj = new GenericResponse();
                 Database database = DatabaseFactory.CreateDatabase(strWebConnString, true);
-                DbCommand GetBulkuploadeData = database.GetStoredProcCommand("stp_WAAXISHoldUpload", HoldBatchId, strddlBank);
+                DbCommand cmdHoldUpload = database.GetStoredProcCommand("stp_WAAXISHoldUpload", HoldBatchId, strddlBank);
                 // A timeout of 0 lets the upload query run with no time limit.
-                GetBulkuploadeData.CommandTimeout = 0;
-                DataSet ds = database.ExecuteDataSet(GetBulkuploadeData);
+                cmdHoldUpload.CommandTimeout = 0;
+                DataSet ds = database.ExecuteDataSet(cmdHoldUpload);
                 if (ds != null && ds.Tables.Count > 0)
                 {
                     objFA.dtDetails = ds.Tables[0];
@@ -156,12 +154,8 @@ namespace NetNetServiceExe
                 double txnAmount = 0.00;
                 string paymentId = "WebAdmin";
                 string strBankId = string.Empty;
-                string strBankPaymentId = string.Empty;
                 string strManagerId = string.Empty;
-                string strMgrPeridocity = string.Empty;
                 string strManagerVersion = string.Empty;
-                string strIsPartialProcess = string.Empty;
-                Dictionary<string, string> dcAEList = new Dictionary<string, string>();
                 bool isODINsettingsnotsetProperly = false;
                 string strODINsettingsnotsetProperlyReason = string.Empty;
                 // An empty batch is closed at once as COMPLETED with zero failures. No bank or
@@ -194,8 +188,8 @@ namespace NetNetServiceExe
                                 {
                                     dtMgrStatus = dsMgrStatus.Tables[0];
                                 }
-                                string strMgrIdList = string.Empty;
-                                string bOmsVersion = string.Empty;
+                                string strSelectedMgrIP = string.Empty;
+                                string strOmsVersion = string.Empty;
                                 foreach (DataRow dr in dtManager.Rows)
                                 {
                                     string strMgrIP = Convert.ToString(dr["sManagerIP"]);
@@ -234,15 +228,15 @@ namespace NetNetServiceExe
                                         //Get the ODIN Version for the Odin Manager Db
                                         Database odinMgrDatabase = DatabaseFactory.CreateDatabase(odinConnectionString, true);
                                         object objManagerVersion = odinMgrDatabase.ExecuteScalar("stp_GetUserManagerVersion");
-                                        bOmsVersion = "10.0.0.5";
+                                        strOmsVersion = "10.0.0.5";
                                         if (objManagerVersion != null)
                                         {
-                                            bOmsVersion = Convert.ToString(objManagerVersion).Trim();
+                                            strOmsVersion = Convert.ToString(objManagerVersion).Trim();
                                         }
                                         // This is overwritten for every matched manager. Every
                                         // user in the batch is sent under the last matched manager
                                         // IP and the version read for it.
-                                        strMgrIdList = Convert.ToString(dr["sManagerIP"]);
+                                        strSelectedMgrIP = Convert.ToString(dr["sManagerIP"]);
                                     }
                                     else
                                     {
@@ -272,12 +266,12 @@ namespace NetNetServiceExe
                                         // The procedure is expected to return two tables:
                                         // bank-product mapping first, then the
                                         // periodicity-by-version mapping.
-                                        DataTable dtPeridocityMapping = dsBankProdMapping.Tables[1];
+                                        DataTable dtPeriodicityMapping = dsBankProdMapping.Tables[1];
                                         if (dtBankProdMapping != null && dtBankProdMapping.Rows.Count > 0)
                                         {
                                             //Merchant ID
                                             string strMerchantID = Convert.ToString(dtBankProdMapping.Rows[0]["sMerchantId"]);
-                                            if (dtPeridocityMapping != null && dtPeridocityMapping.Rows.Count > 0)
+                                            if (dtPeriodicityMapping != null && dtPeriodicityMapping.Rows.Count > 0)
                                             {
                                                 // The failure flag and reason are reset for every
                                                 // user so one user's failure does not carry over to
@@ -303,13 +297,13 @@ namespace NetNetServiceExe
                                                     drDetail["sBatchId"] = HoldBatchId;
                                                     strBankId = strddlBank;
                                                     drDetail["strBankId"] = strddlBank;
-                                                    requestTransactionId = Convert.ToString(userTxnId);
+                                                    requestTransactionId = userTxnId;
                                                     drDetail["strPGTxnRefNo"] = requestTransactionId;
                                                     strAccountNumber = Convert.ToString(drDetail["sAccountNo"]);
                                                     drDetail["strDefaultProductId"] = strDefaultProduct;
-                                                    strManagerId = strMgrIdList;
-                                                    drDetail["strManagerId"] = strMgrIdList;
-                                                    strManagerVersion = bOmsVersion;
+                                                    strManagerId = strSelectedMgrIP;
+                                                    drDetail["strManagerId"] = strSelectedMgrIP;
+                                                    strManagerVersion = strOmsVersion;
                                                     drDetail["strManagerVersion"] = strManagerVersion;
                                                     string txnDateTime = DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss");
                                                     // Users are only sent to the bank while the selected
@@ -319,24 +313,24 @@ namespace NetNetServiceExe
                                                     if (objFA.dcMgrList.ContainsKey(strManagerId) && objFA.dcMgrList[strManagerId] == "ON")
                                                     {
                                                         //Get all the periodisties based on the ODIN version
-                                                        List<DataRow> drMapPeriodacities = dtPeridocityMapping.AsEnumerable()
-                                                            .Where(Scrp => Scrp.Field<string>("sVersionNumber") == strManagerVersion)
+                                                        List<DataRow> lstPeriodicityRows = dtPeriodicityMapping.AsEnumerable()
+                                                            .Where(x => x.Field<string>("sVersionNumber") == strManagerVersion)
                                                             .ToList<DataRow>();
                                                         // ToList never returns null. A version with no
                                                         // mapped periodicities therefore continues with an
                                                         // empty "<Periodicity></Periodicity>" element.
-                                                        if (drMapPeriodacities != null)
+                                                        if (lstPeriodicityRows != null)
                                                         {
                                                             string strPeriodicity = "<Periodicity>";
                                                             string strMgrPeriodicityList = string.Empty;
                                                             // Builds both forms of the list. For ids 3 and 5
                                                             // this gives "<Periodicity><PId Id='3' /><PId Id='5'
                                                             // /></Periodicity>" and "3,5,".
-                                                            for (int j = 0; j < drMapPeriodacities.Count; j++)
+                                                            for (int j = 0; j < lstPeriodicityRows.Count; j++)
                                                             {
                                                                 strPeriodicity = strPeriodicity + "<PId Id='"
-                                                                    + Convert.ToString(drMapPeriodacities[j]["nPGPeriodicityId"]) + "' />";
-                                                                strMgrPeriodicityList = strMgrPeriodicityList + Convert.ToString(drMapPeriodacities[j]["nPGPeriodicityId"]) + ",";
+                                                                    + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + "' />";
+                                                                strMgrPeriodicityList = strMgrPeriodicityList + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + ",";
                                                             }
                                                             strPeriodicity = strPeriodicity + "</Periodicity>";
                                                             if (!string.IsNullOrEmpty(strMgrPeriodicityList))
@@ -346,9 +340,9 @@ namespace NetNetServiceExe
                                                                 strMgrPeriodicityList = strMgrPeriodicityList.Remove(strMgrPeriodicityList.LastIndexOf(','));
                                                                 // The first list stored for a manager is kept. Later
                                                                 // users under the same manager do not replace it.
-                                                                if (!objFA.dcPeriodicityList.ContainsKey(strMgrIdList))
+                                                                if (!objFA.dcPeriodicityList.ContainsKey(strSelectedMgrIP))
                                                                 {
-                                                                    objFA.dcPeriodicityList.Add(strMgrIdList, strMgrPeriodicityList);
+                                                                    objFA.dcPeriodicityList.Add(strSelectedMgrIP, strMgrPeriodicityList);
                                                                 }
                                                             }
 
@@ -357,7 +351,7 @@ namespace NetNetServiceExe
                                                             bool bIsAuthorized = true;
                                                             //Get Wallet Bank Account Balance
                                                             //If Upload type is Fund Allocation Request check the availability of the balance
-                                                            if (strUploadType == Convert.ToString(2))
+                                                            if (strUploadType == "2")
                                                             {
                                                                 GenericResponse res = objFA.GetBalanceForSelectedProduct(userId,
                                                                 groupId, strDefaultProduct, strddlBank, strAccountNumber);
@@ -458,7 +452,7 @@ namespace NetNetServiceExe
                                                     // one error row.
                                                     if (bIsFailed)
                                                     {
-                                                        drError = dtErrosResult.NewRow();
+                                                        drError = dtUserErrors.NewRow();
                                                         drError["nRecordNo"] = count;
                                                         drError["sUserId"] = userId;
                                                         // For a partially covered request this records the
@@ -467,17 +461,17 @@ namespace NetNetServiceExe
                                                         drError["sErrorMsg"] = strFailureReason;
                                                         drError["sBatchId"] = HoldBatchId;
                                                         drError["dLastUpdateTime"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                                                        dtErrosResult.Rows.Add(drError);
+                                                        dtUserErrors.Rows.Add(drError);
                                                     }
                                                     count++;
                                                 }
                                                 // Per-user failures are written while the batch is
                                                 // still PENDING, because bank replies are still to
                                                 // be polled by the scheduler.
-                                                if (dtErrosResult.Rows.Count > 0)
+                                                if (dtUserErrors.Rows.Count > 0)
                                                 {
-                                                    BulkUploadError(dtErrosResult);
-                                                    UpdateErrorCount(HoldBatchId, dtErrosResult.Rows.Count, "WebAdmin", "PENDING");
+                                                    BulkUploadError(dtUserErrors);
+                                                    UpdateErrorCount(HoldBatchId, dtUserErrors.Rows.Count, "WebAdmin", "PENDING");
                                                 }
                                                 // objFA is created for this batch, so the thread is
                                                 // always unset here and exactly one scheduler starts
@@ -485,7 +479,6 @@ namespace NetNetServiceExe
                                                 if (objFA.thFundHoldSchedule == null || objFA.thFundHoldSchedule.IsAlive == false)
                                                 {
                                                     objFA.bFundHoldScheduleContinue = true;
-                                                    DataTable dtF = new DataTable();
 
                                                     Thread.Sleep(1000);
                                                     // count - 1 equals the number of users in the loop.
@@ -595,7 +588,6 @@ namespace NetNetServiceExe
             {
                 DataSet dsHoldDetails = new DataSet();
                 Database pgDb = DatabaseFactory.CreateDatabase(GenericConfigManager.PG_CONN_STRING, true);
-                string exceptionMsg = string.Empty;
                 int nSerialNumber = 1;
                 DataRow dr;
 
@@ -615,20 +607,20 @@ namespace NetNetServiceExe
                         // Any poll that returns rows resets the empty-poll counter, so only
                         // consecutive empty polls end the loop.
                         counter = 1;
-                        DataTable dtRefunds = dsHoldDetails.Tables[0];
+                        DataTable dtHoldResponses = dsHoldDetails.Tables[0];
                         bool bIsFailed = false;
                         string strFailureReason =  string.Empty;
                         DataTable dtErrorResult = dtError.Clone();
                         int nFailedCount = 0;
                         int nSuccCount = 0;
-                        foreach (DataRow drSubDetail in dtRefunds.Rows)
+                        foreach (DataRow drSubDetail in dtHoldResponses.Rows)
                         {
                             bIsFailed = false;
                             strFailureReason = string.Empty;
-                            bool IsPartialRefund = false;
+                            bool bIsResponseRecd = false;
                             // Only rows with a received response are applied. Other returned rows
                             // are skipped but still advance nSerialNumber.
-                            IsPartialRefund = Convert.ToBoolean(drSubDetail["bResponseRecd"]);
+                            bIsResponseRecd = Convert.ToBoolean(drSubDetail["bResponseRecd"]);
                             string userId = Convert.ToString(drSubDetail["sUserId"]);
                             string groupId = Convert.ToString(drSubDetail["sGroupId"]);
                             string userTxnId = Convert.ToString(drSubDetail["sTxnRefNo"]);
@@ -641,7 +633,7 @@ namespace NetNetServiceExe
                             // indexer throws and the catch ends the whole scheduler.
                             string odinConnString = dcOdinMgrConn[strManagerId];
                             bool isODINUser = Convert.ToBoolean(drSubDetail["bODINUser"]);
-                            if (IsPartialRefund)
+                            if (bIsResponseRecd)
                             {
                                 int nAuthCode = 0;
                                 string strAuthMessage = string.Empty;
@@ -707,7 +699,7 @@ namespace NetNetServiceExe
                                         // sending decides which limit entries are built.
                                         string[] PeriodicityArr = dcPeriodicityList[strManagerId].Split(',');
                                         int ret = 1;
-                                            PGHoldDeposit dummy = new PGHoldDeposit(PGConfigManager.PG_MSMQ_PATH, Int16.Parse(PGConfigManager.PG_MSG_CODE));
+                                            PGHoldDeposit objDepositInfo = new PGHoldDeposit(PGConfigManager.PG_MSMQ_PATH, Int16.Parse(PGConfigManager.PG_MSG_CODE));
 
                                             // With the limits flag off, ret stays 1 and the
                                             // allocation is recorded with no limit update.
@@ -715,47 +707,47 @@ namespace NetNetServiceExe
                                         {
                                             for (int i = 0; i < PeriodicityArr.Count(); ++i)
                                             {
-                                                tagDepositStructHold tagProductList;
-                                                tagProductList = new tagDepositStructHold();
-                                                tagProductList.DealerId = userId;
-                                                tagProductList.Periodicity = Int64.Parse(PeriodicityArr[i]);
+                                                tagDepositStructHold depositInfo;
+                                                depositInfo = new tagDepositStructHold();
+                                                depositInfo.DealerId = userId;
+                                                depositInfo.Periodicity = Int64.Parse(PeriodicityArr[i]);
                                                 // The cast to long drops any fraction left after
                                                 // scaling by 100.
-                                                tagProductList.CashCollateral = (long)(dAAmount * 100);
-                                                tagProductList.GroupId = groupId;
-                                                tagProductList.ManagerId = strManagerId;
-                                                tagProductList.TransactionId = userTxnId;
-                                                tagProductList.RequestStatusFlag = "Y";
+                                                depositInfo.CashCollateral = (long)(dAAmount * 100);
+                                                depositInfo.GroupId = groupId;
+                                                depositInfo.ManagerId = strManagerId;
+                                                depositInfo.TransactionId = userTxnId;
+                                                depositInfo.RequestStatusFlag = "Y";
                                                 //Code added for cashcollateral when ODIN Version is 11.5
-                                                tagProductList.ManagerVersion = strManagerVersion;
+                                                depositInfo.ManagerVersion = strManagerVersion;
                                                 // For versions in the response-check list, with the
                                                 // check ON, the status flag is left empty and the
                                                 // result is read back from the database below.
                                                 if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(strManagerVersion) &&
                                                     PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN == "ON")
                                                 {
-                                                    tagProductList.RequestStatusFlag = "";
+                                                    depositInfo.RequestStatusFlag = "";
                                                 }
-                                                dummy.Add(tagProductList);
+                                                objDepositInfo.Add(depositInfo);
                                                 //Insert the Periodicity in the table
                                                 pgDb.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", nProductId,
-                                                        tagProductList.Periodicity, tagProductList.DealerId, tagProductList.GroupId,
-                                                        tagProductList.CashCollateral, userTxnId, 'Y', "AXISHOLDSERVICE",
+                                                        depositInfo.Periodicity, depositInfo.DealerId, depositInfo.GroupId,
+                                                        depositInfo.CashCollateral, userTxnId, 'Y', "AXISHOLDSERVICE",
                                                         strManagerVersion);
 
                                                 //If Agent is available then update the database of the same
                                                 if (isODINUser)
                                                 {
                                                     Database dbAe = DatabaseFactory.CreateDatabase(odinConnString, true);
-                                                    dbAe.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", nProductId, tagProductList.Periodicity,
-                                                            tagProductList.DealerId, tagProductList.GroupId, tagProductList.CashCollateral, userTxnId, 'Y',
+                                                    dbAe.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", nProductId, depositInfo.Periodicity,
+                                                            depositInfo.DealerId, depositInfo.GroupId, depositInfo.CashCollateral, userTxnId, 'Y',
                                                             "AXISHOLDSERVICE", strManagerVersion);
                                                 }
                                             }
 
                                             // All periodicity entries for the user are sent
                                             // together, once, after the loop has added them.
-                                            dummy.SendDataToOMS();
+                                            objDepositInfo.SendDataToOMS();
 
                                             //Check if the data has been updated in the OMS DB for ODIN version 15.2 when the setting is ON
                                             if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(strManagerVersion) &&

@@ -178,15 +178,11 @@ using FT.GenericBL;
         Result = null;
         try
         {
-            byte[] byTime,
+            byte[] byTmpTxnRefNo,
                 byTmpDPMessageCode, byTmpDealerId, byTmpGroupId, byTmpDealerCode,
                 byTmpISIN, byTmpDPBenificiaryId, byTmpIncrementalQuantity, byTmpCollateralQuantity,
                 byTmpCollateralPrice, byTmpHaircutPercentage, byTmpIPAddress, byTmpExcPayload, byTmpPayload, byTmpCVFValue, byTmpBuyPrice,
                 byTmpPledgeQty, byTmpHeaderLen, byTmpMGRDealerId, byStatusFlag, byTmpMessageType;
-
-            TimeSpan Delta = DateTime.Now.Subtract(new DateTime(1980, 1, 1));
-
-            double dt = Delta.TotalSeconds;
 
             // Message type 13 is written into the header at offset 59.
             int iMessageType = 13;
@@ -199,7 +195,7 @@ using FT.GenericBL;
             byTmpIPAddress = System.Text.Encoding.ASCII.GetBytes(ManagerId);
             // TxnRefNo must parse as a 64-bit integer; otherwise this throws and the method
             // returns null.
-            byTime = System.BitConverter.GetBytes(Convert.ToInt64(TxnRefNo));
+            byTmpTxnRefNo = System.BitConverter.GetBytes(Convert.ToInt64(TxnRefNo));
             byTmpDPMessageCode = System.BitConverter.GetBytes(Convert.ToInt32(DPMessageCode));
             byTmpDealerId = System.Text.Encoding.ASCII.GetBytes(DealerId);
             byTmpGroupId = System.Text.Encoding.ASCII.GetBytes(GroupId);
@@ -209,11 +205,11 @@ using FT.GenericBL;
             byTmpIncrementalQuantity = System.BitConverter.GetBytes(IncrementalQuantity);
             byTmpCollateralQuantity = System.BitConverter.GetBytes(CollateralQuantity);
             byTmpCollateralPrice = System.BitConverter.GetBytes(CollateralPrice);
-            byTmpHaircutPercentage = System.BitConverter.GetBytes(Convert.ToInt32(HaircutPercentage));
-            byTmpHeaderLen = System.BitConverter.GetBytes(Convert.ToInt32(ipPayLoadLength));
-            byTmpExcPayload = System.BitConverter.GetBytes(Convert.ToInt32(iExcPayLoadLength));
-            byTmpPayload = System.BitConverter.GetBytes(Convert.ToInt32(iPayLoadLength));
-            byTmpMessageType = System.BitConverter.GetBytes(Convert.ToInt32(iMessageType));
+            byTmpHaircutPercentage = System.BitConverter.GetBytes(HaircutPercentage);
+            byTmpHeaderLen = System.BitConverter.GetBytes(ipPayLoadLength);
+            byTmpExcPayload = System.BitConverter.GetBytes(iExcPayLoadLength);
+            byTmpPayload = System.BitConverter.GetBytes(iPayLoadLength);
+            byTmpMessageType = System.BitConverter.GetBytes(iMessageType);
             byTmpMGRDealerId = System.Text.Encoding.ASCII.GetBytes(MGRDealerId);
             byStatusFlag = System.Text.Encoding.ASCII.GetBytes(RequestStatusFlag);
 
@@ -233,12 +229,12 @@ using FT.GenericBL;
                     iExcPayLoadLength = 121 + iExtraSpace;
                 }
                 int iTempPayLoadLength = 144 + iExtraSpace;
-                byTmpExcPayload = System.BitConverter.GetBytes(Convert.ToInt32(iExcPayLoadLength));
-                byTmpPayload = System.BitConverter.GetBytes(Convert.ToInt32(iTempPayLoadLength));
+                byTmpExcPayload = System.BitConverter.GetBytes(iExcPayLoadLength);
+                byTmpPayload = System.BitConverter.GetBytes(iTempPayLoadLength);
 
-                byTmpCVFValue = System.BitConverter.GetBytes(Convert.ToInt32(CVFValue));
+                byTmpCVFValue = System.BitConverter.GetBytes(CVFValue);
                 byTmpBuyPrice = System.BitConverter.GetBytes(BuyPrice);
-                byTmpPledgeQty = System.BitConverter.GetBytes(Convert.ToInt32(PledgedQuantity));
+                byTmpPledgeQty = System.BitConverter.GetBytes(PledgedQuantity);
 
                 byte[] byTmpAllocInfo;
                 if (PGConfigManager.DP_ALLOCATION_NEW_STRUCTURE == "N")
@@ -249,11 +245,11 @@ using FT.GenericBL;
                 {
                     byTmpAllocInfo = new byte[131 + iExtraSpace];
                 }
-                // byTime is 8 bytes and the message code is written at 7, so the code overwrites
-                // the high byte of TxnRefNo. The same happens in the header, where the time at 50
-                // meets the header length at 57, which meets the message type at 59. The later
-                // copy wins, so this order must not change.
-                System.Buffer.BlockCopy(byTime, 0, byTmpAllocInfo, 0, byTime.Length);
+                // byTmpTxnRefNo is 8 bytes and the message code is written at 7, so the code
+                // overwrites the high byte of TxnRefNo. The same happens in the header, where the
+                // reference at 50 meets the header length at 57, which meets the message type at 59.
+                // The later copy wins, so this order must not change.
+                System.Buffer.BlockCopy(byTmpTxnRefNo, 0, byTmpAllocInfo, 0, byTmpTxnRefNo.Length);
                 System.Buffer.BlockCopy(byTmpDPMessageCode, 0, byTmpAllocInfo, 7, byTmpDPMessageCode.Length);
                 System.Buffer.BlockCopy(byTmpMGRDealerId, 0, byTmpAllocInfo, 11, byTmpMGRDealerId.Length);
                 System.Buffer.BlockCopy(byTmpDealerCode, 0, byTmpAllocInfo, 24 + iExtraSpace, byTmpDealerCode.Length);
@@ -288,7 +284,7 @@ using FT.GenericBL;
                 }
 
                 System.Buffer.BlockCopy(byTmpIPAddress, 0, Result, 0, byTmpIPAddress.Length);
-                System.Buffer.BlockCopy(byTime, 0, Result, 50, byTime.Length);
+                System.Buffer.BlockCopy(byTmpTxnRefNo, 0, Result, 50, byTmpTxnRefNo.Length);
                 System.Buffer.BlockCopy(byTmpHeaderLen, 0, Result, 57, byTmpHeaderLen.Length);
                 System.Buffer.BlockCopy(byTmpMessageType, 0, Result, 59, byTmpMessageType.Length);
                 System.Buffer.BlockCopy(byTmpPayload, 0, Result, 70, byTmpPayload.Length);
@@ -315,7 +311,7 @@ using FT.GenericBL;
     {
         try
         {
-            int iLoopCounter = Convert.ToInt32(PGConfigManager.PG_FALOOPS_COUNTER.ToString().Trim());
+            int iLoopCounter = Convert.ToInt32(PGConfigManager.PG_FALOOPS_COUNTER.Trim());
             string sReturnValue = "";
             int i = 0;
             GenericDBManipulation.DataFetcher objDataFetcher = new GenericDBManipulation.DataFetcher(strDpConnection);

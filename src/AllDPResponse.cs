@@ -150,7 +150,7 @@ public class AllDPResponse
                     {
                         // Throws when CLIKEY is missing, because the indexer returns null. The
                         // outer catch logs it.
-                        strClientCode = ((System.Xml.XmlElement)objXmlDoc.GetElementsByTagName("CLIKEY")[0]).InnerText.Trim();
+                        strClientCode = objXmlDoc.GetElementsByTagName("CLIKEY")[0].InnerText.Trim();
 
                         // CLIKEY is split by position. The first 8 characters are the beneficiary
                         // id and the rest is the client id. A key shorter than 8 characters makes
@@ -458,7 +458,7 @@ public class AllDPResponse
                                     // This parse sits outside the inner try blocks. A config value
                                     // that is not an integer throws to the outer catch and stops
                                     // all remaining rows.
-                                    int intDPMessageCode = Convert.ToInt32(ConfigManager.DP_ALLOCATION_MSGCODE.ToString().Trim());
+                                    int intDPMessageCode = Convert.ToInt32(ConfigManager.DP_ALLOCATION_MSGCODE.Trim());
 
                                     // The manager is told only about rows whose Status is true.
                                     // Failed rows get a bank-response record only.
@@ -910,8 +910,8 @@ public class AllDPResponse
             DataTable dtFlags = gobjDatabase.ExecuteDataSet("stp_DPGetRequestInitiatedFrom", strUserId, strGroupId).Tables[0];
 
             // A result with no rows throws here. The catch logs it and the caller receives nulls.
-            strFlags[0] = Convert.ToString(dtFlags.Rows[0]["sCallingProduct"].ToString());
-            strFlags[1] = Convert.ToString(dtFlags.Rows[0]["sCallingPage"].ToString());
+            strFlags[0] = dtFlags.Rows[0]["sCallingProduct"].ToString();
+            strFlags[1] = dtFlags.Rows[0]["sCallingPage"].ToString();
         }
         catch (Exception ex)
         {

@@ -379,12 +379,11 @@ public class clsDPResponse
                         // A non-empty block with fewer than 3 pipe-separated parts throws on the
                         // index.
                         string[] strArrMultiBal = strData1.Split('|');
-                        string strFirstBalType = System.Convert.ToString(strArrMultiBal[1]).Substring(0, 2).Trim();
-                        strFreBalType = strFirstBalType;
-                        strFreBal = System.Convert.ToString(strArrMultiBal[1].Substring(2).Trim());
-                        strHolBalType = System.Convert.ToString(strArrMultiBal[2]).Substring(0, 2).Trim();
-                        strHoBal = System.Convert.ToString(strArrMultiBal[2].Substring(2).Trim());
-                        strResultCode = System.Convert.ToString(strData1.Substring(strData1.Length - 3)).Trim();
+                        strFreBalType = strArrMultiBal[1].Substring(0, 2).Trim();
+                        strFreBal = strArrMultiBal[1].Substring(2).Trim();
+                        strHolBalType = strArrMultiBal[2].Substring(0, 2).Trim();
+                        strHoBal = strArrMultiBal[2].Substring(2).Trim();
+                        strResultCode = strData1.Substring(strData1.Length - 3).Trim();
                     }
                     SetDPUserDetails(ClientId);
                 }
@@ -451,12 +450,12 @@ public class clsDPResponse
 
                 // These tags are read from anywhere in the document rather than under TXNHDR, so
                 // the first occurrence of each is used.
-                MessageVersion = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("MSGVER")[0]).InnerText;
-                MessageType = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("MSGTP")[0]).InnerText;
-                SystemID = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("SYSID")[0]).InnerText;
-                DateTime = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("SENDTM")[0]).InnerText;
-                TransactionReferenceNo = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("TXNREFNO")[0]).InnerText;
-                CRefNo = ((XmlElement)objXmlDocKarvy.GetElementsByTagName("CREFNO")[0]).InnerText;
+                MessageVersion = objXmlDocKarvy.GetElementsByTagName("MSGVER")[0].InnerText;
+                MessageType = objXmlDocKarvy.GetElementsByTagName("MSGTP")[0].InnerText;
+                SystemID = objXmlDocKarvy.GetElementsByTagName("SYSID")[0].InnerText;
+                DateTime = objXmlDocKarvy.GetElementsByTagName("SENDTM")[0].InnerText;
+                TransactionReferenceNo = objXmlDocKarvy.GetElementsByTagName("TXNREFNO")[0].InnerText;
+                CRefNo = objXmlDocKarvy.GetElementsByTagName("CREFNO")[0].InnerText;
 
                 string strNodeName = "TXNDTL";
                 // HDRP replies list their records under TXNDTL1, and all others under TXNDTL.
@@ -498,14 +497,14 @@ public class clsDPResponse
                 XmlDocument objXmlDocKarvy1Res = new XmlDocument();
                 objXmlDocKarvy1Res.LoadXml(strData);
 
-                MessageVersion = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("MSGVER")[0]).InnerText;
-                MessageType = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("MSGTP")[0]).InnerText;
-                SystemID = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("SYSID")[0]).InnerText;
-                DateTime = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("SENDTM")[0]).InnerText;
+                MessageVersion = objXmlDocKarvy1Res.GetElementsByTagName("MSGVER")[0].InnerText;
+                MessageType = objXmlDocKarvy1Res.GetElementsByTagName("MSGTP")[0].InnerText;
+                SystemID = objXmlDocKarvy1Res.GetElementsByTagName("SYSID")[0].InnerText;
+                DateTime = objXmlDocKarvy1Res.GetElementsByTagName("SENDTM")[0].InnerText;
                 // In this format the reference numbers are assigned crosswise:
                 // TransactionReferenceNo takes CREFNO and CRefNo takes TXNREFNO.
-                TransactionReferenceNo = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("CREFNO")[0]).InnerText;
-                CRefNo = ((XmlElement)objXmlDocKarvy1Res.GetElementsByTagName("TXNREFNO")[0]).InnerText;
+                TransactionReferenceNo = objXmlDocKarvy1Res.GetElementsByTagName("CREFNO")[0].InnerText;
+                CRefNo = objXmlDocKarvy1Res.GetElementsByTagName("TXNREFNO")[0].InnerText;
 
                 string strNodeName1 = "TXNDTL";
                 // For this group it is AERP, not HDRP, that moves the detail records to TXNDTL1.

@@ -196,8 +196,8 @@ namespace NetNetServiceExe.Business
                         CDSLPledgeInquiryDtls objPledgeInquiry = new CDSLPledgeInquiryDtls();
                         string XML = ProcessPledgeResponse.PledgeInquiryDtlsXML(Constants.C_S_CDSL, objPledgeInquiry);
                         Database _objDatabase = DatabaseFactory.CreateDatabase(GenericConfigManager.WEBADMIN_CONN_STRING, true);
-                        DataSet _Response = _objDatabase.ExecuteDataSet("stp_WAInsertAndUpdatePledgeResp", "Update", 0, sReqId
-                                                              , "", "", "Failure", "", sResponse, XML);
+                        DataSet _Response = _objDatabase.ExecuteDataSet("stp_WAInsertAndUpdatePledgeResp", Constants.C_S_PLEDGE_RESP_MODE_UPDATE, 0, sReqId
+                                                              , "", "", Constants.C_S_PLEDGE_STATUS_FAILURE, "", sResponse, XML);
                     }
                 }
             }

@@ -1235,11 +1235,11 @@ namespace NetNetServiceExe
 
                         int iStatus = 0;
 
-                        foreach (GTDFundHold lstScrip in lstGTDFundHoldData)
+                        foreach (GTDFundHold objFundHold in lstGTDFundHoldData)
                         {
                             // Matches the response row on the PG transaction reference returned by
                             // stp_PGInsertBankRequest when the hold was sent.
-                            DataRow drBOB = dtBOBData.AsEnumerable().Where(x => x.Field<string>("sTxnRefNo") == lstScrip.PGTransactionRefNo).FirstOrDefault();
+                            DataRow drBOB = dtBOBData.AsEnumerable().Where(x => x.Field<string>("sTxnRefNo") == objFundHold.PGTransactionRefNo).FirstOrDefault();
                             bool bIsResponse = Convert.ToBoolean(drBOB["bResponseRecd"]);
 
                             string strFailureReason = string.Empty;
@@ -1267,20 +1267,20 @@ namespace NetNetServiceExe
                                 }
 
                                 dbPaymentGateway.ExecuteNonQuery("stp_InsertBankResponse"
-                                                            , "EPI", lstScrip.PGTransactionRefNo
+                                                            , "EPI", objFundHold.PGTransactionRefNo
                                                             , iTranStatus
-                                                            , lstScrip.ClientId, "", "INR"
-                                                            , lstScrip.Amount, 0, 'N', 'N'
+                                                            , objFundHold.ClientId, "", "INR"
+                                                            , objFundHold.Amount, 0, 'N', 'N'
                                                             , DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss")
-                                                            , lstScrip.PGTransactionRefNo
+                                                            , objFundHold.PGTransactionRefNo
                                                             , strBankResponse
-                                                            , BankId, lstScrip.BankAccountNo
-                                                            , lstScrip.GroupId, ""
+                                                            , BankId, objFundHold.BankAccountNo
+                                                            , objFundHold.GroupId, ""
                                                             );
                                 // Paisa value passed to the allocation procedures. For example,
                                 // 100.25 becomes 10025.
-                                double dFundsInPaisa = lstScrip.Amount * 100;
-                                int iProductId = Convert.ToInt32(lstScrip.ProductId);
+                                double dFundsInPaisa = objFundHold.Amount * 100;
+                                int iProductId = Convert.ToInt32(objFundHold.ProductId);
                                 string strLastModified = DateTime.Now.ToString("dd MMM yyyy HH:mm:ss");
 
                                 string strResponseForLog = string.Empty;
@@ -1288,9 +1288,9 @@ namespace NetNetServiceExe
                                     strResponseForLog = "Success response from bank -> ";
                                 else
                                     strResponseForLog = "Failure response from bank -> ";
-                                strResponseForLog += "UserId - " + lstScrip.ClientId + " :: " + "Group Id - " + lstScrip.GroupId + " :: ";
-                                strResponseForLog += "PGTransactionRefNo - " + lstScrip.PGTransactionRefNo + " :: Amount = " + lstScrip.Amount + " :: ";
-                                strResponseForLog += "AccountNo - " + lstScrip.BankAccountNo + " :: BankResponse - " + strBankResponse;
+                                strResponseForLog += "UserId - " + objFundHold.ClientId + " :: " + "Group Id - " + objFundHold.GroupId + " :: ";
+                                strResponseForLog += "PGTransactionRefNo - " + objFundHold.PGTransactionRefNo + " :: Amount = " + objFundHold.Amount + " :: ";
+                                strResponseForLog += "AccountNo - " + objFundHold.BankAccountNo + " :: BankResponse - " + strBankResponse;
 
                                 LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", strResponseForLog, MessageType.Information);
                                 
@@ -1300,14 +1300,14 @@ namespace NetNetServiceExe
                                     // the fund allocation is inserted, and they skip the
                                     // periodicity and limit update entirely. The flag must be set
                                     // first because the allocation procedure expects it.
-                                    if (lstScrip.ProductId == "8" || lstScrip.ProductId == "7")//Added for HOLD of IP-KYC batch orders. Fund Hold Status Should be Y before calling PGInsertFundAllocationRequest SP
+                                    if (objFundHold.ProductId == "8" || objFundHold.ProductId == "7")//Added for HOLD of IP-KYC batch orders. Fund Hold Status Should be Y before calling PGInsertFundAllocationRequest SP
                                     {
-                                        dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", lstScrip.PGTransactionRefNo, 'Y');
-                                        dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
-                                        if (lstScrip.IsODINUser)
+                                        dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", objFundHold.PGTransactionRefNo, 'Y');
+                                        dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
+                                        if (objFundHold.IsODINUser)
                                         {
-                                            Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
-                                            odbODIN.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
+                                            Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
+                                            odbODIN.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
                                         }
                                     }
                                     else
@@ -1316,7 +1316,7 @@ namespace NetNetServiceExe
                                         // LoadFundHoldSettings, such as "3,5". One deposit entry
                                         // and one mapping row are produced for each id. Each id
                                         // must parse as a long.
-                                        string[] vVectorPeriodicitySplitted = lstScrip.Periodicity.Split(',');
+                                        string[] vVectorPeriodicitySplitted = objFundHold.Periodicity.Split(',');
                                         int intTranStatus = 1;
 
                                         PGDeposit objDepositInfo = new PGDeposit(PGConfigManager.PG_MSMQ_PATH, short.Parse(PGConfigManager.PG_MSG_CODE));
@@ -1328,20 +1328,20 @@ namespace NetNetServiceExe
                                             for (int i = 0; i < vVectorPeriodicitySplitted.Count(); i++)
                                             {
                                                 tagDepositStruct depositInfo = new tagDepositStruct();
-                                                depositInfo.DealerId = lstScrip.ClientId;
+                                                depositInfo.DealerId = objFundHold.ClientId;
                                                 depositInfo.Periodicity = long.Parse(vVectorPeriodicitySplitted[i]);
                                                 // Converts rupees to paisa, rounded to the nearest
                                                 // paisa. For example, 1250.50 becomes 125050, and
                                                 // 1024.10, whose product is 102409.99999999999,
                                                 // becomes 102410.
-                                                depositInfo.CashCollateral = (long)Math.Round(lstScrip.Amount * 100);
-                                                depositInfo.GroupId = lstScrip.GroupId;
-                                                depositInfo.ManagerId = lstScrip.ManagerIP;
-                                                depositInfo.TransactionId = lstScrip.PGTransactionRefNo;
+                                                depositInfo.CashCollateral = (long)Math.Round(objFundHold.Amount * 100);
+                                                depositInfo.GroupId = objFundHold.GroupId;
+                                                depositInfo.ManagerId = objFundHold.ManagerIP;
+                                                depositInfo.TransactionId = objFundHold.PGTransactionRefNo;
                                                 depositInfo.RequestStatusFlag = "Y";
-                                                depositInfo.ManagerVersion = lstScrip.ManagerVersion;
+                                                depositInfo.ManagerVersion = objFundHold.ManagerVersion;
                                                 //IsSSOEnabled
-                                                if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(lstScrip.ManagerVersion)
+                                                if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objFundHold.ManagerVersion)
                                                     && PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN == "ON")
                                                 {
                                                     // For manager versions in the SSO list, with the
@@ -1356,16 +1356,16 @@ namespace NetNetServiceExe
                                                 dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", iProductId
                                                                                                 , depositInfo.Periodicity, depositInfo.DealerId
                                                                                                 , depositInfo.GroupId, depositInfo.CashCollateral
-                                                                                                , lstScrip.PGTransactionRefNo, 'Y'
-                                                                                                , "PGService", lstScrip.ManagerVersion);
-                                                if (lstScrip.IsODINUser)
+                                                                                                , objFundHold.PGTransactionRefNo, 'Y'
+                                                                                                , "PGService", objFundHold.ManagerVersion);
+                                                if (objFundHold.IsODINUser)
                                                 {
-                                                    Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
+                                                    Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
                                                     odbODIN.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", iProductId
                                                                                                 , depositInfo.Periodicity, depositInfo.DealerId
                                                                                                 , depositInfo.GroupId, depositInfo.CashCollateral
-                                                                                                , lstScrip.PGTransactionRefNo, 'Y'
-                                                                                                , "PGService", lstScrip.ManagerVersion);
+                                                                                                , objFundHold.PGTransactionRefNo, 'Y'
+                                                                                                , "PGService", objFundHold.ManagerVersion);
                                                 }
                                             }
                                             // Sends all queued deposit entries for this client in
@@ -1373,11 +1373,11 @@ namespace NetNetServiceExe
                                             // been written.
                                             objDepositInfo.SendDataToOMS();
 
-                                            if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(lstScrip.ManagerVersion)
+                                            if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objFundHold.ManagerVersion)
                                                     && PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN == "ON")
                                             {
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + lstScrip.ClientId
-                                                                                                                            + " - User Manager Version: " + lstScrip.ManagerVersion
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + objFundHold.ClientId
+                                                                                                                            + " - User Manager Version: " + objFundHold.ManagerVersion
                                                                                                                             + " - PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN: " + PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN
                                                                                                                             , MessageType.Information);
                                                 int loopCount = ConfigManager.PG_FUNDTRANSFER_LOOPS;
@@ -1400,8 +1400,8 @@ namespace NetNetServiceExe
                                                 while (loop <= loopCount)
                                                 {
                                                     DataSet dsLimitResult = dbPaymentGateway.ExecuteDataSet("stp_PGCheckFundPeriodicityMapping"
-                                                                                                    , lstScrip.ClientId, lstScrip.GroupId
-                                                                                                    , lstScrip.PGTransactionRefNo);
+                                                                                                    , objFundHold.ClientId, objFundHold.GroupId
+                                                                                                    , objFundHold.PGTransactionRefNo);
                                                     if (dsLimitResult.Tables.Count > 0)
                                                     {
                                                         strDealerStatus = Convert.ToString(dsLimitResult.Tables[0].Rows[0]["nStatus"]);
@@ -1428,7 +1428,7 @@ namespace NetNetServiceExe
                                                     Thread.Sleep(1000);
                                                     loop++;
                                                 }
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + lstScrip.ClientId
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + objFundHold.ClientId
                                                                                                                                 + " - Transaction Status: " + strDealerStatus
                                                                                                                                 + " - intTranStatus: " + intTranStatus
                                                                                                                                 + " - Error Desc: " + strFailureReason
@@ -1442,23 +1442,23 @@ namespace NetNetServiceExe
                                         // and also from the ODIN database for ODIN users.
                                         if (intTranStatus == 1)
                                         {
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
                                         }
                                         else
                                         {
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlagForFailure", lstScrip.PGTransactionRefNo, "N");
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", lstScrip.ClientId, lstScrip.GroupId, 1, lstScrip.PGTransactionRefNo, dFundsInPaisa);
-                                            if (lstScrip.IsODINUser)
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlagForFailure", objFundHold.PGTransactionRefNo, "N");
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", objFundHold.ClientId, objFundHold.GroupId, 1, objFundHold.PGTransactionRefNo, dFundsInPaisa);
+                                            if (objFundHold.IsODINUser)
                                             {
-                                                Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
-                                                odbODIN.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", lstScrip.ClientId, lstScrip.GroupId, 1, lstScrip.PGTransactionRefNo, dFundsInPaisa);
+                                                Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
+                                                odbODIN.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", objFundHold.ClientId, objFundHold.GroupId, 1, objFundHold.PGTransactionRefNo, dFundsInPaisa);
                                             }
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", lstScrip.PGTransactionRefNo, 'Y');
+                                    dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", objFundHold.PGTransactionRefNo, 'Y');
                                 }
 
                                 // The report status is the inverse of iTranStatus: bank success
@@ -1471,24 +1471,24 @@ namespace NetNetServiceExe
 
                                 // A row is added only when a response was received. Entries still
                                 // waiting on the bank are logged and left out of the report.
-                                dtResults.Rows.Add(lstScrip.ClientId
-                                                    , lstScrip.GroupId
-                                                    , lstScrip.BankId
-                                                    , lstScrip.PGTransactionRefNo
-                                                    , lstScrip.BankAccountNo
-                                                    , lstScrip.Amount.ToString("0.00")
+                                dtResults.Rows.Add(objFundHold.ClientId
+                                                    , objFundHold.GroupId
+                                                    , objFundHold.BankId
+                                                    , objFundHold.PGTransactionRefNo
+                                                    , objFundHold.BankAccountNo
+                                                    , objFundHold.Amount.ToString("0.00")
                                                     , iStatus
-                                                    , lstScrip.ProductId
-                                                    , lstScrip.ManagerIP
-                                                    , lstScrip.ManagerVersion
-                                                    , lstScrip.BatchId
+                                                    , objFundHold.ProductId
+                                                    , objFundHold.ManagerIP
+                                                    , objFundHold.ManagerVersion
+                                                    , objFundHold.BatchId
                                                     , strFailureReason
                                                     , "PGService", strLastModified
                                                 );
                             }
                             else
                             {
-                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "Bank Response not yet received from BOB for PG Transaction Ref No - " + lstScrip.PGTransactionRefNo, MessageType.Information);
+                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "Bank Response not yet received from BOB for PG Transaction Ref No - " + objFundHold.PGTransactionRefNo, MessageType.Information);
                             }
                         }//end of foreach
 

@@ -32,7 +32,7 @@ public static class clsDPAutoHoldProcessor
     private static Message inputMessage;
     private static SqlConnection connDP = new SqlConnection();
     private static SqlCommand cmdDPserivce = new SqlCommand();
-    private static DateTime dtTempDate;
+    private static DateTime dtLastPassDate;
     private static bool bIsHoliday = false;
     private static bool bPGDPServiceStatus = false;
     private static string strFailed = "FAILED";
@@ -188,7 +188,7 @@ public static class clsDPAutoHoldProcessor
     /// <summary>
     /// Polling loop for the daily schedule. Each pass decides whether to run, then sleeps for the
     /// polling interval in seconds. The holiday check runs only on the first pass of each calendar
-    /// day, because dtTempDate holds the date of the last pass.
+    /// day, because dtLastPassDate holds the date of the last pass.
     /// </summary>
     private static async void ProcessData()
     {
@@ -203,7 +203,7 @@ public static class clsDPAutoHoldProcessor
                     string sDBScheduledTimeString = Convert.ToDateTime(PGConfigManager.DP_AUTO_HOLD_SCHEDULEDTIME).ToString("yyyy-MM-dd HH:mm:ss");
                     string dateWithTimeString = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
-                    if (dtTempDate != DateTime.Now.Date)
+                    if (dtLastPassDate != DateTime.Now.Date)
                     {
                         bIsHoliday = GenericMethods.GetHolidaysStatus(DateTime.Now, null);
                         if (bIsHoliday)
@@ -235,7 +235,7 @@ public static class clsDPAutoHoldProcessor
                     DateTime dateWithTime = Convert.ToDateTime(dateWithTimeString);
                     DateTime givenTime = Convert.ToDateTime(sDBScheduledTimeString);
                     TimeSpan dateDifference = dateWithTime.Subtract(givenTime);
-                    dtTempDate = DateTime.Now.Date;
+                    dtLastPassDate = DateTime.Now.Date;
 
                     // Exact-minute trigger: with a 09:15 schedule and a 09:15:40 clock, the
                     // difference is 0h 0m 40s, which matches. Only the Hours and Minutes parts are

@@ -418,21 +418,21 @@ namespace NetNetServiceExe
             {
                 // Columns are mapped by name, so the merged buy table must contain sUserId,
                 // sGroupId, nAmount, nProductId and sManagerIP.
-                SqlBulkCopy WebAdminCon = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
-                WebAdminCon.DestinationTableName = "dbo.tbl_WABulkGTDFundHold";
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));                
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nAmount", "nAmount"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nProductId", "nProductId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));                
+                SqlBulkCopy objSQLBulk = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
+                objSQLBulk.DestinationTableName = "dbo.tbl_WABulkGTDFundHold";
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));                
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nAmount", "nAmount"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nProductId", "nProductId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));                
                 
                 // A timeout of 0 means no limit. Rows are sent in batches of 5000.
-                WebAdminCon.BulkCopyTimeout = 0;
-                WebAdminCon.BatchSize = 5000;
+                objSQLBulk.BulkCopyTimeout = 0;
+                objSQLBulk.BatchSize = 5000;
 
-                WebAdminCon.WriteToServer(dtBulkRecords);
+                objSQLBulk.WriteToServer(dtBulkRecords);
 
-                WebAdminCon.Close();
+                objSQLBulk.Close();
             }
             catch (Exception ex)
             {
@@ -455,20 +455,20 @@ namespace NetNetServiceExe
             try
             {
                 // Same as the fund write, but the sell table must contain sISIN and nQuantity.
-                SqlBulkCopy WebAdminCon = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
-                WebAdminCon.DestinationTableName = "dbo.tbl_WABulkGTDStockHold";
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sISIN", "sISIN"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nQuantity", "nQuantity"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));
+                SqlBulkCopy objSQLBulk = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
+                objSQLBulk.DestinationTableName = "dbo.tbl_WABulkGTDStockHold";
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sISIN", "sISIN"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nQuantity", "nQuantity"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));
                                 
-                WebAdminCon.BulkCopyTimeout = 0;
-                WebAdminCon.BatchSize = 5000;
+                objSQLBulk.BulkCopyTimeout = 0;
+                objSQLBulk.BatchSize = 5000;
 
-                WebAdminCon.WriteToServer(dtBulkRecords);
+                objSQLBulk.WriteToServer(dtBulkRecords);
 
-                WebAdminCon.Close();
+                objSQLBulk.Close();
             }
             catch (Exception ex)
             {

@@ -530,14 +530,14 @@ public class AllDPResponse
             string strErrorMsg = string.Empty;
 
             string strSQLQuery = string.Empty;
-            string strHoldResQueryPart2 = string.Empty;
+            string strHoldResQueryHead = string.Empty;
             string strResponseType = string.Empty;
 
             dfDPResp = new DataFetcher(GenericConfigManager.DPGATEWAY_CONN_STRING);
             if (objDPResponse.DPBankId == "PNB")
             {
                 // PNB passes its own message value as the response type, not a HARP/HRRP mapping.
-                strHoldResQueryPart2 = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + objDPResponse.MessageValue + "', ";
+                strHoldResQueryHead = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + objDPResponse.MessageValue + "', ";
             }
             else if (objDPResponse.DPBankId == "BOM" || objDPResponse.DPBankId.Trim() == "ING" || objDPResponse.DPBankId.Trim() == "SIB" ||
                     objDPResponse.DPBankId.Trim() == "CBI" || objDPResponse.DPBankId.Trim() == "HDFC" || objDPResponse.DPBankId == "ANDHRA" ||
@@ -554,13 +554,13 @@ public class AllDPResponse
                     strResponseType = "2";
                 }
 
-                strHoldResQueryPart2 = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + strResponseType + "', ";
+                strHoldResQueryHead = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + strResponseType + "', ";
             }
             else if (objDPResponse.DPBankId == Constants.C_S_BANK_ID_UCOHOLDSYNC)
             {
                 // UCO hold-sync replies are always recorded as type 1.
                 strResponseType = "1";
-                strHoldResQueryPart2 = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + strResponseType + "', ";
+                strHoldResQueryHead = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + strResponseType + "', ";
             }
             else if (objDPResponse.DPBankId == "FED")
             {
@@ -579,7 +579,7 @@ public class AllDPResponse
                         2;
                 }
 
-                strHoldResQueryPart2 = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + objDPResponse.MessageValue + "', ";
+                strHoldResQueryHead = "Exec stp_InsertDPBankResponse '" + EscapeSqlValue(strAppId) + "', '" + objDPResponse.MessageValue + "', ";
 
                 objDPResponse.TransactionReferenceNo = objDPResponse.SMID;
                 objDPResponse.BankRefNo = objDPResponse.strHostMsgId;
@@ -592,7 +592,7 @@ public class AllDPResponse
                 objDPResponse.RespCode = Convert.ToString(intResponseCode);
             }
 
-            strSQLQuery = strHoldResQueryPart2 + "'" + EscapeSqlValue(objDPResponse.TransactionReferenceNo) + "', '" + EscapeSqlValue(strUserId) + "', '" + EscapeSqlValue(strGroupId) + "', ";
+            strSQLQuery = strHoldResQueryHead + "'" + EscapeSqlValue(objDPResponse.TransactionReferenceNo) + "', '" + EscapeSqlValue(strUserId) + "', '" + EscapeSqlValue(strGroupId) + "', ";
             strSQLQuery = strSQLQuery + "'" + EscapeSqlValue(objDPResponse.Exchange) + "', '" + EscapeSqlValue(objDPResponse.DPBankId) + "', ";
             strSQLQuery = strSQLQuery + "'" + EscapeSqlValue(objDPResponse.ClientId) + "', '" + EscapeSqlValue(objDPResponse.DPBenificiaryId) + "', ";
             strSQLQuery = strSQLQuery + "'" + EscapeSqlValue(strISINNo) + "', " + intQuantity + ", ";

@@ -288,32 +288,32 @@ namespace NetNetServiceExe
                                 lstAllManagerVersion = dtPeriodicity.AsEnumerable().Select(x => x.Field<string>("sVersionNumber")).Distinct().ToList();
                                 foreach (string strMgrVersion in lstAllManagerVersion)
                                 {
-                                    List<DataRow> lamRows = dtPeriodicity.AsEnumerable().Where(Scrp => Scrp.Field<string>("sVersionNumber") == strMgrVersion).ToList();
-                                    if (lamRows != null)
+                                    List<DataRow> lstPeriodicityRows = dtPeriodicity.AsEnumerable().Where(x => x.Field<string>("sVersionNumber") == strMgrVersion).ToList();
+                                    if (lstPeriodicityRows != null)
                                     {
                                         // Builds two forms of the same ids for one manager
                                         // version. For example, ids 3 and 5 give
                                         // "<Periodicity><PId Id='3' /><PId Id='5'
                                         // /></Periodicity>" and "3,5".
-                                        String Periodictiy = "<Periodicity>";
-                                        String Periodictiy1 = "";
+                                        String strPeriodicityXml = "<Periodicity>";
+                                        String strPeriodicityList = "";
 
-                                        for (int j = 0; j < lamRows.Count; j++)
+                                        for (int j = 0; j < lstPeriodicityRows.Count; j++)
                                         {
-                                            Periodictiy = Periodictiy + "<PId Id='" + Convert.ToString(lamRows[j]["nPGPeriodicityId"]) + "' />";
-                                            Periodictiy1 = Periodictiy1 + Convert.ToString(lamRows[j]["nPGPeriodicityId"]) + ",";
+                                            strPeriodicityXml = strPeriodicityXml + "<PId Id='" + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + "' />";
+                                            strPeriodicityList = strPeriodicityList + Convert.ToString(lstPeriodicityRows[j]["nPGPeriodicityId"]) + ",";
                                         }
-                                        Periodictiy = Periodictiy + "</Periodicity>";
+                                        strPeriodicityXml = strPeriodicityXml + "</Periodicity>";
 
                                         // Drops the trailing comma left by the loop, turning
                                         // "3,5," into "3,5".
-                                        if (!string.IsNullOrEmpty(Periodictiy1)) Periodictiy1 = Periodictiy1.Remove(Periodictiy1.LastIndexOf(','));
+                                        if (!string.IsNullOrEmpty(strPeriodicityList)) strPeriodicityList = strPeriodicityList.Remove(strPeriodicityList.LastIndexOf(','));
 
                                         // Only the first entry per version is kept. Settings are
                                         // loaded at Start, so a second Start does not replace
                                         // existing entries.
                                         if (!PGPeriodicityList.ContainsKey(strMgrVersion))
-                                            PGPeriodicityList.Add(strMgrVersion, new List<string> { Periodictiy, Periodictiy1 });
+                                            PGPeriodicityList.Add(strMgrVersion, new List<string> { strPeriodicityXml, strPeriodicityList });
                                     }
                                 }
                             }
@@ -418,21 +418,21 @@ namespace NetNetServiceExe
             {
                 // Columns are mapped by name, so the merged buy table must contain sUserId,
                 // sGroupId, nAmount, nProductId and sManagerIP.
-                SqlBulkCopy WebAdminCon = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
-                WebAdminCon.DestinationTableName = "dbo.tbl_WABulkGTDFundHold";
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));                
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nAmount", "nAmount"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nProductId", "nProductId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));                
+                SqlBulkCopy objSQLBulk = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
+                objSQLBulk.DestinationTableName = "dbo.tbl_WABulkGTDFundHold";
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));                
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nAmount", "nAmount"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nProductId", "nProductId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));                
                 
                 // A timeout of 0 means no limit. Rows are sent in batches of 5000.
-                WebAdminCon.BulkCopyTimeout = 0;
-                WebAdminCon.BatchSize = 5000;
+                objSQLBulk.BulkCopyTimeout = 0;
+                objSQLBulk.BatchSize = 5000;
 
-                WebAdminCon.WriteToServer(dtBulkRecords);
+                objSQLBulk.WriteToServer(dtBulkRecords);
 
-                WebAdminCon.Close();
+                objSQLBulk.Close();
             }
             catch (Exception ex)
             {
@@ -455,20 +455,20 @@ namespace NetNetServiceExe
             try
             {
                 // Same as the fund write, but the sell table must contain sISIN and nQuantity.
-                SqlBulkCopy WebAdminCon = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
-                WebAdminCon.DestinationTableName = "dbo.tbl_WABulkGTDStockHold";
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sISIN", "sISIN"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nQuantity", "nQuantity"));
-                WebAdminCon.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));
+                SqlBulkCopy objSQLBulk = new SqlBulkCopy(GenericConfigManager.WEBADMIN_CONN_STRING);
+                objSQLBulk.DestinationTableName = "dbo.tbl_WABulkGTDStockHold";
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sUserId", "sUserId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sGroupId", "sGroupId"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sISIN", "sISIN"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("nQuantity", "nQuantity"));
+                objSQLBulk.ColumnMappings.Add(new SqlBulkCopyColumnMapping("sManagerIP", "sManagerIP"));
                                 
-                WebAdminCon.BulkCopyTimeout = 0;
-                WebAdminCon.BatchSize = 5000;
+                objSQLBulk.BulkCopyTimeout = 0;
+                objSQLBulk.BatchSize = 5000;
 
-                WebAdminCon.WriteToServer(dtBulkRecords);
+                objSQLBulk.WriteToServer(dtBulkRecords);
 
-                WebAdminCon.Close();
+                objSQLBulk.Close();
             }
             catch (Exception ex)
             {
@@ -495,12 +495,12 @@ namespace NetNetServiceExe
                     try
                     {
                     PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Checking for Fund & Stock Hold Initiation Time", EventType.Information, true);
-                    string strIsAllGTDHoldDone = Convert.ToString(dbWebAdmin.ExecuteScalar("stp_WAGetGTDHoldInitiationDetails"));
+                    string strGTDHoldStatus = Convert.ToString(dbWebAdmin.ExecuteScalar("stp_WAGetGTDHoldInitiationDetails"));
 
                     // The procedure returns "1" when holds should run now, "2" when today's run is
                     // already done, and anything else while the initiation time has not been
                     // reached.
-                    if (!string.IsNullOrEmpty(strIsAllGTDHoldDone) && strIsAllGTDHoldDone == "1")
+                    if (!string.IsNullOrEmpty(strGTDHoldStatus) && strGTDHoldStatus == "1")
                     {
                         DataTable dtBuyAllOrders = new DataTable();
                         DataTable dtSellAllOrders = new DataTable();
@@ -568,7 +568,7 @@ namespace NetNetServiceExe
                                 // saved.
                                 if (CheckBOBTCPConnection(BankId))
                                 {
-                                    bool bIsBOBError = WriteBulkFundData(dtBuyAllOrders);
+                                    WriteBulkFundData(dtBuyAllOrders);
                                     //For all the orders which are Fresh or Pending to Updated status, update the Client Account No and Product based on Processing Algorithm
                                     DataSet dsProcessedUserData = dbWebAdmin.ExecuteDataSet("stp_WAUpdateBulkGTCFundRecords");
                                     if (dsProcessedUserData != null)
@@ -598,7 +598,7 @@ namespace NetNetServiceExe
                                                 // This timestamp format matches the one sent as the
                                                 // last-modified value in stp_PGInsertBankRequest.
                                                 string strLastModified = DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss");
-                                                double amount = Convert.ToDouble(Convert.ToDouble(dr["nAmount"]));
+                                                double amount = Convert.ToDouble(dr["nAmount"]);
 
                                                 // Zero and negative amounts are skipped and logged.
                                                 // Only positive amounts are sent.
@@ -607,9 +607,9 @@ namespace NetNetServiceExe
                                                     // Index 0 is the XML periodicity form, used here
                                                     // only to test for emptiness. Index 1, the comma
                                                     // list, is what the response step uses.
-                                                    string Periodictiy1 = PGPeriodicityList[strManagerVersion][0];
+                                                    string strPeriodicityXml = PGPeriodicityList[strManagerVersion][0];
 
-                                                    if (Periodictiy1 != "")
+                                                    if (strPeriodicityXml != "")
                                                     {
                                                         if(!string.IsNullOrEmpty(Convert.ToString(dr["sAccountNo"])))
                                                         {
@@ -626,7 +626,7 @@ namespace NetNetServiceExe
                                                                                                                                                 , "", "31/12/2099", "", ""
                                                                                                                                                 , null, 1
                                                                                                                                                 , strManagerVersion
-                                                                                                                                                , "", true, Periodictiy1
+                                                                                                                                                , "", true, strPeriodicityXml
                                                                                                                                                 , "", "PGService"
                                                                                                                                             ));
 
@@ -730,7 +730,7 @@ namespace NetNetServiceExe
                                 //Store the Success/Failure response in a table - tbl_DPGTDStockHoldRequests
 
                                 //Check if the Bank URL is active or not
-                                bool bIsDownloadUIDOnline = true;
+                                bool bIsDPBankURLOnline = true;
                                 HttpWebResponse response = null;
                                 try
                                 {
@@ -744,7 +744,7 @@ namespace NetNetServiceExe
                                     // the bank URL as offline. Any other exception, such as an
                                     // HTTP error status, still lets the stock holds be sent.
                                     if (ex.ToString().ToUpper().Contains("UNABLE TO CONNECT"))
-                                        bIsDownloadUIDOnline = false;
+                                        bIsDPBankURLOnline = false;
                                 }
                                 finally
                                 {
@@ -753,7 +753,7 @@ namespace NetNetServiceExe
                                 }
                                 // When the URL is offline, no results are written or mailed, but
                                 // the stock status log below is still saved.
-                                if (bIsDownloadUIDOnline)
+                                if (bIsDPBankURLOnline)
                                 {
                                     DataTable dtResults = new DataTable();
                                     dtResults.Columns.Add("User Id", typeof(string));
@@ -771,7 +771,7 @@ namespace NetNetServiceExe
                                     dtResults.Columns.Add("Entered By", typeof(string));
                                     dtResults.Columns.Add("Transaction Date", typeof(string));
 
-                                    string sUniqueErrorID = string.Empty;
+                                    string strErrorMessage = string.Empty;
 
                                     string strBatchId = GenericMethods.GenerateBatchId("DP");
 
@@ -798,7 +798,7 @@ namespace NetNetServiceExe
 
                                     foreach (DataRow drScrip in dtSellAllOrders.Rows)
                                     {
-                                        sUniqueErrorID = string.Empty;
+                                        strErrorMessage = string.Empty;
 
                                         string strLastModified = DateTime.Now.ToString("dd MMM yyyy HH:mm:ss");
 
@@ -892,7 +892,6 @@ namespace NetNetServiceExe
                                                         iStatus = 0;
                                                     }
 
-                                                    DataRow drResult = dtResults.NewRow();
                                                     dtResults.Rows.Add(objDPRequest.UserId
                                                                         , objDPRequest.GroupId
                                                                         , BankId
@@ -912,10 +911,9 @@ namespace NetNetServiceExe
                                             }
                                             else
                                             {
-                                                sUniqueErrorID = "DP Client Beneficiary Id is blank for User Id - " + objDPRequest.UserId;
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", sUniqueErrorID, MessageType.Error);
+                                                strErrorMessage = "DP Client Beneficiary Id is blank for User Id - " + objDPRequest.UserId;
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", strErrorMessage, MessageType.Error);
 
-                                                DataRow drResult = dtResults.NewRow();
                                                 dtResults.Rows.Add(objDPRequest.UserId
                                                                     , objDPRequest.GroupId
                                                                     , BankId
@@ -927,7 +925,7 @@ namespace NetNetServiceExe
                                                                     , objDPRequest.ManagerId
                                                                     , objDPRequest.ManagerVersion
                                                                     , strBatchId
-                                                                    , sUniqueErrorID
+                                                                    , strErrorMessage
                                                                     , "PGService"
                                                                     , strLastModified
                                                                 );
@@ -935,10 +933,9 @@ namespace NetNetServiceExe
                                         }
                                         else
                                         {
-                                            sUniqueErrorID = "Blocked Qty should be greater than or equal to 0 for User Id - " + objDPRequest.UserId;
-                                            LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", sUniqueErrorID, MessageType.Error);
+                                            strErrorMessage = "Blocked Qty should be greater than or equal to 0 for User Id - " + objDPRequest.UserId;
+                                            LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessData", strErrorMessage, MessageType.Error);
 
-                                            DataRow drResult = dtResults.NewRow();
                                             dtResults.Rows.Add(objDPRequest.UserId
                                                                 , objDPRequest.GroupId
                                                                 , BankId
@@ -950,7 +947,7 @@ namespace NetNetServiceExe
                                                                 , objDPRequest.ManagerId
                                                                 , objDPRequest.ManagerVersion
                                                                 , strBatchId
-                                                                , sUniqueErrorID
+                                                                , strErrorMessage
                                                                 , "PGService"
                                                                 , strLastModified
                                                             );
@@ -1012,7 +1009,6 @@ namespace NetNetServiceExe
                                         if (FailedRecords.Any())
                                             iFailCount = FailedRecords.Count();
 
-                                        DataRow drSubResult = dtRecordsCount.NewRow();
                                         dtRecordsCount.Rows.Add(strSucRecordsText, iSucCount);
                                         dtRecordsCount.Rows.Add(strFailRecordsText, iFailCount);
 
@@ -1092,7 +1088,7 @@ namespace NetNetServiceExe
                             PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "No records found for GTD Stock Hold", EventType.Information, true);
                         }
                     }
-                    else if (!string.IsNullOrEmpty(strIsAllGTDHoldDone) && strIsAllGTDHoldDone == "2")
+                    else if (!string.IsNullOrEmpty(strGTDHoldStatus) && strGTDHoldStatus == "2")
                     {
                         PublishLog("AutoFundnStockHoldForGTD.cs", "ProcessData", "Fund & Stock Hold data for GTD has already been processed for Today", EventType.Error, true);
                     }
@@ -1136,7 +1132,7 @@ namespace NetNetServiceExe
 
         #endregion ProcessData
 
-        #region FindSchedulerFundHold
+        #region FundHoldScheduler
         /// <summary>
         /// This is used to schedule the FundHold Response
         /// </summary>
@@ -1170,7 +1166,7 @@ namespace NetNetServiceExe
             }
         }
 
-        #endregion FindSchedulerFundHold
+        #endregion FundHoldScheduler
 
         #region ProcessFundHoldResponses
 
@@ -1239,11 +1235,11 @@ namespace NetNetServiceExe
 
                         int iStatus = 0;
 
-                        foreach (GTDFundHold lstScrip in lstGTDFundHoldData)
+                        foreach (GTDFundHold objFundHold in lstGTDFundHoldData)
                         {
                             // Matches the response row on the PG transaction reference returned by
                             // stp_PGInsertBankRequest when the hold was sent.
-                            DataRow drBOB = dtBOBData.AsEnumerable().Where(x => x.Field<string>("sTxnRefNo") == lstScrip.PGTransactionRefNo).FirstOrDefault();
+                            DataRow drBOB = dtBOBData.AsEnumerable().Where(x => x.Field<string>("sTxnRefNo") == objFundHold.PGTransactionRefNo).FirstOrDefault();
                             bool bIsResponse = Convert.ToBoolean(drBOB["bResponseRecd"]);
 
                             string strFailureReason = string.Empty;
@@ -1271,20 +1267,20 @@ namespace NetNetServiceExe
                                 }
 
                                 dbPaymentGateway.ExecuteNonQuery("stp_InsertBankResponse"
-                                                            , "EPI", lstScrip.PGTransactionRefNo
+                                                            , "EPI", objFundHold.PGTransactionRefNo
                                                             , iTranStatus
-                                                            , lstScrip.ClientId, "", "INR"
-                                                            , lstScrip.Amount, 0, 'N', 'N'
+                                                            , objFundHold.ClientId, "", "INR"
+                                                            , objFundHold.Amount, 0, 'N', 'N'
                                                             , DateTime.Now.ToString("dd'/'MM'/'yyyy HH:mm:ss")
-                                                            , lstScrip.PGTransactionRefNo
+                                                            , objFundHold.PGTransactionRefNo
                                                             , strBankResponse
-                                                            , BankId, lstScrip.BankAccountNo
-                                                            , lstScrip.GroupId, ""
+                                                            , BankId, objFundHold.BankAccountNo
+                                                            , objFundHold.GroupId, ""
                                                             );
                                 // Paisa value passed to the allocation procedures. For example,
                                 // 100.25 becomes 10025.
-                                double dFundsInPaisa = lstScrip.Amount * 100;
-                                int iProductId = Convert.ToInt32(lstScrip.ProductId);
+                                double dFundsInPaisa = objFundHold.Amount * 100;
+                                int iProductId = Convert.ToInt32(objFundHold.ProductId);
                                 string strLastModified = DateTime.Now.ToString("dd MMM yyyy HH:mm:ss");
 
                                 string strResponseForLog = string.Empty;
@@ -1292,9 +1288,9 @@ namespace NetNetServiceExe
                                     strResponseForLog = "Success response from bank -> ";
                                 else
                                     strResponseForLog = "Failure response from bank -> ";
-                                strResponseForLog += "UserId - " + lstScrip.ClientId + " :: " + "Group Id - " + lstScrip.GroupId + " :: ";
-                                strResponseForLog += "PGTransactionRefNo - " + lstScrip.PGTransactionRefNo + " :: Amount = " + lstScrip.Amount + " :: ";
-                                strResponseForLog += "AccountNo - " + lstScrip.BankAccountNo + " :: BankResponse - " + strBankResponse;
+                                strResponseForLog += "UserId - " + objFundHold.ClientId + " :: " + "Group Id - " + objFundHold.GroupId + " :: ";
+                                strResponseForLog += "PGTransactionRefNo - " + objFundHold.PGTransactionRefNo + " :: Amount = " + objFundHold.Amount + " :: ";
+                                strResponseForLog += "AccountNo - " + objFundHold.BankAccountNo + " :: BankResponse - " + strBankResponse;
 
                                 LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", strResponseForLog, MessageType.Information);
                                 
@@ -1304,14 +1300,14 @@ namespace NetNetServiceExe
                                     // the fund allocation is inserted, and they skip the
                                     // periodicity and limit update entirely. The flag must be set
                                     // first because the allocation procedure expects it.
-                                    if (lstScrip.ProductId == "8" || lstScrip.ProductId == "7")//Added for HOLD of IP-KYC batch orders. Fund Hold Status Should be Y before calling PGInsertFundAllocationRequest SP
+                                    if (objFundHold.ProductId == "8" || objFundHold.ProductId == "7")//Added for HOLD of IP-KYC batch orders. Fund Hold Status Should be Y before calling PGInsertFundAllocationRequest SP
                                     {
-                                        dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", lstScrip.PGTransactionRefNo, 'Y');
-                                        dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
-                                        if (lstScrip.IsODINUser)
+                                        dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", objFundHold.PGTransactionRefNo, 'Y');
+                                        dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
+                                        if (objFundHold.IsODINUser)
                                         {
-                                            Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
-                                            odbODIN.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
+                                            Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
+                                            odbODIN.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
                                         }
                                     }
                                     else
@@ -1320,7 +1316,7 @@ namespace NetNetServiceExe
                                         // LoadFundHoldSettings, such as "3,5". One deposit entry
                                         // and one mapping row are produced for each id. Each id
                                         // must parse as a long.
-                                        string[] vVectorPeriodicitySplitted = lstScrip.Periodicity.Split(',');
+                                        string[] vVectorPeriodicitySplitted = objFundHold.Periodicity.Split(',');
                                         int intTranStatus = 1;
 
                                         PGDeposit objDepositInfo = new PGDeposit(PGConfigManager.PG_MSMQ_PATH, short.Parse(PGConfigManager.PG_MSG_CODE));
@@ -1332,20 +1328,20 @@ namespace NetNetServiceExe
                                             for (int i = 0; i < vVectorPeriodicitySplitted.Count(); i++)
                                             {
                                                 tagDepositStruct depositInfo = new tagDepositStruct();
-                                                depositInfo.DealerId = lstScrip.ClientId;
+                                                depositInfo.DealerId = objFundHold.ClientId;
                                                 depositInfo.Periodicity = long.Parse(vVectorPeriodicitySplitted[i]);
                                                 // Converts rupees to paisa, rounded to the nearest
                                                 // paisa. For example, 1250.50 becomes 125050, and
                                                 // 1024.10, whose product is 102409.99999999999,
                                                 // becomes 102410.
-                                                depositInfo.CashCollateral = (long)Math.Round(lstScrip.Amount * 100);
-                                                depositInfo.GroupId = lstScrip.GroupId;
-                                                depositInfo.ManagerId = lstScrip.ManagerIP;
-                                                depositInfo.TransactionId = lstScrip.PGTransactionRefNo;
+                                                depositInfo.CashCollateral = (long)Math.Round(objFundHold.Amount * 100);
+                                                depositInfo.GroupId = objFundHold.GroupId;
+                                                depositInfo.ManagerId = objFundHold.ManagerIP;
+                                                depositInfo.TransactionId = objFundHold.PGTransactionRefNo;
                                                 depositInfo.RequestStatusFlag = "Y";
-                                                depositInfo.ManagerVersion = lstScrip.ManagerVersion;
+                                                depositInfo.ManagerVersion = objFundHold.ManagerVersion;
                                                 //IsSSOEnabled
-                                                if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(lstScrip.ManagerVersion)
+                                                if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objFundHold.ManagerVersion)
                                                     && PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN == "ON")
                                                 {
                                                     // For manager versions in the SSO list, with the
@@ -1360,16 +1356,16 @@ namespace NetNetServiceExe
                                                 dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", iProductId
                                                                                                 , depositInfo.Periodicity, depositInfo.DealerId
                                                                                                 , depositInfo.GroupId, depositInfo.CashCollateral
-                                                                                                , lstScrip.PGTransactionRefNo, 'Y'
-                                                                                                , "PGService", lstScrip.ManagerVersion);
-                                                if (lstScrip.IsODINUser)
+                                                                                                , objFundHold.PGTransactionRefNo, 'Y'
+                                                                                                , "PGService", objFundHold.ManagerVersion);
+                                                if (objFundHold.IsODINUser)
                                                 {
-                                                    Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
+                                                    Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
                                                     odbODIN.ExecuteNonQuery("stp_PGInsertFundPeriodicityMapping", iProductId
                                                                                                 , depositInfo.Periodicity, depositInfo.DealerId
                                                                                                 , depositInfo.GroupId, depositInfo.CashCollateral
-                                                                                                , lstScrip.PGTransactionRefNo, 'Y'
-                                                                                                , "PGService", lstScrip.ManagerVersion);
+                                                                                                , objFundHold.PGTransactionRefNo, 'Y'
+                                                                                                , "PGService", objFundHold.ManagerVersion);
                                                 }
                                             }
                                             // Sends all queued deposit entries for this client in
@@ -1377,11 +1373,11 @@ namespace NetNetServiceExe
                                             // been written.
                                             objDepositInfo.SendDataToOMS();
 
-                                            if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(lstScrip.ManagerVersion)
+                                            if (GenericConfigManager.MANAGER_VERSION_10XPLUS_SSO_LIST.ContainsKey(objFundHold.ManagerVersion)
                                                     && PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN == "ON")
                                             {
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + lstScrip.ClientId
-                                                                                                                            + " - User Manager Version: " + lstScrip.ManagerVersion
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + objFundHold.ClientId
+                                                                                                                            + " - User Manager Version: " + objFundHold.ManagerVersion
                                                                                                                             + " - PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN: " + PGConfigManager.PG_LIMITUPDATE_RESPONSECHECK_FROM_ODIN
                                                                                                                             , MessageType.Information);
                                                 int loopCount = ConfigManager.PG_FUNDTRANSFER_LOOPS;
@@ -1404,8 +1400,8 @@ namespace NetNetServiceExe
                                                 while (loop <= loopCount)
                                                 {
                                                     DataSet dsLimitResult = dbPaymentGateway.ExecuteDataSet("stp_PGCheckFundPeriodicityMapping"
-                                                                                                    , lstScrip.ClientId, lstScrip.GroupId
-                                                                                                    , lstScrip.PGTransactionRefNo);
+                                                                                                    , objFundHold.ClientId, objFundHold.GroupId
+                                                                                                    , objFundHold.PGTransactionRefNo);
                                                     if (dsLimitResult.Tables.Count > 0)
                                                     {
                                                         strDealerStatus = Convert.ToString(dsLimitResult.Tables[0].Rows[0]["nStatus"]);
@@ -1432,7 +1428,7 @@ namespace NetNetServiceExe
                                                     Thread.Sleep(1000);
                                                     loop++;
                                                 }
-                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + lstScrip.ClientId
+                                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "UserId: " + objFundHold.ClientId
                                                                                                                                 + " - Transaction Status: " + strDealerStatus
                                                                                                                                 + " - intTranStatus: " + intTranStatus
                                                                                                                                 + " - Error Desc: " + strFailureReason
@@ -1446,23 +1442,23 @@ namespace NetNetServiceExe
                                         // and also from the ODIN database for ODIN users.
                                         if (intTranStatus == 1)
                                         {
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, lstScrip.ClientId, dFundsInPaisa, lstScrip.PGTransactionRefNo, "PG", "PGService", lstScrip.GroupId);
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGInsertFundAllocationRequest", iProductId, objFundHold.ClientId, dFundsInPaisa, objFundHold.PGTransactionRefNo, "PG", "PGService", objFundHold.GroupId);
                                         }
                                         else
                                         {
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlagForFailure", lstScrip.PGTransactionRefNo, "N");
-                                            dbPaymentGateway.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", lstScrip.ClientId, lstScrip.GroupId, 1, lstScrip.PGTransactionRefNo, dFundsInPaisa);
-                                            if (lstScrip.IsODINUser)
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlagForFailure", objFundHold.PGTransactionRefNo, "N");
+                                            dbPaymentGateway.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", objFundHold.ClientId, objFundHold.GroupId, 1, objFundHold.PGTransactionRefNo, dFundsInPaisa);
+                                            if (objFundHold.IsODINUser)
                                             {
-                                                Database odbODIN = DatabaseFactory.CreateDatabase(lstScrip.ODINDBConn, true);
-                                                odbODIN.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", lstScrip.ClientId, lstScrip.GroupId, 1, lstScrip.PGTransactionRefNo, dFundsInPaisa);
+                                                Database odbODIN = DatabaseFactory.CreateDatabase(objFundHold.ODINDBConn, true);
+                                                odbODIN.ExecuteNonQuery("stp_PGDeleteFundAllocationForPGFailure", objFundHold.ClientId, objFundHold.GroupId, 1, objFundHold.PGTransactionRefNo, dFundsInPaisa);
                                             }
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", lstScrip.PGTransactionRefNo, 'Y');
+                                    dbPaymentGateway.ExecuteNonQuery("stp_PGUpdateBankRequestFlag", objFundHold.PGTransactionRefNo, 'Y');
                                 }
 
                                 // The report status is the inverse of iTranStatus: bank success
@@ -1475,25 +1471,24 @@ namespace NetNetServiceExe
 
                                 // A row is added only when a response was received. Entries still
                                 // waiting on the bank are logged and left out of the report.
-                                DataRow drResult = dtResults.NewRow();
-                                dtResults.Rows.Add(lstScrip.ClientId
-                                                    , lstScrip.GroupId
-                                                    , lstScrip.BankId
-                                                    , lstScrip.PGTransactionRefNo
-                                                    , lstScrip.BankAccountNo
-                                                    , lstScrip.Amount.ToString("0.00")
+                                dtResults.Rows.Add(objFundHold.ClientId
+                                                    , objFundHold.GroupId
+                                                    , objFundHold.BankId
+                                                    , objFundHold.PGTransactionRefNo
+                                                    , objFundHold.BankAccountNo
+                                                    , objFundHold.Amount.ToString("0.00")
                                                     , iStatus
-                                                    , lstScrip.ProductId
-                                                    , lstScrip.ManagerIP
-                                                    , lstScrip.ManagerVersion
-                                                    , lstScrip.BatchId
+                                                    , objFundHold.ProductId
+                                                    , objFundHold.ManagerIP
+                                                    , objFundHold.ManagerVersion
+                                                    , objFundHold.BatchId
                                                     , strFailureReason
                                                     , "PGService", strLastModified
                                                 );
                             }
                             else
                             {
-                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "Bank Response not yet received from BOB for PG Transaction Ref No - " + lstScrip.PGTransactionRefNo, MessageType.Information);
+                                LogWriter.WriteGTDLog("AutoFundnStockHoldForGTD.cs", "AutoFundnStockHoldForGTD", "ProcessFundHoldResponses", "Bank Response not yet received from BOB for PG Transaction Ref No - " + objFundHold.PGTransactionRefNo, MessageType.Information);
                             }
                         }//end of foreach
 
@@ -1534,7 +1529,6 @@ namespace NetNetServiceExe
                             if (FailedRecords.Any())
                                 iFailCount = FailedRecords.Count();
 
-                            DataRow drSubResult = dtRecordsCount.NewRow();
                             dtRecordsCount.Rows.Add(strSucRecordsText, iSucCount);
                             dtRecordsCount.Rows.Add(strFailRecordsText, iFailCount);
 
@@ -1820,7 +1814,7 @@ namespace NetNetServiceExe
         private bool SendFailedRecordsReport(DataTable dtRecordsCount, DataTable dtFailedRecordLog, string strFileName, string strSubject)
         {
             SmtpClient sc = null;
-            MailMessage mailMSG4SenderReqDate = null;
+            MailMessage mailMessage = null;
             Boolean isSend = false;
             try
             {
@@ -1849,7 +1843,7 @@ namespace NetNetServiceExe
                     temp = new string[dtFailedRecordLog.Columns.Count];
                     for (int i = 0; i < dtFailedRecordLog.Columns.Count; i++)
                     {
-                        temp[i] = dtFailedRecordLog.Columns[i].ColumnName.ToString();
+                        temp[i] = dtFailedRecordLog.Columns[i].ColumnName;
                         temp[i] = GenericMethods.GetWriteableValue(temp[i]);
                     }
                     outputFile.WriteLine(String.Join(",", temp));
@@ -1859,7 +1853,7 @@ namespace NetNetServiceExe
                         temp = new string[dtFailedRecordLog.Columns.Count];
                         for (int j = 0; j < dtFailedRecordLog.Columns.Count; j++)
                         {
-                            Object objRecordData = (Object)(dtFailedRecordLog.Rows[iLL][j]);
+                            Object objRecordData = dtFailedRecordLog.Rows[iLL][j];
 
                             temp[j] = GenericMethods.GetWriteableValue(objRecordData);
                         }
@@ -1870,19 +1864,19 @@ namespace NetNetServiceExe
 
                 //Send Email
                 string strSenderEmailId = GenericConfigManager.SMTP_RESETPASSMAIL_FROM;
-                string mailBodyReqDate = MailBody(dtRecordsCount, strEmailTemplate);
-                mailMSG4SenderReqDate = new MailMessage();
-                mailMSG4SenderReqDate.Body = mailBodyReqDate;
-                mailMSG4SenderReqDate.Subject = strSubject;
-                mailMSG4SenderReqDate.From = new MailAddress(strSenderEmailId);
-                mailMSG4SenderReqDate.IsBodyHtml = true;
-                mailMSG4SenderReqDate.To.Add(new MailAddress(SendLogToEmailId));
-                mailMSG4SenderReqDate.Priority = System.Net.Mail.MailPriority.High;
+                string strMailBody = MailBody(dtRecordsCount, strEmailTemplate);
+                mailMessage = new MailMessage();
+                mailMessage.Body = strMailBody;
+                mailMessage.Subject = strSubject;
+                mailMessage.From = new MailAddress(strSenderEmailId);
+                mailMessage.IsBodyHtml = true;
+                mailMessage.To.Add(new MailAddress(SendLogToEmailId));
+                mailMessage.Priority = System.Net.Mail.MailPriority.High;
 
                 if (bIsFailureRecExists)
                 {
                     Attachment at = new Attachment(filePath);
-                    mailMSG4SenderReqDate.Attachments.Add(at);
+                    mailMessage.Attachments.Add(at);
                 }
 
                 sc = new SmtpClient();
@@ -1916,7 +1910,7 @@ namespace NetNetServiceExe
                 // Timeout in milliseconds: 500 000 ms is 500 seconds.
                 sc.Timeout = 500000;
                 // The ServicePoint idle time and connection limit are not set: mono's SmtpClient.ServicePoint throws.
-                sc.Send(mailMSG4SenderReqDate);
+                sc.Send(mailMessage);
 
                 Thread.Sleep(1);                
                 isSend = true;
@@ -1933,9 +1927,9 @@ namespace NetNetServiceExe
                     sc.Dispose();
                 }
                 // Disposing the message closes the attached CSV file.
-                if (mailMSG4SenderReqDate != null)
+                if (mailMessage != null)
                 {
-                    mailMSG4SenderReqDate.Dispose();
+                    mailMessage.Dispose();
                 }
             }
 
@@ -1966,7 +1960,6 @@ namespace NetNetServiceExe
                         for (int iRow = 0; iRow < dtRecordsCount.Rows.Count; iRow++)
                         {
                             sbMessage.Append("<tr>");
-                            String[] strValue = new string[dtRecordsCount.Columns.Count];
                             for (int iCol = 0; iCol < dtRecordsCount.Columns.Count; iCol++)
                             {
                                 sbMessage.Append("<td class='tddata' align='center'>").Append(dtRecordsCount.Rows[iRow][iCol]).Append("</td>");

@@ -28,7 +28,7 @@
 SET client_min_messages = warning;
 
 -- -------------------------------------------------------------------------------------
--- J1 NetNetService: DP request status flags
+-- NetNetService: DP request status flags
 -- -------------------------------------------------------------------------------------
 
 -- DP bank requests: one row per ISIN line of a hold request to a depository bank
@@ -96,7 +96,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J9 / J10 GTD stock hold: DP bank details and stock-hold requests
+-- GTD stock hold: DP bank details and stock-hold requests
 -- -------------------------------------------------------------------------------------
 
 -- The depository banks the GTD window sends stock holds to: the broker's relation id and
@@ -137,7 +137,7 @@ AS $$
     SELECT nextval('seq_DPTransactionRefNo')::varchar;
 $$;
 
--- One request row per ISIN line (tbl_DPBankRequest, J1 section). The 17 values of
+-- One request row per ISIN line (tbl_DPBankRequest, NetNetService section). The 17 values of
 -- clsDPSendRequest.InsertDPBankRequest (and of AllDPResponse's UCO hold-sync mirror): app id,
 -- message (HARQ), reference, user, group, dealer code, manager IP, exchange, DP bank, DP client
 -- id, DP id (8 characters), scrip name, ISIN, quantity, allow-part, duplicate flag, source;
@@ -201,7 +201,7 @@ CREATE TABLE tbl_DPGTDStockHoldRequests (
 );
 
 -- -------------------------------------------------------------------------------------
--- J11 DP bank reply (AllDPResponse, clsDPResponse)
+-- DP bank reply (AllDPResponse, clsDPResponse)
 -- -------------------------------------------------------------------------------------
 
 -- DP users: which PG user and group a depository client is (sDPId the 8-character DP id,
@@ -334,7 +334,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J12 DP collateral allocation to the manager (clsDPOMSRequest)
+-- DP collateral allocation to the manager (clsDPOMSRequest)
 -- -------------------------------------------------------------------------------------
 
 -- The collateral allocations sent to the ODIN managers (the 30007 packets), one row each.

@@ -49,7 +49,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J1 NetNetService: fund allocation and withdrawal status on the manager side
+-- NetNetService: fund allocation and withdrawal status on the manager side
 -- -------------------------------------------------------------------------------------
 
 -- Fund allocations the gateway made for the manager's users: one row per allocation.
@@ -114,13 +114,13 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J2 / J7 / J9 fund allocation and periodicity mapping (manager-side copies)
+-- Fund upload, bulk PG limits and GTD: fund allocation and periodicity mapping (manager-side copies)
 -- -------------------------------------------------------------------------------------
 
 -- Fund allocation (shared by the fund jobs): the manager-side copy of PaymentGateway's
 -- limit-update rows, one per (reference, periodicity); nCashCollateral in hundredths (paise);
 -- nStatus the manager's result: -1 not known yet, 1 done, anything else failed (sErrorDesc).
--- (The allocation rows are tbl_PGFundAllocationRequest in the J1 section.)
+-- (The allocation rows are tbl_PGFundAllocationRequest in the NetNetService section.)
 CREATE TABLE tbl_PGFundPeriodicityMapping (
     nId                bigserial    PRIMARY KEY,
     nProductId         integer      NOT NULL,
@@ -164,7 +164,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J2 AXIS fund-hold batch upload (clsFundUploadHoldProcessor): manager-side reversal
+-- AXIS fund-hold batch upload (clsFundUploadHoldProcessor): manager-side reversal
 -- (also called by the GTD fund hold)
 -- -------------------------------------------------------------------------------------
 
@@ -185,7 +185,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J9 / J10 GTD orders needing fund or stock hold
+-- GTD orders needing fund or stock hold
 -- -------------------------------------------------------------------------------------
 
 -- The manager's GTD (good-till-date) orders: an open order whose validity reaches today needs,
@@ -261,10 +261,10 @@ END;
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J11 DP bank reply: DP client to ODIN user/group
+-- DP bank reply: DP client to ODIN user/group
 -- -------------------------------------------------------------------------------------
 
--- The ODIN client of a DP client id (or whole client key), from tbl_ClientDPAccount (J9/J10
+-- The ODIN client of a DP client id (or whole client key), from tbl_ClientDPAccount (GTD
 -- section). The other two values (the reply passes '') are not used. No row when unknown.
 CREATE FUNCTION stp_GetODINDPGatewayDetails(p_DPClientId varchar, p_Value2 varchar DEFAULT '', p_Value3 varchar DEFAULT '')
 RETURNS TABLE ("sClientId" varchar, "sGroupId" varchar)

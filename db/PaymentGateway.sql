@@ -163,7 +163,7 @@ INSERT INTO tbl_Applicationconfig (sKey, sValue) VALUES
     ('USERLIST_MAX_RECORDS',            '1000');    -- most rows fetched for the export
 
 -- -------------------------------------------------------------------------------------
--- J1 NetNetService: ODIN manager gateway
+-- NetNetService: ODIN manager gateway
 -- (stp_GetAllExchangeCombinedPeriodicity, stp_PGCheckBankRequestFlag, stp_PGUpdateBankRequestFlag)
 -- -------------------------------------------------------------------------------------
 
@@ -305,7 +305,7 @@ $$;
 
 -- -------------------------------------------------------------------------------------
 -- Fund allocation (shared by the fund jobs)
--- J2 fund upload, J7 bulk PG limits and J9 GTD: which periodicities a product's limits go to
+-- Fund upload, bulk PG limits and GTD: which periodicities a product's limits go to
 -- per ODIN manager version, the direct allocations (products 7 and 8, and after a limit
 -- update), and one limit-update row per periodicity sent to the manager. The manager-side
 -- twins are in ODIN.sql. Add a job's own default rows in that job's section.
@@ -404,14 +404,14 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J2 AXIS fund-hold batch upload (clsFundUploadHoldProcessor)
--- Per user of a batch: a bank request (tbl_PGBankRequest, J1 section) with a 12-digit
--- reference, the hold queued for AXISTCPService (tbl_PGBOBRequest, J5 section, which also
+-- AXIS fund-hold batch upload (clsFundUploadHoldProcessor)
+-- Per user of a batch: a bank request (tbl_PGBankRequest, NetNetService section) with a 12-digit
+-- reference, the hold queued for AXISTCPService (tbl_PGBOBRequest, AXIS link section, which also
 -- keeps the switch's reply), then the bank response (tbl_PGBankResponse) and the limits sent
--- to the ODIN manager (Fund allocation section). Also used by the GTD fund hold (J9, bank
+-- to the ODIN manager (Fund allocation section). Also used by the GTD fund hold (bank
 -- BOB): stp_PGGetFundTransferRelatedSettings, stp_PGInsertBankRequest, stp_InsertBankResponse,
 -- stp_PGCheckFundPeriodicityMapping and the two failure procedures.
--- Procedures that read J5's objects (defined further down) are plpgsql, which resolves names
+-- Procedures that read the AXIS link's objects (defined further down) are plpgsql, which resolves names
 -- when it runs.
 -- -------------------------------------------------------------------------------------
 
@@ -516,7 +516,7 @@ END;
 $$;
 
 -- What the banks' response codes mean (ISO 8583 action codes, field 39 of the AXIS and BOB
--- switches' replies): the text of a failed bank response. Also read by J9.
+-- switches' replies): the text of a failed bank response. Also read by the GTD fund hold.
 CREATE TABLE tbl_PGBankResponseCode (
     sResponseCode varchar(10)  PRIMARY KEY,
     sResponseDesc varchar(200) NOT NULL
@@ -697,10 +697,10 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J5 AXIS bank TCP link (AXISTCPService) and J13/J14 queued bank requests
+-- AXIS bank TCP link (AXISTCPService), queued bank requests and balance inquiries
 -- -------------------------------------------------------------------------------------
 -- One bank, two names: BOBTCPService records its link and its replies as "MELVAZO", while
--- BOBPGRequest and the GTD window write and check "BOB". Every procedure here and in J6 stores
+-- BOBPGRequest and the GTD window write and check "BOB". Every procedure here and in the BOB link's section stores
 -- and reads MELVAZO as BOB (fn_PGBankId), so a value set under one name is read under the other.
 CREATE FUNCTION fn_PGBankId(p_sBankId varchar) RETURNS varchar
 LANGUAGE sql IMMUTABLE AS $$
@@ -726,7 +726,7 @@ CREATE TABLE tbl_PGBankTCPConnection (
 );
 
 -- Bank requests queued for the TCP links and the switches' replies, one row per request
--- (J13 writes it before queueing; the window's reply updates it by reference). Amounts are
+-- (AXISPGRequest / BOBPGRequest write it before queueing; the window's reply updates it by reference). Amounts are
 -- kept as the callers give them: requests and AXIS replies in paise, BOB replies in rupees.
 CREATE TABLE tbl_PGBOBRequest (
     nId            serial PRIMARY KEY,
@@ -754,7 +754,7 @@ LANGUAGE sql AS $$
     SELECT b.sProductId, b.sBlockId FROM tbl_PGProductBlockId b ORDER BY b.sProductId
 $$;
 
--- AXISTCPService ("AXISHOLD") on connect / disconnect; J6 passes "MELVAZO" on to it.
+-- AXISTCPService ("AXISHOLD") on connect / disconnect; the BOB link passes "MELVAZO" on to it.
 CREATE FUNCTION stp_PGUpdateBOBConnectionDetails(p_sBankId varchar, p_bStatus boolean)
 RETURNS void
 LANGUAGE sql AS $$
@@ -816,7 +816,7 @@ BEGIN
 END
 $$;
 
--- J14 polls this for the balance-inquiry reply: the link status and the latest row of that bank
+-- GetBalanceForSelectedProduct polls this for the balance-inquiry reply: the link status and the latest row of that bank
 -- and reference. Always one row; amounts as stored (AXIS: paise). The reference alone picks the
 -- row, so user, group, request type and the last flag are not needed.
 CREATE FUNCTION stp_PGCheckIfBOBRequestProcessed(p_sBankId varchar, p_sTxnRefNo varchar, p_sUserId varchar,
@@ -835,9 +835,9 @@ LANGUAGE sql AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J6 BOB / MELVAZO bank TCP link (BOBTCPService)
+-- BOB / MELVAZO bank TCP link (BOBTCPService)
 -- -------------------------------------------------------------------------------------
--- BOBTCPService records "MELVAZO"; these pass it on to J5's procedures, which store it as BOB
+-- BOBTCPService records "MELVAZO"; these pass it on to the AXIS link's procedures, which store it as BOB
 -- (read there by stp_PGBOBCheckTCPConnection("BOB") and by BOBPGRequest's request rows).
 CREATE FUNCTION stp_PGUpdateMELVAZOConnectionDetails(p_sBankId varchar, p_bStatus boolean)
 RETURNS void
@@ -857,7 +857,7 @@ LANGUAGE sql AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J7 Bulk upload of PG limits (BulkUploadPGLimits)
+-- Bulk upload of PG limits (BulkUploadPGLimits)
 -- The window copies a WebAdmin batch (stp_WAUploadDetailsForBulkPGLimits) into
 -- tbl_PGBulkUploadPGLimits, reads back the rows to process, and per row: products other than
 -- 7 and 8 get one limit packet per mapped periodicity (tbl_PGProductPeriodicity) on
@@ -934,7 +934,7 @@ CREATE TABLE tbl_PGFundDetail (
 -- Takes a reference for a user's limit (amount in rupees): 1 when it is new, 0 when the
 -- reference already exists here or as a bank request. For products other than 7 and 8 it also
 -- opens the bank request (flag 'N', source 'BULKPGLIMIT') that NetNetService checks and flags
--- per periodicity when it forwards the limit packets (J1: stp_PGCheckBankRequestFlag /
+-- per periodicity when it forwards the limit packets (stp_PGCheckBankRequestFlag /
 -- stp_PGUpdateBankRequestFlag); products 7 and 8 are allocated directly, nothing is forwarded.
 CREATE FUNCTION stp_PGInsertFundDetail(
     p_DealerId  varchar,
@@ -1017,13 +1017,13 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J9 GTD auto fund hold (AutoFundnStockHoldForGTD)
+-- GTD auto fund hold (AutoFundnStockHoldForGTD)
 -- -------------------------------------------------------------------------------------
 
--- The BOB hold requests of one GTD batch ("GTC_yyyyMMddHHmmss", J13's request rows, written
+-- The BOB hold requests of one GTD batch ("GTC_yyyyMMddHHmmss", BOBPGRequest's request rows, written
 -- today) with their replies: every reference of the batch, one row each (the latest request
 -- row of a reference). sResponseCode "000" = held; sResponseDesc the code's meaning
--- (tbl_PGBankResponseCode, J2 section; '' while no reply came).
+-- (tbl_PGBankResponseCode, fund-hold batch upload section; '' while no reply came).
 CREATE FUNCTION stp_PGCheckIfTodaysBOBRequestProcessed(p_BatchId varchar)
 RETURNS TABLE ("sTxnRefNo" varchar, "bResponseRecd" boolean, "sResponseCode" varchar, "sResponseDesc" varchar)
 LANGUAGE sql

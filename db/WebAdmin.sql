@@ -27,7 +27,7 @@
 SET client_min_messages = warning;
 
 -- -------------------------------------------------------------------------------------
--- J1 NetNetService: ODIN manager settings and status
+-- NetNetService: ODIN manager settings and status
 -- One row per ODIN manager. NetNetService logs in to every row with sActive = 'Y'
 -- (filtered in the code); the FU/GTD/bulk jobs reach the manager's own database through
 -- sDBIP/sDBName/sDBLoginId/sDBPassword.
@@ -199,7 +199,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J2 AXIS fund-hold batch upload (clsFundUploadHoldProcessor)
+-- AXIS fund-hold batch upload (clsFundUploadHoldProcessor)
 -- The WebAdmin site stores an uploaded file of fund holds as one batch: a header row and one
 -- detail row per user, then writes "BatchId|EnteredBy|DateTime|UploadType|Bank|ProductType"
 -- to the fund-upload queue. The processor reads the rows, holds each amount at the bank, and
@@ -299,7 +299,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J3 DP auto-hold scheduler (clsDPAutoHoldProcessor)
+-- DP auto-hold scheduler (clsDPAutoHoldProcessor)
 -- SCHEDULAR mode asks the PGDP node service, once a day, to hold the stock of every user in
 -- tbl_DPAutoHoldUsers; the day's run status is kept in tbl_DPAutoHoldSchedularStatus; no run
 -- on a day of tbl_Holiday (GenericMethods.GetHolidaysStatus).
@@ -364,7 +364,7 @@ AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J4 CDSL pledge status enquiry (clsDPPledgeProcessor)
+-- CDSL pledge status enquiry (clsDPPledgeProcessor)
 -- Every PLEDGE_CDSL_PSN_CHECKTIME minutes the job reads the depositories' pledge settings
 -- (stp_WAGetPledgeDetails) and the pledge requests still in progress
 -- (stp_WAGetPledgeInProgressTxn), asks CDSL about each CDSL one (header reqid = sUniqueRefNo)
@@ -510,12 +510,12 @@ END;
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J7 Bulk upload of PG limits (BulkUploadPGLimits)
+-- Bulk upload of PG limits (BulkUploadPGLimits)
 -- The WebAdmin site stores an uploaded file of limits as one batch (sPGBatchId) of rows, one
 -- per user and reference. The window takes the first batch that has rows waiting, copies
 -- them to PaymentGateway (tbl_PGBulkUploadPGLimits, sUniqueId = nId here), and
 -- PaymentGateway's stp_PGUpdateRecordsForBulkPGLimits writes each row's result back here
--- (through its foreign table, see PaymentGateway.sql J7). A batch waits while a manager of
+-- (through its foreign table, see PaymentGateway.sql, bulk upload of PG limits). A batch waits while a manager of
 -- its rows is not connected; it is done when no row waits.
 -- -------------------------------------------------------------------------------------
 
@@ -592,7 +592,7 @@ END;
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J8 User list export (UserListExport, FT.UserBL)
+-- User list export (UserListExport, FT.UserBL)
 -- The WebAdmin users. Phone, Mobile and Email are stored compressed, as FT.Crypto.GZipCompressor
 -- compresses them: GZip of the UTF-8 text (the export uncompresses them into the CSV).
 -- -------------------------------------------------------------------------------------
@@ -656,7 +656,7 @@ LANGUAGE sql AS $$
 $$;
 
 -- -------------------------------------------------------------------------------------
--- J9 / J10 GTD auto fund and stock hold (AutoFundnStockHoldForGTD)
+-- GTD auto fund and stock hold (AutoFundnStockHoldForGTD)
 -- -------------------------------------------------------------------------------------
 
 -- The GTD hold settings, one row: fund hold and stock hold 'ON'/'OFF' (each also needs its

@@ -44,7 +44,7 @@ namespace NetNetServiceExe.Tests
     }
 
     /// <summary>
-    /// AXISTCPService (J5a) with the requests AXISPGRequest queues (J13): through the window's
+    /// AXISTCPService with the requests AXISPGRequest queues: through the window's
     /// threads to the AXIS switch stand-in and back into PaymentGateway.
     /// </summary>
     [Collection("AxisService")]

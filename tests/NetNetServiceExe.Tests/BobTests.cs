@@ -47,7 +47,7 @@ namespace NetNetServiceExe.Tests
     }
 
     /// <summary>
-    /// BOBTCPService (J6a) with the requests BOBPGRequest queues (J13): ISO 8583 through the
+    /// BOBTCPService with the requests BOBPGRequest queues: ISO 8583 through the
     /// window's threads to the BOB switch stand-in and back into PaymentGateway under "BOB".
     /// </summary>
     [Collection("BobService")]

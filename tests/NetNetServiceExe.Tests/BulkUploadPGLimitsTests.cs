@@ -39,7 +39,7 @@ namespace NetNetServiceExe.Tests
     }
 
     /// <summary>
-    /// BulkUploadPGLimits (J7): WebAdmin batches through the window's poll loop into PaymentGateway,
+    /// BulkUploadPGLimits: WebAdmin batches through the window's poll loop into PaymentGateway,
     /// the limit packets through the started NetNetService to the ODIN manager stand-in, the direct
     /// allocations of product 7, and each row's result back in PaymentGateway and WebAdmin.
     /// </summary>

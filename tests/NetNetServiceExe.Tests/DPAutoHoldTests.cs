@@ -12,7 +12,7 @@ using Xunit;
 namespace NetNetServiceExe.Tests
 {
     /// <summary>
-    /// J3 DP auto-hold: NetNetService's Start refuses it (the licence stand-in always refuses), and
+    /// DP auto-hold: NetNetService's Start refuses it (the licence stand-in always refuses), and
     /// behind that check clsDPAutoHoldProcessor.DPAutoHoldProcess(), called directly, against the
     /// PGDP node route of the HTTP stand-in (run/pgdp-requests.txt; its users are
     /// stubs/StandIns/data/pgdp-users.txt) and WebAdmin. The processor's loops are static and never

@@ -10,7 +10,7 @@ using static NetNetServiceExe.Tests.TestSupport;
 namespace NetNetServiceExe.Tests
 {
     /// <summary>
-    /// J2 AXIS fund-hold batch upload: a batch stored in WebAdmin as the site stores it and its
+    /// AXIS fund-hold batch upload: a batch stored in WebAdmin as the site stores it and its
     /// message written to the fund-upload queue as the site writes it, read by the
     /// clsFundUploadHoldProcessor that NetNetService's Start started; the holds go through the
     /// connected AXIS window to the AXIS switch stand-in (run/axis-accounts.txt), the limits through

@@ -12,7 +12,7 @@ using Xunit;
 namespace NetNetServiceExe.Tests
 {
     /// <summary>
-    /// AutoFundnStockHoldForGTD (J9/J10, with J11/J12): the GTD window's Start with orders in the
+    /// AutoFundnStockHoldForGTD, with the DP bank reply and the DP allocation: the GTD window's Start with orders in the
     /// ODIN manager's database. Buys go to the BOB switch through the connected BOB window and, held,
     /// to the ODIN manager as limits through the started NetNetService; sells go to the BOB depository
     /// stand-in, and a held sell comes back into the holding view and goes to the manager as a 30007

@@ -15,7 +15,7 @@ using static NetNetServiceExe.Tests.TestSupport;
 namespace NetNetServiceExe.Tests
 {
     /// <summary>
-    /// NetNetService (J1): fund-allocation packets that PGDeposit queues go through the started
+    /// NetNetService: fund-allocation packets that PGDeposit queues go through the started
     /// window's SendData to the ODIN manager stand-in, with the request flags in PaymentGateway and
     /// the allocation rows in the manager's database; then the branches that hold a packet back.
     /// </summary>

@@ -8,7 +8,7 @@ using Xunit;
 namespace NetNetServiceExe.Tests
 {
     /// <summary>
-    /// J4 CDSL pledge status enquiry: clsDPPledgeProcessor's timer pass against WebAdmin and the
+    /// CDSL pledge status enquiry: clsDPPledgeProcessor's timer pass against WebAdmin and the
     /// CDSL pledge route of the HTTP stand-in (whose book, stubs/StandIns/data/cdsl-pledges.json,
     /// knows PLGCDSL0001 of DP 12081600).
     /// </summary>

@@ -930,16 +930,16 @@ namespace NetNetServiceExe
             GenericResponse ResponseObj = new GenericResponse();
             string UserId, groupId, bankId,accountNo;
             string strValueAsPerFormat = "0.00";
-            double ba = 0;
+            double dblBalance = 0;
             UserId = strCustomerId;
             groupId = strGroupId;
             bankId = strddlBank;
             accountNo = strAccountNo;
             try
             {
-                double hb = 0;
-                double la = 0;
-                double ab = 0;
+                double dblBlockedAmt = 0;
+                double dblLedgerBal = 0;
+                double dblAvailBal = 0;
 
                 ResponseObj.ResponseStatus = false;
 
@@ -973,9 +973,9 @@ namespace NetNetServiceExe
                                     {
                                         // Stored balances are in hundredths, so 123456 becomes
                                         // 1234.56.
-                                        la = Convert.ToDouble(ds.Tables[0].Rows[0]["nLedgerBalance"]) / 100;
-                                        ab = Convert.ToDouble(ds.Tables[0].Rows[0]["nAvailBalance"]) / 100;
-                                        hb = Convert.ToDouble(ds.Tables[0].Rows[0]["nBlockedAmt"]) / 100;
+                                        dblLedgerBal = Convert.ToDouble(ds.Tables[0].Rows[0]["nLedgerBalance"]) / 100;
+                                        dblAvailBal = Convert.ToDouble(ds.Tables[0].Rows[0]["nAvailBalance"]) / 100;
+                                        dblBlockedAmt = Convert.ToDouble(ds.Tables[0].Rows[0]["nBlockedAmt"]) / 100;
                                         break;
                                     }
 
@@ -985,12 +985,12 @@ namespace NetNetServiceExe
                 }
                 // The ledger and blocked amounts are formatted but the results are not kept. Only
                 // the available balance is returned.
-                la.ToString(strValueAsPerFormat);
-                hb.ToString(strValueAsPerFormat);
+                dblLedgerBal.ToString(strValueAsPerFormat);
+                dblBlockedAmt.ToString(strValueAsPerFormat);
                 // Round-tripping through "0.00" rounds the balance to two decimals, so 1234.567
                 // becomes 1234.57.
-                ba = Convert.ToDouble(ab.ToString(strValueAsPerFormat));
-                ResponseObj.ResponseObject = ba;
+                dblBalance = Convert.ToDouble(dblAvailBal.ToString(strValueAsPerFormat));
+                ResponseObj.ResponseObject = dblBalance;
             }
             catch (Exception ex)
             {
